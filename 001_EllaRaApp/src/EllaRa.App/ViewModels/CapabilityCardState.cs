@@ -1,0 +1,10 @@
+namespace EllaRa.App.ViewModels;
+
+public enum CapabilityCardPhase
+{
+    Idle,
+    Waiting,
+    Timeout,
+    Busy,
+    Failed,
+}

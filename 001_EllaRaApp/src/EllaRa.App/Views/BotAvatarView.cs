@@ -1,0 +1,101 @@
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Threading;
+using EllaRa.Core.Ui;
+
+namespace EllaRa.App.Views;
+
+/// <summary>
+/// A rendering surface for one bot's avatar; every view is ticked by the one shared
+/// <see cref="GrokAvatarClock"/>, whose timer runs only while the clock reports it is running.
+/// </summary>
+public sealed class BotAvatarView : FrameworkElement
+{
+    /// <summary>One timer for every view, ticking the shared clock; not a per-view member.</summary>
+    private static DispatcherTimer? _clockTimer;
+    private static DateTime _lastTick;
+
+    public static readonly DependencyProperty IdentityProperty =
+        DependencyProperty.Register(nameof(Identity), typeof(string), typeof(BotAvatarView),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+
+    public static readonly DependencyProperty AvatarColorProperty =
+        DependencyProperty.Register(nameof(AvatarColor), typeof(string), typeof(BotAvatarView),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+
+    public static readonly DependencyProperty WorkingProperty =
+        DependencyProperty.Register(nameof(Working), typeof(bool), typeof(BotAvatarView),
+            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.AffectsRender,
+                static (d, _) => ((BotAvatarView)d)._host.Update()));
+
+    static BotAvatarView()
+    {
+        // One app-wide timer, started and stopped with the shared clock.
+        Clock.RunningChanged += running =>
+        {
+            if (running)
+            {
+                _clockTimer ??= new DispatcherTimer(DispatcherPriority.Render)
+                {
+                    Interval = GrokAvatarClock.Interval,
+                };
+                _clockTimer.Tick -= OnClockTick;
+                _clockTimer.Tick += OnClockTick;
+                _lastTick = DateTime.UtcNow;
+                _clockTimer.Start();
+            }
+            else
+                _clockTimer?.Stop();
+        };
+    }
+
+    private static void OnClockTick(object? sender, EventArgs e)
+    {
+        var now = DateTime.UtcNow;
+        var delta = Math.Min((now - _lastTick).TotalSeconds, 0.1);
+        _lastTick = now;
+        Clock.Tick(delta);
+    }
+
+    private readonly GrokAvatarHost _host;
+
+    internal static GrokAvatarClock Clock { get; } = new();
+
+    public BotAvatarView()
+    {
+        _host = new GrokAvatarHost(this, () => Working);
+        Loaded += (_, _) => _host.Attach();
+        Unloaded += (_, _) => _host.Detach();
+    }
+
+    public string? Identity
+    {
+        get => (string?)GetValue(IdentityProperty);
+        set => SetValue(IdentityProperty, value);
+    }
+
+    public string? AvatarColor
+    {
+        get => (string?)GetValue(AvatarColorProperty);
+        set => SetValue(AvatarColorProperty, value);
+    }
+
+    public bool Working
+    {
+        get => (bool)GetValue(WorkingProperty);
+        set => SetValue(WorkingProperty, value);
+    }
+
+    protected override void OnRender(DrawingContext context)
+    {
+        base.OnRender(context);
+        GrokAvatarPainter.DrawFor(
+            context,
+            RenderSize,
+            Identity,
+            AvatarColor,
+            Working,
+            _host.Motion.Time,
+            _host.Motion.Amplitude);
+    }
+}

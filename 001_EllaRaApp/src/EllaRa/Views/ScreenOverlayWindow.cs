@@ -1,0 +1,8 @@
+using System;
+using System.Threading.Tasks;
+using EllaRa.App.Annotations;
+using EllaRa.App.Services;
+
+namespace EllaRa.App.Views;
+
+public sealed record ViewerImage(string Name, Func<Task<string>> Resolve);

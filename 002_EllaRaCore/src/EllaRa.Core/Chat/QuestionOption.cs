@@ -1,0 +1,5 @@
+namespace EllaRa.Core.Chat;
+
+public sealed record QuestionOption(
+    string Label,
+    string? Description = null);

@@ -1,0 +1,1 @@
+namespace EllaRa.Core.Protocol{using System.Collections.Generic;public sealed record WebOneway(string Agent,string Mode);public sealed record WebShareGroup(string Name,string Leader,IReadOnlyList<string> Members);public sealed record WebShareExtra(string Agent,string Group,string Mode);public sealed record WebBoxMember(long NodeId,string AgentId,string Mode);}

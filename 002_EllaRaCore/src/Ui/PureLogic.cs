@@ -1,0 +1,16 @@
+namespace EllaRa.Core.Ui;
+
+public sealed record ParsedBotAvatar(string Color, int? ShapeIndex, bool IsImage, string ImageUrl);
+
+public sealed record GrokAvatarSpec(
+    string Identity,
+    GrokColorDef ColorDef,
+    long Seed,
+    int ShapeFamily,
+    int EyePattern,
+    int EyeRotateDeg,
+    double MorphDurationS,
+    string PathA,
+    string PathB);
+
+public readonly record struct RobotFaceLayout(int VisorW, int VisorH, int EyeW, int EyeH, int EyeGap, int EyeRadius);
