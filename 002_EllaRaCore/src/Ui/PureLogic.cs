@@ -13,4 +13,3 @@ public sealed record GrokAvatarSpec(
     string PathA,
     string PathB);
 
-public readonly record struct RobotFaceLayout(int VisorW, int VisorH, int EyeW, int EyeH, int EyeGap, int EyeRadius);

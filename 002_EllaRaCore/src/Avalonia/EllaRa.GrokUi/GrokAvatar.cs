@@ -6,8 +6,6 @@ using System.Text.RegularExpressions;
 
 namespace EllaRa.Core.Ui;
 
-public sealed record GrokColorDef(string Id, string Name, string Hex, string To, string Text, string Base);
-
 /// Display contract for identity and color decode, value-identical to the shipped avatar semantics in
 /// `grok-avatar.tsx`.
 public static class GrokAvatar

@@ -1,16 +1,7 @@
 using System.Net.WebSockets;
 using EllaRa.Core.Protocol;
 using EllaRa.Core.Chat;
-using EllaRa.Core.Connection;
-using EllaRa.Core.Images;
-using EllaRa.Core.Mcp;
-using EllaRa.Core.IxtetorTools;
-using EllaRa.Core.Knowledge;
-using EllaRa.Core.KiCad;
-using EllaRa.Core.LocalToolRouting;
-using EllaRa.Core.Surface;
 using EllaRa.Core.Storage;
-using EllaRa.Core.Storage.Protected;
 using EllaRa.Core.Workspace;
 
 namespace EllaRa.Core.App;

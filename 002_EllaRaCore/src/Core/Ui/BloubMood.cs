@@ -1,40 +1,5 @@
 namespace EllaRa.Core.Ui;
 
-/// <summary>Noimage animations available to Blou.</summary>
-public enum BloubAnimation
-{
-    Idle,
-    Saut,
-    Rotation,
-    Bounce,
-    Fusee,
-    Glide,
-    Thinking,
-    Error,
-    Sleep,
-    Spin,
-    Dance,
-    Headbang,
-}
-
-/// <summary>Canonical Blou expressions.</summary>
-public enum BloubExpression
-{
-    Neutre,
-    Attention,
-    Idee,
-    Colere,
-    Danse,
-    Dodo,
-    Espoir,
-    Nonchalant,
-    Petrifie,
-    Colle,
-    Nostalgie,
-    Stresse,
-    Concentre,
-}
-
 /// <summary>Animation and expression requested by a rendering surface.</summary>
 public readonly record struct BloubMood(BloubAnimation Animation, BloubExpression Expression)
 {

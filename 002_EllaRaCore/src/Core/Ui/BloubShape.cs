@@ -1,18 +1,5 @@
 namespace EllaRa.Core.Ui;
 
-/// <summary>The eight authored Blou body shapes.</summary>
-public enum BloubShape
-{
-    Cercle,
-    Triangle,
-    Hexagone,
-    Pentagone,
-    Carre,
-    Heptagone,
-    Clover,
-    Cross,
-}
-
 /// <summary>A point expressed as a 0..1 proportion of the body's layout rectangle.</summary>
 public readonly record struct BloubPoint(double X, double Y);
 

@@ -1,9 +1,7 @@
 using System.Collections;
 using EllaRa.Core.Chat;
-using EllaRa.Core.Logging;
 using EllaRa.Core.Protocol;
 using EllaRa.Core.Storage;
-using EllaRa.Core.Transport;
 
 namespace EllaRa.Core.App;
 

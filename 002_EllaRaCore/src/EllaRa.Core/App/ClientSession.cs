@@ -1,6 +1,5 @@
 using System.Text.Json;
 using EllaRa.Core.Chat;
-using EllaRa.Core.Diagnostics;
 using EllaRa.Core.Net;
 using EllaRa.Core.Protocol;
 using EllaRa.Core.Storage;

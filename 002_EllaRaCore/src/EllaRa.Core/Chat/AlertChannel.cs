@@ -2,16 +2,6 @@ using EllaRa.Core.App;
 
 namespace EllaRa.Core.Chat;
 
-/// <summary>Which surface an alert goes out on.</summary>
-public enum AlertChannel
-{
-    /// <summary>A native Windows toast.</summary>
-    System,
-
-    /// <summary>The app's own in-app banner.</summary>
-    InApp,
-}
-
 /// <summary>
 /// Which surface an alert goes out on, and what to say about it.
 ///

@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EllaRa.Core.Collab;
-using EllaRa.Core.Sessions;
-using EllaRa.Core.Tasks;
-using EllaRa.Core.Web;
 
 namespace EllaRa.Core.Protocol;
 

@@ -1,9 +1,7 @@
 using EllaRa.Core.Chat;
 using EllaRa.Core.Net;
 using EllaRa.Core.Protocol;
-using EllaRa.Core.Semantic;
 using EllaRa.Core.Storage;
-using EllaRa.Core.Tasks;
 
 namespace EllaRa.Core.App;
 

@@ -5,25 +5,6 @@ using EllaRa.Core.Protocol;
 
 public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTransport, IVoiceCallTransport
 {
-    private readonly partial struct SettleOutcome : IEquatable<SettleOutcome>
-    {
-        public static bool operator ==(SettleOutcome left, SettleOutcome right) => left.Equals(right);
-
-        public static bool operator !=(SettleOutcome left, SettleOutcome right) => !left.Equals(right);
-
-        public override int GetHashCode() => unchecked(gfo.GetHashCode() * -1521134295 + gfp.GetHashCode());
-
-        public override bool Equals(object? obj) => obj is SettleOutcome other && Equals(other);
-
-        public bool Equals(SettleOutcome other) => gfo == other.gfo && gfp == other.gfp;
-
-        public void Deconstruct(out bool Changed, out bool KeptLive)
-        {
-            Changed = this.Changed;
-            KeptLive = this.KeptLive;
-        }
-    }
-
     private sealed record PendingDelete(
         string AgentId, string GroupId, string MessageId, IReadOnlyList<ChatMessage> Removed);
 

@@ -3,17 +3,6 @@ using System.Text.Json;
 namespace EllaRa.Core.Update;
 
 /// <summary>
-/// Verdict after comparing a release to the current build.
-/// </summary>
-public enum UpdateVerdict
-{
-    UpToDate,
-    Skipped,
-    OsTooOld,
-    Prompt,
-}
-
-/// <summary>
 /// Scheduled or user-initiated update check.
 /// </summary>
 public enum UpdateCheckTrigger

@@ -2,49 +2,6 @@ using System.Text.RegularExpressions;
 
 namespace EllaRa.Core.Chat;
 
-public record CollaborationBody(string Id, string Role, string Text, long At, string? RelayId = null, string? RelayLeg = null, string? RunId = null);
-public record CollaborationExchange(
-    string RelayId,
-    string FromAgentId,
-    string FromName,
-    string ToAgentId,
-    string ToName,
-    string State,
-    long StartedMs,
-    long? FinishedMs,
-    string RequestText,
-    string? ReplyText,
-    string? Reason,
-    /// <summary>Reason-specific support text; empty in the success path.</summary>
-    string? Detail,
-    string? HandoffId,
-    long? LastActivityMs,
-    bool Busy,
-    string? TurnId,
-    string? RetryOf,
-    string? MergedInto = null,
-    bool Resendable = false);
-public record CollaborationLeg(string Id, string RelayId, string From, string FromName, string To, string ToName, string Kind, long At, string Text);
-public record CollaborationTail(string Text, string Tone = "gray"); // gray | amber | red
-public record CollaborationDivider(
-    string Id,
-    long StartedMs,
-    long LastActivityMs,
-    string Direction,
-    int Count,
-    string Display,
-    IReadOnlyList<string> AvatarIds,
-    IReadOnlyList<string> Peers,
-    IReadOnlyList<string> PeerNames,
-    IReadOnlyList<string> LegIds,
-    bool Observed,
-    bool Failed)
-{
-    public IReadOnlyList<CollaborationTail> Tail { get; init; } = Array.Empty<CollaborationTail>();
-    public bool Shimmer { get; init; }
-    public long? RecheckAt { get; init; }
-}
-public record CollaborationTimelineRow(string? BodyId = null, CollaborationDivider? Divider = null);
 public record CollaborationPageItem(
     string Type,
     string Text,
@@ -58,17 +15,6 @@ public record CollaborationPageItem(
     string? Tone = null,
     bool ShowName = false,
     bool ShowAvatar = false);
-public record CollaborationReceipt(string RelayId, string Label, string Tone, string Detail = "", bool Resendable = false);
-public record CollaborationPage(
-    IReadOnlyList<string> Participants,
-    IReadOnlyList<CollaborationPageItem> Items,
-    string Phase,
-    IReadOnlyList<CollaborationReceipt>? Receipts = null,
-    string? HandoffOutcome = null)
-{
-    public IReadOnlyList<CollaborationReceipt> Receipts { get; init; } = Receipts ?? Array.Empty<CollaborationReceipt>();
-}
-public record CollaborationPreview(string? Icon, string Text, long? At = null);
 
 public static partial class CollaborationTimeline
 {

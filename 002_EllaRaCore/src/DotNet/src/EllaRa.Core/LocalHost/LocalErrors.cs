@@ -1,5 +1,4 @@
 using EllaRa.Core.Protocol;
-using EllaRa.Core.Routing;
 using System;
 using System.Text.Json.Nodes;
 

@@ -1,6 +1,4 @@
 using EllaRa.Core.Chat;
-using EllaRa.Core.Connections;
-using EllaRa.Core.Diagnostics;
 using EllaRa.Core.Net;
 using EllaRa.Core.Protocol;
 using static EllaRa.Core.Protocol.EllaRaApi;
@@ -15,13 +13,6 @@ namespace EllaRa.Core.App;
 public sealed partial class ClientSession : IAsyncDisposable,
     EllaRa.Core.Chat.IVoiceInputTransport, EllaRa.Core.Chat.IVoiceCallTransport
 {
-    readonly ChatSocket _socket;
-    readonly Func<DateTimeOffset> _clock;
-    readonly Func<TimeSpan, CancellationToken, Task> _delay;
-
-    string? _voiceRequest;
-    bool _voiceReady, _voiceStopped;
-    CancellationTokenSource? _voiceLife;
     // 每会话最宽历史刷新节拍。真机日志（2026-04 B7.3）：控制台实测每轮
     // ~1s 增量 + 3-5s 完结 sync——400ms 节拍近乎源源不断推整段 messages[]，
     // 每次替换在 ReplaceFromServer 里重锚 RevealCeiling，打字机每推进 42 次

@@ -7,4 +7,3 @@ public sealed record WebFound(
     string Username,
     IReadOnlyList<WebFoundAgent> Agents);
 
-public sealed record WebFoundAgent(string AgentId, IReadOnlyList<string> Capabilities, string Pubkey, DateTimeOffset LastSeen);
