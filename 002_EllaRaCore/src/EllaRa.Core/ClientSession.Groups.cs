@@ -290,7 +290,7 @@ public sealed partial class ClientSession
             Text = body,
             Timestamp = _clock(),
             Delivery = MessageDelivery.Queued,
-            Attachments = CardsOf(files),
+            Attachments = CardsOf(files, null),
         };
         bool sendOverNetwork;
         bool queuedBehindBacklog;
@@ -331,11 +331,11 @@ public sealed partial class ClientSession
             {
                 lock (_gate)
                 {
-                    local.Attachments = CardsOf(outboxFiles);
+                    local.Attachments = CardsOf(outboxFiles, null);
                 }
             }
 
-            EnqueueGroupSend(new QueuedGroupSend(key, groupId, body, outboxFiles));
+            EnqueueGroupSend(new QueuedGroupSend(key, groupId, body, outboxFiles, null));
             Raise(GroupMessagesChanged, groupId);
             PersistServerGroups();
             await FlushGroupOutboxAsync();
@@ -345,12 +345,12 @@ public sealed partial class ClientSession
         if (offline)
         {
             var staged = OutboxStaging.Stage(key, files);
-            EnqueueGroupSend(new QueuedGroupSend(key, groupId, body, staged));
+            EnqueueGroupSend(new QueuedGroupSend(key, groupId, body, staged, null));
             if (files.Count > 0)
             {
                 lock (_gate)
                 {
-                    local.Attachments = CardsOf(staged);
+                    local.Attachments = CardsOf(staged, null);
                 }
 
                 SetGroupBubbleNote(groupId, key, "没连上网络，附件已保留，联网后自动发送");
@@ -551,7 +551,7 @@ public sealed partial class ClientSession
 
         var drafts = cards.Where(item => !string.IsNullOrWhiteSpace(item.Path)).Select(
             item => new DraftAttachment(item.Id, item.Path!, item.Name, item.ByteCount, item.ContentType)).ToList();
-        EnqueueGroupSend(new QueuedGroupSend(key, groupId, text, OutboxStaging.Stage(key, drafts)));
+        EnqueueGroupSend(new QueuedGroupSend(key, groupId, text, OutboxStaging.Stage(key, drafts), null));
         PersistServerGroups();
     }
 
@@ -585,12 +585,12 @@ public sealed partial class ClientSession
                     item => item.Id == ServerGroupRules.UserMessageId(key));
                 if (local is not null)
                 {
-                    local.Attachments = CardsOf(staged);
+                    local.Attachments = CardsOf(staged, null);
                 }
             }
         }
 
-        EnqueueGroupSend(new QueuedGroupSend(key, groupId, text, staged));
+        EnqueueGroupSend(new QueuedGroupSend(key, groupId, text, staged, null));
         Raise(GroupMessagesChanged, groupId);
         PersistServerGroups();
         _ = RetryGroupOutboxAfterOfflineAsync();

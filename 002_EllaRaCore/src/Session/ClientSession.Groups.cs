@@ -28,7 +28,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
         }
         Raise(GroupMessagesChanged, groupId);
         var frame = ClientFrame.GroupHistory(groupId, limit, offset, $"gh-{groupId}-{offset}-{sequence}");
-        if (await _socket.SendAsync(frame, cancellationToken) != ChatSocketSendResult.Sent)
+        if (await _socket.SendAsync(frame, cancellationToken) != SendOutcome.Sent)
         {
             using (_gate.EnterScope())
             {
@@ -173,7 +173,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
                 continue;
             }
             var frame = ClientFrame.GroupCreate(group.Name, members, "migrate-" + group.Id);
-            if (await _socket.SendAsync(frame) != ChatSocketSendResult.Sent)
+            if (await _socket.SendAsync(frame) != SendOutcome.Sent)
             {
                 Raise(Diagnostic, $"本机群「{group.Name}」的 group_create 没发出去，本机那份先留着");
                 return;

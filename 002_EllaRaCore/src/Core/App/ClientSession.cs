@@ -74,7 +74,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
                 if (Supports("groups_v1"))
                 {
                     MarkGroupsOnline();
-                    ApplyServerGroups(serverEvent.Groups, complete: true);
+                    ApplyServerGroups(serverEvent.Groups, full: true);
                     ApplyGroupInvites(serverEvent.GroupInvites);
                 }
                 // 共享空间不走"收件本 + 逐条确认"：以这一次读库为本地真相。
@@ -437,7 +437,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
 
             // 群一等公民（阶段 1）
             case "groups":
-                ApplyServerGroups(serverEvent.Groups, complete: true);
+                ApplyServerGroups(serverEvent.Groups, full: true);
                 ApplyGroupInvites(serverEvent.GroupInvites);
                 break;
 
@@ -470,7 +470,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
                 // group_create 的回执：把新群并进列表再回灌界面，合并幂等。
                 if (serverEvent.Group is { } created)
                 {
-                    ApplyServerGroups([created], complete: false);
+                    ApplyServerGroups([created], full: false);
                     Raise(GroupCreated, serverEvent.RequestId, created);
                 }
                 Raise(ControlChanged, serverEvent);
@@ -478,7 +478,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
 
             case "group_updated":
                 if (serverEvent.Group is { } updated)
-                    ApplyServerGroups([updated], complete: false);
+                    ApplyServerGroups([updated], full: false);
                 Raise(ControlChanged, serverEvent);
                 break;
 

@@ -43,7 +43,7 @@ public static class UpdateVerifier
         catch (Exception ex) when (ex is ArgumentException or CryptographicException)
         { return UpdateVerifyResult.MalformedFeed; }
         var ok = ecdsa.VerifyHash(actualHash, signature, DSASignatureFormat.Rfc3279DerSequence);
-        return ok ? UpdateVerifyResult.Valid : UpdateVerifyResult.SignatureMismatch;
+        return ok ? UpdateVerifyResult.Ok : UpdateVerifyResult.BadSignature;
     }
 
     private static byte[] HexOrEmpty(string hex)

@@ -14,4 +14,6 @@ public enum WorkspaceFileKind
     Binary,
     TooLarge,
     Failed,
+    Truncated,
+    Unreadable,
 }

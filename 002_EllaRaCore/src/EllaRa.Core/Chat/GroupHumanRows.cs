@@ -47,7 +47,7 @@ public static class GroupHumanRows
                     RoleLabel: item.IsOwner ? "群主" : "成员",
                     StateLabel: item.IsActive ? null : "待对方同意",
                     IsMe: isMe,
-                    CanRemove: iAmOwner && !item.IsOwner && !isMe);
+                    CanKick: iAmOwner && !item.IsOwner && !isMe);
             })
             .ToList();
     }

@@ -50,7 +50,7 @@ public static class HollowRunPolicy
         message.Role == MessageRole.Assistant
         && !message.IsStreaming
         && !message.IsError
-        && message.Style == SessionSendStyle.None
+        && message.Style == ChatMessageStyle.Normal
         && message.SessionId is null
         && message.Attachments.Count == 0
         && message.RunId is { Length: > 0 }

@@ -152,12 +152,12 @@ public static class MarkdownDocument
                 FlushParagraph();
                 var rows = new List<MarkdownRow>
                 {
-                    new(SplitCells(trimmed, mentions), Header: true),
+                    new(SplitCells(trimmed, mentions), IsHeader: true),
                 };
                 i += 2;
                 for (; i < lines.Length && lines[i].TrimStart(' ').StartsWith('|'); i++)
                 {
-                    rows.Add(new(SplitCells(lines[i].TrimStart(' '), mentions), Header: false));
+                    rows.Add(new(SplitCells(lines[i].TrimStart(' '), mentions), IsHeader: false));
                 }
                 i--;
                 blocks.Add(new MarkdownBlock { Kind = MarkdownBlockKind.Table, Rows = rows });

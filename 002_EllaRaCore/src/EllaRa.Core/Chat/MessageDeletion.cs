@@ -13,7 +13,7 @@ public static class MessageDeletion
     /// <summary>Only normal user or agent messages that are not errors, not streaming, not queued and not pending can be deleted.</summary>
     public static bool IsDeletable(ChatMessage message)
         => message.Style == ChatMessageStyle.Normal
-            && message.Role is MessageRole.User or MessageRole.Agent
+            && message.Role is MessageRole.User or MessageRole.Assistant
             && !message.IsError
             && !message.IsStreaming
             && message.Delivery != MessageDelivery.Queued

@@ -34,4 +34,9 @@ public sealed record ProgressCardEntry
     public bool IsRunning => Steps.Any(s => s.State == ProgressStepState.Running);
 
     public bool IsFinished => Steps.Count > 0 && DoneCount == Steps.Count;
+
+    // 由历史回放得来（而非实时推送）的卡片。
+    public bool IsHistory { get; init; }
+
+    public ProgressCardEntry WithHistory(bool isHistory) => this with { IsHistory = isHistory };
 }

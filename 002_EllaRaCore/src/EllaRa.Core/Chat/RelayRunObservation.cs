@@ -3,4 +3,4 @@ namespace EllaRa.Core.Chat;
 public sealed record RelayRunObservation(
     string RelayId,
     RelayRunPhase Phase,
-    string Text);
+    string Text = "");

@@ -112,7 +112,7 @@ public sealed class VoiceInput : IAsyncDisposable
         Changed?.Invoke(ev.Type == "voice_polished"
             ? new VoiceInputUpdate(ev.RequestId!, VoiceInputState.Polished,
                 ev.VoiceFormatted ? ev.Text : null, Origin: ev.VoiceOrigin,
-                Replace: ev.VoiceFormatted && !string.IsNullOrEmpty(ev.Text))
+                Formatted: ev.VoiceFormatted && !string.IsNullOrEmpty(ev.Text))
             : new VoiceInputUpdate(ev.RequestId!, VoiceInputState.Polishing));
     }
 

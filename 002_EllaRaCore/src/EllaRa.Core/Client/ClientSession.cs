@@ -59,7 +59,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
         using (_gate.EnterScope()) Ensure(agentId).HistoryStale = true;
     }
     public ArchiveStore Archive => _archive;
-    public ConnectionPhase Phase { get; private set; } = ConnectionPhase.Offline;
+    public ConnectionPhase Phase { get; private set; } = ConnectionPhase.Idle;
     public string? StatusDetail { get; private set; }
     public SessionSnapshot? Session { get { using (_gate.EnterScope()) return _session; } }
     public IReadOnlyList<AgentSummary> Agents { get { using (_gate.EnterScope()) return _roster.ToList(); } }
@@ -213,8 +213,8 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
             return Task.FromResult(false);
         bool update = !string.IsNullOrWhiteSpace(templateId);
         return SendAsync(update ? TemplateUpdatePrompt : TemplateSharePrompt,
-            Array.Empty<DraftAttachment>(), draftKind: "template_share",
-            draftTemplateId: update ? templateId!.Trim() : null, cancellationToken: cancellationToken);
+            Array.Empty<DraftAttachment>(), quote: null, initiator: "template_share",
+            templateId: update ? templateId!.Trim() : null, cancellationToken: cancellationToken);
     }
     public bool SupportsRoutines => Supports("routines_v1");
     public bool SupportsGrokUiParity => Supports("grok_ui_parity_v1");

@@ -112,6 +112,17 @@ public sealed class ClientWebSocketChannel(int maxFrameBytes = 16_065_536, int c
         }
     }
 
+    /// <inheritdoc />
+    public async Task CloseAsync(CancellationToken cancellationToken)
+    {
+        // 只有连接还开着（或对端已先发来关闭）时才走关闭握手；其余状态没有可关的。
+        if (_socket.State is not (WebSocketState.Open or WebSocketState.CloseReceived)) return;
+        await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, cancellationToken);
+        Closed ??= new SocketClosed(
+            Code: _socket.CloseStatus is WebSocketCloseStatus status ? (int)status : null,
+            Reason: _socket.CloseStatusDescription);
+    }
+
     private void Abort()
     {
         try { _socket.Abort(); } catch (ObjectDisposedException) { }

@@ -72,7 +72,7 @@ public sealed record CapabilityItem(
     /// Names of inputs the server reports as already set (value absent from the
     /// wire; we only see the flag).
     /// </summary>
-    public IReadOnlyList<string> InputsSet { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> InputsSet { get; set; } = Array.Empty<string>();
 
     /// <summary>
     /// True when this capability declares OAuth / token-wall auth. The app then

@@ -122,6 +122,8 @@ public sealed class ChatMessage : IEquatable<ChatMessage>
     public DateTimeOffset? AcceptedAt { get; set; }
     public DateTimeOffset? LeftQueueAt { get; set; }
     public DateTimeOffset? CancelledAt { get; set; }
+    /// <summary>The user withdrew this turn (stop while still queued); it never runs.</summary>
+    public bool IsCancelled => CancelledAt is not null;
     /// <summary>Transient transport failures may self-heal on the same turn. This is deliberately
     /// process-local UI state, never sent upstream and never persisted as chat history.</summary>
     public TurnRetryState TurnRetry { get; set; }

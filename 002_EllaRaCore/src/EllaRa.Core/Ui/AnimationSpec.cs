@@ -107,7 +107,7 @@ internal sealed record AnimationSpec(
     {
         return Ui.Pose.Default() with
         {
-            Arcs = new Z<ArcRef>([
+            Arcs = new FrozenArray<ArcRef>([
                 .. BloubArcs.OrbitRings.Take(3).Select((seed, n) => new ArcRef(
                     $"sw{n}", seed, t,
                     Clamp01((t - n * 0.06) / 0.14) * Clamp01((1.22 - t) / 0.34))),
@@ -130,7 +130,7 @@ internal sealed record AnimationSpec(
             Sil = Silhouette.Circle(shrunk + (1 - shrunk) * regrow, 0,
                 Math.Sin(Clamp01(t / 1.7) * Math.PI) * 0.035),
             EyeAlpha = Clamp01((t - 2) / 0.35),
-            Arcs = new Z<ArcRef>([
+            Arcs = new FrozenArray<ArcRef>([
                 .. BloubArcs.CometArcs.Select((seed, n) => new ArcRef($"cm{n}", seed, t, arcAlpha)),
             ]),
         };
@@ -181,7 +181,7 @@ internal sealed record AnimationSpec(
         {
             Sil = BloubArcs.TriSil(0),
             Face = FaceOf(new(12, -8, -6), 15, eye, eye),
-            Arcs = new Z<ArcRef>([
+            Arcs = new FrozenArray<ArcRef>([
                 .. BloubArcs.PlayArcs.Select((s, i) => new ArcRef(
                     $"sw{i}", s with { Cx = 0.45 - t * 0.42 }, t, k)),
             ]),
@@ -211,7 +211,7 @@ internal sealed record AnimationSpec(
             Sil = new Silhouette(radii, rot, tri.Cx * (1 - settle), tri.Cy * (1 - settle), 1, 1),
             Face = FaceOf(new(28.49 + Math.Sin(t * 6.5) * 65 * (1 - settle), -4 + settle * 32, -13),
                 15.46, eye, eye),
-            Arcs = new Z<ArcRef>([
+            Arcs = new FrozenArray<ArcRef>([
                 .. BloubArcs.OrbitRings.Select((seed, n) => new ArcRef(
                     $"rg{n}", seed, t, fade * Clamp01((t - n * 0.13) / 0.3))),
             ]),

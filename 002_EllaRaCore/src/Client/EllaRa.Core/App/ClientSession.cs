@@ -96,9 +96,9 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
         new(StringComparer.Ordinal);
     private IReadOnlyList<WorkspaceDevice> _devices =
         Array.Empty<WorkspaceDevice>();
-    // Outstanding remote reads by request_id: conversation id, agent path,
-    // and root flag (root → my_devices, otherwise remote_files).
-    private readonly Dictionary<string, (string Id, string Path, bool Root, bool Vault)>
+    // 未决的设备共享请求（按 ShareKey）：设备、Agent、改动前的共享状态、目标状态；
+    // 回帧确认或出错回滚时取出。
+    private readonly Dictionary<string, (string DeviceId, string AgentId, bool Before, bool Shared)>
         _pendingShares =
             new(StringComparer.Ordinal);
     // Outstanding Bot extension calls to local tools: valid until the desktop

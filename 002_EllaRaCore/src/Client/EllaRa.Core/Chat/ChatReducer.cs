@@ -77,13 +77,13 @@ public static class ChatReducer
                     // cannot make an unconfirmed user message safe to hide.
                     foreach (var live in locals)
                     {
-                        var index = merged.FindIndex(candidate =>
+                        var liveIndex = merged.FindIndex(candidate =>
                             candidate.Role == live.Role &&
                             (candidate.Id == live.Id ||
                              (!string.IsNullOrEmpty(live.RunId) &&
                               candidate.RunId == live.RunId &&
                               !AssistantMessageIdentity.Conflicts(live, candidate))));
-                        if (index >= 0) merged[index] = live;
+                        if (liveIndex >= 0) merged[liveIndex] = live;
                         else merged.Add(live);
                     }
                 }

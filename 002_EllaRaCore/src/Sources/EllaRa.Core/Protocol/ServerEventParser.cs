@@ -814,8 +814,8 @@ public static class ServerEventParser
         var model = Json.String(payload["model"]);
         var modelLabel = Json.String(payload["model_label"]);
         var selfCreated = Json.Bool(payload["self_created"]);
-        var title = AgentPersona.Clip(Json.String(payload["title"]), AgentPersona.TitleMaxLength);
-        var description = AgentPersona.Clip(Json.String(payload["description"]), AgentPersona.DescriptionMaxLength);
+        var title = AgentPersona.Clip(Json.String(payload["title"]), AgentPersona.TitleLimit);
+        var description = AgentPersona.Clip(Json.String(payload["description"]), AgentPersona.DescriptionLimit);
         var tags = AgentPersona.NormalizeTagLine(AgentPersona.JoinTags(ParseStrings(payload["tags"])));
         var avatarPending = Json.Bool(payload["avatar_pending"]);
         var location = Json.String(payload["location"]) == "local" ? AgentLocations.Local : AgentLocations.Cloud;
@@ -1287,7 +1287,7 @@ public static class ServerEventParser
             var attachments = ChatMedia.ParseJson(payload);
             var id = Json.String(payload["id"]);
             var inferredKind = MessageKinds.Infer(Json.String(payload["kind"]), id);
-            if (content.Length == 0 && role == MessageRole.Raw && inferredKind is null && attachments.Count == 0)
+            if (content.Length == 0 && role == MessageRole.Assistant && !string.Equals(Json.String(payload["role"]), "assistant", StringComparison.OrdinalIgnoreCase) && inferredKind is null && attachments.Count == 0)
                 continue;
             var date = payload["record_timestamp"] ?? payload["timestamp"] ?? payload["created_at"] ?? payload["createdAt"];
             messages.Add(new HistoryMessage(id ?? $"h-{fallback}", role, content,

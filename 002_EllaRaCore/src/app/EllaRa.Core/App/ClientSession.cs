@@ -56,7 +56,7 @@ public sealed partial class ClientSession : IAsyncDisposable, EllaRa.Core.Chat.I
         {
             if (_pendingShares.Remove(key, out var pending))
             {
-                _devices = EllaRa.Core.Workspace.DeviceShare.Apply(_devices, pending.Device, pending.Agent, pending.Before);
+                _devices = EllaRa.Core.Workspace.DeviceShare.Apply(_devices, pending.DeviceId, pending.AgentId, pending.Before);
             }
         }
     }
@@ -324,7 +324,7 @@ public sealed partial class ClientSession : IAsyncDisposable, EllaRa.Core.Chat.I
         {
             return false;
         }
-        var cards = CardsOf(attachments);
+        var cards = CardsOf(attachments, null);
         var visible = body.Trim().Length == 0 && cards.Count > 0 ? string.Join("、", cards.Select(item => item.Name)) : body;
         var local = ChatMessage.User(visible, ChatMedia.Merge(cards, ChatMedia.Discover(visible)), quote);
         local.Delivery = MessageDelivery.Queued;

@@ -24,6 +24,8 @@ public enum LocalMethod
     ExecRun,
     Notify,
     HttpRequest,
+    ConsentRequest,
+    CanvasAsk,
 }
 
 /// <summary>Error codes for a failed local operation.</summary>

@@ -16,6 +16,10 @@ public enum BloubAnimation
     Working,
     Talking,
     Waiting,
+    Listening,
+    TickTock,
+    Tour,
+    Visit,
 }
 
 /// <summary>Facial expressions of the mascot.</summary>
@@ -37,6 +41,7 @@ public enum BloubExpression
     Timide,
     Blase,
     Somnolent,
+    Front,
 }
 
 /// <summary>Body shapes of the mascot.</summary>

@@ -130,12 +130,12 @@ public static class SnapshotCodec
         var accepted = Uri.TryCreate(rawUrl, UriKind.Absolute, out parsed)
             && EllaRaApi.AcceptsClientEndpoint(
                 parsed.AbsoluteUri,
-                Json.String(client?["protocol"]) ?? ClientEndpoint.LegacyProtocol);
+                Json.String(client?["protocol"]) ?? EllaRaApi.ExpectedProtocol);
         var url = accepted && parsed is not null ? parsed : EllaRaApi.ClientSocket;
-        var protocol = Json.String(client?["protocol"]) ?? ClientEndpoint.LegacyProtocol;
+        var protocol = Json.String(client?["protocol"]) ?? EllaRaApi.ExpectedProtocol;
         if (!accepted)
         {
-            protocol = ClientEndpoint.LegacyProtocol;
+            protocol = EllaRaApi.ExpectedProtocol;
         }
 
         return new SessionSnapshot(
@@ -403,7 +403,7 @@ public static class SnapshotCodec
                 arr.Add(Encode(message));
             }
 
-            var payload = new JsonObject
+            var threadNode = new JsonObject
             {
                 ["id"] = thread.Id,
                 ["agent_id"] = thread.AgentId,
@@ -412,10 +412,10 @@ public static class SnapshotCodec
             };
             if (thread.Title is not null)
             {
-                payload["title"] = thread.Title;
+                threadNode["title"] = thread.Title;
             }
 
-            threads.Add(payload);
+            threads.Add(threadNode);
         }
 
         var drafts = new JsonObject();

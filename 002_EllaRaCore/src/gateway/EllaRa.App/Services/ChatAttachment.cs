@@ -10,10 +10,10 @@ public sealed record ChatAttachment(
     string ContentType)
 {
     /// <summary>本地绝对路径（出站附件才有）。</summary>
-    public string? Path { get; init; }
+    public string? Path { get; set; }
 
     /// <summary>远端 URL。</summary>
-    public Uri? RemoteUrl { get; init; }
+    public Uri? RemoteUrl { get; set; }
 
     /// <summary>字节数是否由服务器给出。未显式设置时：无本地路径、Id 以 <c>att_</c> 开头且
     /// <c>ByteCount &gt; 0</c> 即视为服务器给出。</summary>
@@ -21,23 +21,23 @@ public sealed record ChatAttachment(
     public bool ServerSized
     {
         get => serverSized ?? (Path is null && Id.StartsWith("att_", StringComparison.Ordinal) && ByteCount > 0);
-        init => serverSized = value;
+        set => serverSized = value;
     }
 
     private bool? serverSized;
 
     /// <summary>短附件名表（首条消息 <c>media[i].name</c>，形如 <c>PIC-FCANGR87.png</c>）。</summary>
     [JsonIgnore]
-    public IReadOnlyDictionary<string, ServerAlias>? ServerAliases { get; init; }
+    public IReadOnlyDictionary<string, ServerAlias>? ServerAliases { get; set; }
 
     /// <summary>视频封面的绝对 URL（来自 /attachments/{id} 的 omnia.posterUrl）。</summary>
-    public Uri? PosterUrl { get; init; }
+    public Uri? PosterUrl { get; set; }
 
     /// <summary>服务器是否给了封面 URL。</summary>
     public bool HasPoster => PosterUrl is not null;
 
     /// <summary>视频时长毫秒数（来自 /attachments/{id}.omnia.durationMs）。0/null = 服务器未知。</summary>
-    public long? DurationMs { get; init; }
+    public long? DurationMs { get; set; }
 
     /// <summary>人类可读的时长（<see cref="VideoDuration.Label"/> 的包装）。没信息返回 null。</summary>
     public string? DurationLabel => DurationMs is > 0 ? VideoDuration.Label(TimeSpan.FromMilliseconds(DurationMs.Value)) : null;

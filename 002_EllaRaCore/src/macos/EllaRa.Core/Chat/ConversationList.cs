@@ -22,7 +22,7 @@ public static class ConversationList
             return new ConversationItem(ConversationItem.LiveId(agent.Id), agent.Id, true,
                 visibleName(agent), live, live?.Timestamp ?? liveTimestamp(agent.Id) ?? DateTimeOffset.MinValue,
                 liveWorking?.Invoke(agent.Id) ?? false,
-                live is null ? liveSync?.Invoke(agent.Id) ?? PreviewSync.Unknown : PreviewSync.Unknown);
+                live is null ? liveSync?.Invoke(agent.Id) ?? PreviewSync.None : PreviewSync.None);
         }).ToList();
         var trimmed = query.Trim();
         if (trimmed.Length > 0)

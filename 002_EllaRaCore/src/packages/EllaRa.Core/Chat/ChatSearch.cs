@@ -65,7 +65,7 @@ public static class ChatSearch
     /// <summary>Only words people actually read or typed.</summary>
     public static bool IsSearchable(ChatMessage message) =>
         message.Style == ChatMessageStyle.Normal &&
-        (message.Role == MessageRole.Agent || message.Role == MessageRole.User);
+        (message.Role == MessageRole.Assistant || message.Role == MessageRole.User);
 
     /// <param name="limit">Per-agent cap. Newest first — search answers
     /// "where did I say that", and the newest mention is almost always

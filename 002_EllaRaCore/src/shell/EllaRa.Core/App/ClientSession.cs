@@ -553,7 +553,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
                 if (agentId is not null)
                 {
                     if (repairRun is not null) Raise(Diagnostic, "这一轮只剩空气泡，丢掉增量游标重拉一整包：agent=" + agentId + " run_id=" + repairRun);
-                    await RequestHistoryAsync(agentId, 0, token, full: repairRun is not null);
+                    await RequestHistoryAsync(agentId, 0, token, force: repairRun is not null);
                 }
             }
             catch (OperationCanceledException) { break; }

@@ -55,7 +55,7 @@ namespace EllaRa.Core.App
                 foreach (var id in pool)
                 {
                     var message = _agents[id].Messages.FirstOrDefault(item =>
-                        item.Role == ChatRole.User
+                        item.Role == MessageRole.User
                         && item.Delivery == MessageDelivery.Failed
                         && (string.Equals(item.Id, requestId, StringComparison.Ordinal)
                             || string.Equals(item.IdempotencyKey, requestId, StringComparison.Ordinal)));
@@ -130,8 +130,8 @@ namespace EllaRa.Core.App
             MarkDelivery(agentId, messageId, MessageDelivery.Queued);
             if (serverAttachments.Count == message.Attachments.Count)
             {
-                Enqueue(agentId, messageId, outbound, autoMirror: true,
-                    resend: serverAttachments);
+                Enqueue(agentId, messageId, outbound, deliver: true,
+                    attachmentIds: serverAttachments);
                 return true;
             }
             var drafts = message.Attachments
@@ -140,8 +140,8 @@ namespace EllaRa.Core.App
                 .ToList();
             if (drafts.Count == 0)
             {
-                Enqueue(agentId, messageId, outbound, autoMirror: true,
-                    resend: serverAttachments);
+                Enqueue(agentId, messageId, outbound, deliver: true,
+                    attachmentIds: serverAttachments);
                 return true;
             }
             _ = RetryUploadThenEnqueueAsync(agentId, messageId, outbound, drafts);
@@ -174,8 +174,8 @@ namespace EllaRa.Core.App
                 if (uploaded is null && (lostNetwork || Phase != ConnectionPhase.Ready))
                 {
                     NoteUploadFailure(LocalMessage(agentId, messageId),
-                        "没连上网络，附件已保留，联网后自动发送", retryable: false);
-                    Enqueue(agentId, messageId, outbound, autoMirror: true, Array.Empty<string>(), drafts);
+                        "没连上网络，附件已保留，联网后自动发送", final: false);
+                    Enqueue(agentId, messageId, outbound, deliver: true, Array.Empty<string>(), drafts);
                     return;
                 }
                 if (uploaded is null)
@@ -185,7 +185,7 @@ namespace EllaRa.Core.App
                 }
                 var ids = AdoptRetryUploads(agentId, messageId, drafts, uploaded);
                 Raise(MessagesChanged, agentId);
-                Enqueue(agentId, messageId, outbound, autoMirror: true, resend: ids);
+                Enqueue(agentId, messageId, outbound, deliver: true, attachmentIds: ids);
             }
             catch (Exception exception)
             {
@@ -245,7 +245,7 @@ namespace EllaRa.Core.App
         // stays truthful.
         private void Persist(string agentId)
         {
-            EnsureCacheHydrated(agentId, force: false);
+            EnsureCacheHydrated(agentId, create: false);
             AgentSnapshot? snapshot = null;
             lock (_gate)
             {

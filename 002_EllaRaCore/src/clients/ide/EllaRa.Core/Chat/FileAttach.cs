@@ -263,6 +263,14 @@ public static partial class FileAttach
 
 public sealed class AttachRejected : Exception
 {
+    // 消息就是给用户看的那句说明（FileAttach.Reject）。
+    public AttachRejected(FileAttach.RejectReason reason, string fileName)
+        : base(FileAttach.Reject(reason, fileName))
+    {
+        Reason = reason;
+        FileName = fileName;
+    }
+
     public FileAttach.RejectReason Reason { get; }
     public string FileName { get; }
 }

@@ -197,7 +197,12 @@ public static class BloubMath
 
     // ---- default face ----
     public static readonly Gaze DefaultGaze = new(28.49, 28.62, -13);
-    public readonly record struct EyeShape(double W, double H, double Tilt = 0, double Open = 1);
+    public record struct EyeShape(double W, double H, double Tilt = 0, double Open = 1)
+    {
+        // 半宽/半高：眼睛的两个半径，写入时换回宽高。
+        public double Rx { readonly get => W / 2; set => W = value * 2; }
+        public double Ry { readonly get => H / 2; set => H = value * 2; }
+    }
 
     public sealed record Face(Gaze Gaze, double Split, EyeShape Left, EyeShape Right);
 
@@ -222,7 +227,8 @@ public static class BloubMath
         Mirrored(new Gaze(5, 17, 0), 17, 0.30, 0.15, 18),
         Mirrored(new Gaze(-19, -14, -7), 14, 0.17, 0.30),
         Mirrored(new Gaze(-22, 2, 0), 16, 0.30, 0.12),
-        Mirrored(new Gaze(6, -9, -3), 16, 0.20, 0.42, 0, 0.42)           // 'open' half-shuts the eyes
+        Mirrored(new Gaze(6, -9, -3), 16, 0.20, 0.42, 0, 0.42),          // 'open' half-shuts the eyes
+        new Face(new Gaze(4, 8, 0), 15.46, new EyeShape(0.186, 0.412), new EyeShape(0.186, 0.412)) // Front：正视的静止脸
     ];
 
     public static Face FaceOf(BloubExpression expression) => Faces[(int)expression];

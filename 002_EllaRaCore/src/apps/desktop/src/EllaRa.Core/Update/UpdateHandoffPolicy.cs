@@ -12,7 +12,9 @@ public enum HandoffStage
     /// <summary>The install finished; the overlay is fading.</summary>
     Done,
     /// <summary>The installer ended or timed out without the new version appearing.</summary>
-    Failed
+    Failed,
+    /// <summary>The downloaded installer is being checked before it is started.</summary>
+    Validating
 }
 
 /// <summary>What applying a stage asks the shell to do with the overlay.</summary>

@@ -175,7 +175,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
             cancellationToken) == SendOutcome.Sent;
 
     private bool CanQueueGroupOffline => Phase is ConnectionPhase.Connecting
-        or ConnectionPhase.Connected or ConnectionPhase.Hello;
+        or ConnectionPhase.Reconnecting;
 
     public int QueuedGroupSendCount(string groupId)
     {
