@@ -50,6 +50,7 @@ public sealed class LocalHostServiceTests : IDisposable
     {
         Assert.DoesNotContain(LocalMethods.Wire(LocalMethod.ExecRun), host.Capabilities);
         Assert.Contains(LocalMethods.Wire(LocalMethod.FilesRead), host.Capabilities);
+        hands.Grants.SetGranted(workspace, true);
         var refused = Assert.Throws<LocalOpException>(() =>
             host.Perform(LocalMethod.ExecRun, new JsonObject { ["command"] = "echo hi" }));
         Assert.Equal("unsupported", refused.Wire);

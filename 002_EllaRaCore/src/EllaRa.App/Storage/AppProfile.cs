@@ -5,8 +5,8 @@ using System.Linq;
 
 public sealed record AppProfile
 {
-    public static AppProfile Production { get; } = new(null);
-    public static AppProfile Preview { get; } = new(null, preview: true);
+    public static AppProfile Production { get; } = new(testId: null);
+    public static AppProfile Preview { get; } = new(testId: null, preview: true);
 
     private readonly string? _testId;
     private readonly bool _preview;
