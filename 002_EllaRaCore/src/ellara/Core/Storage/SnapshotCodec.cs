@@ -130,12 +130,12 @@ public static class SnapshotCodec
         var accepted = Uri.TryCreate(rawUrl, UriKind.Absolute, out parsed)
             && EllaRaApi.AcceptsClientEndpoint(
                 parsed.AbsoluteUri,
-                Json.String(client?["protocol"]) ?? EllaRaApi.ExpectedProtocol);
+                Json.String(client?["protocol"]) ?? ClientEndpoint.LegacyProtocol);
         var url = accepted && parsed is not null ? parsed : EllaRaApi.ClientSocket;
-        var protocol = Json.String(client?["protocol"]) ?? EllaRaApi.ExpectedProtocol;
+        var protocol = Json.String(client?["protocol"]) ?? ClientEndpoint.LegacyProtocol;
         if (!accepted)
         {
-            protocol = EllaRaApi.ExpectedProtocol;
+            protocol = ClientEndpoint.LegacyProtocol;
         }
 
         return new SessionSnapshot(
