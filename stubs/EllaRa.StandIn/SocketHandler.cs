@@ -117,6 +117,7 @@ internal sealed partial class Hub(StandInState state, Action<string> log)
             await CloseAsync(socket, WebSocketCloseStatus.ProtocolError, "hello expected");
             return;
         }
+        _received.Enqueue(("", hello));
         var token = J.S(hello["token"]);
         var client = hello["client"] as JsonObject;
         if (J.L(client?["protocol_version"]) is < 1)

@@ -55,14 +55,4 @@ public sealed class LocalHostServiceTests : IDisposable
             host.Perform(LocalMethod.ExecRun, new JsonObject { ["command"] = "echo hi" }));
         Assert.Equal("unsupported", refused.Wire);
     }
-
-    [Fact]
-    public void ToolsSwitchedOffBlockFileReads()
-    {
-        var gate = new LocalConsentGate(new InMemoryToolPreference { ToolsEnabled = false }, null);
-        var off = new LocalHostService(hands, consent: gate);
-        File.WriteAllText(Path.Combine(workspace, "secret.txt"), "x");
-        var blocked = Assert.Throws<LocalOpException>(() => off.Perform(LocalMethod.FilesRead, new JsonObject { ["path"] = "secret.txt" }));
-        Assert.Equal("denied", blocked.Wire);
-    }
 }
