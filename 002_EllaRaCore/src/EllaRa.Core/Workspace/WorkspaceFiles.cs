@@ -20,7 +20,7 @@ public static class WorkspaceFiles
         var error = Json.String(payload["error"]) ?? Json.String((payload["error"] as JsonObject)?["message"]);
         var note = Json.String(payload["note"]) ?? Json.String(payload["reason"]);
         var size = Math.Max(0, Json.Long(payload["size"]) ?? Json.Long(payload["bytes"]) ?? Json.Long(payload["total_bytes"]) ?? 0);
-        var modified = ParseStamp(payload["modified"] ?? payload["mtime"] ?? payload["modified_at"]);
+        var modified = WorkspaceListings.ParseStamp(payload["modified"] ?? payload["mtime"] ?? payload["modified_at"]);
         var mime = Json.String(payload["mime"]) ?? Json.String(payload["content_type"]) ?? Json.String(payload["mime_type"]);
         var truncated = Json.Bool(payload["truncated"]);
         var raw = Json.RawString(payload["content"]) ?? Json.RawString(payload["text"]) ?? Json.RawString(payload["data"]);
@@ -92,14 +92,4 @@ public static class WorkspaceFiles
         WorkspaceFileKind.Failed => "没能读取这个文件。",
         _ => string.Empty,
     };
-
-    // 秒或毫秒时间戳；都不是就当作没有。
-    private static DateTimeOffset? ParseStamp(JsonNode? node)
-    {
-        var raw = Json.Long(node);
-        if (raw is null or <= 0) return null;
-        return raw >= 1_000_000_000_000L
-            ? DateTimeOffset.FromUnixTimeMilliseconds(raw.Value)
-            : DateTimeOffset.FromUnixTimeSeconds(raw.Value);
-    }
 }

@@ -30,4 +30,6 @@ public enum VoiceInputState
     Error,
     Polishing,
     Polished,
+    /// <summary>Transcribed, polish not started yet: the raw text is held while the polish is awaited.</summary>
+    PolishHolding,
 }

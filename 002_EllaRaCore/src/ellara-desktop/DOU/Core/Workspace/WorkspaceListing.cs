@@ -80,7 +80,7 @@ public static class WorkspaceListings
 
     // Epoch seconds or epoch milliseconds; a device that sends neither gets a row
     // without a time rather than an error.
-    private static DateTimeOffset? ParseStamp(JsonNode? node)
+    internal static DateTimeOffset? ParseStamp(JsonNode? node)
     {
         var raw = Json.Long(node);
         if (raw is null or <= 0) return null;
