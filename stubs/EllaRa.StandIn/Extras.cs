@@ -103,7 +103,8 @@ internal sealed partial class Hub
         {
             frame["kind"] = "image";
             frame["mime"] = mime;
-            frame["base64"] = Convert.ToBase64String(data);
+            frame["data"] = Convert.ToBase64String(data);
+            frame["encoding"] = "base64";
         }
         else if (!data.Contains((byte)0) && TryUtf8(data) is { } text)
         {
