@@ -585,9 +585,9 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             CallTasks.Add(new CallTaskRow(
                 task.TaskId,
                 Truncate(task.Request, CallTaskTextLimit),
-                task.State == CallTaskState.Running,
-                task.State == CallTaskState.Succeeded,
-                task.State == CallTaskState.Failed));
+                task.State == CallTaskState.Working,
+                task.State == CallTaskState.Done,
+                task.State == CallTaskState.Error));
         }
 
         if (snapshot.State == VoiceCallState.Live)

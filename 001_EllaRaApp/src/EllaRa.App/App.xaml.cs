@@ -328,7 +328,7 @@ public partial class App : Application
         {
             DiagnosticLog.Write("conn", detail is null ? phase.ToString() : $"{phase} · {detail}");
             Dispatcher.InvokeAsync(RefreshTray);
-            if (phase == ConnectionPhase.Connected)
+            if (phase == ConnectionPhase.Ready)
             {
                 // 醒来后的第一次连上补查一次更新，其余只在过期时查
                 Dispatcher.InvokeAsync(() =>
@@ -595,7 +595,7 @@ public partial class App : Application
         // 改密后服务端换了令牌：接不上就让人用新密码重新登录
         return await _session.AdoptRefreshedDesktopTokenAsync(token, outcome.DeviceId)
             ? outcome
-            : new PasswordChangeOutcome(PasswordChangeKind.SignedOut, "密码已经改了。请用新密码重新登录。", null, null);
+            : new PasswordChangeOutcome(PasswordChangeKind.NeedsSignIn, "密码已经改了。请用新密码重新登录。", null, null);
     }
 
     private async void ShowSettings(string? page)
@@ -1074,8 +1074,8 @@ public partial class App : Application
         if (_tray is null) return;
         string status;
         if (_session?.Phase is not { } phase) status = "未连接";
-        else if (phase == ConnectionPhase.Connected && handsBusy) status = "已连接 · 助手正在用电脑";
-        else if (phase == ConnectionPhase.Connected && _consent?.ToolsEnabled == true) status = "已连接 · 本机工具已开启";
+        else if (phase == ConnectionPhase.Ready && handsBusy) status = "已连接 · 助手正在用电脑";
+        else if (phase == ConnectionPhase.Ready && _consent?.ToolsEnabled == true) status = "已连接 · 本机工具已开启";
         else status = ConnectionText.Of(phase, null);
         _tray.Refresh(status, _session?.Session is not null, _consent?.ToolsEnabled == true, ComputerAuthStatus());
     }

@@ -74,7 +74,7 @@ public sealed partial class UpdateGuard : IDisposable
         {
             _timer?.Stop();
             if (await TryInstallWhileAwayAsync().ConfigureAwait(true)) return;
-            await CheckAutomaticallyAsync(UpdateCheckTrigger.Periodic).ConfigureAwait(true);
+            await CheckAutomaticallyAsync(UpdateCheckTrigger.Scheduled).ConfigureAwait(true);
             ScheduleNext();
         };
         _timer.Start();
@@ -96,7 +96,7 @@ public sealed partial class UpdateGuard : IDisposable
     }
 
     public async Task<UpdateCheckOutcome> CheckAsync(bool userInitiated, Window? owner = null) =>
-        await CheckAsync(userInitiated ? UpdateCheckTrigger.UserInitiated : UpdateCheckTrigger.Periodic, owner).ConfigureAwait(true);
+        await CheckAsync(userInitiated ? UpdateCheckTrigger.User : UpdateCheckTrigger.Scheduled, owner).ConfigureAwait(true);
 
     private async Task<UpdateCheckOutcome> CheckAsync(UpdateCheckTrigger trigger, Window? owner = null)
     {
@@ -104,8 +104,8 @@ public sealed partial class UpdateGuard : IDisposable
             return new UpdateCheckOutcome(UpdateCheckKind.Failed, "独立测试包不连接正式更新源，请使用新测试包更新。", null);
         if (_disposed || !_schedule.TryBegin(DateTimeOffset.UtcNow, trigger))
             return new UpdateCheckOutcome(UpdateCheckKind.Busy, "正在检查或尚未到自动检查时间", null);
-        var userInitiated = trigger == UpdateCheckTrigger.UserInitiated;
-        if (trigger == UpdateCheckTrigger.ReturnFromSleep)
+        var userInitiated = trigger == UpdateCheckTrigger.User;
+        if (trigger == UpdateCheckTrigger.CatchUp)
             DiagnosticLog.Write("update", "切回前台/醒来，距上次检查已过 10 分钟，补查一次");
         _timer?.Stop();
         var failed = true;
@@ -154,7 +154,7 @@ public sealed partial class UpdateGuard : IDisposable
         DiagnosticLog.Write("update", $"当前 {current}，清单 {releases.Count} 条，结论 {plan.Verdict}");
         switch (plan.Verdict)
         {
-            case UpdateVerdict.Available:
+            case UpdateVerdict.Prompt:
                 if (plan.Release is not null && userInitiated)
                 {
                     if (_pending.Kind == PendingUpdateKind.None || _pending.Version != plan.Release.Version)
@@ -181,13 +181,13 @@ public sealed partial class UpdateGuard : IDisposable
     /// <summary>按检查计划补查一次;没到时间就什么都不做。</summary>
     public void CheckIfStale()
     {
-        _ = CheckAutomaticallyAsync(UpdateCheckTrigger.Periodic);
+        _ = CheckAutomaticallyAsync(UpdateCheckTrigger.Scheduled);
     }
 
     public void CheckOnReturn()
     {
         if (_disposed || _timer is null) return;
-        _ = CheckAutomaticallyAsync(UpdateCheckTrigger.ReturnFromSleep);
+        _ = CheckAutomaticallyAsync(UpdateCheckTrigger.CatchUp);
     }
 
     private bool IsSnoozed(string version) =>

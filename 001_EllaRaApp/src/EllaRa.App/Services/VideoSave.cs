@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using EllaRa.App.Views;
+using EllaRa.Core.Services;
 using EllaRa.Core.Storage;
 using Microsoft.Win32;
 

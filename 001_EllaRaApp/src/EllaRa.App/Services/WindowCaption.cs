@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using EllaRa.Core.Ui;
+using Readability = EllaRa.Core.Ui.Readability;
 
 namespace EllaRa.App.Services;
 

@@ -8,6 +8,7 @@ using EllaRa.App.Services;
 using EllaRa.App.Views;
 using EllaRa.Core.Chat;
 using EllaRa.Core.Net;
+using EllaRa.Core.Services;
 using EllaRa.Core.Storage;
 
 namespace EllaRa.App.ViewModels;

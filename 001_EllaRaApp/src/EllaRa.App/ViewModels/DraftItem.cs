@@ -77,7 +77,7 @@ public sealed class DraftItem : Observable
 
     /// <summary>Name split for the card, so the type (zip/csv/epub) stays visible next to a long
     /// name.</summary>
-    public string NameStem => FileCardName.Split(_item.Name).Stem;
+    public string NameStem => FileCardName.Split(_item.Name).Base;
     public string NameExtension => FileCardName.Split(_item.Name).Extension;
     public bool IsArchive => FileCardName.IsArchive(_item.Name);
 

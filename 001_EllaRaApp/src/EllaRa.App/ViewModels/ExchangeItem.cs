@@ -39,7 +39,7 @@ public sealed record ExchangeItem(string Id, string Headline, string Detail, str
         new(entry.Id, AgentExchange.Headline(entry, viewpointAgentId), AgentExchange.Detail(entry),
             Stamp(entry.UpdatedAt), entry.ByAgent ? "Agent 自己发起" : "在客户端发起",
             entry.State == ExchangeState.Failed && !entry.UnconfirmedTimeout,
-            entry.State == ExchangeState.Pending || entry.UnconfirmedTimeout);
+            entry.State == ExchangeState.Waiting || entry.UnconfirmedTimeout);
 
     public static ExchangeItem Incident(ExchangeEntry entry, string viewpointAgentId, IReadOnlySet<string> read)
     {

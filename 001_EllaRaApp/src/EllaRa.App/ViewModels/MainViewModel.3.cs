@@ -180,7 +180,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     public bool IsUpdatedNotice => _updatedNotice.Length > 0;
 
     // ---- sidebar footer update entry ----
-    public bool ShowsUpdateButton => _pendingUpdate.Kind is PendingUpdateKind.Ready or PendingUpdateKind.Manual;
+    public bool ShowsUpdateButton => _pendingUpdate.Kind is PendingUpdateKind.Ready or PendingUpdateKind.Available;
 
     public bool HasUpdateDot => ShowsUpdateButton;
 
@@ -294,18 +294,18 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
 
     public bool UsesEmbeddedVoice => _session.SupportsVoiceInput;
     public bool IsVoiceActive => _voiceDraft is not null;
-    public bool IsVoiceRecording => IsVoiceActive && _voiceState == VoiceInputState.Starting;
+    public bool IsVoiceRecording => IsVoiceActive && _voiceState == VoiceInputState.Recording;
     public bool CanUseMicrophone =>
         !_voiceDisposed && ShowsComposer
         && (!UsesEmbeddedVoice
-            || (IsVoiceActive && _voiceState is VoiceInputState.Connecting or VoiceInputState.Starting)
+            || (IsVoiceActive && _voiceState is VoiceInputState.Starting or VoiceInputState.Recording)
             || (!IsVoiceActive && IsConnected && (_voice is null || _voice.CanStart)));
     public string MicrophoneHint =>
         !UsesEmbeddedVoice ? "用 Windows 自带的语音输入，字会填进输入框"
         : _voiceState switch
         {
-            VoiceInputState.Connecting => "正在连接语音服务，点击取消",
-            VoiceInputState.Starting => "正在录音，点击停止（不会自动发送）",
+            VoiceInputState.Starting => "正在连接语音服务，点击取消",
+            VoiceInputState.Recording => "正在录音，点击停止（不会自动发送）",
             VoiceInputState.Stopping => "正在识别，Esc 取消",
             _ when !CanUseMicrophone => "还没连上服务，连上后才能用",
             _ => "点一下开始说话，再点一下停止；字会填进输入框，不会自动发出"
@@ -322,15 +322,15 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         : !IsVoiceActive && _voicePolishPhase == VoicePolishPhase.Undoable ? "已整理 · Ctrl+Z 使用原文"
         : string.Empty;
 
-    public bool ShowsVoiceChip => IsVoiceActive && _voiceState is VoiceInputState.Connecting or VoiceInputState.Starting;
+    public bool ShowsVoiceChip => IsVoiceActive && _voiceState is VoiceInputState.Starting or VoiceInputState.Recording;
     public bool ShowsVoiceTranscribing => IsVoiceActive && _voiceState == VoiceInputState.Stopping;
     public bool ShowsComposerTools => !IsVoiceActive;
-    public string VoiceChipHint => _voiceState == VoiceInputState.Connecting ? "正在连接语音服务，点击取消" : "停止听写（Esc 取消）";
+    public string VoiceChipHint => _voiceState == VoiceInputState.Starting ? "正在连接语音服务，点击取消" : "停止听写（Esc 取消）";
     public string VoiceElapsed
     {
         get
         {
-            var seconds = _voiceState == VoiceInputState.Starting ? (int)Math.Max(0, (DateTime.UtcNow - _voiceRecordingSince).TotalSeconds) : 0;
+            var seconds = _voiceState == VoiceInputState.Recording ? (int)Math.Max(0, (DateTime.UtcNow - _voiceRecordingSince).TotalSeconds) : 0;
             return $"{seconds / 60}:{seconds % 60:00}";
         }
     }
@@ -415,8 +415,8 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         if (!UsesEmbeddedVoice) return false;
         if (IsVoiceActive)
         {
-            if (_voiceState == VoiceInputState.Connecting) CancelVoiceInput();
-            else if (_voiceState == VoiceInputState.Starting) _ = _voice!.StopAsync();
+            if (_voiceState == VoiceInputState.Starting) CancelVoiceInput();
+            else if (_voiceState == VoiceInputState.Recording) _ = _voice!.StopAsync();
             return true;
         }
         if (!CanUseMicrophone || _voice is null) return true;
@@ -426,7 +426,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         if (_voice.Start() is { } requestId)
         {
             _voiceDraft = new VoiceDraft(requestId, _draftOwnerId ?? string.Empty, Draft);
-            _voiceState = VoiceInputState.Connecting;
+            _voiceState = VoiceInputState.Starting;
             _voiceSendPending = false;
             ResetVoiceBars();
             RaiseVoiceState();
@@ -489,7 +489,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             CancelVoiceInput(restore: false);
             return;
         }
-        bool terminal = update.State is VoiceInputState.Completed or VoiceInputState.Cancelled or VoiceInputState.Failed;
+        bool terminal = update.State is VoiceInputState.Completed or VoiceInputState.Cancelled or VoiceInputState.Error;
 
         // A late update for a session no longer in flight is ignored.
         if (!terminal && _voice?.IsActive != true)
@@ -521,7 +521,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
                 ShowTransientNotice(voiceError);
             }
             ObserveVoiceCleanupAsync(_voice?.CancelAsync() ?? Task.CompletedTask);
-            if (update.State is VoiceInputState.Completed or VoiceInputState.Failed)
+            if (update.State is VoiceInputState.Completed or VoiceInputState.Error)
                 ScheduleDraftSave();
             RaiseVoiceState();
             if (send && SendCommand.CanExecute(null))
@@ -529,9 +529,9 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             return;
         }
 
-        var wasRecording = _voiceState == VoiceInputState.Starting;
+        var wasRecording = _voiceState == VoiceInputState.Recording;
         _voiceState = update.State;
-        if (update.State == VoiceInputState.Starting && !wasRecording) StartVoiceTick();
+        if (update.State == VoiceInputState.Recording && !wasRecording) StartVoiceTick();
         RaiseVoiceState();
     }
 

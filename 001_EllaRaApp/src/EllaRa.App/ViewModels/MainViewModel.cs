@@ -102,7 +102,7 @@ public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarH
                 AgentCreated?.Invoke();
                 var createdId = created.Id;
                 _ = _dispatcher.BeginInvoke(
-                    () => Views.AgentAvatarView.Moods.RequestRing(createdId, BloubAnimation.Sparkle),
+                    () => Views.AgentAvatarView.Moods.RequestRing(createdId, BloubAnimation.Notify),
                     DispatcherPriority.ContextIdle);
             }
         }
@@ -112,7 +112,7 @@ public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarH
             foreach (var landed in Agents.Where(agent => _pendingBoxRings.Remove(agent.Id)).Select(agent => agent.Id).ToList())
             {
                 _ = _dispatcher.BeginInvoke(
-                    () => Views.AgentAvatarView.Moods.RequestRing(landed, BloubAnimation.Sparkle),
+                    () => Views.AgentAvatarView.Moods.RequestRing(landed, BloubAnimation.Notify),
                     DispatcherPriority.ContextIdle);
             }
 
@@ -159,9 +159,9 @@ public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarH
 
     // 一次只做一件事：建造或移除。控件直接连接用户意图，
     // 状态机才是状态的唯一来源，按钮绝不能自己维护 busy。
-    public bool IsAgentOpBusy => _agentOp != AgentOp.Idle;
+    public bool IsAgentOpBusy => _agentOp != AgentOp.None;
     public string AgentOpStatus => AgentOpCopy.Status(_agentOp);
-    public string CreateAgentText => AgentOpCopy.CreateButtonText(_agentOp == AgentOp.Creating);
+    public string CreateAgentText => AgentOpCopy.CreateButtonText(_agentOp == AgentOp.Create);
     public string AgentOpError => _agentOpError;
     public bool AgentOpIdle => !IsAgentOpBusy;
     public bool ShowsAgentOpStatus => AgentOpStatus.Length > 0;
@@ -210,8 +210,8 @@ public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarH
     void SettleAgentOp(string? error)
     {
         _agentOpTimeout.Stop();
-        _selectCreatedAgent = _agentOp == AgentOp.Creating && error is null;
-        _agentOp = AgentOp.Idle;
+        _selectCreatedAgent = _agentOp == AgentOp.Create && error is null;
+        _agentOp = AgentOp.None;
         _agentOpError = error ?? string.Empty;
         RaiseAgentOpState();
     }
@@ -234,7 +234,7 @@ public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarH
             SettleAgentOp(blocked);
             return false;
         }
-        BeginAgentOp(AgentOp.Creating);
+        BeginAgentOp(AgentOp.Create);
         if (await _session.CreateAgentAsync(name, model, description,
                 tags, nodeId, avatarPreset, default))
             return true;
@@ -262,7 +262,7 @@ public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarH
         IReadOnlyList<string>? assets = null)
     {
         if (IsAgentOpBusy) return false;
-        BeginAgentOp(AgentOp.Deleting);
+        BeginAgentOp(AgentOp.Delete);
         // 一次发送；结果由同一连接上的应答带回。
         if (await _session.DeleteAgentAsync(agentId, assets))
             return true;

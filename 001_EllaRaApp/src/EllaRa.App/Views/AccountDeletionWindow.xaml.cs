@@ -39,7 +39,7 @@ public partial class AccountDeletionWindow : Window
         var password = PasswordInput.Password;
         if (_busy || password.Length == 0) return;
         if (!MessageDialog.Confirm(this, "永久注销账号？", "账号、你自己创建的 Agent、所有对话和设备登录都会被删除，无法恢复。",
-                "永久注销", "取消", destructive: true)) return;
+                "永久注销", "取消", danger: true)) return;
         SetBusy(true);
         AccountDeletionOutcome outcome;
         try { outcome = await _delete(password); }

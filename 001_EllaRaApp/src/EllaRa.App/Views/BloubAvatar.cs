@@ -15,7 +15,7 @@ public sealed class BloubView : FrameworkElement
 
     public static readonly DependencyProperty ExpressionProperty =
         DependencyProperty.Register(nameof(Expression), typeof(BloubExpression), typeof(BloubView),
-            new FrameworkPropertyMetadata(BloubExpression.Neutral, OnMoodChanged));
+            new FrameworkPropertyMetadata(BloubExpression.Neutre, OnMoodChanged));
 
     public static readonly DependencyProperty AnimationProperty =
         DependencyProperty.Register(nameof(Animation), typeof(BloubAnimation), typeof(BloubView),
@@ -134,7 +134,7 @@ public sealed class BloubView : FrameworkElement
     public void Flash(BloubAnimation animation, double? cycles = null)
     {
         if (!IsRunnable || Small) return;
-        var beats = cycles ?? (animation == BloubAnimation.Think ? 1.4 : 1);
+        var beats = cycles ?? (animation == BloubAnimation.Thinking ? 1.4 : 1);
         var ms = BloubAnimator.DurationOf(animation) * beats * 1000;
         if (ms <= 0) return;
 
@@ -165,7 +165,7 @@ public sealed class BloubView : FrameworkElement
         {
             animator.Loop = LoopsTarget;
             animator.SetExpression(Expression, Now);
-            animator.SetState(_hover && Animation == BloubAnimation.Sleep ? BloubAnimation.Doze : Animation, Now);
+            animator.SetState(_hover && Animation == BloubAnimation.Sleep ? BloubAnimation.Sleep : Animation, Now);
         }
         else
             _animator = null;
@@ -178,7 +178,7 @@ public sealed class BloubView : FrameworkElement
         if (!Interactive || _flash != null || _animator is not { } animator || !IsRunnable) return;
         _hover = true;
         if (Animation == BloubAnimation.Sleep)
-            animator.SetState(BloubAnimation.Doze, Now);
+            animator.SetState(BloubAnimation.Sleep, Now);
     }
 
     protected override void OnMouseLeave(System.Windows.Input.MouseEventArgs e)
@@ -220,7 +220,7 @@ public sealed class BloubView : FrameworkElement
             if (view._flash != null) animator.SetExpression(view.Expression, view.Now);
             // a hovered sleeping bot keeps dozing
             else if (view._hover && view.Animation == BloubAnimation.Sleep)
-                animator.Apply(new BloubMood(BloubAnimation.Doze, view.Expression), view.Now);
+                animator.Apply(new BloubMood(BloubAnimation.Sleep, view.Expression), view.Now);
             else
                 animator.Apply(view.Mood, view.Now);
             animator.Loop = view.LoopsTarget;
@@ -320,7 +320,7 @@ public static class BloubPainter
 
         foreach (var arc in frame.Arcs) DrawArc(context, arc, arc.Back);
 
-        var body_geo = BodyGeometry(frame);
+        Geometry body_geo = BodyGeometry(frame);
         if (frame.Notif is { } n)
             body_geo = new CombinedGeometry(GeometryCombineMode.Exclude, body_geo,
                 new EllipseGeometry(new Point(n.X, n.Y), n.NotchR, n.NotchR));

@@ -9,7 +9,7 @@ namespace EllaRa.App.Views;
 /// </summary>
 public partial class ConsentWindow : Window
 {
-    public ConsentDecision Decision { get; private set; } = ConsentDecision.Denied;
+    public ConsentDecision Decision { get; private set; } = ConsentDecision.Deny;
 
     public ConsentWindow(LocalConsentRequest request)
     {
@@ -30,14 +30,14 @@ public partial class ConsentWindow : Window
     void OnAllow(object sender, RoutedEventArgs e)
     {
         Decision = Remember.IsChecked == true
-            ? ConsentDecision.GrantedPersistent
-            : ConsentDecision.GrantedOnce;
+            ? ConsentDecision.AllowForSession
+            : ConsentDecision.AllowOnce;
         DialogResult = true;
     }
 
     void OnDeny(object sender, RoutedEventArgs e)
     {
-        Decision = ConsentDecision.Denied;
+        Decision = ConsentDecision.Deny;
         DialogResult = false;
     }
 }

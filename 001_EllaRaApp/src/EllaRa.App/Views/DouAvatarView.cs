@@ -61,7 +61,7 @@ public static class DouPainter
     public static void DrawStatic(DrawingContext dc, Size size, DouIdentity identity, DouState state, bool fitRings)
     {
         var geometry = Static(identity, state);
-        var scale = ScaleFor(size, state == DouState.Busy ? 1.0 : 0.0, fitRings);
+        var scale = ScaleFor(size, state == DouState.Orbit ? 1.0 : 0.0, fitRings);
         dc.PushTransform(new MatrixTransform(scale, 0, 0, scale, size.Width / 2, size.Height / 2));
         dc.DrawDrawing(geometry);
         dc.Pop();
@@ -284,7 +284,7 @@ public sealed class DouAvatarPreview : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
-        _engine ??= new DouEngine(Preset.Shape, Expression, DouState.Accept);
+        _engine ??= new DouEngine(Preset.Shape, Expression, DouState.Idle);
         var frame = _engine.Sample(Now, 100, 0);
         var fit = Math.Min(RenderSize.Width, RenderSize.Height) / 2 * 0.8 / 100;
         dc.PushTransform(new MatrixTransform(fit, 0, 0, fit, RenderSize.Width / 2, RenderSize.Height / 2));
@@ -320,7 +320,7 @@ public sealed class DouPresetRows : StackPanel
         for (var i = 0; i < 10; i++)
         {
             var index = i;
-            var swatch = new ToggleSwatch(ShapeSwatch, (dc, size) => DouPainter.DrawStatic(dc, size, new DouIdentity(0, index, Preset.Color, 0), DouState.Accept, fitRings: false));
+            var swatch = new ToggleSwatch(ShapeSwatch, (dc, size) => DouPainter.DrawStatic(dc, size, new DouIdentity(0, index, Preset.Color, 0), DouState.Idle, fitRings: false));
             AutomationProperties.SetName(swatch, "形状 " + DouAvatar.Shapes[index].Name);
             swatch.ToolTip = DouAvatar.Shapes[index].Name;
             swatch.Picked += () => Pick(Preset with { Shape = index });

@@ -17,7 +17,7 @@ using WpfPath = System.Windows.Shapes.Path;
 namespace EllaRa.App.Views;
 
 /// <summary>建群聊的选人弹层。</summary>
-public partial class GroupCreationWindow : Controls.DialogPanel
+public partial class GroupCreationWindow : DialogPanel
 {
     private readonly MainViewModel _model;
     /// <summary>多人群聊模式（同事 + AI 员工）。</summary>

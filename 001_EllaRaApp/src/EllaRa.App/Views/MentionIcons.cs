@@ -28,7 +28,7 @@ internal static class MentionIcons
             case MentionKind.Routine:
                 return BuildVector(ClockGeometry, FindBrush(host, "MentionRoutineIcon", Brushes.MediumPurple), 1.5, size);
 
-            case MentionKind.Plugin:
+            case MentionKind.Capability:
             {
                 // 技能优先使用清单图标，取不到时退回矢量图标。
                 if (!string.IsNullOrWhiteSpace(iconUrl) && LogoCache.Shared.Resolve(iconUrl) is { } logo)
@@ -50,10 +50,10 @@ internal static class MentionIcons
                 return BuildVector(PluginFallbackGeometry, FindBrush(host, "MentionSecondaryText", Brushes.Gray), 1.3, size);
             }
 
-            case MentionKind.Group when string.Equals(key, GroupChat.Everyone.Id, StringComparison.OrdinalIgnoreCase):
+            case MentionKind.Agent when string.Equals(key, GroupChat.Everyone.Id, StringComparison.OrdinalIgnoreCase):
                 return BuildVector(EveryoneGeometry, FindBrush(host, "MentionSecondaryText", Brushes.Gray), 1.35, size);
 
-            case MentionKind.Person:
+            case MentionKind.Human:
             {
                 var initial = FirstInitial(label);
                 var brush = FindBrush(host, "GroupPersonFill", Brushes.LightGray);

@@ -272,7 +272,7 @@ public sealed class PlainMessageView : RichTextBox
             };
             chip.MouseEnter += (_, _) => chip.Background = TryFindResource("MentionBubbleChipHover") as Brush ?? Brushes.Transparent;
             chip.MouseLeave += (_, _) => chip.Background = Brushes.Transparent;
-            if (best.Kind == MentionKind.Contact && best.Key is { } agentId &&
+            if (best.Kind == MentionKind.Agent && best.Key is { } agentId &&
                 !string.Equals(agentId, GroupChat.Everyone.Id, StringComparison.OrdinalIgnoreCase) &&
                 MentionCommand is not null)
             {

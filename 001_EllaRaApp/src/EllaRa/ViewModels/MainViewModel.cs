@@ -191,7 +191,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         AbortCommand = new AsyncCommand(
             StopAsync,
             () => IsWorking || _session.HasConversation(RequestTarget));   // still armed while sending
-        LoadOlderCommand = new AsyncCommand(LoadOlderAsync, () => !IsLoadingOlder && _phase == ConnectionPhase.Connected && !IsLocalSession);
+        LoadOlderCommand = new AsyncCommand(LoadOlderAsync, () => !IsLoadingOlder && _phase == ConnectionPhase.Ready && !IsLocalSession);
         SettingsCommand = new RelayCommand<string?>(Open);
         UsageCommand = new RelayCommand(() => OpenBrowser("https://portal.example/app/cost"));
         AttachCommand = new RelayCommand(PickAttachments, CanAttach);

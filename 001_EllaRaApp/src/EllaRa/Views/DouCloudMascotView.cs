@@ -11,7 +11,7 @@ public sealed class DouCloudMascotView : FrameworkElement
 {
     public static readonly DependencyProperty StateProperty = DependencyProperty.Register(
         nameof(State), typeof(DouCloudState), typeof(DouCloudMascotView),
-        new FrameworkPropertyMetadata(DouCloudState.Idle,
+        new FrameworkPropertyMetadata(DouCloudState.ReadyWink,
             FrameworkPropertyMetadataOptions.AffectsRender, OnStateChanged));
 
     private static readonly Lazy<Layers> s_layers = new(Layers.Load);

@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using EllaRa.App.Controls;
 using EllaRa.App.Services;
 
 namespace EllaRa.App.Views;

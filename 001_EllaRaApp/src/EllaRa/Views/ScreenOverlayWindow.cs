@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using EllaRa.App.Annotations;
 using EllaRa.App.Services;
 
 namespace EllaRa.App.Views;

@@ -8,15 +8,19 @@ using EllaRa.Core.Protocol;
 using EllaRa.Core.Protocol.Web;
 using EllaRa.Platform.Windows;
 using EllaRa.Platform.Windows.Shell;
+using Border = System.Windows.Controls.Border;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
+using Duration = System.Windows.Duration;
 using FontFamily = System.Windows.Media.FontFamily;
 using Grid = System.Windows.Controls.Grid;
 using Panel = System.Windows.Controls.Panel;
 using ProgressBar = System.Windows.Controls.ProgressBar;
+using StackPanel = System.Windows.Controls.StackPanel;
 using TextBox = System.Windows.Controls.TextBox;
+using TextChangedEventArgs = System.Windows.Controls.TextChangedEventArgs;
 
 namespace EllaRa.App.Views;
 

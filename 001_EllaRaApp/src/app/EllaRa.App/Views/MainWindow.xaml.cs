@@ -137,7 +137,7 @@ public partial class MainWindow : Window
         var items = new List<Control>();
         if (pendingUpdate is not null
             && (pendingUpdate.Kind == PendingUpdateKind.Available
-                || pendingUpdate.Kind == PendingUpdateKind.ReadyToInstall))
+                || pendingUpdate.Kind == PendingUpdateKind.Ready))
         {
             items.Add(new MenuItem
             {

@@ -72,7 +72,7 @@ public sealed class WriteGrantItem : Observable
     public bool UsesGlyph => HasGlyph && !HasSmallIcon;
     public bool UsesLargeGlyph => HasGlyph && !HasLargeIcon;
     public bool HasAnyIcon => HasGlyph;
-    public bool IsLocked => Node.Kind == WriteGrantNodeKind.Access;
+    public bool IsLocked => Node.Kind == WriteGrantNodeKind.Blocked;
 
     private bool hasExpander;
     private bool expanded = true;
@@ -126,8 +126,8 @@ public sealed class WriteGrantItem : Observable
     public string TypeText => Node.Kind switch
     {
         WriteGrantNodeKind.Drive => "本地磁盘",
-        WriteGrantNodeKind.Access when Node.Note == "凭据文件，不可授权" => ShellIcons.TypeName(Node.Label) ?? FileType(Node.Label),
-        WriteGrantNodeKind.Folder or WriteGrantNodeKind.Covered or WriteGrantNodeKind.Access => "文件夹",
+        WriteGrantNodeKind.Blocked when Node.Note == WriteGrantTree.CredentialFileNote => ShellIcons.TypeName(Node.Label) ?? FileType(Node.Label),
+        WriteGrantNodeKind.Folder or WriteGrantNodeKind.HomeFolder or WriteGrantNodeKind.Home or WriteGrantNodeKind.Blocked => "文件夹",
         WriteGrantNodeKind.File => ShellIcons.TypeName(Node.Label) ?? FileType(Node.Label),
         _ => string.Empty
     };

@@ -32,11 +32,11 @@ public partial class MainWindow : Window
         {
             return;
         }
-        if (outcome.Kind == PasswordChangeKind.Success)
+        if (outcome.Kind == PasswordChangeKind.Changed)
         {
             MessageDialog.Notify(this, "密码已修改", outcome.Message);
         }
-        else if (outcome.Kind == PasswordChangeKind.SignedOutElsewhere)
+        else if (outcome.Kind == PasswordChangeKind.Unauthorized)
         {
             MessageDialog.Notify(this, "修改密码", outcome.Message);
             _model.RaiseSignOut("改密后需要重新登录");

@@ -80,8 +80,8 @@ public sealed partial class MessageItem : TranscriptRow
             AvatarAgentId = string.Empty;
             AvatarUrl = null;
         }
-        IsSessionStart = m.Style == ChatMessageStyle.NewSession;
-        CallReceipt = Role == MessageRole.Notice ? VoiceCallReceipt.TryParse(_text) : null;
+        IsSessionStart = m.Style == ChatMessageStyle.SessionStart;
+        CallReceipt = Role == MessageRole.Local ? VoiceCallReceipt.TryParse(_text) : null;
         ToggleCallReceiptCommand = new RelayCommand(() => IsCallReceiptOpen = !IsCallReceiptOpen);
         IsPersonaAck = m.Style == ChatMessageStyle.PersonaAck;
         IsRelayCard = m.Style == ChatMessageStyle.RelayCard;
@@ -214,7 +214,7 @@ public sealed partial class MessageItem : TranscriptRow
     public bool ShowsAnswerTarget => QuestionAnswerTarget.Shows(IsQuestionAnswered, AnswerTargetName);
     public string AnswerTargetName => QuestionAskerName;
     public string AnswerTargetSpeech => QuestionAnswerTarget.AccessibleName(AnswerTargetName);
-    public bool IsQuestionClosed => IsQuestion && _cardStatus is QuestionStatus.Skipped or QuestionStatus.Expired;
+    public bool IsQuestionClosed => IsQuestion && _cardStatus is QuestionStatus.Cancelled or QuestionStatus.Expired;
     public string QuestionClosedText => _cardStatus == QuestionStatus.Expired ? "已过期" : "已跳过";
     public bool IsMultiSelect => _card?.MultiSelect ?? false;
     public bool ShowsSubmitSelection => IsQuestionPending && IsMultiSelect;
@@ -313,7 +313,7 @@ public sealed partial class MessageItem : TranscriptRow
     {
         var questionId = _card?.Id;
         if (_card is not { } card || !IsQuestionPending) return;
-        ApplyCard(card.WithStatus(QuestionStatus.Skipped, null));
+        ApplyCard(card.WithStatus(QuestionStatus.Cancelled, null));
         _hooks.CancelQuestion?.Invoke(questionId);
     }
 
@@ -447,9 +447,9 @@ public sealed partial class MessageItem : TranscriptRow
         set { if (Set(ref _isQueued, value)) { Raise(nameof(ShowsQueued)); Raise(nameof(ShowsFooter)); } }
     }
 
-    public bool ShowsSending => _delivery == MessageDelivery.Sending;
+    public bool ShowsSending => _delivery == MessageDelivery.Queued;
     public string SendingText =>
-        _delivery == MessageDelivery.Sending && !string.IsNullOrWhiteSpace(_failureReason)
+        _delivery == MessageDelivery.Queued && !string.IsNullOrWhiteSpace(_failureReason)
             ? _failureReason
             : "发送中…";
 
@@ -473,20 +473,20 @@ public sealed partial class MessageItem : TranscriptRow
     /// </summary>
     public bool ShowsFooter =>
         ShowsQueued || ShowsSending || ShowsSendFailed || ShowsUploading || ShowsCancelled ||
-        (IsUser && _turnRetry is TurnRetryState.Unprocessed or TurnRetryState.Retrying or TurnRetryState.Resent);
+        (IsUser && _turnRetry is TurnRetryState.Unprocessed or TurnRetryState.Retrying or TurnRetryState.Retried);
 
     /// <summary>The conflict banner's attempt count; a one-shot repair turn stays silent.</summary>
-    public bool ShowsTurnRetry => IsNotice && _turnRetry == TurnRetryState.AutoRetrying;
+    public bool ShowsTurnRetry => IsNotice && _turnRetry == TurnRetryState.Failed;
 
     /// <summary>The notice row for a turn that is being retried or was resent.</summary>
-    public bool ShowsTurnRetryRow => IsNotice && _turnRetry is TurnRetryState.AutoRetrying or TurnRetryState.Retrying or TurnRetryState.Resent;
+    public bool ShowsTurnRetryRow => IsNotice && _turnRetry is TurnRetryState.Failed or TurnRetryState.Retrying or TurnRetryState.Retried;
 
     /// <summary>The user message that was preserved but did not run.</summary>
     public bool ShowsUnprocessed => IsUser && _turnRetry == TurnRetryState.Unprocessed;
 
     public bool ShowsTurnRetrying => _turnRetry == TurnRetryState.Retrying;
 
-    public bool ShowsTurnResent => _turnRetry == TurnRetryState.Resent;
+    public bool ShowsTurnResent => _turnRetry == TurnRetryState.Retried;
 
     /// <summary>
     /// Resend this message; available only when the conversation supplies a retry.
@@ -495,7 +495,7 @@ public sealed partial class MessageItem : TranscriptRow
 
     public bool IsUser => Role == MessageRole.User;
     public bool IsAssistant => Role == MessageRole.Assistant;
-    public bool IsNotice => Role is MessageRole.Notice or MessageRole.System;
+    public bool IsNotice => Role is MessageRole.Local or MessageRole.System;
 
     /// <summary>The desktop voice-call receipt " · 工作流 · 结果" — only for a notice carrying readable lines; null
     /// for every other message and for a call that produced none (mirrors <see cref="StepSummary"/>).</summary>

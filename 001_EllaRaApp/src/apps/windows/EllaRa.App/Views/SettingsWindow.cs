@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using EllaRa.App.Services;
@@ -182,7 +183,7 @@ public partial class SettingsWindow : DialogPanel
     internal void ActOnCredential(CredentialEntry entry)
     {
         if (_credentials is null) return;
-        if (entry.Kind == CredentialKind.Authorization &&
+        if (entry.Kind == CredentialKind.Oauth &&
             entry.AuthUrl is { } url)
         {
             SetCredentialNotice(_credentials.OpenBrowser(url)
@@ -295,7 +296,7 @@ public partial class SettingsWindow : DialogPanel
 
     /// <summary>按钮此刻能做的事是不是「装它」；「正在下载」时不算 —— 那时该等。</summary>
     private bool HasInstallable =>
-        _pending.Kind is PendingUpdateKind.Downloaded or PendingUpdateKind.Available &&
+        _pending.Kind is PendingUpdateKind.Ready or PendingUpdateKind.Available &&
         InstallPending is not null;
 
     private void RefreshUpdateRow()
@@ -308,7 +309,7 @@ public partial class SettingsWindow : DialogPanel
         var ago = last is null ? "还没查过" : Ago(DateTimeOffset.Now - last.Value) + "查过";
         UpdateStatus.Text = _pending.Kind switch
         {
-            PendingUpdateKind.Downloaded => $"新版本 {_pending.Version} 已下好，重启就能用",
+            PendingUpdateKind.Ready => $"新版本 {_pending.Version} 已下好，重启就能用",
             PendingUpdateKind.Available => $"有新版本 {_pending.Version}",
             PendingUpdateKind.Downloading => _pending.Progress >= 0
                 ? $"正在下载新版本 {_pending.Version}… {Math.Round(_pending.Progress * 100):0}%"
@@ -350,7 +351,7 @@ public partial class SettingsWindow : DialogPanel
         {
             var outcome = await check(OwnerWindow);
             RefreshUpdateRow();
-            if (outcome.Kind == UpdateCheck.UpToDate) UpdateStatus.Text = "已是最新版本 · 刚刚查过";
+            if (outcome.Kind == UpdateCheckKind.UpToDate) UpdateStatus.Text = "已是最新版本 · 刚刚查过";
             else if (!HasInstallable) UpdateStatus.Text = outcome.Message; // 有更新通常就不占这一行了
         }
         catch (Exception ex)
@@ -540,7 +541,7 @@ public partial class SettingsWindow : DialogPanel
     /// </summary>
     private void RefreshNotifyStatus()
     {
-        var permission = _alerts?.RefreshPermission() ?? SystemAlertPermission.Granted;
+        var permission = _alerts?.RefreshPermission() ?? SystemAlertPermission.Allowed;
         var enabled = NotifyEnabled.IsChecked == true;
         var fallback = NotifyFallback.IsChecked == true;
         NotifyStatus.Text = AlertRouting.StatusLine(permission, enabled, fallback);
@@ -596,7 +597,7 @@ public partial class SettingsWindow : DialogPanel
     private void OnScopeFolders(object sender, RoutedEventArgs e)
     {
         // 已经是「指定文件夹」就不再弹框；要改位置走「编辑」。
-        if (CurrentMode() == ComputerAuthMode.Partial) return;
+        if (CurrentMode() == ComputerAuthMode.Folders) return;
         PickFolders();
     }
 
@@ -628,12 +629,12 @@ public partial class SettingsWindow : DialogPanel
             var mode = CurrentMode();
             var on = mode != ComputerAuthMode.Off;
             ToolsEnabled.IsChecked = on;
-            ScopeWhole.IsChecked = mode == ComputerAuthMode.Full;
-            ScopeFolders.IsChecked = mode == ComputerAuthMode.Partial;
-            FoldersDetail.Text = mode == ComputerAuthMode.Partial
+            ScopeWhole.IsChecked = mode == ComputerAuthMode.WholeComputer;
+            ScopeFolders.IsChecked = mode == ComputerAuthMode.Folders;
+            FoldersDetail.Text = mode == ComputerAuthMode.Folders
                 ? ComputerAuth.FoldersSummary(_localHost.State.Grants.Entries(GrantResolver))
                 : "只能改你勾选的位置，其他位置只能看";
-            EditFolders.Visibility = mode == ComputerAuthMode.Partial ? Visibility.Visible : Visibility.Collapsed;
+            EditFolders.Visibility = mode == ComputerAuthMode.Folders ? Visibility.Visible : Visibility.Collapsed;
             ReadOnlyHint.Visibility = mode == ComputerAuthMode.ReadOnly ? Visibility.Visible : Visibility.Collapsed;
         }
         finally { _loading = was; }

@@ -104,7 +104,7 @@ public sealed class CapabilityCardRow : TranscriptRow
     /// 本进程里用户是否对这张卡点过授权 / 添加 / 保存。
     public bool ActedOn { get; private set; }
 
-    /// 现在的状态（派生时钟，过了自然日自己变 <see cref="CredentialStatus.Stale"/>）。
+    /// 现在的状态（派生时钟，过了自然日自己变 <see cref="CredentialStatus.Expired"/>）。
     public CredentialStatus Status => _card.EffectiveStatus(ChatTime.Now());
 
     public bool IsIdle => IsOpen && _phase == CapabilityCardPhase.Idle;
@@ -117,7 +117,7 @@ public sealed class CapabilityCardRow : TranscriptRow
     public bool IsDone => CredentialCard.IsSettled(Status);
 
     /// 过期或用户关闭都下沉成低调折叠，不聊天正文重复卡片 header。
-    public bool IsClosed => Status is CredentialStatus.Dismissed or CredentialStatus.Stale;
+    public bool IsClosed => Status is CredentialStatus.Cancelled or CredentialStatus.Expired;
 
     /// 还在要你接手的那一刻。
     public bool IsOpen => !IsDone && !IsClosed;
@@ -147,20 +147,20 @@ public sealed class CapabilityCardRow : TranscriptRow
     public string DoneText => Status switch
     {
         CredentialStatus.Authorized => $"「{Title}」已授权，助手接着干刚才的事。",
-        CredentialStatus.AgentReady => $"「{Title}」已添加，助手接着干刚才的事。",
+        CredentialStatus.Installed => $"「{Title}」已添加，助手接着干刚才的事。",
         _ => $"「{Title}」的凭据已安全保存并保持私密，助手接着干刚才的事。",
     };
     public string DoneMark => Status switch
     {
         CredentialStatus.Authorized => "已授权",
-        CredentialStatus.AgentReady => "已添加",
+        CredentialStatus.Installed => "已添加",
         _ => "已保存",
     };
 
-    public string ClosedText => Status == CredentialStatus.Stale
+    public string ClosedText => Status == CredentialStatus.Expired
         ? $"「{Title}」的凭据卡已过期，需要的话让助手再发一次。"
         : $"你关掉了「{Title}」的凭据卡。";
-    public string ClosedMark => Status == CredentialStatus.Stale ? "已过期" : "已关闭";
+    public string ClosedMark => Status == CredentialStatus.Expired ? "已过期" : "已关闭";
 
     /// 主要按钮的文字；授权超时或失败后改为「重试」。
     public string PrimaryLabel => IsAuth

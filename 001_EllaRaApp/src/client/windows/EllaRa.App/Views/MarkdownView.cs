@@ -393,7 +393,7 @@ public sealed class MarkdownView : System.Windows.Controls.RichTextBox
 
     private static bool IsListKind(MarkdownBlockKind kind)
     {
-        return kind is MarkdownBlockKind.BulletList or MarkdownBlockKind.OrderedList;
+        return kind is MarkdownBlockKind.BulletItem or MarkdownBlockKind.OrderedItem;
     }
 
     private void Rebuild()
@@ -719,7 +719,7 @@ public sealed class MarkdownView : System.Windows.Controls.RichTextBox
 
     private Block BuildList(IReadOnlyList<MarkdownBlock> items, MarkdownBlockKind kind)
     {
-        var bullet = kind == MarkdownBlockKind.BulletList;
+        var bullet = kind == MarkdownBlockKind.BulletItem;
         var markerWidth = bullet ? 12.0 : 22.0;
         var indent = markerWidth + 6;
         var section = new Section { Margin = new Thickness(0, 2, 0, 14) };
@@ -875,7 +875,7 @@ public sealed class MarkdownView : System.Windows.Controls.RichTextBox
             {
                 run.FontStyle = FontStyles.Italic;
             }
-            if (span.Style.HasFlag(MarkdownStyle.Strikethrough))
+            if (span.Style.HasFlag(MarkdownStyle.Strike))
             {
                 run.TextDecorations = TextDecorations.Strikethrough;
             }

@@ -13,6 +13,7 @@ using EllaRa.App.Services;
 using EllaRa.Core.Chat;
 using EllaRa.Core.Media;
 using EllaRa.Core.Net;
+using EllaRa.Core.Services;
 using EllaRa.Core.Storage;
 
 namespace EllaRa.App.Views;
@@ -203,10 +204,10 @@ public partial class VideoPlayerWindow : Window
             case PlayState.Transcoding:
                 ShowTranscoding(reply);
                 break;
-            case PlayState.NeedLogin:
+            case PlayState.Unauthorized:
                 ShowStatus("无法播放", "登录已失效，请重新登录后再打开。", false);
                 break;
-            case PlayState.NeedPermission:
+            case PlayState.Forbidden:
                 ShowStatus("无法播放", "没有查看这个附件的权限。", false);
                 break;
             default:
@@ -252,11 +253,11 @@ public partial class VideoPlayerWindow : Window
             DiagnosticLog.Write("video", $"{_name} 在线播放出错后：{recovery.Kind} {recovery.Reply.State} {recovery.Reply.Reason}");
             switch (recovery.Kind)
             {
-                case PlayRecoveryKind.Playing when recovery.Reply.Url is { } url:
+                case PlayRecoveryKind.Resume when recovery.Reply.Url is { } url:
                     _resumeAt = at > TimeSpan.Zero ? at : null;
                     PlayStream(url);
                     return;
-                case PlayRecoveryKind.Expired:
+                case PlayRecoveryKind.GiveUp:
                     ShowStatus("播放链接失效了，重新打开一次试试。", "也可以下载原件后再播放。", download: true);
                     return;
             }

@@ -318,7 +318,7 @@ public sealed partial class MainViewModel : Observable, EllaRa.App.Views.ISelect
         {
             // A fetch that never started because the connection isn't open yet is the session still
             // starting up, not exhaustion: wait briefly before failing.
-            if (RevealPaging.DeferNotStarted(_session.Phase == ConnectionPhase.Open, _revealDeferrals))
+            if (RevealPaging.DeferNotStarted(_session.Phase == ConnectionPhase.Ready, _revealDeferrals))
             {
                 _revealDeferrals++;
                 _revealPages = Math.Max(0, _revealPages - 1);
@@ -395,7 +395,7 @@ public sealed partial class MainViewModel : Observable, EllaRa.App.Views.ISelect
     /// message's own label. Non-agent rows have no speaker and return null.</summary>
     private string? SearchSpeakerOf(ChatMessage message)
     {
-        if (message.Role != MessageRole.Agent) return null;
+        if (message.Role != MessageRole.Assistant) return null;
         if (message.SenderAgentId is { } senderId)
         {
             foreach (AgentSummary agent in Agents)

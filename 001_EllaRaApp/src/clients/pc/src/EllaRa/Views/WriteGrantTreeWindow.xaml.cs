@@ -51,7 +51,7 @@ namespace EllaRa.App.Views {
             thisPc.IsExpanded = true;
             nav.Add(thisPc);
             foreach (var node in tree.SubFolders(tree.Root)) {
-                if (node.Kind is WriteGrantNodeKind.KnownFolder) {
+                if (node.Kind is WriteGrantNodeKind.HomeFolder) {
                     var item = NavEntry(node, new[] { tree.Root, node }, 0);
                     item.ShowPinSlot = true;
                     pinned.Add(item);
@@ -198,12 +198,12 @@ namespace EllaRa.App.Views {
             EmptyText.Visibility = Visibility.Collapsed;
             int items = 0;
             foreach (var child in tree.Children(node)) {
-                if (child.Kind == WriteGrantNodeKind.EmptyState) {
+                if (child.Kind == WriteGrantNodeKind.Empty) {
                     EmptyText.Text = "此文件夹为空。";
                     EmptyText.Visibility = Visibility.Visible;
                     continue;
                 }
-                if (child.Kind != WriteGrantNodeKind.LoadingState) items++;
+                if (child.Kind != WriteGrantNodeKind.MoreFiles) items++;
                 if (node.IsRoot) (child.Kind == WriteGrantNodeKind.Drive ? driveTiles : folderTiles).Add(NewEntry(child));
                 else rows.Add(NewEntry(child));
             }
@@ -288,12 +288,12 @@ namespace EllaRa.App.Views {
 
         private Geometry? Glyph(WriteGrantNodeKind kind) {
             var key = kind switch {
-                WriteGrantNodeKind.SystemRoot => "TreePc",
-                WriteGrantNodeKind.SpecialFolder => "TreeHome",
+                WriteGrantNodeKind.ThisPc => "TreePc",
+                WriteGrantNodeKind.Home => "TreeHome",
                 WriteGrantNodeKind.Drive => "TreeDrive",
                 WriteGrantNodeKind.File => "TreeFile",
-                WriteGrantNodeKind.Message => "TreeLock",
-                WriteGrantNodeKind.LoadingState or WriteGrantNodeKind.EmptyState => null,
+                WriteGrantNodeKind.Blocked => "TreeLock",
+                WriteGrantNodeKind.MoreFiles or WriteGrantNodeKind.Empty => null,
                 _ => "TreeFolder",
             };
             return key is null ? null : (Geometry)FindResource(key);
