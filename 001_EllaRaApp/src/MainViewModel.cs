@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using EllaRa.Core.App;
 using EllaRa.Core.Chat;
-using EllaRa.Core.Integrations;
 using EllaRa.Core.Media;
 using EllaRa.Core.Net;
 using EllaRa.Core.Protocol;
@@ -242,8 +241,6 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     private int _revealDeferrals;
     private int _revealArmedToken;
     private bool _revealPaging;
-    private bool _revealFailed;
-    private int _spaceInvitesPending;
     private bool _updatePillBusy;
     private ICommand? _installUpdateCommand;
     private ICommand? _dismissUpdatePillCommand;
@@ -260,7 +257,6 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     public const int VoiceBarCount = 5;
     public const double VoiceBarMin = 3d;
     public const double VoiceBarMax = 13d;
-    private VoicePreview _voicePreview;
     private bool _voicePickerOpen;
     private bool _voicePickerInCall;
     private DateTime _voicePickerClosedAt;

@@ -7,17 +7,10 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using EllaRa.App.Models;
 using EllaRa.App.Services;
 using EllaRa.App.Views;
 using EllaRa.Core.App;
-using EllaRa.Core.Config;
-using EllaRa.Core.Files;
-using EllaRa.Core.HostAgent.Embedding;
-using EllaRa.Core.HostAgent.Routines;
-using EllaRa.Core.Models;
 using EllaRa.Core.Protocol;
-using EllaRa.Core.Providers;
 using EllaRa.Core.Storage;
 using EllaRa.Core.Workspace;
 

@@ -8,9 +8,7 @@ using System.Windows;
 using System.Windows.Threading;
 using EllaRa.Core.App;
 using EllaRa.Core.Chat;
-using EllaRa.Core.Client;
 using EllaRa.Core.Protocol;
-using EllaRa.Core.Scene;
 using EllaRa.Core.Ui;
 
 namespace EllaRa.App.ViewModels;

@@ -156,7 +156,6 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     private bool _screenGrid = true;
     private string _transcriptSearchQuery = string.Empty;
     private int _revealWatchToken = 1;
-    private string _revealStatus = string.Empty;
 
     public ObservableCollection<SearchHitRow> MessageHits { get; } = new ObservableCollection<SearchHitRow>();
     public ObservableCollection<SearchHitRow> TranscriptSearchHits { get; } = new ObservableCollection<SearchHitRow>();

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using EllaRa.App.Views;
-using EllaRa.App.Models;
 using EllaRa.Core.Chat;
 using EllaRa.Core.Protocol;
 using EllaRa.Platform.Windows;

@@ -1,9 +1,7 @@
 using EllaRa.App;
 using EllaRa.App.Views;
-using EllaRa.App.Windows;
 using EllaRa.Core.App;
 using EllaRa.Core.Chat;
-using EllaRa.Core.Diagnostics;
 using EllaRa.Core.Protocol;
 using System.Globalization;
 using System.Text.Json.Nodes;

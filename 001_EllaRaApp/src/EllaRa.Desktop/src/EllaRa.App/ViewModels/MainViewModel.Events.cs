@@ -1,6 +1,5 @@
 using System.Windows.Threading;
 using EllaRa.App.Services;
-using EllaRa.App.Shell;
 using EllaRa.Core.App;
 using EllaRa.Core.Chat;
 using EllaRa.Core.LocalHost;

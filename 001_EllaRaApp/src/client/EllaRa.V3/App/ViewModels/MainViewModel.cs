@@ -8,7 +8,6 @@ using System.Windows;
 using EllaRa.App.Services;
 using EllaRa.App.Views;
 using EllaRa.Core.Chat;
-using EllaRa.Core.Infrastructure;
 using EllaRa.Core.Protocol;
 using EllaRa.Core.Services;
 

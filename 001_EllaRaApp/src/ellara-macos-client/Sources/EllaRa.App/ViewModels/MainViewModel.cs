@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using EllaRa.App.Services;
 using EllaRa.Core.Chat;
 using EllaRa.Core.App;
-using EllaRa.Core.Localization;
 using EllaRa.Core.Protocol;
 using EllaRa.Core.Ui;
 
