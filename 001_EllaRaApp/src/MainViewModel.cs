@@ -395,7 +395,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             }
 
             var remaining = TimeSpan.FromMilliseconds(max) - (DateTimeOffset.Now - since);
-            return remaining is > TimeSpan.Zero and <= TimeSpan.FromMinutes(1)
+            return remaining > TimeSpan.Zero && remaining <= TimeSpan.FromMinutes(1)
                 ? $"还剩 {Math.Ceiling(remaining.TotalSeconds):0} 秒到单次通话上限"
                 : string.Empty;
         }
@@ -602,7 +602,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             _callTranscriptOpen = false;
             if (!string.IsNullOrEmpty(snapshot.Notice))
             {
-                var copy = VoiceCall.EndCopy(
+                (string Title, string Detail) copy = VoiceCall.EndCopy(
                     snapshot.Notice, snapshot.IsError, snapshot.EndKind);
                 _callFailureTitle = copy.Title;
                 _callFailureDetail = copy.Detail;

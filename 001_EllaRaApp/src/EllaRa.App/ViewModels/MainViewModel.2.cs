@@ -67,7 +67,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
                 "会删掉这条例行任务，以后不再运行。删除后无法恢复。",
                 "删除",
                 "取消",
-                destructive: true));
+                danger: true));
         if (!ask(row.Name)) return;
         _ = SendDeleteAsync(agentId, row);
     }

@@ -89,7 +89,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         var done = new TaskCompletionSource<ServerEvent?>(TaskCreationOptions.RunContinuationsAsynchronously);
         void OnLookup(ServerEvent evt)
         {
-            if (string.Equals(evt.Event, "space.lookup_result", StringComparison.Ordinal)
+            if (string.Equals(evt.Type, "space_lookup_result", StringComparison.Ordinal)
                 && string.Equals(evt.RequestId, requestId, StringComparison.Ordinal))
                 done.TrySetResult(evt);
         }
@@ -231,6 +231,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         Raise(nameof(IsUpdateDownloading));
         Raise(nameof(ShowsUpdateInFooter));
         Raise(nameof(UpdateButtonTooltip));
+        Raise(nameof(UpdateBannerVisible));
     }
 
     // ---- usage-limit card ----

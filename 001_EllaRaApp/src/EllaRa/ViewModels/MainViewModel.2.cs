@@ -147,7 +147,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     /// sidebar to its rail while a drawer is open.</summary>
     public Func<double>? WindowWidth { get; set; }
 
-    private void ToggleInspector()
+    public void ToggleInspector()
     {
         var open = !ShowsInspector || InspectorPage != InspectorPage.Settings;
         InspectorPage = InspectorPage.Settings;

@@ -55,7 +55,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             _voiceState = null;
             _voicePolish = new VoiceDraft("preview-voice", _draftOwnerId ?? string.Empty, Draft);
             _voicePolishPhase = state is VoiceInputState.PolishHolding
-                ? MainViewModel.VoicePolishPhase.Holding
+                ? MainViewModel.VoicePolishPhase.Waiting
                 : MainViewModel.VoicePolishPhase.Polishing;
             RaiseVoiceState();
             return;
@@ -105,7 +105,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         _voiceDisposed = true;
         DropVoicePolish();
 
-        CancelVoiceInput(save: true);
+        CancelVoiceInput(restore: true);
 
         if (_voice is { } voice)
         {

@@ -54,7 +54,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     private double _transcriptWidth = double.NaN;
     private double _transcriptRowWidth = double.NaN;
     private readonly ComposerSendFlights _sendFlights = new ComposerSendFlights();
-    private readonly Dictionary<string, (string, string, string)> _groupPending = new Dictionary<string, (string, string, string)>(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Group, string Placeholder, string Label)> _groupPending = new Dictionary<string, (string Group, string Placeholder, string Label)>(StringComparer.Ordinal);
     private readonly Dictionary<string, bool> _groupWorking = new Dictionary<string, bool>(StringComparer.Ordinal);
     private readonly NewMessageCounter _newMessages = new NewMessageCounter();
     private readonly Dictionary<string, List<LocalStep>> _pendingSteps = new Dictionary<string, List<LocalStep>>();
@@ -189,11 +189,11 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         SendCommand = new RelayCommand(SendFromComposer, CanSend);
         AbortCommand = new AsyncCommand(
             StopAsync,
-            () => IsWorking || _session.HasConversation(RequestTarget));   // still armed while sending
+            () => IsWorking || (RequestTarget is { } target && _session.PendingCount(target) > 0));   // still armed while sending
         LoadOlderCommand = new AsyncCommand(LoadOlderAsync, () => !IsLoadingOlder && _phase == ConnectionPhase.Ready && !IsLocalSession);
         SettingsCommand = new RelayCommand<string?>(Open);
         UsageCommand = new RelayCommand(() => OpenBrowser("https://portal.example/app/cost"));
-        AttachCommand = new RelayCommand(PickAttachments, CanAttach);
+        AttachCommand = new RelayCommand(PickAttachments, () => CanAttach);
         ScreenshotCommand = new RelayCommand(() => TakeScreenshot(false), CanAttachScreenshot);
         ScreenshotHiddenCommand = new RelayCommand(() => TakeScreenshot(true), CanAttachScreenshot);
         DismissWarningCommand = new RelayCommand(() => IsWarningDismissed = true);
@@ -204,8 +204,8 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         OnboardingCommand = new RelayCommand<string?>(UseOnboarding);
         NewConversationCommand = new AsyncCommand(NewConversationAsync, () => SelectedRow is not null);
         ToggleInspectorCommand = new RelayCommand(ToggleInspector, () => SelectedTab is MainTab.Conversation or MainTab.Bootstrap);
-        RetryCommand = new RelayCommand(() => _session.Reconnect(), () => _retryable);
-        UpdateNowCommand = new RelayCommand(() => _ = _session.Update(PendingUpdate.ReplacementUrl));
+        RetryCommand = new RelayCommand(() => _session.RetryNow(), () => _retryable);
+        UpdateNowCommand = new RelayCommand(() => InstallUpdateCommand.Execute(null));
         DismissBannerCommand = new RelayCommand(() => { _pendingUpdate = PendingUpdate.None; _updatedNotice = string.Empty; Raise(nameof(UpdateBannerVisible)); });
         CancelReplyCommand = new RelayCommand(() => ReplyTarget = null, () => ReplyTarget is not null);
         CloseInspectorCommand = new RelayCommand(() => IsInspectorOpen = false);
@@ -245,15 +245,15 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         OpenExchangeCommand = new RelayCommand<string?>(OpenExchange,
             target => target is not null && (target.Contains("/app/capabilities", StringComparison.OrdinalIgnoreCase) || target.Contains("/app/cost", StringComparison.OrdinalIgnoreCase)));
         OpenGroupSettingsCommand = new RelayCommand(() => OpenTab(MainTab.Settings), () => IsGroupSettings);
-        _hooks = new MessageHooks(NameOf, Open, m => _session.RequestAgents(),
+        _hooks = new MessageHooks(NameOf, Open, m => _session.RefreshAgentsAsync(),
             OpenGroupById, OpenAgentById,
-            () => MentionCandidates,
+            MentionNames,
             OpenConfirmLink, CanDeleteMessage, AskDeleteMessage, SentCapsuleNames);
-        EditPersonaCommand = new RelayCommand<AgentSummary?>(a => { if (a?.ServerId is { } id) BeginPersonaEdit(id); }, a => a?.ServerId is not null && !_personaSaving);
+        EditPersonaCommand = new RelayCommand<AgentSummary?>(a => { if (a?.Id is { } id) BeginPersonaEdit(id); }, a => a?.Id is not null && !_personaSaving);
         SavePersonaCommand = new RelayCommand(SavePersona, () => IsPersonaDirty && !_personaSaving);
         DeleteGroupCommand = new RelayCommand<ConversationRow?>(DeleteGroup);
         AddGroupMemberCommand = new RelayCommand<AgentSummary?>(AddGroupMember);
-        RemoveGroupMemberCommand = new RelayCommand<AgentSummary?>(RemoveGroupMember, a => a?.ServerId is not null && _groupMembers.Count > 1);
+        RemoveGroupMemberCommand = new RelayCommand<AgentSummary?>(RemoveGroupMember, a => a?.Id is not null && _groupMembers.Count > 1);
         ToggleAddMembersCommand = new RelayCommand(() => IsAddingMembers = !IsAddingMembers, () => IsGroupSettings);
         ToggleSidebarCommand = new RelayCommand(() => IsSidebarOpen = !IsSidebarOpen);
 
@@ -291,7 +291,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             string message = AgentListBusy ? AgentOpCopy.TimedOut : AgentOpCopy.NoChange;
             _groupBusy = GroupBusyAction.None;   // a stuck create must not leave Create disabled
             AgentListBusy = false;   // the banner announces it; refresh so the list un-freezes either way
-            _session.RequestAgents();
+            _ = _session.RefreshAgentsAsync(force: true);
             _agentOpError = message;
             Raise(nameof(AgentOpError));
             Raise(nameof(GroupSettingsError));
@@ -299,7 +299,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         _blockingReveal = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromMilliseconds(350) };
         _blockingReveal.Tick += (_, _) => MaybeRevealBlocking();
         _personaSaveTimeout = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromSeconds(20) };
-        _personaSaveTimeout.Tick += (_, _) => { _personaSaveTimeout.Stop(); _personaSaving = false; _personaSavingFromName = string.Empty; _personaError = "Timed out — try again"; _personaHint = string.Empty; _session.RequestAgents(); Raise(nameof(IsPersonaSaving)); Raise(nameof(PersonaError)); Raise(nameof(PersonaHint)); CommandManager.InvalidateRequerySuggested(); };
+        _personaSaveTimeout.Tick += (_, _) => { _personaSaveTimeout.Stop(); _personaSaving = false; _personaSavingFromName = string.Empty; _personaError = "Timed out — try again"; _personaHint = string.Empty; _ = _session.RefreshAgentsAsync(force: true); Raise(nameof(IsPersonaSaving)); Raise(nameof(PersonaError)); Raise(nameof(PersonaHint)); CommandManager.InvalidateRequerySuggested(); };
         _archive.Changed += () => _dispatcher.BeginInvoke(() => { if (IsLocalSession) LoadImages(); else RefreshHistoryForSelection(); });
         _session.GroupRelayFinished += GroupRelayFinished;
         _session.GroupsChanged += () => _ = RefreshGroupHumansAsync();
@@ -323,10 +323,10 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         _session.ProgressChanged += _ => _dispatcher.BeginInvoke(RebuildForkChips);
         _exchange.Changed += ConversationDataChanged;
         _exchange.Expire(DateTimeOffset.Now);
-        Rows.CollectionChanged += (_, _) => { if (ReferenceEquals(Rows, _chatItems)) { Raise(nameof(HasMessages)); PruneHistoryImages(); UpForkCommand.NotifyCanExecuteChanged(); SelectAllCommand.NotifyCanExecuteChanged(); } };
+        Rows.CollectionChanged += (_, _) => { if (ReferenceEquals(Rows, _chatItems)) { Raise(nameof(HasMessages)); PruneHistoryImages(); UpForkCommand.Refresh(); SelectAllCommand.Refresh(); } };
         Conversations.CollectionChanged += (_, _) => RebuildForkChips();   // group task text resolves member ids
         // AG-23: the dropdown reflects the roster's order — refresh on either events.
-        Agents.CollectionChanged += (_, _) => { if (_historyFilter is null) ApplyConversationOrder(); Raise(nameof(AgentMenuItems)); OnPropertyChanged(nameof(CurrentAgentInitial)); Raise(nameof(HasAgentFilters)); };
+        Agents.CollectionChanged += (_, _) => { if (_historyFilter is null) ApplyConversationOrder(); Raise(nameof(AgentMenuItems)); Raise(nameof(CurrentAgentInitial)); Raise(nameof(HasAgentFilters)); };
         _session.AgentsChanged += () => _dispatcher.BeginInvoke(() =>
         {
             _exchange.RetainAgentIds(_session.Agents.Select(a => a.Id));
@@ -339,21 +339,21 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
                 else if (_agentFilter is not null) ApplyRowOrder();
             }
         });
-        _session.MessagesChanged += id => _dispatcher.BeginInvoke(() => { if (id == SelectedAgentId) { _messages = _session.Messages(id); Rebuild(); } });
+        _session.MessagesChanged += id => _dispatcher.BeginInvoke(() => { if (id == SelectedAgentId) { _messages = _session.MessagesOf(id); Rebuild(); } });
         _session.SendRejected += (id, message) => _dispatcher.BeginInvoke(() => TimelineRefused(id, message));
         _session.MessageDeleteFailed += id => _dispatcher.BeginInvoke(UpdateTimeline);   // DE-22: row stays; refusal surfaces in Activity
         _session.AgentForbidden += id => _dispatcher.BeginInvoke(() => OnAgentForbidden(id));   // AP-13: revert Access speculation
         _session.PhaseChanged += (phase, message) => _dispatcher.BeginInvoke(() => ApplyPhase(phase, message));
         _session.ControlChanged += e => _dispatcher.BeginInvoke(() => ApplyControl(e));
         _session.CatalogChanged += () => _dispatcher.BeginInvoke(() => UpdateTimeline());
-        _session.CapabilityFailed += (operationId, _, message) => _dispatcher.BeginInvoke(() => CapabilityFailed(operationId, message));
+        _session.CapabilityFailed += (operationId, key, message) => _dispatcher.BeginInvoke(() => CapabilityFailed?.Invoke(operationId, key, message));
         _session.CredentialFailed += (operationId, message) => _dispatcher.BeginInvoke(() => CredentialFailed(operationId, message));
         _session.PublicCatalogChanged += () => _dispatcher.BeginInvoke(PublicChanged);
         _session.PublicSearchResults += (query, hits, total) => _dispatcher.BeginInvoke(() => MarketSearchArrived(query, hits, total));
         _session.BotTemplatesChanged += () => _dispatcher.BeginInvoke(BotTemplatesChanged);
         _session.BotImported += result => _dispatcher.BeginInvoke(() => BotImported(result));
         _session.BotFailed += (operationId, message) => _dispatcher.BeginInvoke(() => BotFailed(operationId, message));
-        _session.BotFailedWithCode += (operationId, code, message) => _dispatcher.BeginInvoke(() => BotFailed(operationId, message, code));  // GG-05 coded refusal
+        _session.BotFailedWithCode += (operationId, code, message) => _dispatcher.BeginInvoke(() => BotFailedWithCode?.Invoke(operationId, code, message));  // GG-05 coded refusal
         _session.BotDraftReady += draft => _dispatcher.BeginInvoke(() => BotDraftReady(draft));   // AL-10 Build-with-Assistant arrived
         _session.BotPublished += result => _dispatcher.BeginInvoke(() => BotPublished(result));   // AN-25 Publish succeeded
         _session.BotTemplateDeleted += id => _dispatcher.BeginInvoke(() => BotTemplateDeleted(id));   // AN-30 Delete succeeded
@@ -363,7 +363,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         _session.SessionStatusChanged += sid => _dispatcher.BeginInvoke(() => ApplySessionStatus(sid));   // BM-36a: the Working dot
         _session.ActivityChanged += aid => _dispatcher.BeginInvoke(() =>
         {
-            var activity = _session.CurrentActivity(aid);
+            var activity = _session.ActivityOf(aid);
             if (activity is not null) UpdateActivity(aid, activity);
             if (aid == SelectedAgentId) { RefreshAgentAssetsIfActivity(aid, activity); Raise(nameof(WorkingLabel)); UpdateBusyText(); }   // AS-08
             else MarkUnseenDone(aid);   // OH-25: a run finished off-screen → unseen Done

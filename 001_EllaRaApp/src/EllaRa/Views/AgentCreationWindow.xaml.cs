@@ -36,10 +36,10 @@ public partial class AgentCreationWindow : DialogPanel
     {
         await _model.CreateAgentAsync(
             name: AgentName.Text.Trim(),
-            avatar: null,
+            model: _model.SelectedCreateModel?.Ref ?? string.Empty,
             description: AgentPersona.Clip(AgentDescription.Text, 2000),
-            capabilities: [],
-            mailboxCapacity: null,
+            tags: null,
+            nodeId: _model.SelectedPlacement?.NodeId,
             avatarPreset: AvatarRows.Preset);
     }
 }

@@ -358,7 +358,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     public BotTemplate? SharedTemplateOf(string? agentId) => string.IsNullOrEmpty(agentId) ? null : BotTemplates.FirstOrDefault(t => t.Mine && string.Equals(t.SourceAgentId, agentId, StringComparison.OrdinalIgnoreCase));
     public Task<bool> RequestBotTemplateDraftByAssistantAsync(string agentId, string? templateId = null) => _session.RequestBotTemplateDraftByAssistantAsync(agentId, templateId);
     public Task<bool> PublishBotTemplateAsync(string name, string summary, string category, string visibility, System.Text.Json.Nodes.JsonObject recipe, string sourceAgentId, string? templateId, string? cardId) => _session.PublishBotTemplateAsync(name, summary, category, visibility, recipe, sourceAgentId, templateId, cardId);
-    public Task<bool> DeleteBotTemplateAsync(string templateId, string agentId, string? cardId) => _session.DeleteBotTemplateAsync(templateId, agentId, cardId);
+    public Task<bool> DeleteBotTemplateAsync(string templateId, string agentId, string? cardId = null) => _session.DeleteBotTemplateAsync(templateId, agentId, cardId);
 
     private CapabilityCardRow CredentialRowFor(ChatMessage message, string rowId)
     {

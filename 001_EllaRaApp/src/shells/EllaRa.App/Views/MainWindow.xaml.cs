@@ -324,7 +324,7 @@ public partial class MainWindow : Window
 
     protected override void OnClosing(CancelEventArgs e)
     {
-        _model.CancelVoiceInput(transcribe: true);
+        _model.CancelVoiceInput(restore: true);
         if (!ExitRequested)
         {
             e.Cancel = true;
@@ -768,7 +768,7 @@ public partial class MainWindow : Window
 
         if (_model.IsVoiceActive)
         {
-            _model.CancelVoiceInput(transcribe: true);
+            _model.CancelVoiceInput(restore: true);
             return;
         }
 

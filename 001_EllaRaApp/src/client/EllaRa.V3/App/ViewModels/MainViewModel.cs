@@ -177,7 +177,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             Warning = memberIssue;
             return null;
         }
-        if (ServerGroupRules.NameIssue(name, required: true) is { } issue) { Warning = issue; return null; }
+        if (ServerGroupRules.NameIssue(name, allowEmpty: false) is { } issue) { Warning = issue; return null; }
         var now = DateTimeOffset.Now;
         var trimmedName = name.Trim();
         if (TakesGroups)
@@ -221,7 +221,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             Warning = IsConnected ? "当前网关还不支持邀请同事的群聊" : "连接恢复后再建群";
             return null;
         }
-        if (ServerGroupRules.NameIssue(name, required: true) is { } issue) { Warning = issue; return null; }
+        if (ServerGroupRules.NameIssue(name, allowEmpty: false) is { } issue) { Warning = issue; return null; }
         var requestId = "gc-" + Guid.NewGuid().ToString("N");
         var trimmedName = name.Trim();
         var serverName = trimmedName.Length > 0 ? trimmedName
@@ -261,7 +261,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             return false;
         }
         if (!string.Equals(name.Trim(), group.Name, StringComparison.Ordinal)
-            && ServerGroupRules.NameIssue(name, required: false) is { } issue)
+            && ServerGroupRules.NameIssue(name, allowEmpty: true) is { } issue)
         {
             Warning = issue;
             return false;
@@ -428,8 +428,8 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         if (!InteropEnabled) { Warning = "当前账号暂未开启 Agent 互通"; return false; }
         var client = _gateway.CurrentClient;
         if (client == null) { Warning = "还没连上网关"; return false; }
-        var expert = GroupChat.SplitFrontExpert(text);
-        var targetIds = GroupChat.ResolveTargetIds(expert?.Text, Agents, groupId).ToList();
+        var mention = GroupChat.MentionTarget(text.Trim(), Agents.Where(agent => GroupOf(groupId)!.MemberAgentIds.Contains(agent.Id)).ToList(), _profiles.VisibleName);
+        var targetIds = mention is { } picked ? new List<string> { picked.Target.Id } : new List<string>();
         return await TrySendGroupAsync(groupId, text, files, targetIds, client);
     }
 

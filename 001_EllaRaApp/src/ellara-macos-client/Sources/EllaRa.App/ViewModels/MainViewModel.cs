@@ -39,15 +39,15 @@ public sealed partial class MainViewModel : Observable, EllaRa.App.Views.ISelect
             {
                 string conversationId = GroupChat.RowId(group.Id);
                 hits = ChatSearch.Hits(query, rows, conversationId, group.Name,
-                    messageId: conversationId, title: group.Name, speakerOf: SearchSpeakerOf,
-                    take: CallTaskTextLimit);
+                    conversationId: conversationId, conversationTitle: group.Name, speaker: SearchSpeakerOf,
+                    limit: CallTaskTextLimit);
             }
             else if (SelectedAgent is { } agent)
             {
                 string name = _profiles.VisibleName(agent);
                 hits = ChatSearch.Hits(query, rows, agent.Id, name,
-                    messageId: _viewingArchiveId ?? ConversationItem.LiveId(agent.Id), title: name,
-                    speakerOf: SearchSpeakerOf, take: CallTaskTextLimit);
+                    conversationId: _viewingArchiveId ?? ConversationItem.LiveId(agent.Id), conversationTitle: name,
+                    speaker: SearchSpeakerOf, limit: CallTaskTextLimit);
             }
         }
         TranscriptSearchHits.Clear();
@@ -131,7 +131,7 @@ public sealed partial class MainViewModel : Observable, EllaRa.App.Views.ISelect
             {
                 hits.AddRange(ChatSearch.Messages(
                     query, _session.MessagesOf(agent.Id), agent.Id, _profiles.VisibleName(agent),
-                    messageId: null, title: null, speakerOf: null, take: 20));
+                    conversationId: null, conversationTitle: null, speaker: null, limit: 20));
             }
             // The cached group chats are searched too.
             foreach ((ConversationGroup group, IReadOnlyList<ChatMessage> messages) in CachedGroupsForSearch())
@@ -139,8 +139,8 @@ public sealed partial class MainViewModel : Observable, EllaRa.App.Views.ISelect
                 string conversationId = GroupChat.RowId(group.Id);
                 hits.AddRange(ChatSearch.Messages(
                     query, messages, conversationId, group.Name,
-                    messageId: conversationId, title: group.Name,
-                    speakerOf: SearchSpeakerOf, take: 20));
+                    conversationId: conversationId, conversationTitle: group.Name,
+                    speaker: SearchSpeakerOf, limit: 20));
             }
         }
         MessageHits.Clear();
@@ -555,7 +555,7 @@ public sealed partial class MainViewModel : Observable, EllaRa.App.Views.ISelect
             if (group is null) return Array.Empty<GroupAgentRow>();
             bool removable = CanRemoveGroupMember;
             return Agents.Where(agent => group.MemberAgentIds.Contains(agent.Id, StringComparer.Ordinal))
-                .Select(agent => new GroupAgentRow(agent, Removable: removable)).ToList();
+                .Select(agent => new GroupAgentRow(agent, GroupAgentRows.MineLabel, true, removable)).ToList();
         }
     }
 
@@ -600,7 +600,7 @@ public sealed partial class MainViewModel : Observable, EllaRa.App.Views.ISelect
             Warning = issue;
             return null;
         }
-        if (ServerGroupRules.NameIssue(name, hasHumanMembers: true) is { } nameIssue)
+        if (ServerGroupRules.NameIssue(name, allowEmpty: false) is { } nameIssue)
         {
             Warning = nameIssue;
             return null;

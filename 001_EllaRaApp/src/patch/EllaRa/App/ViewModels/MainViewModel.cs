@@ -448,8 +448,8 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     }
 
     public event Action? InspectorClosing;
-    public bool ShowsAgentInspector => ShowsInspector && InspectorPage == InspectorPage.Root && !IsGroupConversation;
-    public bool ShowsGroupInspector => ShowsInspector && InspectorPage == InspectorPage.Root && IsGroupConversation;
+    public bool ShowsAgentInspector => ShowsInspector && InspectorPage == InspectorPage.Settings && !IsGroupConversation;
+    public bool ShowsGroupInspector => ShowsInspector && InspectorPage == InspectorPage.Settings && IsGroupConversation;
 
     public string InspectorTitle => InspectorPage switch { InspectorPage.Screen => "工作空间", InspectorPage.Computer => "电脑", InspectorPage.Library => "资料库", _ => IsGroupConversation ? "群聊成员" : "设置" };
 
