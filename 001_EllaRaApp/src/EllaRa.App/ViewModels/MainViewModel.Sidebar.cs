@@ -889,15 +889,8 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     /// <summary>进入一个会话：记下读到哪，用来画「以下为新消息」并把视线停到那里。</summary>
     private void EnterConversation(string conversationKey)
     {
-        _readVisibility.Reset();
+        LeaveConversation();
         _viewingKey = conversationKey;
-        _observedRead = null;
-        _readTarget = null;
-        _readTargetKey = null;
-        _readSuppressedKey = null;
-        _unreadRowId = null;
-        _unreadAnchorId = null;
-        _unreadSinceMs = null;
         var key = ReadVisibility.NormalizeKey(conversationKey);
         if (UsesServerReads(key))
         {
@@ -918,7 +911,6 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             }
         }
         _scrollToUnread = _unreadSinceMs is not null;
-        UnseenWhileScrolledAway = 0;
     }
 
     /// <summary>离开当前会话：作废还在等的已读闸门和未读锚点。</summary>

@@ -358,7 +358,7 @@ namespace EllaRa.App.Views
             switch (action)
             {
                 case UserMenuAction.Usage: _model!.SettingsCommand.Execute("usage"); break;
-                case UserMenuAction.CheckUpdate: _ = _model!.RequestUpdateCheck(); break;
+                case UserMenuAction.CheckUpdate: _model!.RequestUpdateCheck(); break;
                 case UserMenuAction.DeleteAccount: _ = ConfirmDeleteAccount(); break;
                 case UserMenuAction.LocalTools: _model!.SettingsCommand.Execute("thispc"); break;
                 case UserMenuAction.Devices: OpenDevices(); break;

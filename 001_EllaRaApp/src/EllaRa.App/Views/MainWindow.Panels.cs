@@ -320,7 +320,7 @@ public partial class MainWindow {
 
     private async void RenameSidebarGroup(string groupId) {
         var current = _model.SidebarGroupTitle(groupId);
-        var name = MessageDialog.Prompt(this, "重命名分组", "新的分组名（最多 24 个字）。", "保存", 48, text: current);
+        var name = MessageDialog.Prompt(this, "重命名分组", "新的分组名（最多 24 个字）。", "保存", 48, initial: current);
         if (name is null || name == current) return;
         var error = await _model.RenameSidebarGroupAsync(groupId, name);
         if (error is not null) MessageDialog.Notify(this, "没改成", error);
@@ -329,7 +329,7 @@ public partial class MainWindow {
     private async void DeleteSidebarGroup(string groupId) {
         var name = _model.SidebarGroupTitle(groupId) ?? "这个分组";
         if (!MessageDialog.Confirm(this, $"删除分组「{name}」？",
-            "组里的会话会回到未分组列表，会话和消息都不会删。", "删除", "取消", destructive: true)) return;
+            "组里的会话会回到未分组列表，会话和消息都不会删。", "删除", "取消", danger: true)) return;
         var error = await _model.DeleteSidebarGroupAsync(groupId);
         if (error is not null) MessageDialog.Notify(this, "没删成", error);
     }
@@ -380,7 +380,7 @@ public partial class MainWindow {
             (Geometry)FindResource("ComposeIcon"))) {
             if (item is MenuItem row) {
                 row.Click += (_, _) => {
-                    var command = row.Name == ComposerPlusAttach ? _model.AttachCommand : _model.NewConversationCommand;
+                    System.Windows.Input.ICommand command = row.Name == ComposerPlusAttach ? _model.AttachCommand : _model.NewConversationCommand;
                     if (command.CanExecute(null)) command.Execute(null);
                 };
             }

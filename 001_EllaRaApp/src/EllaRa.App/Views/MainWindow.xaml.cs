@@ -400,7 +400,7 @@ public partial class MainWindow : Window
         list.LostMouseCapture += OnConversationLostCapture;
         if (!list.CaptureMouse()) { EndConversationDrag(commit: false); return; }
         OpenClip(list);
-        ShowPinHint(visible: true);
+        ShowPinHint(on: true);
         SidebarSortableChrome.Pickup(host, container);
         StartEdgeTimer(list);
     }
@@ -499,7 +499,7 @@ public partial class MainWindow : Window
         }
         var target = drop.Noop ? home : DestRect(destPinned, slot, pin, rest, hint);
         StopEdgeTimer();
-        ShowPinHint(visible: false);
+        ShowPinHint(on: false);
         CloseClip(list);
         Mouse.OverrideCursor = null;
         list.LostMouseCapture -= OnConversationLostCapture;
@@ -519,7 +519,7 @@ public partial class MainWindow : Window
         SettleConversationDrag(list, id, source, drop);
     }
 
-    private static void SwallowBringIntoView(object? sender, System.Windows.RequestBringIntoViewEventArgs e)
+    private void SwallowBringIntoView(object? sender, System.Windows.RequestBringIntoViewEventArgs e)
     {
         // Marks the request handled so no enclosing scroller scrolls to it.
         e.Handled = true;

@@ -25,8 +25,8 @@ public enum MarketTab
 public delegate Task<SpaceApiResponse> SpaceApiCall(
     string method,
     string path,
-    IReadOnlyDictionary<string, string>? query,
-    JsonNode? body);
+    IReadOnlyDictionary<string, string>? query = null,
+    JsonNode? body = null);
 
 public enum MarkupTool { None, Rect, Ellipse, Line, Arrow, Pen, Text, Tag, Mosaic }
 

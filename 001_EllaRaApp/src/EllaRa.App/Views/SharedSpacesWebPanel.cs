@@ -3,8 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using EllaRa.App.Dialogs;
-using EllaRa.App.Helpers;
 using EllaRa.Core.App;
 using EllaRa.Core.Protocol;
 
@@ -58,7 +56,7 @@ public partial class SharedSpacesWebPanel
             : Centered("\uE8B7", "选一个空间看看", "左边点一个空间，这里会显示成员、文件和最近动态。", null);
     }
 
-    private UIElement Centered(string glyph, string title, string body, Button? action)
+    private UIElement Centered(string glyph, string title, string body, Button? action = null)
     {
         var stack = new StackPanel
         {
@@ -339,7 +337,7 @@ public partial class SharedSpacesWebPanel
         var manage = Primary("空间设置",
             () => OpenEditor(SharedWorkspaceEditor.Edit(share), share.Groups.Count > 0),
             glyph: "\uE70F",
-            compact: true,
+            enabled: true,
             padding: new Thickness(14, 7, 14, 7));
         manage.Margin = new Thickness(0, 0, 8, 0);
         bar.Children.Add(manage);

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using EllaRa.App.Services;
 using EllaRa.App.ViewModels;
-using EllaRa.Core.Data;
 using EllaRa.Core.Protocol;
 namespace EllaRa.App.Views;
 

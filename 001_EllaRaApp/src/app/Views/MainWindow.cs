@@ -153,7 +153,7 @@ public partial class MainWindow : Window
             Content = more > 0 ? "全部看看" : "去看看",
             VerticalAlignment = VerticalAlignment.Center,
         };
-        open.Click += (_, _) => OpenSharedSpaces(refresh: true);
+        open.Click += (_, _) => OpenSharedSpaces(showInvites: true);
         DockPanel.SetDock(open, Dock.Right);
         actions.Children.Add(open);
         body.Children.Add(actions);

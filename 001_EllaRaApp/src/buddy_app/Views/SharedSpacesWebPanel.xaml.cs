@@ -293,12 +293,12 @@ public partial class SharedSpacesWebPanel : DialogPanel
             changing.Children.Add(Text("改角色", 13, Tint("PrimaryText", 0.5), margin: new Thickness(0, 0, 12, 0), wrap: true));
             DockPanel.SetDock(changing.Children[0], Dock.Left);
             ((FrameworkElement)changing.Children[0]).VerticalAlignment = VerticalAlignment.Center;
-            Button? picker = null;
+            ComboBox? picker = null;
             picker = Select(RoleOptions, role, value =>
             {
                 if (value == role) return;
                 if (picker is not null) SetSelectLabel(picker, RoleLabel(value));
-                _ = ApplyMemberChangeAsync(share, seat.Agent, name, value, close, picker,
+                _ = ApplyMemberChangeAsync(share, seat.Agent, name, value, close, null,
                     () => { if (picker is not null) SetSelectLabel(picker, RoleLabel(role)); });
             }, 140);
             picker.HorizontalAlignment = HorizontalAlignment.Left;

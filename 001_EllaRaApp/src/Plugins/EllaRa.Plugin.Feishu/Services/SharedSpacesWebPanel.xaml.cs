@@ -79,27 +79,27 @@ public partial class SharedSpacesWebPanel
                 members.Children.Add(Text("尚未添加成员", 12, Tint("PrimaryText", 0.45)));
             foreach (var member in group.Members)
             {
-                var remove2 = Link("", Token("SpBrand"), () => { editor.RemoveFromGroup(member, group.Name); RefreshEditor(); });
+                var remove2 = Link("", Token("SpBrand"), () => { editor.RemoveGroupMember(group.Name, member); RefreshEditor(); });
                 remove2.Content = Icon("\uE711", 9, Token("SpBrand"));
                 remove2.Margin = new Thickness(4, 0, 0, 0);
                 var chip = Box(Row(Text(NameFor(member), 12, Token("PrimaryText"), null, null, false), remove2),
-                    new Thickness(8, 4, 8, 4), 4, Tint("SpBrand", 0.05), border: 1);
+                    new Thickness(8, 4, 8, 4), 4, Tint("SpBrand", 0.05), edge: Token("Divider"));
                 Gap(members, chip, 8);
             }
             card.Children.Add(members);
             var controls = new UniformGrid { Columns = 2, Margin = new Thickness(0, 8, 0, 0) };
             var addPicker = Select(editor.AvailableForGroup(group.Name)
                 .Select(n => (n, NameFor(n))).ToList(), "", id =>
-                { if (id.Length > 0) { editor.AddToGroup(id, group.Name); RefreshEditor(); } }, placeholder: "添加未分组成员");
+                { if (id.Length > 0) { editor.AddGroupMember(group.Name, id); RefreshEditor(); } }, placeholder: "添加未分组成员");
             addPicker.Margin = new Thickness(0, 0, 4, 0);
             controls.Children.Add(addPicker);
             var leaderPicker = Select(group.Members
                 .Select(n => (n, NameFor(n))).ToList(), group.Leader ?? "", id =>
-                { editor.SetLeader(group.Name, id.Length > 0 ? id : null); RefreshEditor(); }, placeholder: "不设组长");
+                { editor.SetGroupLeader(group.Name, id); RefreshEditor(); }, placeholder: "不设组长");
             leaderPicker.Margin = new Thickness(4, 0, 0, 0);
             controls.Children.Add(leaderPicker);
             card.Children.Add(controls);
-            var borderGroup = Box(card, new Thickness(12), 12, Tint("PrimaryText", 0.035), border: 1);
+            var borderGroup = Box(card, new Thickness(12), 12, Tint("PrimaryText", 0.035), edge: Token("Divider"));
             borderGroup.Margin = new Thickness(0, 0, 0, 12);
             grids.Children.Add(borderGroup);
         }
@@ -112,7 +112,7 @@ public partial class SharedSpacesWebPanel
             panel.Children.Add(Text("可额外允许成员或旁观查看其他小组文件；不会收回原有权限。",
                 12, Tint("PrimaryText", 0.55), null, new Thickness(0, 4, 0, 0)));
             var shelf = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
-            foreach (var agent in editor.OrderedParticipants.Where(a => a != editor.OwnerAgent))
+            foreach (var agent in editor.OrderedParticipants.Where(a => a != editor.Leader))
             {
                 var holder = new StackPanel();
                 var holderRow = new DockPanel();
@@ -144,12 +144,12 @@ public partial class SharedSpacesWebPanel
                         remove.Margin = new Thickness(4, 0, 0, 0);
                         var chip = Box(Row(
                             Text($"{extra.Group}：{(extra.Mode == "rw" ? "可看可改" : "可看")}", 12, Token("PrimaryText"), null, null, false),
-                            remove), new Thickness(8, 2, 8, 2), 4, Tint("SpBrand", 0.05), border: 1);
+                            remove), new Thickness(8, 2, 8, 2), 4, Tint("SpBrand", 0.05), edge: Token("Divider"));
                         Gap(chips, chip, 8);
                     }
                     holder.Children.Add(chips);
                 }
-                var holderBox = Box(holder, new Thickness(12), 10, Tint("PrimaryText", 0.035), border: 1);
+                var holderBox = Box(holder, new Thickness(12), 10, Tint("PrimaryText", 0.035), edge: Token("Divider"));
                 holderBox.Margin = new Thickness(0, 0, 0, 8);
                 shelf.Children.Add(holderBox);
             }
@@ -200,7 +200,7 @@ public partial class SharedSpacesWebPanel
                 bottom.Children.Add(editorTier);
                 var add = Primary("添加", () =>
                 {
-                    var error = _extraGroup is { } g ? editor.AddExtra(extraAgent, g, _extraMode) : "请选择小组";
+                    var error = _extraGroup is null ? "请选择小组" : null; if (_extraGroup is { } g) editor.AddExtra(extraAgent, g, _extraMode);
                     if (error is null) { _extraEditorAgent = null; _extraGroup = null; }
                     RefreshEditor();
                 }, null, !string.IsNullOrEmpty(_extraGroup), new Thickness(12, 6, 12, 6));

@@ -172,20 +172,20 @@ public partial class SharedSpacesWebPanel : DialogPanel
         if (IsOthers(share, agentId))
             return value == "remove"
                 ? _api.Invoke("DELETE", $"/api/admin/shared-workspaces/{share.Id}/invites",
-                    new() { ["agent_id"] = agentId }, null)
+                    new Dictionary<string, string> { ["agent_id"] = agentId }, null)
                 : _api.Invoke("PATCH", $"/api/admin/shared-workspaces/{share.Id}/invites",
                     null, new JsonObject { ["agent_id"] = agentId, ["role"] = value });
         var editor = SharedWorkspaceEditor.Edit(share);
         if (value == "remove") editor.RemoveParticipant(agentId);
         else editor.SetRole(agentId, value);
         return _api.Invoke("PATCH", $"/api/admin/shared-workspaces/{share.Id}", null,
-            editor.BuildPayload(share.NodeId, NodeOf(share).ModelOk));
+            editor.BuildPayload(share.NodeId, NodeOf(share).Item1));
     }
 
     private void OpenPendingCard(WebShare share, WebShareInvite invite)
     {
         var name = invite.AgentName ?? invite.AgentId;
-        var (wrap, body, close) = SmallCard(name, invite.Owner.Length > 0 ? "来自 " + invite.Owner : null, pop: true);
+        var (wrap, body, close) = SmallCard(name, invite.Owner.Length > 0 ? "来自 " + invite.Owner : null, others: true);
         InfoRow(body, "状态", "等 " + (invite.Owner.Length > 0 ? invite.Owner : "对方") + " 同意", AmberText);
         InfoRow(body, "进来后", invite.Mode == "r" ? "旁观：只看不改" : "成员：公共文件能看能改");
         if (invite.CreatedAt != null && invite.CreatedAt.Length > 0)
@@ -207,7 +207,7 @@ public partial class SharedSpacesWebPanel : DialogPanel
     {
         var restore = Busy(pressed, "撤回中…");
         var result = await _api.Invoke("DELETE", $"/api/admin/shared-workspaces/{share.Id}/invites",
-            new() { ["agent_id"] = invite.AgentId }, null);
+            new Dictionary<string, string> { ["agent_id"] = invite.AgentId }, null);
         if (!result.Ok)
         {
             restore();
@@ -224,7 +224,7 @@ public partial class SharedSpacesWebPanel : DialogPanel
     private void JoinedActions(DockPanel bar, WebShare share)
     {
         var mine = share.Members.Select(agent => (agent, role: "成员（公共文件能看能改）"))
-            .Concat(share.Oneway.Select(entry => (entry.Agent, role: "旁观（只看不改）")))
+            .Concat(share.Oneway.Select(entry => (agent: entry.Agent, role: "旁观（只看不改）")))
             .Where(item => !IsOthers(share, item.agent) && _ownerInvites.Joined.Any(row => row.ShareId == share.Id && row.AgentId == item.agent))
             .ToList();
         var creator = SharedWorkspacePage.CreatorDisplay(share);
@@ -340,7 +340,7 @@ public partial class SharedSpacesWebPanel : DialogPanel
     {
         var slash = file.Path.TrimStart('/');
         var fileName = slash.Contains('/') ? slash[(slash.LastIndexOf('/') + 1)..] : slash;
-        var (wrap, body, close) = SmallCard(fileName, SharedWorkspacePage.FormatBytes(file.Size) + " · " + SharedWorkspacePage.RelativeTime(file.Mtime, _now()) + "更新");
+        var (wrap, body, close) = SmallCard(fileName, SharedWorkspacePage.FormatBytes(file.Size) + " · " + SharedWorkspacePage.RelativeTime(file.Mtime, _now()) + "更新", false);
         InfoRow(body, "位置", "「" + share.Title + "」/ " + slash);
         var note = Text("文件放在云端的协作区里，你电脑上没有副本。想看内容，让你在这个空间里的 Agent 发给你就行。",
             13, Tint("PrimaryText", .6), margin: new Thickness(0, 2, 0, 0), wrap: true);

@@ -22,11 +22,8 @@ using System.Windows.Threading;
 using EllaRa.App.Services;
 using EllaRa.App.ViewModels;
 using EllaRa.Core.Chat;
-using EllaRa.Core.Credentials;
-using EllaRa.Core.Tools;
 using EllaRa.Core.Protocol;
 using EllaRa.Core.Update;
-using EllaRa.Core.Http;
 using EllaRa.Core.Ui;
 using EllaRa.Platform.Windows;
 
@@ -187,9 +184,9 @@ public partial class MainWindow : Window
                 StaysOpenOnClick = true,
                 Icon = MenuIcon(row.Icon switch
                 {
-                    EllaRa.Core.App.UsageIcon.Seat => PeopleGlyph,
+                    EllaRa.Core.App.UsageIcon.People => PeopleGlyph,
                     EllaRa.Core.App.UsageIcon.Drive => DriveGlyph,
-                    EllaRa.Core.App.UsageIcon.Credits => DollarGlyph,
+                    EllaRa.Core.App.UsageIcon.Dollar => DollarGlyph,
                     _ => InfinityGlyph,
                 }),
             };
@@ -216,9 +213,9 @@ public partial class MainWindow : Window
         {
             switch (row.Icon)
             {
-                case EllaRa.Core.App.UsageIcon.Seat when seat is null: seat = row; break;
+                case EllaRa.Core.App.UsageIcon.People when seat is null: seat = row; break;
                 case EllaRa.Core.App.UsageIcon.Drive when drive is null: drive = row; break;
-                case not (EllaRa.Core.App.UsageIcon.Seat or EllaRa.Core.App.UsageIcon.Drive) when credits is null: credits = row; break;
+                case not (EllaRa.Core.App.UsageIcon.People or EllaRa.Core.App.UsageIcon.Drive) when credits is null: credits = row; break;
             }
         }
         return new EllaRa.Core.App.UsageRow?[] { seat, drive, credits }.Where(row => row is not null).Cast<EllaRa.Core.App.UsageRow>().ToArray();

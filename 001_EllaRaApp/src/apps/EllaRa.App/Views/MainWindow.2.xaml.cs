@@ -3,22 +3,13 @@ using System.Windows.Controls;
 using System.Windows.Shell;
 using WinShell = System.Windows.Shell;
 using EllaRa.App.Services;
-using EllaRa.App.Stage;
 using EllaRa.App.ViewModels;
-using EllaRa.Core.Agents;
 using EllaRa.Core.App;
-using EllaRa.Core.Enums;
 
 namespace EllaRa.App.Views;
 
 public partial class MainWindow
 {
-    /// <summary>
-    /// A transcript viewport captured BEFORE the view-model rebuilds the transcript — the
-    /// conversation being left, or the one being entered.
-    /// </summary>
-    private sealed partial record ExchangeViewport;
-
     /// <summary>
     /// A bitmap lifted off the Windows clipboard, copied out of its WIC reader and detached from
     /// the clipboard's memory before rendering touches it. Carries the decoded pixels in Bgra32

@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         var titleInset = HeaderPill.ActualWidth - modelWidth + (HeaderNameRow.ActualWidth - HeaderTitle.ActualWidth)
             - HeaderPillChevron.ActualWidth - HeaderPillChevron.Margin.Left + HeaderChevronOpenWidth + 4;
         var (shift, ownRoom) = HeaderTitleLayout.PlaceIsland(contentLeft, naturalCenter, 0, rightWidth, gap: 6,
-            reserve: Math.Max(0, titleInset) + 100);
+            minRoom: Math.Max(0, titleInset) + 100);
         // A left margin m on the centered pill moves its center by m/2, a right margin by −m/2,
         // so the shift is applied as twice its value on one side.
         var pillMargin = shift * 2 >= contentLeft
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
 
     private void OnSignOut(object sender, RoutedEventArgs e)
     {
-        if (!MessageDialog.Confirm(this, "退出当前账号？", "清除这台设备上的登录凭据，不影响服务器上的对话。", "退出登录", "取消", destructive: true))
+        if (!MessageDialog.Confirm(this, "退出当前账号？", "清除这台设备上的登录凭据，不影响服务器上的对话。", "退出登录", "取消", danger: true))
         {
             return;
         }

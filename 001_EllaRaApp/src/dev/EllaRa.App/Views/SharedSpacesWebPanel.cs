@@ -48,7 +48,7 @@ public partial class SharedSpacesWebPanel : DialogPanel
         {
             _inspects.Remove(share.Id);
             if (_tabBodyHost is not null) _tabBodyHost.Child = TabBody(share);
-        }, iconGlyph: "\uE72C");
+        }, leading: "\uE72C");
         DockPanel.SetDock(refresh, Dock.Right);
         bar.Children.Add(refresh);
         bar.Children.Add(Text(
@@ -132,7 +132,7 @@ public partial class SharedSpacesWebPanel : DialogPanel
         var inspect = InspectFor(share, body);
         if (inspect is null) return;
         var invites = HistoryFor(share);
-        var events = SharedWorkspacePage.ActivityEvents(
+        var events = ActivityEvents(
             share, inspect.Recent, invites, NameFor, _me?.Username);
         if (events.Count == 0)
         {
@@ -199,7 +199,7 @@ public partial class SharedSpacesWebPanel : DialogPanel
         var link = Link(
             _matrixOpen ? "收起详细权限" : "详细权限",
             Token("SpBrand"),
-            () => {}, 13, iconGlyph: _matrixOpen ? "\uE70E" : "\uE70D");
+            () => {}, 13, trailing: _matrixOpen ? "\uE70E" : "\uE70D");
         link.HorizontalAlignment = HorizontalAlignment.Left;
         link.Margin = new Thickness(0, 16, 0, 10);
         link.Click += (_, _) =>
@@ -228,14 +228,14 @@ public partial class SharedSpacesWebPanel : DialogPanel
         {
             ["总负责人"] = RoleName(share.Leader is null
                 ? Array.Empty<string>() : new[] { share.Leader }),
-            ["成员"] = RoleName(share.Members.Where(member => member != page.SpaceAdmin)),
+            ["成员"] = RoleName(share.Members.Where(member => member != share.Leader)),
             ["旁观"] = RoleName(share.Oneway.Select(entry => entry.Agent)),
             ["组长"] = share.Groups.Count == 0 ? "还没分小组"
                 : RoleName(share.Groups.Where(group => group.Leader is not null)
                     .Select(group => group.Leader!)),
         };
-        string RoleName(IEnumerable<string> logins) => string.Join("、", page.Entries(logins)
-            .Select(entry => NameFor(entry.Login)));
+        string RoleName(IEnumerable<string> logins) => string.Join("、", logins
+            .Select(login => NameFor(login)));
         var index = 0;
         foreach (var line in SharedWorkspacePage.RoleLines)
         {

@@ -13,36 +13,8 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Windows.Forms;
-using EllaRa.App.Features.Account;
-using EllaRa.App.Features.Agents.Companions;
-using EllaRa.App.Features.Agents.Create;
-using EllaRa.App.Features.Agents.Inspector.Avatar;
-using EllaRa.App.Features.Updates;
-using EllaRa.App.Features.Agents.Inspector.Library;
-using EllaRa.App.Features.Agents.Inspector.Routines;
-using EllaRa.App.Features.Agents.Roster;
-using EllaRa.App.Features.Agents.Roster.TemplateMenu;
-using EllaRa.App.Features.Chat.Composer;
-using EllaRa.App.Features.Chat.Transcript;
-using EllaRa.App.Features.Chrome;
-using EllaRa.App.Features.Voice;
 using EllaRa.App.Services;
-using EllaRa.App.Theme;
 using EllaRa.App.ViewModels;
-using EllaRa.App.Infrastructure;
-using EllaRa.App.Infrastructure.Observability;
-using EllaRa.App.Windowing;
-using EllaRa.Core.Gateway;
-using EllaRa.Core.Providers;
-using EllaRa.Platform.Windows.Auth;
-using EllaRa.Platform.Windows.DependencyInjection;
-using EllaRa.Platform.Windows.AppShell;
-using EllaRa.Platform.Windows.Chrome;
-using EllaRa.Platform.Windows.Input;
-using EllaRa.Core.Voice;
-using EllaRa.Platform.Windows.Voice;
-using EllaRa.Platform.Windows.Windows;
-using EllaRa.App.Shell;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using WinColor = System.Windows.Media.Color;
@@ -67,8 +39,6 @@ namespace EllaRa.App.Views;
 
 public partial class MainWindow : Window
 {
-    sealed record ExchangeViewport(string AgentId, string? RowId, double RowTop, double Offset, bool Pinned);
-
     static readonly Duration HeaderTintDuration = new(TimeSpan.FromMilliseconds(120));
     static readonly Duration HeaderChevronDuration = new(TimeSpan.FromMilliseconds(140));
     static readonly Duration HeaderShiftDuration = new(TimeSpan.FromMilliseconds(400));

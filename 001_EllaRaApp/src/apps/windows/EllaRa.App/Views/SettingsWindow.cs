@@ -582,7 +582,7 @@ public partial class SettingsWindow : DialogPanel
         set { _fullAccessPreference = value; RefreshComputerAuth(); }
     }
 
-    private ILocalFullAccessPreference Preference => _fullAccessPreference ??= new InMemoryFullAccessPreference(true);
+    private ILocalFullAccessPreference Preference => _fullAccessPreference ??= new InMemoryFullAccessPreference { OptedOut = true };
 
     // —— 电脑授权 ——
 

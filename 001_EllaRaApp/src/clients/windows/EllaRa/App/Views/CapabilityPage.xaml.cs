@@ -531,7 +531,7 @@ public sealed class CapabilityRow : Observable
         yield return new CapabilityRow(new PublicCapabilityItem(
             "qa-empty:public", "QA空简介-第三方", "", "registry", "none",
             (string?)null /*icon*/, (string?)null /*docUrl*/, "" /*publisher*/, "QA", "",
-            "unreviewed", false, "测试假条目", Installable: false, Installed: false, Enabled: false),
+            "unreviewed", Installable: false, Reason: "测试假条目", Installed: false, Enabled: false, Requested: false),
             market);
     }
 
