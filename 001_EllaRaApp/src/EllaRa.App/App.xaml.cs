@@ -69,7 +69,7 @@ public partial class App : Application
     private DispatcherTimer? _handsTimer;
     private bool _updatedArrival;
     private string? _pendingDeepLink;
-    private ILocalFullAccessPreference _fullAccess = new InMemoryFullAccessPreference(false);
+    private ILocalFullAccessPreference _fullAccess = new InMemoryFullAccessPreference { OptedOut = false };
     private DateTimeOffset _lastBlockedNotice = DateTimeOffset.MinValue;
     private DateTimeOffset _remoteHandsUntil = DateTimeOffset.MinValue;
     private readonly Dictionary<string, DateTimeOffset> _lastRemoteToast = new(StringComparer.OrdinalIgnoreCase);
@@ -250,7 +250,7 @@ public partial class App : Application
                    && Environment.GetEnvironmentVariable("ELLARA_TEST_STORAGE_UNAVAILABLE") == "1"
             ? SecretProtectors.OrSessionOnly(
                 () => throw new InvalidOperationException("测试：本机加密不可用"),
-                ref _storageSessionOnly)
+                out _storageSessionOnly)
             : DpapiKeyVault.ProtectorOrSessionOnly(ref _storageSessionOnly, null);
         if (_storageSessionOnly) DiagnosticLog.Write("storage", "本机加密存储不可用，本次登录只在内存里保留 key");
         var store = new SnapshotStore(protector);

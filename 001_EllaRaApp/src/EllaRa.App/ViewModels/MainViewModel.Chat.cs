@@ -884,6 +884,9 @@ public sealed partial class MainViewModel
         var first = !_lastFinishedReply.ContainsKey(agentId);
         _lastFinishedReply[agentId] = last.Id;
         if (first) return;   // 头一次只是记下基线，不算新回复
+        // 新回复交给提醒：要不要弹、弹在托盘还是横幅，由 MessageAlerts 按前台/正在看的会话决定。
+        Alerts?.Notify(new MessageAlertPolicy.Candidate(agentId, last.Id, NameOf(agentId) ?? agentId,
+            last.Text, last.Timestamp, last.Attachments.Count));
         var watching = _windowActive && _isAtBottom && string.Equals(agentId, SelectedAgent?.Id, StringComparison.Ordinal)
             && _selectedGroupId is null && IsLiveConversation;
         if (watching || UsesServerReads(agentId)) return;

@@ -7,6 +7,9 @@ namespace EllaRa.App.ViewModels;
 /// <summary>基础设施：连接状态、警告条、toast、控制帧分发、退出登录和几个快捷键命令。</summary>
 public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarHost
 {
+    /// <summary>新消息提醒（托盘气泡或横幅），App 启动时交进来；没有就不提醒。</summary>
+    public MessageAlerts? Alerts { get; init; }
+
     // 重连中才值得点"重试"（跳过退避立刻再连）。
     private bool _retryable;
     private bool _testPanelOpen;

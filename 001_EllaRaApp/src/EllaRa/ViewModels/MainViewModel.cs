@@ -340,6 +340,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             }
         });
         _session.MessagesChanged += id => _dispatcher.BeginInvoke(() => { if (id == SelectedAgentId) { _messages = _session.MessagesOf(id); Rebuild(); } });
+        _session.MessagesChanged += OnUnread;   // 别的会话来了新回复：记未读、交给提醒
         _session.SendRejected += (id, message) => _dispatcher.BeginInvoke(() => TimelineRefused(id, message));
         _session.MessageDeleteFailed += id => _dispatcher.BeginInvoke(UpdateTimeline);   // DE-22: row stays; refusal surfaces in Activity
         _session.AgentForbidden += id => _dispatcher.BeginInvoke(() => OnAgentForbidden(id));   // AP-13: revert Access speculation
