@@ -111,6 +111,12 @@ public sealed class AvatarCache
         return File.Exists(remote) ? remote : null;
     }
 
+    /// <summary>Whether the agent list marked this agent as drawn as a Bloub (avatar style "bloub"); no image is fetched for it.</summary>
+    public bool UsesBloub(string agentId)
+    {
+        lock (_gate) return _bloubAgents.Contains(agentId);
+    }
+
     /// <summary>Whether a local image exists for this agent. The Avatars settings section reads this when it shows a state.</summary>
     public bool HasCustom(string agentId) => File.Exists(FilePath(CustomKind, agentId));
 
