@@ -221,4 +221,16 @@ public class SessionJobTests
         Assert.Null(hellos[0]["event_cursor"]);
         Assert.NotNull(hellos[^1]["event_cursor"]);
     }
+
+    [Fact]
+    public async Task MessageWrittenWhileOfflineIsSentOnceAfterReconnect()
+    {
+        await using var desk = await (await Desk.StartAsync()).SignInAsync();
+        await desk.Session.FocusAsync(desk.AgentId);
+        desk.Server.DropConnections(Desk.User);
+        await Desk.Until(() => desk.Session.Phase != ConnectionPhase.Ready);
+        Assert.True(await desk.Session.SendAsync("离线时写的"));
+        await Desk.Until(() => Replies(desk).Any(m => m.Text == "echo: 离线时写的"), 20);
+        Assert.Single(desk.Server.ReceivedFrames("send"), f => (string?)f["text"] == "离线时写的");
+    }
 }
