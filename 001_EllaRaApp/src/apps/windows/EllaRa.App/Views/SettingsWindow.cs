@@ -31,6 +31,8 @@ public partial class SettingsWindow : DialogPanel
     private string? _armedCredential;
 
     private readonly LocalHostService _localHost;
+    /// <summary>主题管家；没递（预览、测试）时外观那排灰掉。</summary>
+    private readonly Appearance? _appearance;
     private readonly Func<Task> _capsChanged;
     private Func<Window, Task<UpdateCheckOutcome>>? _checkForUpdates;
     private UpdatePrefs? _updatePrefs;
@@ -52,6 +54,8 @@ public partial class SettingsWindow : DialogPanel
         InitializeComponent();
         _localHost = localHost;
         _capsChanged = capsChanged;
+        _appearance = appearance;
+        BindTheme();
         ToolsEnabled.IsChecked = localHost.Consent.ToolsEnabled;
         DeviceName.Text = AppPaths.Profile.DeviceName(Environment.MachineName);
         PcStatus.Text = PcStatusText(null);
@@ -72,6 +76,25 @@ public partial class SettingsWindow : DialogPanel
         OtherPcGroup.Visibility = Visibility.Collapsed; // 没有「管另一台电脑」的管道就不露
         AccountDeletionBody.Text = $"永久删除，无法恢复";
         _loading = false;
+    }
+
+    /// <summary>外观三选一按当前 Appearance.Mode 勾上；用 Click 而不是 Checked，这里勾选不会反写回去。</summary>
+    private void BindTheme()
+    {
+        var mode = _appearance?.Mode ?? AppTheme.System;
+        ThemeLight.IsChecked = mode == AppTheme.Light;
+        ThemeDark.IsChecked = mode == AppTheme.Dark;
+        ThemeSystem.IsChecked = mode == AppTheme.System;
+        ThemeOptions.IsEnabled = _appearance is not null;
+    }
+
+    /// <summary>选了就写进 Appearance.Mode：它落盘到 UiPreferences.Theme，偏好变了再整套换色。</summary>
+    private void OnThemeChosen(object sender, RoutedEventArgs e)
+    {
+        if (_appearance is null) return;
+        _appearance.Mode = ReferenceEquals(sender, ThemeDark) ? AppTheme.Dark
+            : ReferenceEquals(sender, ThemeLight) ? AppTheme.Light
+            : AppTheme.System;
     }
 
     /// <summary>
