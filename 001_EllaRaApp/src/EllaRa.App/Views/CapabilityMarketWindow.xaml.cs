@@ -15,7 +15,6 @@ namespace EllaRa.App.Views;
 public partial class CapabilityMarketWindow : DialogPanel
 {
     private readonly CapabilityMarketViewModel _market;
-    private bool _syncingTabs;
 
     public CapabilityMarketWindow(MainViewModel model)
     {
@@ -26,12 +25,8 @@ public partial class CapabilityMarketWindow : DialogPanel
             OpenBrowser = OpenAuthPage,
             CopyTextRequested = CopyText,
         };
+        // 分栏的勾选跟着 ShowsMcpTab / ShowsSkillTab / ShowsBotTab 走（XAML 单向绑定）
         DataContext = _market;
-        SyncTabs();
-        _market.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName is nameof(CapabilityMarketViewModel.Tab)) SyncTabs();
-        };
         _market.PrivateSkillRows.CollectionChanged += (_, _) => SyncPrivateSkills();
         SyncPrivateSkills();
         Closed += (_, _) => _market.Detach();
@@ -77,21 +72,12 @@ public partial class CapabilityMarketWindow : DialogPanel
         }
     }
 
-    private void SyncTabs()
-    {
-        _syncingTabs = true;
-        McpTab.IsChecked = _market.Tab == MarketTab.Mcp;
-        SkillTab.IsChecked = _market.Tab == MarketTab.Skill;
-        BotTab.IsChecked = _market.Tab == MarketTab.Bot;
-        _syncingTabs = false;
-    }
-
     private void SyncPrivateSkills() =>
         PrivateSkillsPanel.Visibility = _market.PrivateSkillRows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
     private void OnTabChecked(object sender, RoutedEventArgs e)
     {
-        if (_syncingTabs || _market is null) return;
+        if (_market is null) return;
         _market.Tab = ReferenceEquals(sender, SkillTab) ? MarketTab.Skill
             : ReferenceEquals(sender, BotTab) ? MarketTab.Bot
             : MarketTab.Mcp;

@@ -2,6 +2,8 @@ using EllaRa.App.ViewModels;
 using EllaRa.Core.Protocol;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace EllaRa.App.Views;
 
@@ -28,6 +30,7 @@ public partial class PersonaWindow : DialogPanel
         PersonaDescription.Text = agent.Description;
         PersonaTags.Text = agent.TagLine;
         ApplyAvatar();
+        KeysHint.Text = PersonaKeys.Hint;
 
         ShareTemplate.Visibility = model.SupportsBotTemplateShare && agent.CanShareAsTemplate
             ? Visibility.Visible : Visibility.Collapsed;
@@ -37,6 +40,18 @@ public partial class PersonaWindow : DialogPanel
     }
 
     private void OnCancel(object sender, RoutedEventArgs e) => Close();
+
+    // 单行框回车就保存；描述（多行）里回车换行、Ctrl+Enter 保存；Shift+Enter 留给输入框自己。
+    private void OnPersonaKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || e.OriginalSource is not TextBox box) return;
+        var modifiers = Keyboard.Modifiers;
+        if (!PersonaKeys.SavesOnEnter(box.AcceptsReturn,
+                modifiers.HasFlag(ModifierKeys.Shift), modifiers.HasFlag(ModifierKeys.Control)))
+            return;
+        e.Handled = true;
+        if (Save.IsEnabled) OnSave(Save, e);
+    }
 
     private void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
     {
