@@ -587,16 +587,6 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         }
     }
 
-    private void PublicChanged()
-    {
-        PublicCatalogChanged?.Invoke();
-        Raise(nameof(FooterLogoUrls));
-        Raise(nameof(IsPublicCatalogLoading));
-    }
-
-    private void MarketSearchArrived(string query, IReadOnlyList<PublicCapabilityItem> hits, int total)
-        => PublicSearchResults?.Invoke(query, hits, total);
-
     /// <summary>凭据请求被中心拒收：落到对应的卡片上，没有卡片就提示。</summary>
     private void CredentialFailed(string operationId, string message)
     {

@@ -51,9 +51,6 @@ public sealed partial class MainViewModel
     /// <summary>引用或预填了内容，输入框该拿到焦点并把光标放到末尾。</summary>
     public event Action? QuoteRequested;
 
-    /// <summary>点「回到底部」。</summary>
-    public event Action? ScrollToBottomRequested;
-
     public RelayCommand ToggleProgressCommand { get; private set; } = null!;
     private RelayCommand? _upForkCommand;
     /// <summary>回到这一轮开始的地方。</summary>
@@ -188,17 +185,6 @@ public sealed partial class MainViewModel
         }
         SyncConversations();
         RaiseHistoryState();
-    }
-
-    /// <summary>服务端拒收了一条消息：警告挂到那个会话名下，记录重画。</summary>
-    private void TimelineRefused(string agentId, string message)
-    {
-        WarnFor(ConversationItem.LiveId(agentId), string.IsNullOrWhiteSpace(message) ? SendRefill.FailedWarning : message);
-        if (string.Equals(agentId, SelectedAgent?.Id, StringComparison.Ordinal))
-        {
-            SyncMessages();
-            RefreshComposer();
-        }
     }
 
     // ---- 历史翻页 ----
@@ -372,7 +358,7 @@ public sealed partial class MainViewModel
     private void SendFromComposer()
     {
         if (!CanSend() || ComposerKey is not { } key) return;
-        var text = Draft ?? string.Empty;
+        var text = EllaRa.Core.Ui.ComposerLists.ToMarkdown(Draft ?? string.Empty);   // 输入框自己的 • 发出去时换成 Markdown 的 -
         if (ComposerSend.IsTooLong(text))
         {
             Warning = ComposerSend.TooLongWarning;
@@ -744,19 +730,6 @@ public sealed partial class MainViewModel
         AbortCommand?.Refresh();
     }
 
-    /// <summary>某个会话的工作状态（侧栏的工作圆点）变了。</summary>
-    private void ApplySessionStatus(string agentId)
-    {
-        _workingShown = _session.WorkingAgents();
-        SyncConversations();
-        if (string.Equals(agentId, SelectedAgent?.Id, StringComparison.Ordinal))
-        {
-            Raise(nameof(SelectedAgentWorking));
-            RaiseWorkPhase();
-            UpdateBusyText();
-        }
-    }
-
     // ---- 进度条 ----
 
     public bool HasProgressDetail => _progressDetail.Length > 0;
@@ -831,22 +804,6 @@ public sealed partial class MainViewModel
 
     /// <summary>协作记录列表（「记录」）的视图。</summary>
     public ICollectionView ExchangeView => _exchangeView ??= CollectionViewSource.GetDefaultView(ExchangeItems);
-
-    /// <summary>服务端记下了一条协作。</summary>
-    private void ExchangeReceived(ExchangeEntry entry)
-    {
-        _exchange.Record(entry);
-        NoteRelaySettled(entry);
-        NoteCollaborationRuns();
-    }
-
-    /// <summary>对方那一轮开始 / 回复 / 失败了。</summary>
-    private void ApplyRelayObservation(RelayRunObservation observation)
-    {
-        _exchange.ObserveRun(observation, DateTimeOffset.Now);
-        NoteCollaborationRuns();
-        if (_exchange.Entries.FirstOrDefault(entry => entry.Id == observation.RelayId) is { } entry) NoteRelaySettled(entry);
-    }
 
     private void NoteCollaborationRuns()
     {

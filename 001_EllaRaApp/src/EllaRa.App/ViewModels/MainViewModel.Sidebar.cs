@@ -93,7 +93,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     private void Open(string? page) => SettingsRequested?.Invoke(page ?? string.Empty);
 
     /// <summary>回答问题卡：问题 id 和所选答案。</summary>
-    private void Open(string questionId, IReadOnlyList<string> answers)
+    private void AnswerQuestion(string questionId, IReadOnlyList<string> answers)
     {
         if (string.IsNullOrEmpty(questionId) || answers.Count == 0) return;
         _ = AnswerAsync();
@@ -285,9 +285,6 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         SyncConversations();
         RefreshMessageHits();
     }
-
-    /// <summary>会话数据（协作记录等）变了：侧栏预览跟着刷新。</summary>
-    private void ConversationDataChanged() => OnUi(SyncConversations);
 
     private List<ConversationRow> BuildConversationRows()
     {
@@ -521,12 +518,28 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         }
     }
 
-    /// <summary>服务器下发的会话偏好（置顶、隐藏、主 Bot、分组归属）：整份替换本地快照。</summary>
-    private void ApplyConversationPrefs(ServerEvent ev)
+    /// <summary>置顶区里拖着换了位置：整串置顶顺序先按意愿显示，再像置顶那样发给服务器；没发出去就翻回来。</summary>
+    public void MovePinned(ConversationRow row, string? targetId, bool after)
     {
-        ApplySidebarPrefsV2(ev);
-        ApplyServerPrefs(ev.ConversationPrefs);
-        ApplyMainBotPrefs(ev);
+        if (!row.Pinned || row.IsSidebarGroupHeader || row.ConversationKey.Length == 0) return;
+        var order = Conversations.Where(r => r.Pinned && r != row).ToList();
+        var at = targetId is null ? 0 : order.FindIndex(r => r.Id == targetId) + (after ? 1 : 0);
+        order.Insert(Math.Clamp(at, 0, order.Count), row);
+        var keys = order.Select(r => r.ConversationKey).ToList();
+        _pendingPins.RequestOrder(keys);
+        SyncConversations();
+        _ = SendAsync();
+
+        async Task SendAsync()
+        {
+            if (await _session.SendConversationPrefsAsync(keys.Select(k => (k, true)))) return;
+            OnUi(() =>
+            {
+                _pendingPins.Forget(row.ConversationKey);
+                SyncConversations();
+                Warning = "没连上服务器，置顶顺序没改成";
+            });
+        }
     }
 
     /// <summary>一个新出现的会话键（例如刚建的助手）：套上已缓存的偏好后重排。</summary>

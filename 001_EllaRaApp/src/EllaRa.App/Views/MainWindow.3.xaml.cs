@@ -11,6 +11,7 @@ using EllaRa.App.ViewModels;
 using EllaRa.Core.App;
 using EllaRa.Core.Chat;
 using EllaRa.Core.Protocol;
+using EllaRa.Core.Ui;
 
 namespace EllaRa.App.Views
 {
@@ -124,6 +125,44 @@ namespace EllaRa.App.Views
             if (_model!.CommitMention(choice) is not { } caret) { return; }
             Composer.Focus();
             Composer.CaretIndex = Math.Clamp(caret, 0, Composer.Text.Length);
+        }
+        /// <summary>
+        /// 输入框的按键：@ 列表开着时 ↑/↓ 移动高亮、Enter/Tab 选中高亮那一行（不发送）；
+        /// 否则列表行交给 ComposerLists：Shift+Enter 续写下一项、Tab/Shift+Tab 缩进、退格删记号、空格把 - 变成圆点。
+        /// </summary>
+        private void OnComposerKeyDown(object sender, KeyEventArgs e)
+        {
+            if (_model == null) { return; }
+            var modifiers = Keyboard.Modifiers;
+            if (_model.IsMentionOpen && modifiers == ModifierKeys.None)
+            {
+                if (e.Key is Key.Up or Key.Down)
+                {
+                    _model.MoveMentionSelection(e.Key == Key.Up ? -1 : 1);
+                    e.Handled = true;
+                    return;
+                }
+                if (e.Key is Key.Enter or Key.Tab && _model.SelectedMention is { } choice)
+                {
+                    ApplyMention(choice);
+                    e.Handled = true;
+                    return;
+                }
+            }
+            if (Composer.IsReadOnly || Composer.SelectionLength > 0) { return; }
+            var edit = e.Key switch
+            {
+                Key.Enter when modifiers == ModifierKeys.Shift => ComposerLists.OnNewLine(Composer.Text, Composer.CaretIndex),
+                Key.Tab when modifiers is ModifierKeys.None or ModifierKeys.Shift => ComposerLists.OnTab(Composer.Text, Composer.CaretIndex, modifiers == ModifierKeys.Shift),
+                Key.Back when modifiers == ModifierKeys.None => ComposerLists.OnBackspace(Composer.Text, Composer.CaretIndex),
+                Key.Space when modifiers == ModifierKeys.None => ComposerLists.OnSpace(Composer.Text, Composer.CaretIndex),
+                _ => null,
+            };
+            if (edit is not { } change) { return; }
+            Composer.Select(change.Start, change.Length);
+            Composer.SelectedText = change.Text;
+            Composer.CaretIndex = Math.Clamp(change.Caret, 0, Composer.Text.Length);
+            e.Handled = true;
         }
         private void OnSidebarDragStarted(object sender, System.Windows.Controls.Primitives.DragStartedEventArgs e)
             => _model!.BeginSidebarDrag(Transcript?.ViewportWidth ?? double.NaN);

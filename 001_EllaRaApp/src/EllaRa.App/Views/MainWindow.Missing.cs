@@ -416,11 +416,10 @@ public partial class MainWindow
         ClearRosterChrome();
         _dragEnding = false;
         if (!drop.Noop
-            && _model.Conversations.FirstOrDefault(row => string.Equals(row.Id, id, StringComparison.Ordinal)) is { } row
-            && row.Pinned != drop.Pinned
-            && _model.TogglePinCommand.CanExecute(row))
+            && _model.Conversations.FirstOrDefault(row => string.Equals(row.Id, id, StringComparison.Ordinal)) is { } row)
         {
-            _model.TogglePinCommand.Execute(row);
+            if (row.Pinned == drop.Pinned) _model.MovePinned(row, drop.TargetId, drop.After);
+            else if (_model.TogglePinCommand.CanExecute(row)) _model.TogglePinCommand.Execute(row);
         }
         Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
         {

@@ -428,10 +428,11 @@ public partial class MainWindow : Window
             _destIds = RowIds(pin);
             if (_sourcePinned)
             {
-                _dropSlot = _sourceIndex;
-                _shiftPinned = true;
-                _shiftDest = -1;
-                Relax(pin, _dragItem);
+                // Within the pin the slot is the tile under the pointer; the
+                // others make way for it.
+                var layout = TileLayout(tiles, pin);
+                _dropSlot = SidebarSortable.DestinationIndexTiles(layout.Select(r => (r.Left, r.Top, r.Width, r.Height)).ToList(), pointer.X, pointer.Y);
+                ShiftPinTiles(pin, tiles, layout, _dropSlot);
                 Relax(rest, null);
                 _pinClosed = false;
             }
@@ -495,7 +496,11 @@ public partial class MainWindow : Window
         var drop = SidebarSortDrop.None;
         if (commit && slot >= 0 && ids is not null)
         {
-            drop = SidebarSortable.ResolvePinDrop(ids, id, slot, destPinned, _sourcePinned);
+            // Inside one list the slot is where the row lands; ResolveDrop's
+            // slot sits before a row, so a move down is one further.
+            drop = destPinned == _sourcePinned
+                ? SidebarSortable.ResolveDrop(ids, id, slot > _sourceIndex ? slot + 1 : slot, destPinned)
+                : SidebarSortable.ResolvePinDrop(ids, id, slot, destPinned, _sourcePinned);
         }
         var target = drop.Noop ? home : DestRect(destPinned, slot, pin, rest, hint);
         StopEdgeTimer();

@@ -198,7 +198,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         ScreenshotHiddenCommand = new RelayCommand(() => TakeScreenshot(true), CanAttachScreenshot);
         DismissWarningCommand = new RelayCommand(() => IsWarningDismissed = true);
         ToggleProgressCommand = new RelayCommand(() => ProgressExpanded = !ProgressExpanded);
-        ScrollToBottomCommand = new RelayCommand(() => ScrollToBottomRequested?.Invoke());
+        ScrollToBottomCommand = new RelayCommand(() => ScrollRequested?.Invoke(true));
         DismissUnseenCommand = new RelayCommand(() => MarkUnseenDone(SelectedAgentId));
         StarterCommand = new RelayCommand<string?>(UseStarter);
         OnboardingCommand = new RelayCommand<string?>(UseOnboarding);
@@ -226,7 +226,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         RemoveFromGroupCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null && IsBotRow(row)) RemoveBotFromGroup(row.Id); });
         ToggleMainBotCommand = new RelayCommand<ConversationRow?>(ToggleMainBot);
         RenameSidebarGroupCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null) BeginRenameGroup(row); });
-        DeleteSidebarGroupCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null) DeleteGroup(row); });
+        DeleteSidebarGroupCommand = new RelayCommand<ConversationRow?>(row => { if (row is { IsSidebarGroupHeader: true, SidebarGroupId: { } groupId }) DeleteSidebarGroupRequested?.Invoke(groupId); else if (row is not null) DeleteGroup(row); });
         UnhideOneCommand = new RelayCommand<HiddenBotRow?>(UnhideOne);
         OpenHiddenCommand = new RelayCommand<HiddenBotRow?>(OpenHidden);
         ToggleHiddenExpandedCommand = new RelayCommand(() => IsHiddenExpanded = !IsHiddenExpanded,
@@ -245,7 +245,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         OpenExchangeCommand = new RelayCommand<string?>(OpenExchange,
             target => target is not null && (target.Contains("/app/capabilities", StringComparison.OrdinalIgnoreCase) || target.Contains("/app/cost", StringComparison.OrdinalIgnoreCase)));
         OpenGroupSettingsCommand = new RelayCommand(() => OpenTab(MainTab.Settings), () => IsGroupSettings);
-        _hooks = new MessageHooks(NameOf, Open, m => _session.RefreshAgentsAsync(),
+        _hooks = new MessageHooks(NameOf, AnswerQuestion, questionId => _ = _session.CancelQuestionAsync(questionId),
             OpenGroupById, OpenAgentById,
             MentionNames,
             OpenConfirmLink, CanDeleteMessage, AskDeleteMessage, SentCapsuleNames);
@@ -312,21 +312,25 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         _session.GroupMessagesChanged += id => _ = LoadSelectedGroupHumansAsync(id);
         _session.GroupMessageReceived += (groupId, message) => _dispatcher.BeginInvoke(() => GroupHumanReceived(groupId, message));
         _session.GroupCreated += (operationId, group) => _dispatcher.BeginInvoke(() => GroupCreated(operationId, group));
-        _session.GroupError += (operationId, groupId, _, message) => _dispatcher.BeginInvoke(() => GroupFailed(operationId, groupId, message));
-        _session.ExchangeRecorded += entry => _dispatcher.BeginInvoke(() => ExchangeReceived(entry));
+        _session.GroupError += (_, message, groupId, operationId) => _dispatcher.BeginInvoke(() => GroupFailed(operationId, groupId, message));   // 核心按 (code, text, groupId, requestId) 发
+        _session.ExchangeRecorded += OnSessionExchangeChanged;
         // The authoritative "who is this turn addressed to" — applied BEFORE the timeline handlers below
         // (RunsChanged, ActivityChanged, ...) so any footer those raise is already built against the real
         // pair instead of the viewed pair the local agent stream first echoes back (BM-42).
-        _session.RelayRunObserved += observation => _dispatcher.BeginInvoke(() => ApplyRelayObservation(observation));
+        _session.RelayRunObserved += OnSessionRunObserved;
         // CM-1: the phase strip rides the live display always; Timeline stays the live-card's off-switch
         // (which is what the .waiting stance is still migrating behind).
         _session.ProgressChanged += _ => _dispatcher.BeginInvoke(RebuildForkChips);
-        _exchange.Changed += ConversationDataChanged;
+        _session.ProgressChanged += OnSessionProgressPatched;
+        _exchange.Changed += OnExchangeChanged;
         _exchange.Expire(DateTimeOffset.Now);
         Rows.CollectionChanged += (_, _) => { if (ReferenceEquals(Rows, _chatItems)) { Raise(nameof(HasMessages)); PruneHistoryImages(); UpForkCommand.Refresh(); SelectAllCommand.Refresh(); } };
+        Rows.CollectionChanged += OnMessagesChanged;
         Conversations.CollectionChanged += (_, _) => RebuildForkChips();   // group task text resolves member ids
+        Conversations.CollectionChanged += OnRowsChanged;
         // AG-23: the dropdown reflects the roster's order — refresh on either events.
         Agents.CollectionChanged += (_, _) => { if (_historyFilter is null) ApplyConversationOrder(); Raise(nameof(AgentMenuItems)); Raise(nameof(CurrentAgentInitial)); Raise(nameof(HasAgentFilters)); };
+        Agents.CollectionChanged += OnAgentsChanging;
         _session.AgentsChanged += () => _dispatcher.BeginInvoke(() =>
         {
             _exchange.RetainAgentIds(_session.Agents.Select(a => a.Id));
@@ -341,27 +345,29 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         });
         _session.MessagesChanged += id => _dispatcher.BeginInvoke(() => { if (id == SelectedAgentId) { _messages = _session.MessagesOf(id); Rebuild(); } });
         _session.MessagesChanged += OnUnread;   // 别的会话来了新回复：记未读、交给提醒
-        _session.SendRejected += (id, message) => _dispatcher.BeginInvoke(() => TimelineRefused(id, message));
+        _session.SendRejected += OnDelivery;
         _session.MessageDeleteFailed += id => _dispatcher.BeginInvoke(UpdateTimeline);   // DE-22: row stays; refusal surfaces in Activity
         _session.AgentForbidden += id => _dispatcher.BeginInvoke(() => OnAgentForbidden(id));   // AP-13: revert Access speculation
-        _session.PhaseChanged += (phase, message) => _dispatcher.BeginInvoke(() => ApplyPhase(phase, message));
-        _session.ControlChanged += e => _dispatcher.BeginInvoke(() => ApplyControl(e));
+        _session.AgentForbidden += OnAssignmentRejected;
+        _session.PhaseChanged += OnConnection;
+        _session.ControlChanged += OnControl;
         _session.CatalogChanged += () => _dispatcher.BeginInvoke(() => UpdateTimeline());
-        _session.CapabilityFailed += (operationId, key, message) => _dispatcher.BeginInvoke(() => CapabilityFailed?.Invoke(operationId, key, message));
+        _session.CatalogChanged += OnCatalog;
+        _session.CapabilityFailed += OnCapabilityFailed;
         _session.CredentialFailed += (operationId, message) => _dispatcher.BeginInvoke(() => CredentialFailed(operationId, message));
-        _session.PublicCatalogChanged += () => _dispatcher.BeginInvoke(PublicChanged);
-        _session.PublicSearchResults += (query, hits, total) => _dispatcher.BeginInvoke(() => MarketSearchArrived(query, hits, total));
-        _session.BotTemplatesChanged += () => _dispatcher.BeginInvoke(BotTemplatesChanged);
-        _session.BotImported += result => _dispatcher.BeginInvoke(() => BotImported(result));
-        _session.BotFailed += (operationId, message) => _dispatcher.BeginInvoke(() => BotFailed(operationId, message));
-        _session.BotFailedWithCode += (operationId, code, message) => _dispatcher.BeginInvoke(() => BotFailedWithCode?.Invoke(operationId, code, message));  // GG-05 coded refusal
-        _session.BotDraftReady += draft => _dispatcher.BeginInvoke(() => BotDraftReady(draft));   // AL-10 Build-with-Assistant arrived
-        _session.BotPublished += result => _dispatcher.BeginInvoke(() => BotPublished(result));   // AN-25 Publish succeeded
-        _session.BotTemplateDeleted += id => _dispatcher.BeginInvoke(() => BotTemplateDeleted(id));   // AN-30 Delete succeeded
-        _session.BotRoutinesToggled += result => _dispatcher.BeginInvoke(() => BotRoutinesToggled(result));   // YH-17 Run-now / Pause / Resume
+        _session.PublicCatalogChanged += OnPublicEvent;
+        _session.PublicSearchResults += OnPublicSearchResult;
+        _session.BotTemplatesChanged += OnBotEvent;
+        _session.BotImported += OnBotImported;
+        _session.BotFailed += OnBotError;
+        _session.BotFailedWithCode += OnBotErrorCode;  // GG-05 coded refusal
+        _session.BotDraftReady += OnBotDraftReady;   // AL-10 Build-with-Assistant arrived
+        _session.BotPublished += OnBotPublishResult;   // AN-25 Publish succeeded
+        _session.BotTemplateDeleted += OnBotTemplateUnpublished;   // AN-30 Delete succeeded
+        _session.BotRoutinesToggled += OnBotRoutinesResult;   // YH-17 Run-now / Pause / Resume
         WireRoutines();
-        _session.BotTemplateFetched += template => _dispatcher.BeginInvoke(() => BotTemplateFetched(template));   // AL-09/10 open a Library row / banner opens Bot Creation to Edit
-        _session.SessionStatusChanged += sid => _dispatcher.BeginInvoke(() => ApplySessionStatus(sid));   // BM-36a: the Working dot
+        _session.BotTemplateFetched += OnBotTemplateGet;   // AL-09/10 open a Library row / banner opens Bot Creation to Edit
+        _session.SessionStatusChanged += OnSessionPresenceChanged;   // BM-36a: the Working dot
         _session.ActivityChanged += aid => _dispatcher.BeginInvoke(() =>
         {
             var activity = _session.ActivityOf(aid);
@@ -369,22 +375,30 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             if (aid == SelectedAgentId) { RefreshAgentAssetsIfActivity(aid, activity); Raise(nameof(WorkingLabel)); UpdateBusyText(); }   // AS-08
             else MarkUnseenDone(aid);   // OH-25: a run finished off-screen → unseen Done
         });
+        _session.ActivityChanged += OnSessionActivityChanged;   // Bloub 情绪跟着活动重算
         _session.ConversationWorkChanged += aid => _dispatcher.BeginInvoke(() =>
         {
             // PM-19: hold the spinner down through an active relayed video too, which is how long the
             // visible chat sits waiting on the far agent — the same arrangement the idle pause has.
             if (aid == SelectedAgentId) { if (ShowsWaiting) _workingHeldUntil = DateTimeOffset.UtcNow.Add(PauseHold); Raise(nameof(WorkingLabel)); UpdateBusyText(); }
         });
-        _session.ConversationPrefsChanged += e => _dispatcher.BeginInvoke(() => ApplyConversationPrefs(e));
+        _session.ConversationWorkChanged += OnSessionNeedsChanged;
+        _session.ConversationPrefsChanged += OnSessionConversationPreferencesChanged;
         _session.ConversationReadsChanged += () => _dispatcher.BeginInvoke(ApplyReadSummaries);
         _session.ConversationReadsChanged += () => _ = _readVisibility.GateAsync(BlockingSummario, () => IsSummarioBlockedFocus);   // YH-07: same gate for the blocking alert's Read row
         _session.LocalStepPerformed += (_, step) => _dispatcher.BeginInvoke(() => RecordRoutinePerformed(step));   // YH-16: the Routines list's Performed-by line; also gates a bot's "has sent" out of the footer
+        _session.LocalStepPerformed += OnLocalStep;
         // AG-05/06: a queued create is shown until its conversation arrives or cancel+25s+bare proof
         // clears it. The stuck timer is disarmed when the form drops. The search name ride-along learns
         // its id from the ack. CM-17: a recovered create replaces its temporary row with the exact one.
         _session.NewConversationPendingChanged += id => _dispatcher.BeginInvoke(() => { if (id is not null) { _pendingAgentId = id; ApplyConversationPrefs(id.ToLowerInvariant()); } });
+        _session.NewConversationPendingChanged += OnConversationOpenAcceptedReceived;
         _session.NewConversationTimedOut += id => _dispatcher.BeginInvoke(() => { if (_pendingAgentId is not null && string.Equals(_pendingAgentId, id, StringComparison.OrdinalIgnoreCase) && ShowsNewConversationStuck) { Toast("New bot isn't ready yet — try again"); Raise(nameof(NewConversationStuck)); } });
+        _session.NewConversationTimedOut += OnConversationOpenFailureShown;
         _session.NewConversationRecovered += id => _dispatcher.BeginInvoke(() => { ReplaceLocalRowWithAgent(id, _localNames.TryGetValue(id, out var name) ? name : string.Empty); SelectRow(id); });
+        _session.NewConversationRecovered += OnConversationOpenFailureDismissed;
+        _profiles.Changed += OnProfilesChanged;
+        _profiles.HiddenChanged += OnHiddenChanged;
         SyncAgents();
         InitVoice();
         InitCall();

@@ -50,6 +50,7 @@ public partial class MainWindow : Window
         model.CenterRowRequested += CenterRow;
         model.OlderLoaded += KeepViewportAfterPrepend;
         model.QuoteRequested += FocusComposerEnd;
+        Composer.PreviewKeyDown += OnComposerKeyDown;
         SelectionToolbar.Host = model;
         SelectionToolbar.Viewport = () => Transcript;
         // Actions that move the selection dismiss the toolbar: focus changes

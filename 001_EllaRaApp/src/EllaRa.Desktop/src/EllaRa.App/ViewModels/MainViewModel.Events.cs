@@ -32,10 +32,15 @@ public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarH
     {
         _exchange.Record(entry);
         NoteRelaySettled(entry);
+        NoteCollaborationRuns();
     });
 
     private void OnSessionRunObserved(RelayRunObservation observed) => OnUi(() =>
-        _exchange.ObserveRun(observed, DateTimeOffset.Now));
+    {
+        _exchange.ObserveRun(observed, DateTimeOffset.Now);
+        NoteCollaborationRuns();
+        if (_exchange.Entries.FirstOrDefault(entry => entry.Id == observed.RelayId) is { } entry) NoteRelaySettled(entry);
+    });
 
     private void OnSessionProgressPatched(string agentId) => OnUi(() =>
     {
@@ -108,7 +113,7 @@ public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarH
     }
 
     private void OnPublicEvent()
-        => OnUi(() => { PublicCatalogChanged?.Invoke(); Raise(nameof(FooterLogoUrls)); });
+        => OnUi(() => { PublicCatalogChanged?.Invoke(); Raise(nameof(FooterLogoUrls)); Raise(nameof(IsPublicCatalogLoading)); });
 
     private void OnPublicSearchResult(string query, IReadOnlyList<PublicCapabilityItem> items, int total)
         => OnUi(() => PublicSearchResults?.Invoke(query, items, total));
