@@ -667,6 +667,13 @@ public sealed partial class MainViewModel
         }
         if (!string.Equals(_session.CurrentAgentId, agent.Id, StringComparison.Ordinal))
             await _session.FocusAsync(agent.Id);
+        // 眼下这段先收进历史（侧栏「按助手看」里列得出来）；上一次新对话还没收尾时不再收一遍。
+        // 用户一句没说（只有助手的话）时没有现成的标题，用助手的名字。
+        var closing = _session.MessagesOf(agent.Id);
+        if (!_session.IsStartingNewConversation(agent.Id)
+            && _archive.Capture(agent.Id, closing, DateTimeOffset.Now,
+                ConversationArchive.SuggestedTitle(ConversationArchive.LatestSession(closing)) ?? _profiles.VisibleName(agent)) is not null)
+            SyncConversations();
         var started = await _session.StartNewConversationAsync();
         if (!started) Warning = IsConnected ? "新对话没能开始，请重试" : "连接恢复后再开始新对话";
         Raise(nameof(IsStartingNewConversation));

@@ -34,6 +34,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     // 进会话时记下的「读到哪一刻」，用来画「以下为新消息」。
     private long? _unreadSinceMs;
     private RelayCommand<MainTab>? _selectTabCommand;
+    private RelayCommand<AgentSummary?>? _filterAgentCommand;
 
     // ===================================================================================
     //                                         选中 / 页签
@@ -213,6 +214,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             if (!Set(ref _agentListBusy, value)) return;
             if (!value) _agentOpTimeout.Stop();
             Raise(nameof(ShowsSidebarEmpty));
+            Raise(nameof(EmptyRosterScreen));
         }
     }
 
@@ -220,6 +222,27 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     public bool HasAgentFilters => Agents.Count > 1;
 
     public bool ShowsSidebarEmpty => !HasQuery && !_agentListBusy && Conversations.Count == 0;
+
+    /// <summary>侧栏空着时给哪一屏：账号明说不能再建 Agent 时只讲原因，否则「创建第一个 Agent」。</summary>
+    public EmptyRosterScreen EmptyRosterScreen => !ShowsSidebarEmpty ? EmptyRosterScreen.None
+        : Entitlement?.CanCreateAgent == false ? EmptyRosterScreen.Locked : EmptyRosterScreen.CreateFirst;
+
+    /// <summary>「按助手看」选了一只（或正列着唯一那只的历史）：给「显示全部」。</summary>
+    public bool IsAgentFiltered => _agentFilter is not null || _historyFilter is not null;
+
+    /// <summary>「按助手看」菜单（AgentMenuItems）的一项；null = 显示全部。</summary>
+    public RelayCommand<AgentSummary?> FilterAgentCommand => _filterAgentCommand ??= new RelayCommand<AgentSummary?>(FilterAgent);
+
+    /// <summary>
+    /// 不止一只助手时收窄到这一只（它的实时会话和历史会话）；只有一只时不必收窄，
+    /// 只把它的历史会话列进来（列着时名单变化不重排）。
+    /// </summary>
+    private void FilterAgent(AgentSummary? agent)
+    {
+        _agentFilter = HasAgentFilters ? agent?.Id : null;
+        _historyFilter = HasAgentFilters ? null : agent?.Id;
+        SyncConversations();
+    }
 
     /// <summary>「移到分组」菜单：现有的用户分组，按服务器顺序。</summary>
     public IReadOnlyList<SidebarGroupChoice> SidebarGroupChoices
@@ -463,6 +486,8 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     {
         Raise(nameof(HasPinned));
         Raise(nameof(ShowsSidebarEmpty));
+        Raise(nameof(EmptyRosterScreen));
+        Raise(nameof(IsAgentFiltered));
         Raise(nameof(ShowsNoMatch));
         Raise(nameof(ShowsNameHitsSection));
         Raise(nameof(SelectedRow));

@@ -193,6 +193,7 @@ public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarH
         Raise(nameof(CreateAgentBlockedHint));
         Raise(nameof(ShowsCreateAgentBlocked));
         Raise(nameof(CanCreateAgent));
+        Raise(nameof(EmptyRosterScreen));
     }
 
     void BeginAgentOp(AgentOp op)
