@@ -741,6 +741,13 @@ public partial class MainWindow : Window
         Composer.CaretIndex = Composer.Text.Length;
     }
 
+    /// The dictation chip's send: stop listening and send once the text lands.
+    private void OnSendAfterVoiceClick(object sender, RoutedEventArgs e)
+    {
+        _model.SendAfterVoiceInput();
+        Composer.Focus();
+    }
+
     /// Step outward: the innermost open thing closes. A dictation never
     /// starts from here — starting is an explicit press.
     private void OnEscape()
