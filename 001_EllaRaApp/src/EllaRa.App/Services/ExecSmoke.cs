@@ -15,8 +15,6 @@ namespace EllaRa.App.Services;
 [SupportedOSPlatform("windows")]
 public static class ExecSmoke
 {
-    public const string Flag = "--smoke-exec";
-
     private const string Marker = "ellara-exec-smoke";
     private const int TimeoutMs = 30_000;
 

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using EllaRa.App.Views;
+using EllaRa.Core.Chat;
 using EllaRa.Core.Services;
 using EllaRa.Core.Storage;
 using Microsoft.Win32;
@@ -124,6 +125,14 @@ public static class ImageFiles
         for (var index = 2; File.Exists(Path.Combine(folder, name)); index++)
             name = $"{prefix} {stamp} ({index}).png";
         return Path.Combine(folder, name);
+    }
+
+    /// <summary>粘贴的图片落在截图目录的 Clipboard 下，按 ClipboardImageFile 起名（同一秒粘两次接 -2、-3）。</summary>
+    public static string NewPastePath()
+    {
+        var folder = Path.Combine(AppPaths.Profile.TempRoot(Path.GetTempPath(), ShotFolder), ClipboardImageFile.Folder);
+        Directory.CreateDirectory(folder);
+        return ClipboardImageFile.UniquePath(folder, DateTimeOffset.Now, File.Exists);
     }
 
     /// <summary>把位图写成 PNG；写不进去返回 false。</summary>

@@ -12,13 +12,6 @@ public static class MathPreview
     private static Dispatcher? _dispatcher;
     private static Thread? _thread;
 
-    /// <summary>在渲染线程上跑 <paramref name="work"/>，返回它的结果；已经关掉了就在调用线程上直接跑。</summary>
-    public static Task<T> RunAsync<T>(Func<T> work)
-    {
-        var dispatcher = Ensure();
-        return dispatcher is null ? Task.FromResult(work()) : dispatcher.InvokeAsync(work).Task;
-    }
-
     /// <summary>停掉渲染线程（没起过就什么都不用做），等它退出。</summary>
     public static void Shutdown()
     {
@@ -36,29 +29,4 @@ public static class MathPreview
         if (thread is not null && thread != Thread.CurrentThread) thread.Join(TimeSpan.FromSeconds(2));
     }
 
-    private static Dispatcher? Ensure()
-    {
-        lock (Gate)
-        {
-            if (_dispatcher is { HasShutdownStarted: false } running) return running;
-            using var ready = new ManualResetEventSlim();
-            Dispatcher? created = null;
-            var thread = new Thread(() =>
-            {
-                created = Dispatcher.CurrentDispatcher;
-                ready.Set();
-                Dispatcher.Run();
-            })
-            {
-                IsBackground = true,
-                Name = "公式预览",
-            };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            ready.Wait();
-            _thread = thread;
-            _dispatcher = created;
-            return created;
-        }
-    }
 }

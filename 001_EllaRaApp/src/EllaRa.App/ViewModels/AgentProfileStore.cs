@@ -46,12 +46,6 @@ public sealed class AgentProfileStore
 
     public bool IsHidden(string agentId) => Get(agentId).Hidden;
 
-    /// <summary>现在被隐藏的助手 id。</summary>
-    public IReadOnlyList<string> HiddenIds
-    {
-        get { lock (_gate) return _profiles.Where(pair => pair.Value.Hidden).Select(pair => pair.Key).ToList(); }
-    }
-
     /// <summary>改一只助手的资料；真的变了才落盘并通知，返回是否变了。</summary>
     public bool Update(string agentId, Func<AgentProfile, AgentProfile> change)
     {

@@ -67,7 +67,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         try
         {
             Clipboard.SetText(id);
-            ShowTransientNotice("已复制 Agent ID");
+            ShowTransientNotice(SidebarCopy.CopiedAgentId);
         }
         catch (System.Runtime.InteropServices.ExternalException)
         {

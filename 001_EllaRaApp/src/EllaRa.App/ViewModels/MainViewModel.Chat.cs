@@ -587,11 +587,8 @@ public sealed partial class MainViewModel
     private void AskDeleteMessage(MessageItem item)
     {
         if (!CanDeleteMessage(item)) return;
-        var owner = Application.Current?.MainWindow;
-        var answer = owner is null
-            ? MessageBox.Show("删除这条消息？删除后无法恢复。", "删除消息", MessageBoxButton.YesNo, MessageBoxImage.Question)
-            : MessageBox.Show(owner, "删除这条消息？删除后无法恢复。", "删除消息", MessageBoxButton.YesNo, MessageBoxImage.Question);
-        if (answer != MessageBoxResult.Yes) return;
+        if (!MessageDialog.Confirm(Application.Current?.MainWindow, MessageDeleteCopy.Title, MessageDeleteCopy.Body,
+                MessageDeleteCopy.Delete, MessageDeleteCopy.Cancel, true)) return;
         _session.DeleteMessage(_selectedGroupId is null ? SelectedAgent?.Id : null, _selectedGroupId, item.Source);
         SyncMessages();
     }

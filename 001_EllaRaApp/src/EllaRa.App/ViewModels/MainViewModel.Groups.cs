@@ -79,6 +79,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         try
         {
             Clipboard.SetText(group.Id);
+            ShowTransientNotice(SidebarCopy.CopiedConversationId);
         }
         catch (System.Runtime.InteropServices.COMException)
         {

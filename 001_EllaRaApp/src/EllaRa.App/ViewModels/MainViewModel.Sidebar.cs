@@ -252,6 +252,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         {
             _syncingConversations = false;
         }
+        BotAvatarView.Activity.Update(_workingShown);
         RaiseSidebarState();
     }
 
@@ -294,13 +295,13 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         var query = _query.Trim();
         var searching = query.Length > 0;
         var rows = new List<ConversationRow>();
+        var previews = new Dictionary<string, ChatMessage?>(StringComparer.Ordinal);
 
         foreach (var agent in Agents)
         {
             if (_agentFilter is not null && !string.Equals(agent.Id, _agentFilter, StringComparison.OrdinalIgnoreCase)) continue;
-            if (!searching && _agentFilter is null && _profiles.IsHidden(agent.Id)) continue;
             var messages = _session.MessagesOf(agent.Id);
-            var preview = ChatTranscript.LastPreview(messages);
+            var preview = previews[agent.Id] = ChatTranscript.LastPreview(messages);
             rows.Add(new ConversationRow(agent.Id, agent.Id, _profiles.VisibleName(agent))
             {
                 ConversationKey = agent.Id,
@@ -332,7 +333,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             foreach (var group in SidebarGroupsForList())
             {
                 var rowId = GroupChat.RowId(group.Id);
-                var preview = ChatTranscript.LastPreview(group.Messages);
+                var preview = previews[rowId] = ChatTranscript.LastPreview(group.Messages);
                 rows.Add(new ConversationRow(rowId, string.Empty, group.Name)
                 {
                     GroupId = group.Id,
@@ -353,7 +354,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         {
             foreach (var thread in _archive.Threads(historyAgent))
             {
-                var preview = thread.Preview;
+                var preview = previews[thread.Id] = thread.Preview;
                 rows.Add(new ConversationRow(thread.Id, thread.AgentId, thread.Title)
                 {
                     ConversationKey = thread.AgentId,
@@ -364,7 +365,14 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             }
         }
 
-        if (searching) rows = rows.Where(row => RowMatches(row, query)).ToList();
+        // 隐藏的助手（不搜索、不收窄时不列）、按名字 / id / 预览搜索、置顶在前再按最近：都交给 ConversationList。
+        var byId = new Dictionary<string, ConversationRow>(StringComparer.Ordinal);
+        foreach (var row in rows) byId.TryAdd(row.Id, row);
+        rows = ConversationList.Items(byId.Values.Select(row => new AgentSummary(row.Id, row.DisplayName)).ToList(), query,
+                id => previews.GetValueOrDefault(id), id => byId[id].Timestamp, summary => summary.Name,
+                pinned: id => byId[id].Pinned,
+                hidden: _agentFilter is null ? id => !byId[id].IsGroup && byId[id].IsLive && _profiles.IsHidden(id) : null)
+            .Select(item => byId[item.AgentId]).ToList();
         foreach (var row in rows)
         {
             if (!row.IsLive) continue;
@@ -386,23 +394,17 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         }
     }
 
-    private static bool RowMatches(ConversationRow row, string query)
-        => row.DisplayName.Contains(query, StringComparison.OrdinalIgnoreCase)
-            || row.AgentId.Contains(query, StringComparison.OrdinalIgnoreCase)
-            || row.Preview.Contains(query, StringComparison.OrdinalIgnoreCase);
-
     private static string SidebarPreviewText(ChatMessage? message)
         => message is null ? string.Empty : ChatNoise.Sanitized(message.Text).ReplaceLineEndings(" ").Trim();
 
-    /// <summary>置顶在前（按服务器 / 待确认顺序），然后每个用户分组一个组头带组员，其余按最近活动。</summary>
+    /// <summary>行已是「置顶在前、其余按最近」：置顶里再按服务器 / 待确认顺序，然后每个用户分组一个组头带组员，其余照旧。</summary>
     private List<ConversationRow> OrderSidebarRows(List<ConversationRow> rows, bool searching)
     {
-        var byRecent = rows.OrderByDescending(row => row.Timestamp).ThenBy(row => row.DisplayName, StringComparer.CurrentCulture).ToList();
-        var pinned = byRecent.Where(row => row.Pinned)
+        var pinned = rows.Where(row => row.Pinned)
             .OrderBy(row => _pendingPins.OrderOf(row.ConversationKey) ?? int.MaxValue)
             .ThenBy(row => _serverPrefs.TryGetValue(row.ConversationKey, out var pref) ? pref.SortOrder : int.MaxValue)
             .ToList();
-        var rest = byRecent.Where(row => !row.Pinned).ToList();
+        var rest = rows.Where(row => !row.Pinned).ToList();
         if (searching) return pinned.Concat(rest).ToList();
 
         var ordered = new List<ConversationRow>(pinned);
@@ -446,8 +448,9 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         {
             Conversations.Clear();
             foreach (var row in rows) Conversations.Add(row);
-            PinnedConversations.Refresh();
-            UnpinnedConversations.Refresh();
+            // 两份筛出来的视图和整张列表对不上时才重刷（FilteredViewSync），免得无谓地重排。
+            foreach (var view in new[] { PinnedConversations, UnpinnedConversations })
+                if (EllaRa.Core.Ui.FilteredViewSync.NeedsRefresh(view, Conversations, view.Filter)) view.Refresh();
         }
         // 选中行跟着新的行对象走（按 id 认）。
         if (_selectedConversation is { } selected
@@ -621,8 +624,8 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
 
     /// <summary>删群前问一句。</summary>
     private bool ConfirmDeleteGroup()
-        => MessageDialog.Confirm(Application.Current?.MainWindow, "删除群聊",
-            "删除后这个群聊和聊天记录都会消失，群里的 Bot 不受影响。", "删除", "取消", true);
+        => MessageDialog.Confirm(Application.Current?.MainWindow, GroupDeleteCopy.Title, GroupDeleteCopy.Body,
+            GroupDeleteCopy.Confirm, "取消", true);
 
     /// <summary>「移至新分组」：窗口问名字，再回到 <see cref="CreateSidebarGroupAsync"/>。</summary>
     private void MoveToNewGroup(ConversationRow row)

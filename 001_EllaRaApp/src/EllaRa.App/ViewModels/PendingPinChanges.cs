@@ -11,8 +11,6 @@ public sealed class PendingPinChanges
     private readonly Dictionary<string, bool> _pinned = new(StringComparer.OrdinalIgnoreCase);
     private List<string>? _order;
 
-    public bool HasPending => _pinned.Count > 0 || _order is not null;
-
     /// <summary>记下一次置顶 / 取消置顶。</summary>
     public void Request(string key, bool pinned) => _pinned[key] = pinned;
 
@@ -56,12 +54,5 @@ public sealed class PendingPinChanges
     {
         _pinned.Remove(key);
         if (_order is not null && _order.Any(candidate => string.Equals(candidate, key, StringComparison.OrdinalIgnoreCase))) _order = null;
-    }
-
-    /// <summary>断线 / 换账号：全部放下。</summary>
-    public void Clear()
-    {
-        _pinned.Clear();
-        _order = null;
     }
 }

@@ -8,9 +8,6 @@ public sealed class RemoveConfirm
 {
     private string? _armed;
 
-    /// <summary>当前待确认的那一行；没有时为 null。</summary>
-    public string? Armed => _armed;
-
     public bool IsArmed(string key) => _armed is not null && string.Equals(_armed, key, StringComparison.Ordinal);
 
     /// <summary>让这一行进入待确认；别的行随之解除。</summary>

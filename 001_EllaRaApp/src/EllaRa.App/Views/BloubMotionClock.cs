@@ -8,9 +8,6 @@ public static class BloubMotionClock
     /// <summary>每帧间隔，约 30 帧/秒，和 GrokAvatarClock 同一节奏。</summary>
     public static readonly TimeSpan Interval = TimeSpan.FromMilliseconds(33);
 
-    /// <summary>一帧最多推进的秒数：界面卡住后回来，不让动画一下跳完。</summary>
-    public const double MaxStep = 0.1;
-
     /// <summary>系统「显示动画」关掉时（减少动态效果）一律静止，每次现读，不缓存。</summary>
     public static bool MotionAllowed => SystemParameters.ClientAreaAnimation;
 }

@@ -61,12 +61,28 @@ public sealed class BotAvatarView : FrameworkElement
 
     internal static GrokAvatarClock Clock { get; } = new();
 
+    /// <summary>哪些助手正在干活（主界面按会话的工作状态报进来）：Identity 是其中一只的视图也按工作中画。</summary>
+    public static GrokAvatarActivity Activity { get; } = new();
+
     public BotAvatarView()
     {
-        _host = new GrokAvatarHost(this, () => Working);
-        Loaded += (_, _) => _host.Attach();
-        Unloaded += (_, _) => _host.Detach();
+        _host = new GrokAvatarHost(this, () => ShowsWorking);
+        Loaded += (_, _) =>
+        {
+            Activity.Changed += OnActivityChanged;
+            _host.Attach();
+        };
+        Unloaded += (_, _) =>
+        {
+            Activity.Changed -= OnActivityChanged;
+            _host.Detach();
+        };
     }
+
+    private void OnActivityChanged() => _host.Update();
+
+    /// <summary>自己被设成 <see cref="Working"/>，或 <see cref="Activity"/> 报这只助手在干活。</summary>
+    private bool ShowsWorking => Working || Activity.IsWorking(Identity ?? string.Empty);
 
     public string? Identity
     {
@@ -94,7 +110,7 @@ public sealed class BotAvatarView : FrameworkElement
             RenderSize,
             Identity,
             AvatarColor,
-            Working,
+            ShowsWorking,
             _host.Motion.Time,
             _host.Motion.Amplitude);
     }

@@ -37,8 +37,6 @@ public partial class CapabilityMarketWindow : DialogPanel
         Closed += (_, _) => _market.Detach();
     }
 
-    public CapabilityMarketViewModel Market => _market;
-
     /// <summary>设置页「凭据」点进来：切到插件分栏，打开这一条的配置（或详情）。</summary>
     public void ShowCredentialSetup(string key) => _market.ShowCredentialSetup(key);
 

@@ -6,6 +6,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using EllaRa.App.Services;
+using EllaRa.Core.Ui;
 
 namespace EllaRa.App.Views;
 
@@ -25,7 +26,7 @@ public sealed class ImageViewerWindow : Window
     private readonly TextBlock _status;
     private readonly Button _previous;
     private readonly Button _next;
-    private int _index;
+    private readonly ImageGallery _gallery;
     private int _loadSequence;
 
     /// <param name="images">这一组图。</param>
@@ -34,8 +35,8 @@ public sealed class ImageViewerWindow : Window
     public ImageViewerWindow(IReadOnlyList<ViewerImage> images, int index, string? knownPath = null)
     {
         _images = images;
-        _index = images.Count == 0 ? 0 : Math.Clamp(index, 0, images.Count - 1);
-        if (!string.IsNullOrEmpty(knownPath)) _known[_index] = knownPath;
+        _gallery = new ImageGallery(images.Count, index);
+        if (!string.IsNullOrEmpty(knownPath)) _known[_gallery.Index] = knownPath;
 
         Title = "查看图片";
         WindowStyle = WindowStyle.None;
@@ -108,7 +109,7 @@ public sealed class ImageViewerWindow : Window
         Content = stage;
 
         PreviewKeyDown += OnKeyDown;
-        Loaded += (_, _) => ShowImage(_index);
+        Loaded += (_, _) => ShowImage();
         Closed += (_, _) => Detach();
     }
 
@@ -198,21 +199,18 @@ public sealed class ImageViewerWindow : Window
 
     private void Step(int delta)
     {
-        var target = _index + delta;
-        if (target < 0 || target >= _images.Count) return;
-        ShowImage(target);
+        if (_gallery.Move(delta)) ShowImage();
     }
 
-    private void ShowImage(int index)
+    private void ShowImage()
     {
-        _index = index;
-        var many = _images.Count > 1;
-        _previous.Visibility = many ? Visibility.Visible : Visibility.Collapsed;
-        _next.Visibility = many ? Visibility.Visible : Visibility.Collapsed;
-        _previous.IsEnabled = index > 0;
-        _next.IsEnabled = index < _images.Count - 1;
-        _counter.Text = many ? $"{index + 1} / {_images.Count}" : string.Empty;
-        if (_images.Count == 0)
+        var index = _gallery.Index;
+        _previous.Visibility = _gallery.HasMany ? Visibility.Visible : Visibility.Collapsed;
+        _next.Visibility = _gallery.HasMany ? Visibility.Visible : Visibility.Collapsed;
+        _previous.IsEnabled = _gallery.CanPrevious;
+        _next.IsEnabled = _gallery.CanNext;
+        _counter.Text = _gallery.Position;
+        if (_gallery.Count == 0)
         {
             _status.Text = "没有可以看的图片";
             return;
@@ -228,9 +226,10 @@ public sealed class ImageViewerWindow : Window
         _photo.Source = null;
         _status.Text = "正在加载…";
         BitmapSource? bitmap = null;
+        string? path = null;
         try
         {
-            if (!_known.TryGetValue(index, out var path))
+            if (!_known.TryGetValue(index, out path))
             {
                 path = await _images[index].Resolve();
                 if (!string.IsNullOrEmpty(path)) _known[index] = path;
@@ -244,7 +243,9 @@ public sealed class ImageViewerWindow : Window
         // 等的时候已经翻到别的图了：这次的结果作废。
         if (sequence != _loadSequence) return;
         _photo.Source = bitmap;
-        _status.Text = bitmap is null ? "这张图打不开" : string.Empty;
+        // 文件到了却解不出来（坏的、截断的、改了扩展名的）用图库的那句话。
+        _status.Text = bitmap is not null ? string.Empty
+            : string.IsNullOrEmpty(path) ? "这张图打不开" : ImageGallery.LoadFailedText;
     }
 
     private static Button Glyph(string text, string tip, HorizontalAlignment horizontal, VerticalAlignment vertical)

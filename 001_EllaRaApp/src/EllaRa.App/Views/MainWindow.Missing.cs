@@ -845,27 +845,51 @@ public partial class MainWindow
             return;
         }
         e.Handled = true;
+        _ = PasteAttachmentAsync();
+    }
+
+    private int _pasteSequence;
+
+    /// <summary>剪贴板被别的程序占着时按 ClipboardReadRetry 的节奏重读；等的时候又粘了一次，这一次作废。</summary>
+    private async Task PasteAttachmentAsync()
+    {
+        var sequence = ++_pasteSequence;
         try
         {
-            if (Clipboard.ContainsFileDropList())
+            var pasted = await EllaRa.Core.Chat.ClipboardReadRetry.ReadAsync<object>(ReadClipboardAttachment, () => sequence == _pasteSequence);
+            if (pasted is string[] files)
             {
-                var files = Clipboard.GetFileDropList().Cast<string>().ToArray();
-                if (files.Length > 0)
-                {
-                    _model.AddFiles(files);
-                }
-                return;
+                _model.AddFiles(files);
             }
-            if (CaptureClipboardBitmap() is { } captured)
+            else if (pasted is not null)
             {
-                _ = AttachClipboardBitmapAsync(captured);
+                await AttachClipboardImageAsync(pasted);
             }
+        }
+        catch (OperationCanceledException)
+        {
         }
         catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or System.Runtime.InteropServices.ExternalException or OutOfMemoryException)
         {
-            // 剪贴板被别的程序占着：这次粘贴作罢。
+            // 重读了 ClipboardReadRetry.MaxAttempts 次还被占着：这次粘贴作罢。
             DiagnosticLog.Write("paste", "clipboard busy: " + ex.GetType().Name);
         }
+    }
+
+    /// <summary>剪贴板上的附件：文件列表，过了 ClipboardPng 检查的 PNG 字节，或者抄出来的位图；都没有是 null。</summary>
+    private static object? ReadClipboardAttachment()
+    {
+        if (Clipboard.ContainsFileDropList())
+        {
+            var files = Clipboard.GetFileDropList().Cast<string>().ToArray();
+            return files.Length > 0 ? files : null;
+        }
+        // 截图工具多半另放一份 PNG：结构完整就原样存下，透明也保住。
+        if (Clipboard.GetData("PNG") is MemoryStream stream && EllaRa.Core.Chat.ClipboardPng.TryExtractValidPng(stream.ToArray(), out var png))
+        {
+            return png;
+        }
+        return CaptureClipboardBitmap();
     }
 
     private static bool ClipboardHasAttachment()
@@ -894,18 +918,36 @@ public partial class MainWindow
         var stride = converted.PixelWidth * 4;
         var pixels = new byte[stride * converted.PixelHeight];
         converted.CopyPixels(pixels, stride, 0);
+        if (EllaRa.Core.Chat.ClipboardPng.PromoteAllZeroAlphaToOpaque(pixels))
+        {
+            DiagnosticLog.Write("paste", "clipboard bitmap alpha was all zero: made opaque");
+        }
         return new CapturedClipboardBitmap(
             converted.PixelWidth, converted.PixelHeight,
             image.DpiX > 0 ? image.DpiX : 96, image.DpiY > 0 ? image.DpiY : 96,
             pixels, stride, premultiplied);
     }
 
-    /// <summary>后台线程写成 PNG 临时文件，回到界面线程挂上附件；没挂上的临时文件删掉。</summary>
-    private async Task AttachClipboardBitmapAsync(CapturedClipboardBitmap captured)
+    /// <summary>后台线程写成 PNG 临时文件（PNG 字节原样写，位图重新编码），回到界面线程挂上附件；没挂上的临时文件删掉。</summary>
+    private async Task AttachClipboardImageAsync(object image)
     {
-        var path = ImageFiles.NewShotPath("粘贴的图片");
+        var path = ImageFiles.NewPastePath();
         var written = await Task.Run(() =>
         {
+            if (image is byte[] png)
+            {
+                try
+                {
+                    File.WriteAllBytes(path, png);
+                    return true;
+                }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+                {
+                    DiagnosticLog.Write("paste", "clipboard png not written: " + error.GetType().Name);
+                    return false;
+                }
+            }
+            var captured = (CapturedClipboardBitmap)image;
             var bitmap = BitmapSource.Create(
                 captured.Width, captured.Height, captured.DpiX, captured.DpiY,
                 captured.IsPremultiplied ? PixelFormats.Pbgra32 : PixelFormats.Bgra32,

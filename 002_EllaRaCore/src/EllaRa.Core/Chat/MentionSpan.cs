@@ -6,8 +6,6 @@ namespace EllaRa.Core.Chat;
 /// </summary>
 public sealed record MentionSpan(int Start, int Length, MentionKind Kind, string Key, string Label, string? Icon = null)
 {
-    public int End => Start + Length;
-
     /// <summary>与 <see cref="MentionChoice.RecentKey"/> 同一口径。</summary>
     public string RecentKey => $"{Kind}:{Key}";
 }

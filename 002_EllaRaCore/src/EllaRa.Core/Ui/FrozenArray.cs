@@ -37,8 +37,4 @@ public sealed class FrozenArray<T> : IReadOnlyList<T>, IEquatable<FrozenArray<T>
         foreach (var item in _items) hash.Add(item);
         return hash.ToHashCode();
     }
-
-    public static bool operator ==(FrozenArray<T>? a, FrozenArray<T>? b) => a is null ? b is null : a.Equals(b);
-
-    public static bool operator !=(FrozenArray<T>? a, FrozenArray<T>? b) => !(a == b);
 }

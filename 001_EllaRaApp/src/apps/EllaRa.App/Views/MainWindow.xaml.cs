@@ -259,7 +259,8 @@ public partial class MainWindow : Window
 
     private void OnSignOut(object sender, RoutedEventArgs e)
     {
-        if (!MessageDialog.Confirm(this, "退出当前账号？", "清除这台设备上的登录凭据，不影响服务器上的对话。", "退出登录", "取消", danger: true))
+        if (!MessageDialog.Confirm(this, EllaRa.Core.App.SignOutCopy.Title, EllaRa.Core.App.SignOutCopy.Body,
+                EllaRa.Core.App.SignOutCopy.Confirm, EllaRa.Core.App.SignOutCopy.Cancel, danger: true))
         {
             return;
         }
