@@ -325,7 +325,13 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             rows.Add(new ConversationRow(agent.Id, agent.Id, _profiles.VisibleName(agent))
             {
                 ConversationKey = agent.Id,
-                Preview = SidebarPreviewText(preview),
+                // 还没有一条消息：预览处说历史正在同步 / 同步失败
+                Preview = preview is not null ? SidebarPreviewText(preview) : _session.PreviewSyncOf(agent.Id) switch
+                {
+                    PreviewSync.Syncing => "正在同步记录…",
+                    PreviewSync.Failed => "记录同步失败",
+                    _ => string.Empty,
+                },
                 Timestamp = preview?.Timestamp ?? messages.LastOrDefault()?.Timestamp ?? DateTimeOffset.MinValue,
                 AvatarUrl = agent.AvatarUrl,
                 Pinned = IsPinnedKey(agent.Id),
@@ -391,16 +397,8 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         rows = ConversationList.Items(byId.Values.Select(row => new AgentSummary(row.Id, row.DisplayName)).ToList(), query,
                 id => previews.GetValueOrDefault(id), id => byId[id].Timestamp, summary => summary.Name,
                 pinned: id => byId[id].Pinned,
-                hidden: _agentFilter is null ? id => !byId[id].IsGroup && byId[id].IsLive && _profiles.IsHidden(id) : null,
-                liveSync: _session.PreviewSyncOf)
-            .Select(item =>
-            {
-                // 还没有一条消息的助手：预览处说历史正在同步 / 同步失败
-                var row = byId[item.AgentId];
-                if (row.Preview.Length == 0 && item.Sync != PreviewSync.None)
-                    row.Preview = item.Sync == PreviewSync.Syncing ? "正在同步记录…" : "记录同步失败";
-                return row;
-            }).ToList();
+                hidden: _agentFilter is null ? id => !byId[id].IsGroup && byId[id].IsLive && _profiles.IsHidden(id) : null)
+            .Select(item => byId[item.AgentId]).ToList();
         foreach (var row in rows)
         {
             if (!row.IsLive) continue;
