@@ -192,6 +192,8 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     private string? _routinesError;
     private const string TestRoutinePrefix = "qa-rt-";
     private RelayCommand? _toggleRoutinesExpanded;
+    private bool? _routinesExpandedChoice;
+    private string _libraryNote = string.Empty;
     private InspectorPage _inspectorPage;
     private bool _workspaceLoading;
     private bool _showsHiddenFiles;

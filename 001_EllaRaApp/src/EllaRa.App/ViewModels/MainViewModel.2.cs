@@ -23,6 +23,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     /// 开关一拨就发，失败才回退这一条。
     private void ToggleRoutine(RoutineRow row, bool enabled)
     {
+        RaiseRoutineCollapse();
         if (_routinesAgentId is not { } agentId) return;
         if (IsTestRoutine(row)) return;
         row.IsToggling = true;

@@ -454,7 +454,24 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
 
     private static bool IsTestRoutine(RoutineRow row) => row.Id.StartsWith(TestRoutinePrefix, StringComparison.Ordinal);
 
-    private void RaiseRoutineCollapse() => _toggleRoutinesExpanded?.Refresh();
+    /// <summary>例行任务区展开着没有：用户点过就按他的，没点过按条数定（<see cref="RoutineCollapse"/>）。</summary>
+    public bool IsRoutinesExpanded => RoutineCollapse.IsExpanded(_routinesExpandedChoice, Routines.Count);
+
+    /// <summary>区头的「3 · 2 开启」；没有任务时为空。</summary>
+    public string RoutinesCountText => RoutineCollapse.CountText(Routines.Count, Routines.Count(r => r.IsEnabled)) ?? string.Empty;
+
+    public RelayCommand ToggleRoutinesExpandedCommand => _toggleRoutinesExpanded ??= new RelayCommand(() =>
+    {
+        _routinesExpandedChoice = !IsRoutinesExpanded;
+        RaiseRoutineCollapse();
+    }, () => HasRoutines);
+
+    private void RaiseRoutineCollapse()
+    {
+        Raise(nameof(IsRoutinesExpanded));
+        Raise(nameof(RoutinesCountText));
+        _toggleRoutinesExpanded?.Refresh();
+    }
 
     private void RaiseGrokParity()
     {
@@ -571,6 +588,75 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         if (activity is not null || string.IsNullOrEmpty(agentId)) return;
         if (!_agentAssets.ContainsKey(agentId) && !string.Equals(_libraryAgentId, agentId, StringComparison.OrdinalIgnoreCase)) return;
         _ = RequestAgentAssetsAsync(agentId);
+    }
+
+    /// <summary>检查器的「资料库」页：当前助手发布的站点和接手的仓库。</summary>
+    public RelayCommand ShowLibraryPageCommand => _showLibraryPage ??= new RelayCommand(() =>
+    {
+        if (SelectedAgent?.Id is not { } agentId) return;
+        if (!ShowsInspector) CollapseSidebarForDrawer();
+        InspectorPage = InspectorPage.Library;
+        ShowsInspector = true;
+        LoadLibrary(agentId);
+    }, () => IsAgentConversation);
+
+    /// <summary>资料库里的一行：在浏览器里打开它的地址。</summary>
+    public RelayCommand<string> OpenLibraryUrlCommand => _openLibraryUrl ??= new RelayCommand<string>(url =>
+    {
+        if (!string.IsNullOrEmpty(url) && !OpenBrowser(url)) Toast("没能打开浏览器");
+    });
+
+    /// <summary>资料库的状态一行：正在读、读不出来、或什么都没有；有内容时为空。</summary>
+    public string LibraryNote => _libraryNote;
+
+    /// <summary>资料页开着时换了助手：换成新助手的资料库。</summary>
+    private void RefreshLibraryIfVisible()
+    {
+        if (ShowsInspector && InspectorPage == InspectorPage.Library && SelectedAgent?.Id is { } agentId
+            && !string.Equals(agentId, _libraryAgentId, StringComparison.OrdinalIgnoreCase))
+            LoadLibrary(agentId);
+    }
+
+    private void LoadLibrary(string agentId)
+    {
+        if (!_libraryHooked)
+        {
+            _libraryHooked = true;
+            AgentAssetsChanged += changed =>
+            {
+                if (string.Equals(changed, _libraryAgentId, StringComparison.OrdinalIgnoreCase)) FillLibrary(changed);
+            };
+        }
+        _libraryAgentId = agentId;
+        _ = RequestLibraryAsync(agentId);
+        FillLibrary(agentId);
+    }
+
+    private async Task RequestLibraryAsync(string agentId)
+    {
+        if (await RequestAgentAssetsAsync(agentId)) return;
+        OnUi(() =>
+        {
+            if (!string.Equals(agentId, _libraryAgentId, StringComparison.OrdinalIgnoreCase)) return;
+            _agentAssetsErrors[agentId] = "没连上，资料库读不出来";
+            FillLibrary(agentId);
+        });
+    }
+
+    /// <summary>按收到的资产清单（测试时再加上假资料）重铺三张列表。</summary>
+    private void FillLibrary(string agentId)
+    {
+        var inventory = _agentAssets.GetValueOrDefault(agentId);
+        LibrarySites.Clear();
+        foreach (var site in (inventory?.Sites ?? []).Concat(TestAssets?.Sites ?? []))
+            LibrarySites.Add(new LibraryRow(site.Name.Length > 0 ? site.Name : site.Url, site.Since, site.Url));
+        LibraryRepos.Clear();
+        foreach (var repo in (inventory?.Repos ?? []).Concat(TestAssets?.Repos ?? []))
+            LibraryRepos.Add(new LibraryRow(repo.Path, repo.Archived ? "已归档" : repo.Url, repo.Url));
+        _libraryNote = _agentAssetsErrors.TryGetValue(agentId, out var error) ? error
+            : inventory is null && TestAssets is null ? "正在读资料库…"
+            : LibrarySites.Count + LibraryRepos.Count + LibraryApps.Count == 0 ? "还没有发布的站点和仓库" : string.Empty;
+        Raise(nameof(LibraryNote));
     }
 
     // MARK: - 能力市场 / 凭据

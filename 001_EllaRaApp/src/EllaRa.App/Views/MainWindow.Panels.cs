@@ -264,6 +264,10 @@ public partial class MainWindow {
         _ = ShowDialogPanelAsync(new ExchangeWindow(_model));
     }
 
+    private void OpenInviteColleague() {
+        _ = ShowDialogPanelAsync(new InviteColleagueWindow(_model));
+    }
+
     private async void DeleteAgentFromSidebar(AgentSummary agent) {
         // 界面 S12-18：不可删的不动声色，原因收进提示（U3）
         var blocked = AgentDeleteCopy.BlockedReason(agent);

@@ -256,6 +256,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             Raise(nameof(RelayTargets));
             RaiseProfileState();
             RefreshRoutinesIfVisible(false);
+            RefreshLibraryIfVisible();
             _syncingModel = true;
             ModelOptions.Clear();
             _selectedModel = null;

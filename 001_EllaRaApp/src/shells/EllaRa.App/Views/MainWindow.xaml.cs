@@ -103,6 +103,7 @@ public partial class MainWindow : Window
             }
         };
         model.ExchangeLogRequested += OpenExchangeLog;
+        model.InviteColleagueRequested += OpenInviteColleague;
         model.PersonaRequested += OpenPersona;
         model.DeleteAgentRequested += DeleteAgentFromSidebar;
         model.NewSidebarGroupRequested += CreateSidebarGroup;
