@@ -593,12 +593,12 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
     /// <summary>检查器的「资料库」页：当前助手发布的站点和接手的仓库。</summary>
     public RelayCommand ShowLibraryPageCommand => _showLibraryPage ??= new RelayCommand(() =>
     {
-        if (SelectedAgent?.Id is not { } agentId) return;
+        if (!IsAgentConversation || SelectedAgent?.Id is not { } agentId) return;
         if (!ShowsInspector) CollapseSidebarForDrawer();
         InspectorPage = InspectorPage.Library;
         ShowsInspector = true;
         LoadLibrary(agentId);
-    }, () => IsAgentConversation);
+    });
 
     /// <summary>资料库里的一行：在浏览器里打开它的地址。</summary>
     public RelayCommand<string> OpenLibraryUrlCommand => _openLibraryUrl ??= new RelayCommand<string>(url =>

@@ -157,6 +157,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         Raise(nameof(AddMembersLabel)); Raise(nameof(GroupName));
         Raise(nameof(SelectedGroupConversationId)); RaiseGroupHumans();
         RemoveGroupMemberCommand.Refresh(); ToggleAddMembersCommand.Refresh(); CopySelectedGroupIdCommand.Refresh(); ToggleInspectorCommand.Refresh(); Raise(nameof(IsGroupWaiting));
+        OpenGroupSettingsCommand.Refresh();
         Raise(nameof(GroupTypingText)); RaiseVisibleTitle(); Raise(nameof(AgentIdLabel));
         Raise(nameof(ShowsAgentId)); Raise(nameof(ShowsAgentIdText)); Raise(nameof(ShowsGroupMembers));
         Raise(nameof(GroupSubtitle)); Raise(nameof(HasModelOptions)); Raise(nameof(ShowsModelPill));
