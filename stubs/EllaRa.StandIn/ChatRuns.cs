@@ -264,11 +264,7 @@ internal sealed partial class Hub
     void OnGroups(Connection c)
     {
         lock (state.Gate)
-            Reply(c, new JsonObject
-            {
-                ["type"] = "groups", ["groups"] = J.Arr(c.Account.Groups.Select(g => (JsonNode)g.ToJson(c.Account))),
-                ["invites"] = new JsonArray(),
-            });
+            Reply(c, GroupsFrame(c.Account));
     }
 
     static JsonObject GroupError(string? requestId, string? groupId, string code, string error) => new()
@@ -295,7 +291,7 @@ internal sealed partial class Hub
             group = new GroupRow
             {
                 Id = state.NewId("g"), Name = J.S(f["name"])?.Trim() is { Length: > 0 } n ? n : "群聊",
-                Members = members.Select(m => a.Agent(m)!.Id).ToList(), CreatedMs = now, UpdatedMs = now,
+                Members = members.Select(m => a.Agent(m)!.Id).ToList(), CreatedMs = now, UpdatedMs = now, Owner = a,
             };
             a.Groups.Add(group);
         }

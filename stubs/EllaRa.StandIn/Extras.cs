@@ -257,6 +257,8 @@ internal sealed partial class Hub
             agent = state.CreateAgent(a, J.S(f["name"])?.Trim() is { Length: > 0 } n ? n : J.S(template["name"]) ?? "模板助手");
             agent.Description = J.S(template["summary"]) ?? "";
             agent.SelfCreated = true;
+            foreach (var r in (template["routines"] as JsonArray ?? []).OfType<JsonObject>())   // 导入后例行任务先停着
+                agent.Routines.Add(NewRoutine(state, J.S(r["name"]) ?? "例行任务", J.S(r["cron"]) ?? "", J.S(r["description"]) ?? J.S(r["name"]) ?? ""));
         }
         Publish(a, AgentsFrame(a, "agent_created", agent));
         Reply(c, new JsonObject
@@ -319,8 +321,8 @@ internal sealed partial class Hub
             if (agentIds.FirstOrDefault(id => a.Agent(id) is null) is { } bad) return (null, $"没有这个智能体：{bad}");
             var space = new SpaceRow
             {
-                Id = a.Spaces.Count == 0 ? 1 : a.Spaces.Max(s => s.Id) + 1, Name = name.Trim(), Purpose = purpose ?? "",
-                AgentIds = agentIds, CreatedMs = J.NowMs,
+                Id = ++state.SpaceIds, Name = name.Trim(), Purpose = purpose ?? "",
+                AgentIds = agentIds, CreatedMs = J.NowMs, Owner = a,
             };
             a.Spaces.Add(space);
             return (space, null);
@@ -399,7 +401,7 @@ internal sealed partial class Hub
                     ["agents"] = J.Arr(a.Agents.Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["name"] = x.Name })),
                     ["boxAgents"] = new JsonArray(), ["nodeIsBox"] = false, ["nodes"] = new JsonArray(),
                 }),
-                ("GET", "invite-directory", _) => (200, new JsonObject { ["users"] = new JsonArray() }),
+                ("GET", "invite-directory", _) => (200, new JsonObject { ["people"] = Directory(a, J.S(f["query"]?["q"]) ?? J.S(f["query"]?["query"]) ?? "") }),
                 ("POST", "", _) => CreateSpace(a, J.S(body["name"]), J.Strs(body["agent_ids"] ?? body["members"]), J.S(body["purpose"])) switch
                 {
                     ({ } s, _) => (200, Share(s)),
@@ -410,6 +412,18 @@ internal sealed partial class Hub
                 ("GET", _, 2) when space is not null && parts[1] == "inspect" => (200, Share(space)),
                 _ => (404, new JsonObject { ["error"] = $"替身服务器没有 {method} {path}" }),
             };
+            JsonArray Directory(Account me, string q) => J.Arr(state.Accounts.Values
+                .Where(x => x != me && (q.Length == 0 || x.Username.Contains(q, StringComparison.OrdinalIgnoreCase)
+                    || x.Nickname.Contains(q, StringComparison.OrdinalIgnoreCase) || x.Email.Contains(q, StringComparison.OrdinalIgnoreCase)))
+                .Select(x => (JsonNode)new JsonObject
+                {
+                    ["id"] = x.Id, ["username"] = x.Username, ["name"] = x.Nickname, ["email"] = x.Email,
+                    ["agents"] = J.Arr(x.Agents.Select(g => (JsonNode)new JsonObject
+                    {
+                        ["agent_id"] = g.Id, ["name"] = g.Name, ["title"] = g.Title, ["state"] = "available",
+                        ["owners"] = new JsonArray(new JsonObject { ["id"] = x.Id, ["name"] = x.Nickname }),
+                    })),
+                }));
             (int, JsonNode) Rename(SpaceRow s)
             {
                 if (J.S(body["name"]) is { Length: > 0 } n) s.Name = n;

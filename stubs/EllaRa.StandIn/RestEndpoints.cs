@@ -1,10 +1,14 @@
 // 假服务器（stand-in）：真 EllaRa 服务器的替身，只供测试和本机联调，不是产品代码。
 // 本文件：客户端会调用的 REST 接口（EllaRaApi 里的路径）——桌面登录/登出、注册配置、邀请码、注册、
 // 改密（换发令牌）、注销账号、网页接力、客户端通知、附件上传（整传与分片）和下载、智能体头像；
-// 以及给测试用的几个钩子（/standin/…）。请求体的形状客户端里没有定论，这里 JSON、表单都收、字段名也宽容。
+// 更新源（/app/win/… 的 appcast、预发布名单和安装包）；以及给测试用的几个钩子（/standin/…）。请求体的形状客户端里没有定论，这里 JSON、表单都收、字段名也宽容。
 // 不管请求的 Host 是什么（测试把 app.example 指到 127.0.0.1），一律照常应答。
 
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 using Microsoft.AspNetCore.Http;
 
 namespace EllaRa.StandIn;
@@ -344,6 +348,53 @@ internal static class RestEndpoints
             }
         });
 
+        // ---- 更新源：updates.example 上的 appcast 和预发布名单，app.example 上的安装包 --------------
+
+        // 替身没有产品的签名私钥，用自己临时生成的一把签：长度、SHA-256 都对，UpdateVerifier 在签名这一步拒收。
+        var signer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        static byte[] Package(string version, bool preview) =>
+            Encoding.UTF8.GetBytes($"EllaRa stand-in {(preview ? "preview " : "")}installer {version}\n");
+        static string PackageName(string version, bool preview) => (preview ? "EllaRa-Preview-Setup-" : "EllaRa-Setup-") + version + ".exe";
+        IResult Appcast(bool preview)
+        {
+            var channel = new XElement("channel", new XElement("title", preview ? "EllaRa Preview" : "EllaRa"));
+            if (state.Options.ReleaseVersion is { Length: > 0 } version)
+            {
+                var data = Package(version, preview);
+                var hash = SHA256.HashData(data);
+                channel.Add(new XElement("item",
+                    new XElement("title", version), new XElement("version", version), new XElement("build", BuildOf(version)),
+                    new XElement("pubDate", DateTimeOffset.UtcNow.ToString("R")), new XElement("description", $"替身服务器发布的 {version}"),
+                    new XElement("enclosure",
+                        new XAttribute("url", $"{state.Options.PublicOrigin}/app/win/{(preview ? "preview/" : "")}{PackageName(version, preview)}"),
+                        new XAttribute("length", data.Length), new XAttribute("sha256", Convert.ToHexStringLower(hash)),
+                        new XAttribute("signature", Convert.ToBase64String(signer.SignHash(hash, DSASignatureFormat.Rfc3279DerSequence))),
+                        new XAttribute("type", "application/octet-stream"))));
+            }
+            return Results.Text(new XDocument(new XElement("rss", new XAttribute("version", "2.0"), channel)).ToString(), "application/xml");
+        }
+        IResult Installer(string file, bool preview) =>
+            state.Options.ReleaseVersion is { Length: > 0 } version && file == PackageName(version, preview)
+                ? Results.File(Package(version, preview), "application/octet-stream", file)
+                : Error(404, "没有这个安装包", "not_found");
+
+        app.MapGet("/app/win/appcast-win.xml", () => Appcast(preview: false));
+        app.MapGet("/app/win/preview/appcast-win.xml", () => Appcast(preview: true));
+        app.MapGet("/app/win/{file}", (string file) => Installer(file, preview: false));
+        app.MapGet("/app/win/preview/{file}", (string file) => Installer(file, preview: true));
+        // 预发布名单：替身上的每个账号和它登记过的设备都在名单里（存的是 SHA-256，和 PrereleaseChannel.Hash 一样）。
+        app.MapGet("/app/win/preview/allow.json", () =>
+        {
+            static string Hash(string id) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(id.Trim())));
+            lock (state.Gate)
+                return Results.Json(new JsonObject
+                {
+                    ["version"] = 1,
+                    ["devices"] = J.Arr(state.Accounts.Values.SelectMany(a => a.Devices.Keys).Select(Hash)),
+                    ["accounts"] = J.Arr(state.Accounts.Values.Select(a => Hash(a.Id.ToString(CultureInfo.InvariantCulture)))),
+                });
+        });
+
         // ---- 测试钩子（真服务器没有）---------------------------------------------------
 
         app.MapPost("/standin/local-request", async (HttpContext ctx) =>
@@ -383,6 +434,14 @@ internal static class RestEndpoints
     }
 
     // ---- 小工具 -------------------------------------------------------------------
+
+    /// <summary>appcast 的 build 号从版本号算：1.2.3 → 1002003（主版本 × 1000000 + 次版本 × 1000 + 修订号）。</summary>
+    static int BuildOf(string version)
+    {
+        var parts = version.Split('.', '-', '+').Take(3).Select(p => int.TryParse(p, out var n) ? n : 0).ToList();
+        while (parts.Count < 3) parts.Add(0);
+        return Math.Max(1, parts[0] * 1_000_000 + parts[1] * 1_000 + parts[2]);
+    }
 
     static JsonObject AgentsOf(StandInState state, Account account)
     {

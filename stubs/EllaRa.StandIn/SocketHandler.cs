@@ -199,13 +199,13 @@ internal sealed partial class Hub(StandInState state, Action<string> log)
                 ["features"] = J.Arr(state.Options.Features),
                 ["user"] = state.UserJson(a),
                 ["agents"] = state.Roster(a),
-                ["groups"] = J.Arr(a.Groups.Select(g => (JsonNode)g.ToJson(a))), ["invites"] = new JsonArray(),
+                ["groups"] = J.Arr(a.Groups.Select(g => (JsonNode)g.ToJson(a))), ["invites"] = GroupsFrame(a)["invites"]!.DeepClone(),
                 ["entitlement"] = state.Entitlement(a),
                 ["voice_call"] = new JsonObject
                 {
                     ["agents"] = J.Arr(a.Agents.Select(x => x.Id)), ["max_ms"] = 600_000,
                     ["voices"] = new JsonArray(new JsonObject { ["id"] = "standin", ["label"] = "回声", ["gender"] = "n" }),
-                    ["default_voice"] = "standin", ["voice_switch"] = true, ["voice_preview"] = false,
+                    ["default_voice"] = "standin", ["voice_switch"] = true, ["voice_preview"] = true,
                 },
                 ["event_seq"] = replayFrom,
             });
@@ -342,6 +342,23 @@ internal sealed partial class Hub(StandInState state, Action<string> log)
             case "space_api": OnSpaceApi(c, f); break;
             case "voice_start" or "voice_audio" or "voice_stop" or "voice_cancel": OnVoice(c, type, f); break;
             case "call_start" or "call_audio" or "call_text" or "call_voice" or "call_end": OnCall(c, type, f); break;
+            case "call_voice_preview": OnVoicePreview(c, f); break;
+            case "agent_relay": OnRelay(c, f); break;
+            case "agent_relay_resend": OnRelayResend(c, f); break;
+            case "agent_exchange_list": OnExchangeList(c, f); break;
+            case "question_answer" or "question_cancel": OnQuestionAnswer(c, f, type == "question_cancel"); break;
+            case "credential_submit" or "credential_opened" or "credential_cancel": OnCredential(c, type, f); break;
+            case "routines_list" or "routine_runs" or "routine_set_enabled" or "routine_run" or "routine_delete": OnRoutine(c, type, f); break;
+            case "bot_routines_enable": OnBotRoutinesEnable(c, f); break;
+            case "bot_template_draft": OnBotTemplateDraft(c, f); break;
+            case "bot_template_publish": OnBotTemplatePublish(c, f); break;
+            case "bot_template_get": OnBotTemplateGet(c, f); break;
+            case "bot_template_delete": OnBotTemplateDelete(c, f); break;
+            case "capability_catalog": OnCapabilityCatalog(c, f); break;
+            case "capability_search": OnCapabilitySearch(c, f); break;
+            case "group_invites": lock (state.Gate) Reply(c, GroupsFrame(c.Account)); break;
+            case "group_colleagues" or "group_invite" or "group_invite_respond" or "group_kick" or "group_leave": OnGroupPeople(c, type, f); break;
+            case "space_lookup" or "space_invite" or "space_invite_revoke" or "space_invite_decide" or "space_leave": OnSpacePeople(c, type, f); break;
             default: log($"未实现的帧：{type}（忽略）"); break;
         }
     }
@@ -647,6 +664,7 @@ internal sealed partial class Hub(StandInState state, Action<string> log)
     void OnConversationPrefs(Connection c, JsonObject f)
     {
         var a = c.Account;
+        var place = 0;
         lock (state.Gate)
             foreach (var item in (f["prefs"] as JsonArray ?? []).OfType<JsonObject>())
                 if (J.S(item["conversation_key"]) is { Length: > 0 } key)
@@ -655,6 +673,7 @@ internal sealed partial class Hub(StandInState state, Action<string> log)
                     var pinned = J.B(item["pinned"]) == true;
                     if (pinned && J.B(row["pinned"]) != true) row["pinned_at"] = J.NowMs;
                     row["pinned"] = pinned;
+                    if (pinned) row["sort_order"] = place++;   // 整张清单按新顺序到：置顶的按它在清单里的位置排
                 }
         Publish(a, PrefsFrame(a));
     }

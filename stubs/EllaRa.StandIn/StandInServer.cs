@@ -39,6 +39,9 @@ public sealed class StandInServer : IAsyncDisposable
 
     public StandInOptions Options => _state.Options;
 
+    /// <summary>服务器开始停下时触发（进程收到 SIGTERM / Ctrl+C 时，宿主先走这里）。</summary>
+    public CancellationToken Stopping => _app.Lifetime.ApplicationStopping;
+
     /// <summary>在 127.0.0.1 上启动；port=0 取任一空闲端口。</summary>
     public static async Task<StandInServer> StartAsync(int port = 0, string? workspaceFolder = null,
         Action<string>? log = null, StandInOptions? options = null)
@@ -132,6 +135,24 @@ public sealed class StandInServer : IAsyncDisposable
             });
             return id;
         }
+    }
+
+    // ---- 智能体向用户提问、要凭据 ------------------------------------------------------
+
+    /// <summary>让智能体问用户一个选择题（question_card）；返回问题 id。用户的 question_answer 由智能体答一句 echo。</summary>
+    public string AskQuestion(string username, string agentId, string prompt, params string[] options)
+    {
+        Account account;
+        lock (_state.Gate) account = Account(username);
+        return _hub.AskQuestion(account, agentId, prompt, options);
+    }
+
+    /// <summary>让智能体向用户要某个能力的凭据（kind=credential 的卡片消息）；返回卡片的 request_id。</summary>
+    public string AskCredential(string username, string agentId, string capabilityKey)
+    {
+        Account account;
+        lock (_state.Gate) account = Account(username);
+        return _hub.AskCredential(account, agentId, capabilityKey);
     }
 
     // ---- 本机工具请求 --------------------------------------------------------------

@@ -31,6 +31,9 @@ public sealed class StandInOptions
     public TimeSpan StepDelay { get; set; } = TimeSpan.FromMilliseconds(15);
 
     public int MaxAgents { get; set; } = 20;
+
+    /// <summary>更新源里“最新发布”的版本号（如 1.2.3）；null = 更新源里没有版本。</summary>
+    public string? ReleaseVersion { get; set; }
     public bool InviteRequired { get; set; }
     public int PasswordMinLength { get; set; } = 10;
 
@@ -43,7 +46,9 @@ public sealed class StandInOptions
         "agent_interop_v1", "groups_v1", "group_attachments_v1", "agent_workspace_v1", "agent_workspace_read_v1",
         "devices_v1", "capability_management_v1", "capability_catalog_v1", "bot_templates_v1", "bot_templates_v2",
         "conversation_prefs_v1", "main_bot_v1", "sidebar_group_reorder_v1", "shared_space_v1",
-        "shared_space_api_v1", "voice_input_v1", "voice_call_v1",
+        "shared_space_api_v1", "voice_input_v1", "voice_call_v1", "device_agent_share_v1", "group_humans_v1",
+        "routines_v1", "bot_templates_v3", "capability_public_catalog_v1", "capability_search_v1",
+        "agent_exchange_history_v1",
     };
 }
 
@@ -65,6 +70,12 @@ internal sealed class Account
     public string? PrimaryKey;
     public readonly Dictionary<string, Installation> Capabilities = new(StringComparer.Ordinal);
     public readonly List<SpaceRow> Spaces = [];
+    /// <summary>智能体之间的协作（agent_relay）记录，agent_exchange_list 从这里答。</summary>
+    public readonly List<JsonObject> Relays = [];
+    /// <summary>问过用户、还没答的问题（question_id → 问它的智能体）。</summary>
+    public readonly Dictionary<string, string> Questions = new(StringComparer.Ordinal);
+    /// <summary>向用户要凭据的卡片（request_id → 智能体、能力 key）。</summary>
+    public readonly Dictionary<string, (string AgentId, string Key)> Credentials = new(StringComparer.Ordinal);
     /// <summary>耐久事件日志：每条带 event_seq；重连的 hello.event_cursor 之后的部分会补发。</summary>
     public readonly List<JsonObject> Events = [];
     public long EventSeq;
@@ -97,6 +108,9 @@ internal sealed class AgentRow
     /// <summary>同一智能体一次只跑一个回合；后来的排队（accepted status:"queued"）。</summary>
     public readonly SemaphoreSlim Turns = new(1, 1);
     public readonly Dictionary<string, CancellationTokenSource> Runs = new(StringComparer.Ordinal);
+    /// <summary>例行任务（routines 帧里的行：id、name、prompt、schedule_text、enabled……）和每条的运行记录。</summary>
+    public readonly List<JsonObject> Routines = [];
+    public readonly Dictionary<string, List<JsonObject>> RoutineRuns = new(StringComparer.Ordinal);
 
     public JsonObject ToJson(StandInState state)
     {
@@ -132,6 +146,10 @@ internal sealed class GroupRow
     public List<string> Members { get; set; } = [];
     public long CreatedMs { get; init; }
     public long UpdatedMs { get; set; }
+    /// <summary>建群的账号；群里的其他人（user id → 显示名）和待接受的邀请（user id → 邀请人名字）。</summary>
+    public Account? Owner { get; init; }
+    public readonly Dictionary<long, string> Humans = [];
+    public readonly Dictionary<long, string> Invited = [];
     public long? LastMessageMs { get; set; }
     public readonly List<JsonObject> Rows = [];
     public long Seq;
@@ -141,13 +159,22 @@ internal sealed class GroupRow
     {
         var names = new JsonObject();
         foreach (var id in Members)
-            names[id] = account.Agent(id)?.Name ?? id;
+            names[id] = (Owner ?? account).Agent(id)?.Name ?? id;
+        var owner = Owner ?? account;
+        var humans = new JsonArray(new JsonObject { ["user_id"] = owner.Id.ToString(CultureInfo.InvariantCulture), ["role"] = "owner", ["state"] = "active" });
+        var humanNames = new JsonObject { [owner.Id.ToString(CultureInfo.InvariantCulture)] = owner.Nickname };
+        foreach (var (id, name) in Humans)
+        {
+            humans.Add(new JsonObject { ["user_id"] = id.ToString(CultureInfo.InvariantCulture), ["role"] = "member", ["state"] = "active" });
+            humanNames[id.ToString(CultureInfo.InvariantCulture)] = name;
+        }
         return new JsonObject
         {
             ["id"] = Id, ["name"] = Name, ["members"] = J.Arr(Members), ["member_names"] = names,
             ["created_by"] = "user", ["created_at"] = CreatedMs, ["updated_at"] = UpdatedMs,
-            ["last_message_at"] = LastMessageMs, ["owner_user_id"] = account.Id.ToString(CultureInfo.InvariantCulture),
-            ["my_role"] = "owner",
+            ["last_message_at"] = LastMessageMs, ["owner_user_id"] = owner.Id.ToString(CultureInfo.InvariantCulture),
+            ["my_role"] = owner == account ? "owner" : "member", ["humans"] = humans, ["human_names"] = humanNames,
+            ["can_add_people"] = owner == account,
         };
     }
 }
@@ -193,6 +220,9 @@ internal sealed class SpaceRow
     public string Purpose { get; set; } = "";
     public List<string> AgentIds { get; set; } = [];
     public long CreatedMs { get; init; }
+    /// <summary>建空间的账号；别人的智能体接受邀请后也进 AgentIds。待定的邀请：邀请号 → 行。</summary>
+    public Account? Owner { get; init; }
+    public readonly Dictionary<long, JsonObject> Invites = [];
 }
 
 internal sealed record ModelRow(string Ref, string Label, string Provider);
@@ -238,7 +268,17 @@ internal sealed class StandInState(StandInOptions options)
             ["version"] = 2, ["official"] = true,
         },
     ];
+    /// <summary>公共技能目录（capability_catalog / capability_search 从这里答）。</summary>
+    public readonly List<CatalogItem> PublicCatalog =
+    [
+        new("web_search", "网页搜索", "让智能体查网页"),
+        new("pdf_reader", "PDF 阅读", "读出 PDF 里的文字和表格", "skill"),
+        new("translator", "翻译", "中英日互译", "skill"),
+        new("calendar", "日历", "读写日程", "mcp", "token"),
+    ];
     private long _next;
+    private long _accountIds = 1000;
+    public long SpaceIds;
 
     public string NewId(string prefix) => $"{prefix}_{Interlocked.Increment(ref _next)}";
 
@@ -251,7 +291,7 @@ internal sealed class StandInState(StandInOptions options)
 
     public Account CreateAccount(string username, string password)
     {
-        var account = new Account { Id = Accounts.Count + 1001, Username = username, Password = password, Nickname = username };
+        var account = new Account { Id = ++_accountIds, Username = username, Password = password, Nickname = username };
         Accounts[username] = account;
         return account;
     }
