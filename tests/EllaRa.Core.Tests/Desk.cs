@@ -52,9 +52,9 @@ sealed class Desk : IAsyncDisposable
     }
 
     /// <summary>登录并连上，等到 Ready 且名册到了。</summary>
-    public async Task<Desk> SignInAsync()
+    public async Task<Desk> SignInAsync(string user = User, string password = Password)
     {
-        var login = await Auth.LoginAsync(User, Password, "test-pc");
+        var login = await Auth.LoginAsync(user, password, "test-pc");
         Session.Start(login);
         await Until(() => Session.Phase == ConnectionPhase.Ready && Session.Agents.Count > 0);
         return this;
@@ -76,12 +76,12 @@ sealed class Desk : IAsyncDisposable
         Http.Dispose();
     }
 
-    // 把 https://app.example/... 改写到替身服务器的 http 地址。
+    // 把 https://app.example/...（和更新源 https://updates.example/...）改写到替身服务器的 http 地址。
     sealed class Loopback(Uri target) : DelegatingHandler(new SocketsHttpHandler())
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            if (request.RequestUri is { Host: EllaRaApi.Host } url)
+            if (request.RequestUri is { Host: EllaRaApi.Host or "updates.example" } url)
                 request.RequestUri = new Uri(target, url.PathAndQuery);
             return base.SendAsync(request, cancellationToken);
         }

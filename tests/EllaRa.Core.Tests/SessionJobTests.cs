@@ -2,6 +2,7 @@ using EllaRa.Core.App;
 using EllaRa.Core.Chat;
 using EllaRa.Core.Net;
 using EllaRa.Core.Protocol;
+using EllaRa.Core.Update;
 
 namespace EllaRa.Core.Tests;
 
@@ -232,5 +233,138 @@ public class SessionJobTests
         Assert.True(await desk.Session.SendAsync("离线时写的"));
         await Desk.Until(() => Replies(desk).Any(m => m.Text == "echo: 离线时写的"), 20);
         Assert.Single(desk.Server.ReceivedFrames("send"), f => (string?)f["text"] == "离线时写的");
+    }
+
+    [Fact]
+    public async Task SecondAccountIsInvitedJoinsAndIsKickedThenLeaves()
+    {
+        await using var alice = await (await Desk.StartAsync()).SignInAsync();
+        alice.Server.AddAccount("bob", "secret-pass-2");
+        await using var bob = await (await Desk.StartAsync(alice.Server)).SignInAsync("bob", "secret-pass-2");
+        Assert.NotNull(await alice.Session.CreateHumanGroupAsync("项目组", alice.AgentId));
+        await Desk.Until(() => alice.Session.Groups.Any(g => g.Name == "项目组"));
+        var group = alice.Session.Groups.Single(g => g.Name == "项目组").Id;
+        async Task JoinAsync()
+        {
+            var colleague = Assert.Single(await alice.Session.RequestGroupColleaguesAsync(group, TimeSpan.FromSeconds(5)) ?? []);
+            Assert.True(await alice.Session.InviteToGroupAsync(group, colleague.Id.ToString(), colleague.Username));
+            await Desk.Until(() => bob.Session.GroupInvites.Any(i => i.GroupId == group));
+            Assert.True(await bob.Session.RespondGroupInviteAsync(group, true));
+            await Desk.Until(() => bob.Session.Groups.Any(g => g.Id == group)
+                && alice.Session.Groups.Single(g => g.Id == group).Humans.Count == 2);
+        }
+        await JoinAsync();
+        Assert.True(await alice.Session.KickGroupHumanAsync(group, bob.Session.Session!.User.Id));
+        await Desk.Until(() => bob.Session.Groups.All(g => g.Id != group) && alice.Session.Groups.Single(g => g.Id == group).Humans.Count == 1);
+        await JoinAsync();
+        Assert.True(await bob.Session.LeaveGroupAsync(group));
+        await Desk.Until(() => bob.Session.Groups.All(g => g.Id != group) && alice.Session.Groups.Single(g => g.Id == group).Humans.Count == 1);
+    }
+
+    [Fact]
+    public async Task ImportedTemplateRoutineIsListedAndSwitchedOn()
+    {
+        await using var desk = await (await Desk.StartAsync()).SignInAsync();
+        Assert.True(await desk.Session.ImportBotTemplateAsync("tpl_daily"));
+        await Desk.Until(() => desk.Session.Agents.Any(a => a.DisplayName == "日报整理"));
+        var agent = desk.Session.Agents.Single(a => a.DisplayName == "日报整理").Id;
+        Assert.True(await desk.Session.RequestRoutinesAsync(agent));
+        await Desk.Until(() => desk.Session.RoutinesOf(agent).Count == 1);
+        var job = desk.Session.RoutinesOf(agent)[0];
+        Assert.Equal(("每日汇总", false), (job.Name, job.Enabled));
+        Assert.True(await desk.Session.SetRoutineEnabledAsync(agent, job.Id, true));
+        await Desk.Until(() => desk.Session.RoutinesOf(agent)[0].Enabled);
+    }
+
+    [Fact]
+    public async Task PublishedTemplateIsListedAndDeleted()
+    {
+        await using var desk = await (await Desk.StartAsync()).SignInAsync();
+        BotPublishResult? published = null;
+        string? deleted = null;
+        desk.Session.BotPublished += result => published = result;
+        desk.Session.BotTemplateDeleted += id => deleted = id;
+        Assert.True(await desk.Session.PublishBotTemplateAsync("我的写手", "改稿", "写作", "team",
+            new() { ["instructions"] = "把稿子改通顺" }, desk.AgentId));
+        await Desk.Until(() => published is not null);
+        Assert.True(await desk.Session.RefreshBotTemplatesAsync());
+        await Desk.Until(() => desk.Session.BotTemplates.Any(t => t.Id == published!.TemplateId && t.Name == "我的写手"));
+        Assert.True(await desk.Session.DeleteBotTemplateAsync(published!.TemplateId));
+        await Desk.Until(() => deleted == published.TemplateId);
+    }
+
+    [Fact]
+    public async Task SkillsMarketSearchFindsThePublicSkill()
+    {
+        await using var desk = await (await Desk.StartAsync()).SignInAsync();
+        IReadOnlyList<PublicCapabilityItem>? found = null;
+        desk.Session.PublicSearchResults += (_, items, _) => found = items;
+        Assert.True(await desk.Session.SearchPublicCatalogAsync("翻译"));
+        await Desk.Until(() => found is not null);
+        Assert.Equal("translator", Assert.Single(found!).Key);
+    }
+
+    [Fact]
+    public async Task AgentExchangeReachesAnotherDeviceAsHistory()
+    {
+        await using var desk = await (await Desk.StartAsync()).SignInAsync();
+        var replied = false;
+        desk.Session.ExchangeRecorded += entry => replied |= entry.State == ExchangeState.Replied;
+        await desk.Session.FocusAsync(desk.AgentId);
+        Assert.True(await desk.Session.RelayAsync(desk.Session.Agents[1].Id, "帮我润色"));
+        await Desk.Until(() => replied);
+
+        await using var other = await Desk.StartAsync(desk.Server);
+        var seen = new List<ExchangeEntry>();
+        other.Session.ExchangeRecorded += seen.Add;
+        await other.SignInAsync();
+        await Desk.Until(() => seen.Any(e => e.State == ExchangeState.Replied));
+        Assert.Equal("echo: 帮我润色", seen.Last(e => e.State == ExchangeState.Replied).Reply);
+    }
+
+    [Fact]
+    public async Task SubmittedCredentialSettlesItsCard()
+    {
+        await using var desk = await (await Desk.StartAsync()).SignInAsync();
+        var card = desk.Server.AskCredential(Desk.User, desk.AgentId, "calendar");
+        await Desk.Until(() => desk.Session.MessagesOf(desk.AgentId).Any(m => m.Id == card));
+        Assert.True(await desk.Session.SubmitCredentialAsync(card, new Dictionary<string, string> { ["token"] = "cal-123" }));
+        await Desk.Until(() => desk.Session.MessagesOf(desk.AgentId).Single(m => m.Id == card).Credential?.Status == CredentialStatus.Saved);
+    }
+
+    [Fact]
+    public async Task AnsweredQuestionIsTakenUpByTheAgent()
+    {
+        await using var desk = await (await Desk.StartAsync()).SignInAsync();
+        var question = desk.Server.AskQuestion(Desk.User, desk.AgentId, "用哪种格式？", "表格", "清单");
+        await Desk.Until(() => desk.Session.MessagesOf(desk.AgentId).Any(m => m.Id == question));
+        Assert.True(await desk.Session.AnswerQuestionAsync(question, ["表格"]));
+        await Desk.Until(() => Replies(desk).Any(m => m.Text == "echo: 表格"));
+    }
+
+    [Fact]
+    public async Task PinReorderSettlesInTheNewOrder()
+    {
+        await using var desk = await (await Desk.StartAsync()).SignInAsync();
+        ServerEvent? prefs = null;
+        desk.Session.ConversationPrefsChanged += e => prefs = e;
+        string[] Pinned() => prefs?.ConversationPrefs.Where(p => p.Pinned).OrderBy(p => p.SortOrder).Select(p => p.ConversationKey).ToArray() ?? [];
+        var (first, second) = (desk.Session.Agents[0].Id, desk.Session.Agents[1].Id);
+        Assert.True(await desk.Session.SendConversationPrefsAsync([(second, true), (first, true)]));
+        await Desk.Until(() => Pinned().SequenceEqual([second, first]));
+        Assert.True(await desk.Session.SendConversationPrefsAsync([(first, true), (second, true)]));
+        await Desk.Until(() => Pinned().SequenceEqual([first, second]));
+    }
+
+    [Fact]
+    public async Task UpdateCheckFindsTheReleaseAndTheVerifierRefusesItsPackage()
+    {
+        await using var desk = await Desk.StartAsync();
+        desk.Server.Options.ReleaseVersion = "9.1.0";
+        var downloader = new UpdateDownloader(desk.Http);
+        var plan = UpdatePlanner.Plan(await downloader.FetchAsync(), new AppVersion(1, 0, 0), null, Environment.OSVersion.Version.Build);
+        Assert.Equal((UpdateVerdict.Prompt, "9.1.0"), (plan.Verdict, plan.Release?.Version));
+        var refused = await Assert.ThrowsAsync<UpdateException>(() => downloader.DownloadAsync(plan.Release!, Path.Combine(desk.Root, "update")));
+        Assert.Equal(UpdateVerifyResult.BadSignature, refused.Verify);
     }
 }
