@@ -459,7 +459,8 @@ internal sealed partial class Hub
         const int PageSize = 50;
         lock (state.Gate)
         {
-            var version = "pc-" + string.Join('.', state.PublicCatalog.Select(i => i.Key)).GetHashCode().ToString("x8") + "-" + state.PublicCatalog.Count;
+            var version = "pc-" + Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(
+                System.Text.Encoding.UTF8.GetBytes(string.Join('\n', state.PublicCatalog.Select(i => i.Key + ":" + i.Name + ":" + i.Summary)))))[..8];
             var offset = (int)Math.Clamp(J.L(f["offset"]) ?? 0, 0, state.PublicCatalog.Count);
             if (offset == 0 && J.S(f["version"]) == version)
             {

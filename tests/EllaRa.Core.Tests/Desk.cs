@@ -51,12 +51,12 @@ sealed class Desk : IAsyncDisposable
         };
     }
 
-    /// <summary>登录并连上，等到 Ready 且名册到了。</summary>
+    /// <summary>登录并连上，等到 Ready、名册到了、hello_ok 的能力位也收下了（Ready 状态和 hello_ok 分两路到达）。</summary>
     public async Task<Desk> SignInAsync(string user = User, string password = Password)
     {
         var login = await Auth.LoginAsync(user, password, "test-pc");
         Session.Start(login);
-        await Until(() => Session.Phase == ConnectionPhase.Ready && Session.Agents.Count > 0);
+        await Until(() => Session.Phase == ConnectionPhase.Ready && Session.Agents.Count > 0 && Session.Supports("heartbeat_v1"));
         return this;
     }
 

@@ -294,9 +294,11 @@ public class SessionJobTests
     }
 
     [Fact]
-    public async Task SkillsMarketSearchFindsThePublicSkill()
+    public async Task SkillsMarketLoadsThePublicCatalogAndSearchFindsASkill()
     {
         await using var desk = await (await Desk.StartAsync()).SignInAsync();
+        Assert.True(await desk.Session.RefreshPublicCatalogAsync(force: true));
+        await Desk.Until(() => desk.Session.PublicCatalog.Count == 4);
         IReadOnlyList<PublicCapabilityItem>? found = null;
         desk.Session.PublicSearchResults += (_, items, _) => found = items;
         Assert.True(await desk.Session.SearchPublicCatalogAsync("翻译"));
