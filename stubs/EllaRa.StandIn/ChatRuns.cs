@@ -414,7 +414,7 @@ internal sealed partial class Hub
             group.LastMessageMs = now;
             targets = [.. group.Members];
         }
-        Publish(a, new JsonObject
+        PublishToGroup(group, _ => new JsonObject
         {
             ["type"] = "group_accepted", ["group_id"] = group.Id, ["idempotency_key"] = key, ["request_id"] = key,
             ["message"] = row.DeepClone(), ["targets"] = J.Arr(targets),
@@ -428,10 +428,10 @@ internal sealed partial class Hub
         foreach (var agentId in targets)
         {
             AgentRow? agent;
-            lock (state.Gate) agent = a.Group(group.Id) == group ? a.Agent(agentId) : null;
+            lock (state.Gate) agent = (group.Owner ?? a).Group(group.Id) == group ? (group.Owner ?? a).Agent(agentId) : null;   // 群里的智能体是建群那个账号的
             if (agent is null) continue;
             var runId = state.NewId("grun");
-            Publish(a, new JsonObject
+            PublishToGroup(group, _ => new JsonObject
             {
                 ["type"] = "group_status", ["group_id"] = group.Id, ["agent_id"] = agent.Id, ["status"] = "working", ["run_id"] = runId,
             });
@@ -447,8 +447,8 @@ internal sealed partial class Hub
                 group.Rows.Add(row);
                 group.LastMessageMs = J.L(row["timestamp"]);
             }
-            Publish(a, new JsonObject { ["type"] = "group_message", ["group_id"] = group.Id, ["message"] = row.DeepClone() });
-            Publish(a, new JsonObject
+            PublishToGroup(group, _ => new JsonObject { ["type"] = "group_message", ["group_id"] = group.Id, ["message"] = row.DeepClone() });
+            PublishToGroup(group, _ => new JsonObject
             {
                 ["type"] = "group_status", ["group_id"] = group.Id, ["agent_id"] = agent.Id, ["status"] = "idle", ["run_id"] = runId,
             });

@@ -401,7 +401,8 @@ internal sealed partial class Hub
                     ["agents"] = J.Arr(a.Agents.Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["name"] = x.Name })),
                     ["boxAgents"] = new JsonArray(), ["nodeIsBox"] = false, ["nodes"] = new JsonArray(),
                 }),
-                ("GET", "invite-directory", _) => (200, new JsonObject { ["people"] = Directory(a, J.S(f["query"]?["q"]) ?? J.S(f["query"]?["query"]) ?? "") }),
+                ("GET", "invite-directory", _) => (200, new JsonObject { ["people"] = Directory(a, J.S(f["query"]?["q"]) ?? J.S(f["query"]?["query"]) ?? "",
+                    a.Spaces.FirstOrDefault(s => s.Id == J.L(f["query"]?["share_id"]))) }),
                 ("POST", "", _) => CreateSpace(a, J.S(body["name"]), J.Strs(body["agent_ids"] ?? body["members"]), J.S(body["purpose"])) switch
                 {
                     ({ } s, _) => (200, Share(s)),
@@ -412,7 +413,8 @@ internal sealed partial class Hub
                 ("GET", _, 2) when space is not null && parts[1] == "inspect" => (200, Share(space)),
                 _ => (404, new JsonObject { ["error"] = $"替身服务器没有 {method} {path}" }),
             };
-            JsonArray Directory(Account me, string q) => J.Arr(state.Accounts.Values
+            // 通讯录：替身上的其他账号（按 q 过滤用户名/昵称/邮箱），带上他们的智能体；给了 share_id 时标出已在/待定。
+            JsonArray Directory(Account me, string q, SpaceRow? share) => J.Arr(state.Accounts.Values
                 .Where(x => x != me && (q.Length == 0 || x.Username.Contains(q, StringComparison.OrdinalIgnoreCase)
                     || x.Nickname.Contains(q, StringComparison.OrdinalIgnoreCase) || x.Email.Contains(q, StringComparison.OrdinalIgnoreCase)))
                 .Select(x => (JsonNode)new JsonObject
@@ -420,7 +422,9 @@ internal sealed partial class Hub
                     ["id"] = x.Id, ["username"] = x.Username, ["name"] = x.Nickname, ["email"] = x.Email,
                     ["agents"] = J.Arr(x.Agents.Select(g => (JsonNode)new JsonObject
                     {
-                        ["agent_id"] = g.Id, ["name"] = g.Name, ["title"] = g.Title, ["state"] = "available",
+                        ["agent_id"] = g.Id, ["name"] = g.Name, ["title"] = g.Title,
+                        ["state"] = share?.AgentIds.Contains(g.Id) == true ? "member"
+                            : share?.Invites.Values.Any(i => J.S(i["agent_id"]) == g.Id) == true ? "pending" : "available",
                         ["owners"] = new JsonArray(new JsonObject { ["id"] = x.Id, ["name"] = x.Nickname }),
                     })),
                 }));
