@@ -691,8 +691,7 @@ internal sealed partial class Hub
         if (notify is null) return;
         lock (state.Gate)
         {
-            var pendingFor = state.Accounts.Values.SelectMany(x => x.Spaces).Distinct().SelectMany(s => s.Invites.Values)
-                .Where(i => J.L(i["user_id"]) == notify.Id).ToList();
+            var pendingFor = InvitesFor(notify);
             Publish(notify, type == "space_invite" && pendingFor.Count > 0
                 ? new JsonObject { ["type"] = "space_invite_received", ["invite"] = pendingFor[^1].DeepClone(), ["invites_pending"] = pendingFor.Count }
                 : new JsonObject { ["type"] = "spaces_changed" });

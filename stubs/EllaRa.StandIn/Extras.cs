@@ -292,7 +292,11 @@ internal sealed partial class Hub
             ["can_remove"] = true,
             ["owners"] = new JsonArray(new JsonObject { ["id"] = a.Id.ToString(), ["name"] = a.Nickname }),
         })),
-        ["pending"] = new JsonArray(),
+        ["pending"] = J.Arr(s.Invites.Values.Select(i => (JsonNode)new JsonObject
+        {
+            ["agent_id"] = J.S(i["agent_id"]), ["name"] = J.S(i["agent_name"]),
+            ["owner_name"] = state.AccountById(J.L(i["user_id"]) ?? 0)?.Nickname ?? "",
+        })),
         ["sync"] = new JsonObject { ["ok"] = true, ["at"] = DateTimeOffset.FromUnixTimeMilliseconds(s.CreatedMs).ToString("O") },
     };
 
@@ -308,9 +312,13 @@ internal sealed partial class Hub
                     ["shared"] = a.Spaces.Any(s => s.AgentIds.Contains(x.Id)),
                     ["space_ids"] = new JsonArray(a.Spaces.Where(s => s.AgentIds.Contains(x.Id)).Select(s => (JsonNode?)s.Id).ToArray()),
                 })),
-                ["invites"] = new JsonArray(), ["invites_pending"] = 0,
+                ["invites"] = J.Arr(InvitesFor(a).Select(i => i.DeepClone())), ["invites_pending"] = InvitesFor(a).Count,
             };
     }
+
+    /// <summary>别人邀请这个账号的智能体进空间、还没答复的邀请。</summary>
+    List<JsonObject> InvitesFor(Account a) => state.Accounts.Values.SelectMany(x => x.Spaces).Distinct()
+        .SelectMany(s => s.Invites.Values).Where(i => J.L(i["user_id"]) == a.Id).ToList();
 
     /// <summary>建空间：名字非空、成员都是自己的智能体。成功返回空间，否则返回错误文案。</summary>
     (SpaceRow? Space, string? Error) CreateSpace(Account a, string? name, List<string> agentIds, string? purpose)
