@@ -257,6 +257,8 @@ internal sealed partial class Hub
             agent = state.CreateAgent(a, J.S(f["name"])?.Trim() is { Length: > 0 } n ? n : J.S(template["name"]) ?? "模板助手");
             agent.Description = J.S(template["summary"]) ?? "";
             agent.SelfCreated = true;
+            foreach (var r in (template["routines"] as JsonArray ?? []).OfType<JsonObject>())   // 导入后例行任务先停着
+                agent.Routines.Add(NewRoutine(state, J.S(r["name"]) ?? "例行任务", J.S(r["cron"]) ?? "", J.S(r["description"]) ?? J.S(r["name"]) ?? ""));
         }
         Publish(a, AgentsFrame(a, "agent_created", agent));
         Reply(c, new JsonObject
@@ -290,7 +292,11 @@ internal sealed partial class Hub
             ["can_remove"] = true,
             ["owners"] = new JsonArray(new JsonObject { ["id"] = a.Id.ToString(), ["name"] = a.Nickname }),
         })),
-        ["pending"] = new JsonArray(),
+        ["pending"] = J.Arr(s.Invites.Values.Select(i => (JsonNode)new JsonObject
+        {
+            ["agent_id"] = J.S(i["agent_id"]), ["name"] = J.S(i["agent_name"]),
+            ["owner_name"] = state.AccountById(J.L(i["user_id"]) ?? 0)?.Nickname ?? "",
+        })),
         ["sync"] = new JsonObject { ["ok"] = true, ["at"] = DateTimeOffset.FromUnixTimeMilliseconds(s.CreatedMs).ToString("O") },
     };
 
@@ -306,9 +312,13 @@ internal sealed partial class Hub
                     ["shared"] = a.Spaces.Any(s => s.AgentIds.Contains(x.Id)),
                     ["space_ids"] = new JsonArray(a.Spaces.Where(s => s.AgentIds.Contains(x.Id)).Select(s => (JsonNode?)s.Id).ToArray()),
                 })),
-                ["invites"] = new JsonArray(), ["invites_pending"] = 0,
+                ["invites"] = J.Arr(InvitesFor(a).Select(i => i.DeepClone())), ["invites_pending"] = InvitesFor(a).Count,
             };
     }
+
+    /// <summary>别人邀请这个账号的智能体进空间、还没答复的邀请。</summary>
+    List<JsonObject> InvitesFor(Account a) => state.Accounts.Values.SelectMany(x => x.Spaces).Distinct()
+        .SelectMany(s => s.Invites.Values).Where(i => J.L(i["user_id"]) == a.Id).ToList();
 
     /// <summary>建空间：名字非空、成员都是自己的智能体。成功返回空间，否则返回错误文案。</summary>
     (SpaceRow? Space, string? Error) CreateSpace(Account a, string? name, List<string> agentIds, string? purpose)
@@ -319,8 +329,8 @@ internal sealed partial class Hub
             if (agentIds.FirstOrDefault(id => a.Agent(id) is null) is { } bad) return (null, $"没有这个智能体：{bad}");
             var space = new SpaceRow
             {
-                Id = a.Spaces.Count == 0 ? 1 : a.Spaces.Max(s => s.Id) + 1, Name = name.Trim(), Purpose = purpose ?? "",
-                AgentIds = agentIds, CreatedMs = J.NowMs,
+                Id = ++state.SpaceIds, Name = name.Trim(), Purpose = purpose ?? "",
+                AgentIds = agentIds, CreatedMs = J.NowMs, Owner = a,
             };
             a.Spaces.Add(space);
             return (space, null);
@@ -399,7 +409,8 @@ internal sealed partial class Hub
                     ["agents"] = J.Arr(a.Agents.Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["name"] = x.Name })),
                     ["boxAgents"] = new JsonArray(), ["nodeIsBox"] = false, ["nodes"] = new JsonArray(),
                 }),
-                ("GET", "invite-directory", _) => (200, new JsonObject { ["users"] = new JsonArray() }),
+                ("GET", "invite-directory", _) => (200, new JsonObject { ["people"] = Directory(a, J.S(f["query"]?["q"]) ?? J.S(f["query"]?["query"]) ?? "",
+                    a.Spaces.FirstOrDefault(s => s.Id == J.L(f["query"]?["share_id"]))) }),
                 ("POST", "", _) => CreateSpace(a, J.S(body["name"]), J.Strs(body["agent_ids"] ?? body["members"]), J.S(body["purpose"])) switch
                 {
                     ({ } s, _) => (200, Share(s)),
@@ -410,6 +421,21 @@ internal sealed partial class Hub
                 ("GET", _, 2) when space is not null && parts[1] == "inspect" => (200, Share(space)),
                 _ => (404, new JsonObject { ["error"] = $"替身服务器没有 {method} {path}" }),
             };
+            // 通讯录：替身上的其他账号（按 q 过滤用户名/昵称/邮箱），带上他们的智能体；给了 share_id 时标出已在/待定。
+            JsonArray Directory(Account me, string q, SpaceRow? share) => J.Arr(state.Accounts.Values
+                .Where(x => x != me && (q.Length == 0 || x.Username.Contains(q, StringComparison.OrdinalIgnoreCase)
+                    || x.Nickname.Contains(q, StringComparison.OrdinalIgnoreCase) || x.Email.Contains(q, StringComparison.OrdinalIgnoreCase)))
+                .Select(x => (JsonNode)new JsonObject
+                {
+                    ["id"] = x.Id, ["username"] = x.Username, ["name"] = x.Nickname, ["email"] = x.Email,
+                    ["agents"] = J.Arr(x.Agents.Select(g => (JsonNode)new JsonObject
+                    {
+                        ["agent_id"] = g.Id, ["name"] = g.Name, ["title"] = g.Title,
+                        ["state"] = share?.AgentIds.Contains(g.Id) == true ? "member"
+                            : share?.Invites.Values.Any(i => J.S(i["agent_id"]) == g.Id) == true ? "pending" : "available",
+                        ["owners"] = new JsonArray(new JsonObject { ["id"] = x.Id, ["name"] = x.Nickname }),
+                    })),
+                }));
             (int, JsonNode) Rename(SpaceRow s)
             {
                 if (J.S(body["name"]) is { Length: > 0 } n) s.Name = n;
