@@ -891,6 +891,7 @@ public sealed partial class MainViewModel
     /// <summary>从协作视图回到和这只 Agent 的对话。</summary>
     private void CloseExchange()
     {
+        SelectedTab = MainTab.Conversation;
         if (_exchangePeerId is null) return;
         ExchangeReturning?.Invoke();
         _exchangeDivider = null;

@@ -260,8 +260,10 @@ public partial class MainWindow {
         }
     }
 
-    private void OpenExchangeLog() {
-        _ = ShowDialogPanelAsync(new ExchangeWindow(_model));
+    private async void OpenExchangeLog() {
+        await ShowDialogPanelAsync(new ExchangeWindow(_model));
+        // 记录关了、也没从里面打开某一对的往来：页签回到对话
+        if (!_model.IsViewingExchange) _model.CloseExchangeCommand.Execute(null);
     }
 
     private void OpenInviteColleague() {

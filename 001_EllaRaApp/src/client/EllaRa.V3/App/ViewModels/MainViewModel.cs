@@ -129,6 +129,7 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
         PersistDraft();
         LeaveConversation();
         _addingGroupMembers = false;
+        if (SelectedTab is MainTab.Settings) SelectedTab = MainTab.Conversation;   // 群设置页跟着群一起关
         _selectedGroupId = null;
         _renderedGroupKey = null;
         _session.SelectGroup(null);

@@ -555,6 +555,9 @@ public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
             if (!Set(ref _exchangePeerId, value)) return;
             _readVisibility.Reset();
             if (value is null) ClearExchangeReceipts();
+            // 看往来就在协作页签上（「回到对话」只在这个页签可用），离开往来回到对话页签
+            if (value is not null) SelectedTab = MainTab.Exchange;
+            else if (SelectedTab is MainTab.Exchange) SelectedTab = MainTab.Conversation;
             Raise(nameof(IsViewingExchange));
             Raise(nameof(IsLiveConversation));
             RaiseUsageLimit();
