@@ -738,7 +738,8 @@ public sealed class CapabilityMarketViewModel : Observable
             IEnumerable<CapabilityRow> rows = SkillHub.InTab(_rows.Where(row => row.InSkillPanel), _skillSort, row => row.Hub);
             if (_skillCategory.Key != AllChip)
             {
-                rows = rows.Where(row => row.ChipKey == _skillCategory.Key);
+                rows = rows.Where(row => row.ChipKey == _skillCategory.Key
+                                         || (_skillCategory.Key == McpChip && row.ChipKey == MineChip));
             }
 
             if (HasQuery)
