@@ -376,7 +376,7 @@ internal static class GrokAvatarPainter
         dc.DrawEllipse(ImageBackdrop, null, centre, rx, ry);
     }
 
-    private static readonly Brush ImageBackdrop = Solid("#f1f1ee");
+    private static readonly Brush ImageBackdrop = Solid(ParseColor("#f1f1ee"));
     private static readonly Pen ImageBorder = Frozen(new Pen(
         Solid(Color.FromArgb(20, 0, 0, 0)), 1));
     private static readonly Brush ShadowNear = Solid(Color.FromArgb(48, 0, 0, 0));
