@@ -783,6 +783,7 @@ public partial class SharedSpacesWindow : DialogPanel
     internal void PreviewOtherAccount(string account, IReadOnlyList<(string Name, string Note, bool Enabled)> agents)
     {
         _listTab = ListTab.Others;
+        _lookupUserId = "";
         FillList();
         OthersQuery.Text = account;
         ShowOtherHits(account, agents.Select((agent, index) => ($"preview-{index}", agent.Name, agent.Note, agent.Enabled)));
