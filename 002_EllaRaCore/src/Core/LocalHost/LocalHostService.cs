@@ -378,6 +378,7 @@ public sealed partial class LocalHostService
             catch (IOException) { return true; }
             catch (UnauthorizedAccessException) { return true; }
             if (size <= 0 || size > GrepFileByteLimit) return true;
+            if (!resolver.FullAccess && SensitivePaths.IsReadDenied(path, resolver)) return true;
             byte[] data;
             try { data = LocalFile.ReadAllBytes(path); }
             catch (IOException) { return true; }
