@@ -14,24 +14,27 @@ public static class CapabilitySearch
     {
         if (string.IsNullOrEmpty(text) || query.Length == 0) return null;
         var hay = text.ToLowerInvariant();
-        double score = 0;
-        int from = 0;
-        int first = -1;
-        int prev = -2;
-        foreach (var c in query)
+        for (int start = 0; ;)
         {
-            var at = hay.IndexOf(c, from);
-            if (at < 0) return null;
-            score += 1;
-            if (at == 0 || IsBoundary(hay[at - 1]) || IsCamelEdge(text, at)) score += 4;
-            if (at == prev + 1) score += 3;
-            if (first < 0) first = at;
-            prev = at;
-            from = at + 1;
+            double score = 0;
+            int from = start;
+            int first = -1;
+            int prev = -2;
+            foreach (var c in query)
+            {
+                var at = hay.IndexOf(c, from);
+                if (at < 0) return null;
+                score += 1;
+                if (at == 0 || IsBoundary(hay[at - 1]) || IsCamelEdge(text, at)) score += 4;
+                if (at == prev + 1) score += 3;
+                if (first < 0) first = at;
+                prev = at;
+                from = at + 1;
+            }
+            var span = prev - first + 1;
+            if (span > Math.Max(query.Length * SpanFactor, 12)) { start = first + 1; continue; }
+            return score - first * 0.1 - hay.Length * 0.02;
         }
-        var span = prev - first + 1;
-        if (span > Math.Max(query.Length * SpanFactor, 12)) return null;
-        return score - first * 0.1 - hay.Length * 0.02;
     }
 
     /// <summary>一条能力记录各字段加权后的最高分</summary>
