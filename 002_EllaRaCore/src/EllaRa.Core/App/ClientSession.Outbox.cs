@@ -40,7 +40,7 @@ public sealed partial class ClientSession
                         if (OutboxPolicy.SelfSettled(item, now, _connectionEpoch)) selfSettled.Add((key, item.Id));
                         continue;
                     }
-                    if (state.InFlightIds.Count >= OutboxPolicy.MaxInFlightPerAgent) break;
+                    if (state.InFlightIds.Count >= OutboxPolicy.MaxInFlightPerAgent) continue;
                     if (OutboxPolicy.ReadyAt(item) > now) continue;
                     var token = ++_reservationSeq;
                     item = item with
