@@ -155,13 +155,19 @@ public sealed class AttachmentStore
         if (urls.Count == 0)
             return Task.FromResult(AttachmentFetch.Failed("这个附件中心没给地址，打不开。"));
 
-        return _inflight.GetOrAdd(key, _ => Task.Run(
+        var task = _inflight.GetOrAdd(key, _ => Task.Run(
             async () =>
             {
-                try { return await DownloadAsync(key, name, urls, progress, cancellationToken).ConfigureAwait(false); }
+                try { return await DownloadAsync(key, name, urls, progress, CancellationToken.None).ConfigureAwait(false); }
                 finally { _inflight.TryRemove(key, out var _); }
             },
             CancellationToken.None));
+        _ = task.ContinueWith(
+            t => _inflight.TryRemove(new KeyValuePair<string, Task<AttachmentFetch>>(key, t)),
+            CancellationToken.None,
+            TaskContinuationOptions.ExecuteSynchronously,
+            TaskScheduler.Default);
+        return task.WaitAsync(cancellationToken);
     }
 
     /// One attempt across every copy of the reference, in preference order.
