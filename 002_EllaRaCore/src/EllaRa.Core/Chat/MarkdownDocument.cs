@@ -458,7 +458,17 @@ public static class MarkdownDocument
         if (closeBracket < 0 || closeBracket + 1 >= text.Length || text[closeBracket + 1] != '(')
             return false;
 
-        var closeParen = text.IndexOf(')', closeBracket + 2);
+        var closeParen = -1;
+        var parenDepth = 0;
+        for (var i = closeBracket + 2; i < text.Length; i++)
+        {
+            if (text[i] == '(') parenDepth++;
+            else if (text[i] == ')')
+            {
+                if (parenDepth == 0) { closeParen = i; break; }
+                parenDepth--;
+            }
+        }
         if (closeParen < 0)
             return false;
 
