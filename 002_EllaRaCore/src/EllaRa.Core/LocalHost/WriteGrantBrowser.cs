@@ -413,10 +413,9 @@ public sealed class WriteGrantTree {
             WriteGrantNode? next = null;
             List<string> siblings = [];
             foreach (WriteGrantNode child in Selectable(current)) {
-                if (IsInsideOrEqual(target, child.Path) && (next is null || child.Path.Length > next.Path.Length)) {
-                    if (next is not null)
-                        siblings.Add(next.Path);
-                    next = child;
+                if (IsInsideOrEqual(target, child.Path)) {
+                    if (next is null || child.Path.Length > next.Path.Length)
+                        next = child;
                 } else {
                     siblings.Add(child.Path);
                 }
