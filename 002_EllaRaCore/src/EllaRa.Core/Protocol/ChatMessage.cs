@@ -256,6 +256,12 @@ public sealed class ChatMessage : IEquatable<ChatMessage>
             && FaceKey == other.FaceKey
             && SelfFaceLabel == other.SelfFaceLabel
             && Style == other.Style
+            && Delivery == other.Delivery
+            && UploadPercent == other.UploadPercent
+            && UploadLabel == other.UploadLabel
+            && FailureReason == other.FailureReason
+            && FailureFinal == other.FailureFinal
+            && Sequence == other.Sequence
             && AgentLabel == other.AgentLabel
             && RelatedAgentId == other.RelatedAgentId
             && RelayPeers.SequenceEqual(other.RelayPeers)
