@@ -71,7 +71,7 @@ internal sealed record AnimationSpec(
     private static double Pulse(double t, int k)
     {
         var c = ((t - k * 0.5) / 1.5 % 1 + 1) % 1;       // duty 0.5
-        return Clamp01((c < 0.5 ? 0.5 - 0.5 * Math.Cos(c * Math.PI * 2) : 0) * 2);
+        return Clamp01((c < 0.5 ? 0.5 - 0.5 * Math.Cos(c * Math.PI * 4) : 0) * 2);
     }
 
     /// <summary>
