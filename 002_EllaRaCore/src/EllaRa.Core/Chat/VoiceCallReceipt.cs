@@ -20,7 +20,7 @@ public sealed record VoiceCallReceipt(TimeSpan Duration, IReadOnlyList<VoiceCall
     //   📞 语音通话 12分03秒
     //   你: 我今天瘦了一点
     //   女友: 真的吗，记录一下
-    private static readonly Regex Header = new(@"^📞 语音通话 (\d+)分(\d+)秒\s*$", RegexOptions.CultureInvariant);
+    private static readonly Regex Header = new(@"^📞 语音通话 ([0-9]+)分([0-9]+)秒\s*$", RegexOptions.CultureInvariant);
 
     /// <summary>认出这是一条通话回执就原样解析回来，否则 null。</summary>
     public static VoiceCallReceipt? TryParse(string? text)

@@ -20,7 +20,7 @@ public static class ComposerLists
     /// item's Enter take back.</summary>
     public const string Indent = "   ";
 
-    private static readonly Regex Ordered = new(@"^(?<indent>[ \t]*)(?<num>\d{1,9})\. ", RegexOptions.CultureInvariant);
+    private static readonly Regex Ordered = new(@"^(?<indent>[ \t]*)(?<num>[0-9]{1,9})\. ", RegexOptions.CultureInvariant);
     private static readonly Regex Unordered = new(@"^(?<indent>[ \t]*)• ", RegexOptions.CultureInvariant);
     private static readonly Regex Quote = new(@"^(?<indent>[ \t]*)> ", RegexOptions.CultureInvariant);
 
