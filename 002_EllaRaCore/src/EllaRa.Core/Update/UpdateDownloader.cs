@@ -144,7 +144,8 @@ public sealed class UpdateDownloader
             throw new UpdateException("安装包大小超出上限");
 
         Directory.CreateDirectory(directory);
-        var path = Path.Combine(directory, "EllaRa-Setup-" + release.Version + ".exe");
+        var path = Path.Combine(directory,
+            string.Join("_", ("EllaRa-Setup-" + release.Version + ".exe").Split(Path.GetInvalidFileNameChars())));
 
         using var response = await http.GetAsync(release.Url, HttpCompletionOption.ResponseHeadersRead, token)
                                        .ConfigureAwait(false);
