@@ -421,8 +421,8 @@ public static partial class ChatMedia
                     continue;
                 }
                 var kind = (Json.String(dict["type"]) ?? string.Empty).ToLowerInvariant();
-                if (kind is "image" or "img" or "photo" or "picture" or "file"
-                    && ParseJsonItem(dict) is { } item)
+                if (kind is "image" or "image_url" or "img" or "photo" or "picture" or "file"
+                    && ParseJsonItem(dict["image_url"] as JsonObject ?? dict) is { } item)
                 {
                     result = Merge(result, [item]);
                 }
