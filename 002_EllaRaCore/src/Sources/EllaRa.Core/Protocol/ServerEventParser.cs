@@ -79,6 +79,7 @@ public static class ServerEventParser
             // the bubble plus a file tile, not a blob of JSON.
             var unpacked = FileAttach.Unpack(text);
             attachments = ChatMedia.Discover(unpacked.Text, ChatMedia.Merge(attachments, unpacked.Attachments)); // claws post images/files as runtime lines the platform never packed — recover them
+            text = unpacked.Text;
         }
         return new ServerEvent
         {
