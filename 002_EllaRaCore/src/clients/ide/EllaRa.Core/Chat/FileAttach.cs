@@ -226,8 +226,12 @@ public static partial class FileAttach
         long bytes = 0;
         string contentType = "application/octet-stream";
         string? path = null;
-        foreach (var line in inner.Split('\n'))
+        foreach (var line in inner.TrimStart('\n').Split('\n'))
         {
+            if (line.Length == 0)
+            {
+                break;
+            }
             if (line.StartsWith("name:", StringComparison.Ordinal))
             {
                 name = line[5..].Trim();
