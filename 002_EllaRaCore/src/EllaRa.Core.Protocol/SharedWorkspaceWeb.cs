@@ -220,7 +220,14 @@ public static class SharedWorkspaceWeb
         {
             if (value.TryGetValue<double>(out var number))
             {
-                return DateTimeOffset.FromUnixTimeMilliseconds((long)(number * 1000));
+                try
+                {
+                    return DateTimeOffset.FromUnixTimeMilliseconds((long)(number * 1000));
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    return null;
+                }
             }
             if (value.TryGetValue<long>(out var seconds))
             {

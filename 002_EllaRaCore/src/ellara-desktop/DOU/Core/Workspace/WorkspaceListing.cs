@@ -84,8 +84,15 @@ public static class WorkspaceListings
     {
         var raw = Json.Long(node);
         if (raw is null or <= 0) return null;
-        return raw >= 1_000_000_000_000L
-            ? DateTimeOffset.FromUnixTimeMilliseconds(raw.Value)
-            : DateTimeOffset.FromUnixTimeSeconds(raw.Value);
+        try
+        {
+            return raw >= 1_000_000_000_000L
+                ? DateTimeOffset.FromUnixTimeMilliseconds(raw.Value)
+                : DateTimeOffset.FromUnixTimeSeconds(raw.Value);
+        }
+        catch (ArgumentOutOfRangeException)
+        {
+            return null;
+        }
     }
 }
