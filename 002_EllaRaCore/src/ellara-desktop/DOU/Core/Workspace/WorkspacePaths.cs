@@ -26,7 +26,8 @@ public static class WorkspacePaths
         foreach (var part in parts)
         {
             var segment = part.Trim();
-            if (segment.Length == 0 || segment == "." || segment == "..") continue;
+            if (segment.Length == 0 || segment == ".") continue;
+            if (segment == "..") { if (stack.Count > 0) stack.RemoveAt(stack.Count - 1); continue; }
             stack.Add(segment);
         }
         return string.Join('/', stack);
