@@ -40,7 +40,7 @@ public sealed record WriteGrantNode(
     string? Note = null)
 {
     public bool IsRoot => Kind == WriteGrantNodeKind.ThisPc;
-    public bool Selectable => Expandable || Kind == WriteGrantNodeKind.File;
+    public bool Selectable => Kind is WriteGrantNodeKind.ThisPc or WriteGrantNodeKind.Drive or WriteGrantNodeKind.Folder or WriteGrantNodeKind.File;
 
     public bool Expandable => Kind switch
     {
