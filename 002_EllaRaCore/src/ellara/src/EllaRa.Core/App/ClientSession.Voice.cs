@@ -39,6 +39,8 @@ public sealed partial class ClientSession
         string id, byte[] frame, string operation, CancellationToken token)
     {
         var acquired = false;
+        var claimed = false;
+        var sent = false;
         try
         {
             // Keep state changes and socket writes in one critical section.
@@ -54,6 +56,7 @@ public sealed partial class ClientSession
                     _voiceRequest = id;
                     _voiceReady = _voiceStopped = false;
                     _voiceLife = new CancellationTokenSource();
+                    claimed = true;
                 }
                 else if (_voiceRequest != id || (operation is "audio" or "stop"
                     && (!_voiceReady || _voiceStopped)))
@@ -65,13 +68,14 @@ public sealed partial class ClientSession
             }
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(
                 token, life);
-            return await _socket.SendAsync(frame, linked.Token).ConfigureAwait(false)
+            sent = await _socket.SendAsync(frame, linked.Token).ConfigureAwait(false)
                 == SendOutcome.Sent;
+            return sent;
         }
         catch (OperationCanceledException) { return false; }
         finally
         {
-            if (operation == "cancel") ResetVoiceRequest(id);
+            if (operation == "cancel" || (claimed && !sent)) ResetVoiceRequest(id);
             if (acquired) _voiceSend.Release();
         }
     }
