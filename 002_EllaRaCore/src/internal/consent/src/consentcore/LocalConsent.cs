@@ -129,6 +129,12 @@ public sealed class LocalConsentGate
             Blocked?.Invoke(request.Method);
             throw LocalOpException.Denied("这台电脑还没允许助手使用本机工具，请在客户端里打开");
         }
+
+        if (!request.CanRemember && (prompt is null || prompt.Ask(request) != ConsentDecision.AllowOnce))
+        {
+            Blocked?.Invoke(request.Method);
+            throw LocalOpException.Denied("这次操作没有得到允许");
+        }
     }
 
     /// <summary>
