@@ -31,7 +31,7 @@ public static class MessageKinds
     {
         var normalized = Normalize(kind);
         return normalized is SessionStart or Notice or Question or GroupLink or Credential
-            or BotTemplateShare;
+            or BotTemplateShare or ConfirmLink or ComputerTakeover;
     }
 
     /// <summary>
