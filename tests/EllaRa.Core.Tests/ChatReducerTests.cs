@@ -37,6 +37,20 @@ public class ChatReducerTests
     }
 
     [Fact]
+    public void FinalCarryingAFileShowsTheBubbleAndTheFileTile()
+    {
+        var messages = new List<ChatMessage>();
+        var text = "报表好了\n\n<ixtetor_attachment>\nname: 报表.txt\npath: /tmp/报表.txt\nbytes: 12\ntype: text/plain\n\nname: 内容里的一行\n</ixtetor_attachment>";
+        ChatReducer.Apply(Event(new System.Text.Json.Nodes.JsonObject
+        {
+            ["type"] = "final", ["agent_id"] = "a", ["run_id"] = "r1", ["text"] = text, ["terminal_reason"] = "completed",
+        }.ToJsonString()), "a", messages);
+        var reply = Assert.Single(messages);
+        Assert.Equal("报表好了", reply.Text);
+        Assert.Equal("报表.txt", Assert.Single(reply.Attachments).Name);
+    }
+
+    [Fact]
     public void UnauthorizedForcesSignOut()
     {
         Assert.Equal(SessionEffect.ForceSignOut, ChatReducer.Apply(Event("""{"type":"unauthorized"}"""), "a", []));

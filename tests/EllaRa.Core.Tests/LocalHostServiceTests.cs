@@ -3,7 +3,7 @@ using EllaRa.Core.LocalHost;
 
 namespace EllaRa.Core.Tests;
 
-// 本机工具宿主：读文件、写授权之外的写入被拒、非 Windows 上没有 exec。
+// 本机工具宿主：读文件、搜索不碰凭据文件、写授权之外的写入被拒、运行命令逐次确认、非 Windows 上没有 exec。
 public sealed class LocalHostServiceTests : IDisposable
 {
     readonly string home = Directory.CreateTempSubdirectory("ellara-home-").FullName;
@@ -43,6 +43,37 @@ public sealed class LocalHostServiceTests : IDisposable
             host.Perform(LocalMethod.FilesWrite, new JsonObject { ["path"] = outside, ["content"] = "no" }));
         Assert.Equal("denied", denied.Wire);
         Assert.False(File.Exists(outside));
+    }
+
+    [Fact]
+    public void GrepFindsWorkspaceTextButNotCredentialFiles()
+    {
+        File.WriteAllText(Path.Combine(workspace, "note.txt"), "token 在设置页\n");
+        File.WriteAllText(Path.Combine(workspace, "credentials.json"), "{\"token\":\"s3\"}\n");
+        var result = host.Perform(LocalMethod.FilesGrep, new JsonObject { ["pattern"] = "token" });
+        var match = Assert.Single(result["matches"]!.AsArray());
+        Assert.EndsWith("note.txt", (string?)match!["path"]);
+    }
+
+    [Fact]
+    public void CommandRunAsksEveryTimeAndIsRefusedWithoutAYes()
+    {
+        var prompt = new Answer(ConsentDecision.Deny);
+        var guarded = new LocalHostService(hands, null, null,
+            new LocalConsentGate(new InMemoryToolPreference { ToolsEnabled = true }, prompt));
+        File.WriteAllText(Path.Combine(workspace, "note.txt"), "第一行\n");
+        guarded.Perform("files.read", """{"path":"note.txt"}"""u8.ToArray());
+        Assert.Equal(0, prompt.Asked);
+        var refused = Assert.Throws<LocalOpException>(() =>
+            guarded.Perform(LocalMethod.ExecRun, new JsonObject { ["command"] = "echo hi" }));
+        Assert.Equal("denied", refused.Wire);
+        Assert.Equal(1, prompt.Asked);
+    }
+
+    sealed class Answer(ConsentDecision decision) : ILocalConsentPrompt
+    {
+        public int Asked;
+        public ConsentDecision Ask(LocalConsentRequest request) { Asked++; return decision; }
     }
 
     [Fact]
