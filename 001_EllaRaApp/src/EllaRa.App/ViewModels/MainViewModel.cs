@@ -1,665 +1,406 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Globalization;
-using System.Linq;
-using System.Threading.Tasks;
+using System.Collections.ObjectModel;
+
+using System.Diagnostics;
+
 using System.Windows;
+using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Threading;
+
 using EllaRa.Core.App;
+
 using EllaRa.Core.Chat;
+
+using EllaRa.Core.Media;
+
 using EllaRa.Core.Protocol;
-using EllaRa.Core.Ui;
+
+using EllaRa.Core.Storage;
+
+using EllaRa.Core.Update;
+using EllaRa.Core.Workspace;
+
+using EllaRa.Core.LocalHost;
+using System.Linq;
+using EllaRa.App.Views;
+
+
 
 namespace EllaRa.App.ViewModels;
 
-/// <summary>
-/// The main window's view model: the agent roster, the conversation and the
-/// selected agent's inspector.
-/// </summary>
-public sealed partial class MainViewModel : Observable, Views.ISelectionToolbarHost
+public sealed partial class MainViewModel : Observable, ISelectionToolbarHost
 {
-    /// <summary>Sync the roster and refresh everything derived from it.</summary>
-    void SyncAgents()
-    {
-        var roster = TestExtraAgents.Count == 0
-            ? _session.Agents
-            : _session.Agents.Concat(TestExtraAgents).ToArray();
-        RaiseUsageLimit();
+    /// <summary>The name a new agent-to-agent call video is attributed to (the relayed direction's
+    /// from), whatever bot's conversation is viewed — folded from every live run's relay order.</summary>
+    private string _callAgentName = string.Empty;
 
-        // A roster push that changes nothing this view shows must not rebuild
-        // the rows.
-        var selectCreated = _selectCreatedAgent;
-        _selectCreatedAgent = false;
-        if (Agents.Count > 0 && roster.SequenceEqual(Agents))
+    public ObservableCollection<CallCaptionRow> CallCaptions { get; } = new ObservableCollection<CallCaptionRow>();
+    public ObservableCollection<CallTaskRow> CallTasks { get; } = new ObservableCollection<CallTaskRow>();
+
+    private string _shownDay = ChatTime.DayKey(ChatTime.Now());
+    private readonly Dictionary<string, int> _unread = new Dictionary<string, int>(StringComparer.Ordinal);
+    private readonly HashSet<string> _settledRelays = new HashSet<string>(StringComparer.Ordinal);
+    private readonly Dictionary<string, string> _lastFinishedReply = new Dictionary<string, string>(StringComparer.Ordinal);
+    private bool _windowActive = true;
+    private string _query = string.Empty;
+    private string _draft = string.Empty;
+    private readonly ComposerNotice _notice = new ComposerNotice();
+    private ConnectionPhase _phase = ConnectionPhase.Connecting;
+    private readonly PendingPinChanges _pendingPins = new PendingPinChanges();
+    private bool _isAtBottom = true;
+    private double _sidebarWidth = 318d;
+    private double _transcriptWidth = double.NaN;
+    private double _transcriptRowWidth = double.NaN;
+    private readonly ComposerSendFlights _sendFlights = new ComposerSendFlights();
+    private readonly Dictionary<string, (string Group, string Placeholder, string Label)> _groupPending = new Dictionary<string, (string Group, string Placeholder, string Label)>(StringComparer.Ordinal);
+    private readonly Dictionary<string, bool> _groupWorking = new Dictionary<string, bool>(StringComparer.Ordinal);
+    private readonly NewMessageCounter _newMessages = new NewMessageCounter();
+    private readonly Dictionary<string, List<LocalStep>> _pendingSteps = new Dictionary<string, List<LocalStep>>();
+
+    public ObservableCollection<AgentSummary> Agents { get; } = new ObservableCollection<AgentSummary>();
+    public ObservableCollection<ModelOption> ModelOptions { get; } = new ObservableCollection<ModelOption>();
+    public ObservableCollection<ConversationRow> Conversations { get; } = new ObservableCollection<ConversationRow>();
+    public ObservableCollection<TranscriptRow> Rows { get; } = new ObservableCollection<TranscriptRow>();
+    public ObservableCollection<DraftItem> Attachments { get; } = new ObservableCollection<DraftItem>();
+    public ObservableCollection<MentionChoice> MentionCandidates { get; } = new ObservableCollection<MentionChoice>();
+
+    private readonly List<string> _mentionRecents = new List<string>();
+    private readonly Dictionary<string, HashSet<string>> _pickedMentions = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+    private readonly Dictionary<string, List<CapsuleChip>> _sentCapsules = new Dictionary<string, List<CapsuleChip>>(StringComparer.Ordinal);
+    private string _toast = string.Empty;
+    private bool _toastShowsCheck = true;
+    private IReadOnlyList<string> _workingShown = Array.Empty<string>();
+    private string _agentOpError = string.Empty;
+    private readonly Dictionary<string, AgentAssetInventory> _agentAssets = new Dictionary<string, AgentAssetInventory>(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _agentAssetsErrors = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    private string _personaNameDraft = string.Empty;
+    private string _personaTagsDraft = string.Empty;
+    private string _personaDescriptionDraft = string.Empty;
+    private string _personaBaseline = "\0";
+    private string _personaError = string.Empty;
+    private string _personaHint = string.Empty;
+    private string _personaSavingFromName = string.Empty;
+
+    public ObservableCollection<ExchangeItem> ExchangeItems { get; } = new ObservableCollection<ExchangeItem>();
+
+    private readonly HashSet<string> _incidentsReadInMemory = new HashSet<string>(StringComparer.Ordinal);
+
+    public ObservableCollection<ProgressRow> ProgressRows { get; } = new ObservableCollection<ProgressRow>();
+
+    private string _progressHeadline = string.Empty;
+    private string _progressDetail = string.Empty;
+    private bool _progressExpanded = true;
+    private readonly HashSet<string> _pendingBoxRings = new HashSet<string>(StringComparer.Ordinal);
+    private IReadOnlyList<SidebarGroup> _sidebarGroups = Array.Empty<SidebarGroup>();
+    private readonly Dictionary<string, string> _sidebarGroupOf = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _collapsedSidebarGroups = new HashSet<string>(StringComparer.Ordinal);
+
+    public ObservableCollection<ExchangeReceiptItem> ExchangeReceipts { get; } = new ObservableCollection<ExchangeReceiptItem>();
+
+    private readonly Dictionary<string, string> _receiptResend = new Dictionary<string, string>(StringComparer.Ordinal);
+    private readonly HashSet<string> _openReceiptDetails = new HashSet<string>(StringComparer.Ordinal);
+    private IReadOnlyList<GrokReceipt> _renderedReceipts = Array.Empty<GrokReceipt>();
+    private readonly Dictionary<string, BotTemplateCardRow> _botTemplateRows = new Dictionary<string, BotTemplateCardRow>(StringComparer.Ordinal);
+    private readonly Dictionary<string, BotTemplateDraft> _assistantDrafts = new Dictionary<string, BotTemplateDraft>(StringComparer.Ordinal);
+    private readonly Dictionary<string, CapabilityCardRow> _credentialRows = new Dictionary<string, CapabilityCardRow>(StringComparer.Ordinal);
+
+    public Func<string, bool> OpenBrowser { get; set; } = url =>
+    {
+        try
         {
-            ResumeStartupAgent();
-            return;
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            return true;
         }
-
-        var selectedId = SelectedAgent?.Id;
-        var previousIds = Agents.Select(agent => agent.Id).ToHashSet(StringComparer.Ordinal);
-        _mentionNames = null;
-        Agents.Clear();
-        foreach (var agent in roster) Agents.Add(agent);
-
-        // The server dropped these agents; the local state kept for them
-        // goes too.
-        foreach (var gone in previousIds)
-            if (!Agents.Any(agent => string.Equals(agent.Id, gone, StringComparison.Ordinal)))
-                ForgetLocalAgent(gone);
-
-        // Selection follows the user; a roster push re-stating the same agent
-        // must never change which agent is selected.
-        var reconciledId = EllaRa.Core.App.AgentSelectionPolicy.ReconciledId(selectedId, Agents);
-        if (reconciledId is not null
-            && Agents.FirstOrDefault(agent => agent.Id == reconciledId) is { } reconciled)
+        catch (Exception)
         {
-            // The roster just replaced this agent's settings; re-read the
-            // model options when its model moved.
-            _selectedAgent = reconciled;
-            Raise(nameof(SelectedAgent));
-            Raise(nameof(Title));
-            RaiseVisibleTitle();
-            Raise(nameof(AgentIdLabel));
-            Raise(nameof(ShowsAgentId));
-            Raise(nameof(ShowsAgentIdText));
-            Raise(nameof(ShowsGroupMembers));
-            Raise(nameof(Placeholder));
-            Raise(nameof(PersonaSummary));
-            Raise(nameof(PersonaLabel));
-            Raise(nameof(ShowsPersona));
-            SyncPersonaDraft(force: false);
-
-            var changedModel = _rosterModel;
-            _rosterModel = reconciled.Model;
-            RaiseModelState();
-            if (ModelPillPolicy.RosterModelChanged(changedModel, reconciled.Model))
-                _ = RefreshModelOptionsAsync(reconciled.Id);
-        }
-        else if (selectedId is not null)
-        {
-            if (_draftOwnerId == selectedId)
-            {
-                // The selected agent is gone; its pending draft save must not
-                // write a draft nobody can reach again.
-                _draftSave.Stop();
-                _draftOwnerId = null;
-            }
-            SelectedAgent = null;
-        }
-        else SelectInitialAgent();
-
-        if (selectCreated)
-        {
-            // Select the row the create just added.
-            var created = Agents.FirstOrDefault(agent => !previousIds.Contains(agent.Id));
-            if (created is not null)
-            {
-                SelectedAgent = created;
-                AgentCreated?.Invoke();
-                var createdId = created.Id;
-                _ = _dispatcher.BeginInvoke(
-                    () => Views.AgentAvatarView.Moods.RequestRing(createdId, BloubAnimation.Notify),
-                    DispatcherPriority.ContextIdle);
-            }
-        }
-
-        // Members that were waiting for a row ring once it exists.
-        if (_pendingBoxRings.Count > 0)
-            foreach (var landed in Agents.Where(agent => _pendingBoxRings.Remove(agent.Id)).Select(agent => agent.Id).ToList())
-            {
-                _ = _dispatcher.BeginInvoke(
-                    () => Views.AgentAvatarView.Moods.RequestRing(landed, BloubAnimation.Notify),
-                    DispatcherPriority.ContextIdle);
-            }
-
-        _archive.ReconcileGroups(Agents);
-        ResumeStartupAgent();
-        if (_selectedGroupId is { } selectedGroup && !IsServerGroupId(selectedGroup)
-            && _archive.Group(selectedGroup) is null)
-        {
-            _selectedGroupId = null;
-            _renderedGroupKey = null;
-            Warning = "群聊成员不足，这个群已经删掉了";
-            RaiseGroupState();
-            SyncMessages();
-        }
-        Raise(nameof(UserName));
-        Raise(nameof(UserIdentityDetail));
-        Raise(nameof(UserInitial));
-        Raise(nameof(UserPhoto));
-        Raise(nameof(HasUserPhoto));
-        Raise(nameof(RelayTargets));
-        Raise(nameof(AgentUsage));
-        Raise(nameof(AgentStorageHeadline));
-        Raise(nameof(CanCreateGroup));
-        Raise(nameof(CreateGroupHint));
-        // Group eligibility can change without a collection change, so the
-        // command is refreshed explicitly.
-        CreateGroupCommand.Refresh();
-
-        // The conversations are the middle column now, grouped by with whom.
-        SyncConversations();
-    }
-
-    void ForgetLocalAgent(string agentId)
-    {
-        _avatars.Forget(agentId);
-        _profiles.Forget(agentId);
-        _unread.Remove(agentId);
-        _lastFinishedReply.Remove(agentId);
-        _pendingSteps.Remove(agentId);
-    }
-
-    /// <summary>Raised after a newly created agent has been selected.</summary>
-    public event Action? AgentCreated;
-
-    // 一次只做一件事：建造或移除。控件直接连接用户意图，
-    // 状态机才是状态的唯一来源，按钮绝不能自己维护 busy。
-    public bool IsAgentOpBusy => _agentOp != AgentOp.None;
-    public string AgentOpStatus => AgentOpCopy.Status(_agentOp);
-    public string CreateAgentText => AgentOpCopy.CreateButtonText(_agentOp == AgentOp.Create);
-    public string AgentOpError => _agentOpError;
-    public bool AgentOpIdle => !IsAgentOpBusy;
-    public bool ShowsAgentOpStatus => AgentOpStatus.Length > 0;
-    public bool ShowsAgentOpError => !IsAgentOpBusy && _agentOpError.Length > 0;
-    public string CreateAgentBlockedHint
-        => AgentOpCopy.CreateBlocked(IsConnected, Entitlement?.CanCreateAgent) ?? string.Empty;
-    public bool ShowsCreateAgentBlocked
-        => !IsAgentOpBusy && CreateAgentBlockedHint.Length > 0;
-
-    public void AssumeNewAgentDefaultForPreview(string modelRef)
-    {
-        _newAgentDefaultModel = modelRef;
-    }
-
-    public void AssumeAgentOpForPreview(AgentOp op, string error = "")
-    {
-        _agentOp = op;
-        _agentOpError = error;
-        RaiseAgentOpState();
-    }
-
-    void RaiseAgentOpState()
-    {
-        Raise(nameof(IsAgentOpBusy));
-        Raise(nameof(AgentOpIdle));
-        Raise(nameof(AgentOpStatus));
-        Raise(nameof(CreateAgentText));
-        Raise(nameof(AgentOpError));
-        Raise(nameof(ShowsAgentOpStatus));
-        Raise(nameof(ShowsAgentOpError));
-        Raise(nameof(CreateAgentBlockedHint));
-        Raise(nameof(ShowsCreateAgentBlocked));
-        Raise(nameof(CanCreateAgent));
-        Raise(nameof(EmptyRosterScreen));
-    }
-
-    void BeginAgentOp(AgentOp op)
-    {
-        _agentOp = op;
-        _agentOpError = string.Empty;
-        _agentOpTimeout.Stop();
-        _agentOpTimeout.Interval = AgentOpCopy.TimeoutFor(op);
-        _agentOpTimeout.Start();
-        RaiseAgentOpState();
-    }
-
-    void SettleAgentOp(string? error)
-    {
-        _agentOpTimeout.Stop();
-        _selectCreatedAgent = _agentOp == AgentOp.Create && error is null;
-        _agentOp = AgentOp.None;
-        _agentOpError = error ?? string.Empty;
-        RaiseAgentOpState();
-    }
-
-    /// <summary>发起建造请求。返回 true 表示请求已发出；
-    /// 新卡片在建造完成的消息到达后出现。</summary>
-    public async Task<bool> CreateAgentAsync(string name, string model,
-        string? description = null,
-        IReadOnlyList<string>? tags = null, int? nodeId = null,
-        DouPreset? avatarPreset = null)
-    {
-        if (IsAgentOpBusy) return false;
-        if (name.Trim().Length == 0)
-        {
-            SettleAgentOp("名称不能为空");
             return false;
         }
-        if (AgentOpCopy.CreateBlocked(IsConnected, Entitlement?.CanCreateAgent) is { } blocked)
-        {
-            SettleAgentOp(blocked);
-            return false;
-        }
-        BeginAgentOp(AgentOp.Create);
-        if (await _session.CreateAgentAsync(name, model, description,
-                tags, nodeId, avatarPreset, default))
-            return true;
-        SettleAgentOp("连接恢复后再操作");
-        return false;
-    }
-
-    /// <summary>Asset inventories received per agent, and the last error
-    /// reported for each.</summary>
-    public IReadOnlyDictionary<string, AgentAssetInventory> AgentAssets => _agentAssets;
-    public IReadOnlyDictionary<string, string> AgentAssetsErrors => _agentAssetsErrors;
-
-    /// <summary>Raised with the agent id when that agent's inventory or
-    /// error changes.</summary>
-    public event Action<string>? AgentAssetsChanged;
-
-    public Task<bool> RequestAgentAssetsAsync(string agentId)
-    {
-        _lastAssetsRequest = agentId;
-        _agentAssetsErrors.Remove(agentId);
-        return _session.RequestAgentAssetsAsync(agentId);
-    }
-
-    public async Task<bool> DeleteAgentAsync(string agentId,
-        IReadOnlyList<string>? assets = null)
-    {
-        if (IsAgentOpBusy) return false;
-        BeginAgentOp(AgentOp.Delete);
-        // 一次发送；结果由同一连接上的应答带回。
-        if (await _session.DeleteAgentAsync(agentId, assets))
-            return true;
-        SettleAgentOp("连接恢复后再操作");
-        return false;
-    }
-
-    /// <summary>Send an identity update for the agent.</summary>
-    public Task<bool> SavePersonaAsync(string agentId, string name, string title,
-        string description, string tags)
-        => _session.UpdateAgentPersonaAsync(agentId, name, title, description, tags);
-
-    // Persona 已移入卡片详情；这里继续提供同一份用户意图状态，
-    // 避免新的交互背离既有保存/确认语义。
-    public string PersonaSummary => SelectedAgent?.PersonaSummary ?? string.Empty;
-    public string PersonaLabel => PersonaSummary.Length > 0 ? PersonaSummary : "设定身份";
-    // 私聊时显示身份表单。
-    public bool ShowsPersona => IsAgentConversation;
-    public string PersonaNameDraft
-    {
-        get => _personaNameDraft;
-        set
-        {
-            if (Set(ref _personaNameDraft, value))
-            {
-                ClearPersonaHint();
-                RaisePersonaEditState();
-            }
-        }
-    }
-    public string PersonaTagsDraft
-    {
-        get => _personaTagsDraft;
-        set
-        {
-            if (Set(ref _personaTagsDraft, value))
-            {
-                ClearPersonaHint();
-                RaisePersonaEditState();
-            }
-        }
-    }
-    public string PersonaDescriptionDraft
-    {
-        get => _personaDescriptionDraft;
-        set
-        {
-            if (Set(ref _personaDescriptionDraft, value))
-            {
-                ClearPersonaHint();
-                RaisePersonaEditState();
-            }
-        }
-    }
-    public string PersonaError => _personaError;
-    public bool ShowsPersonaError => _personaError.Length > 0;
-    public string PersonaHint => _personaHint;
-    public bool ShowsPersonaHint => _personaHint.Length > 0;
-    public string PersonaSaveLabel => _personaSaving ? "保存中…" : "保存";
-    public bool IsSavingPersona => _personaSaving;
-    // Full-surface blocker instead of button text so no input can race the save.
-    public bool ShowsBlockingOverlay => _blockingOverlayVisible;
-    public string BlockingOverlayLabel => "正在保存身份…";
-    public bool IsInteractive => !_blockingOverlayVisible;
-
-    void UpdateBlockingOverlay()
-    {
-        if (_personaSaving)
-        {
-            if (!_blockingReveal.IsEnabled && !_blockingOverlayVisible)
-                _blockingReveal.Start();
-        }
-        else
-        {
-            _blockingReveal.Stop();
-            if (_blockingOverlayVisible)
-            {
-                _blockingOverlayVisible = false;
-                Raise(nameof(ShowsBlockingOverlay));
-                Raise(nameof(IsInteractive));
-            }
-        }
-    }
-    public bool CanSavePersona => SelectedAgent is not null && CanConfigureSelectedAgent && IsConnected
-        && !_personaSaving && PersonaNameDraft.Trim().Length > 0 && IsPersonaDirty;
-    bool IsPersonaDirty
-    {
-        get
-        {
-            var agent = SelectedAgent;
-            return agent is not null
-                && (AgentPersona.Clip(PersonaNameDraft, 40) != agent.Name.Trim()
-                    || AgentPersona.Clip(PersonaDescriptionDraft, 2000)
-                        != agent.Description.Trim()
-                    || AgentPersona.NormalizeTagLine(PersonaTagsDraft)
-                        != AgentPersona.NormalizeTagLine(agent.TagLine));
-        }
-    }
-    /// <summary>Reset the identity draft when its target changes without erasing active edits.</summary>
-    void SyncPersonaDraft(bool force)
-    {
-        var agent = SelectedAgent;
-        var baseline = PersonaBaseline(agent);
-        if (!force && baseline == _personaBaseline) return;
-        if (!force && agent is not null)
-        {
-            // The echo of an in-flight save can arrive before the save
-            // completes; re-targeting then would reset the text being edited.
-            if (_personaSaving && agent.Id == _personaSavingAgentId) return;
-            // Shortly after a save, a roster that still carries an older
-            // identity for this agent must not overwrite the saved draft.
-            if (_personaSavedAt is { } savedAt && _personaSavedBaseline is { } settled
-                && DateTimeOffset.UtcNow - savedAt < PersonaStaleGuard
-                && settled.StartsWith(agent.Id + "\u001F",
-                    StringComparison.Ordinal)
-                && baseline != settled)
-                return;
-        }
-        _personaBaseline = baseline;
-        _personaNameDraft = agent?.Name.Trim() ?? string.Empty;
-        _personaDescriptionDraft = agent?.Description.Trim() ?? string.Empty;
-        _personaTagsDraft = agent is null ? string.Empty
-            : AgentPersona.NormalizeTagLine(agent.TagLine);
-        _personaError = string.Empty;
-        _personaHint = string.Empty;
-        Raise(nameof(PersonaNameDraft));
-        Raise(nameof(PersonaTagsDraft));
-        Raise(nameof(PersonaDescriptionDraft));
-        RaisePersonaEditState();
-    }
-
-    /// <summary>Identity of the agent a draft is about — id first so agent switches snap.</summary>
-    static string PersonaBaseline(AgentSummary? agent) => agent is null ? "\0"
-        : string.Join('\u001F',
-            [agent.Id, agent.Name.Trim(), agent.Description.Trim(), AgentPersona.NormalizeTagLine(agent.TagLine)]);
-
-    /// <summary>Fill the draft from a saved identity and remember it as the latest save.</summary>
-    void FillPersonaDraftFromSaved(AgentSummary saved)
-    {
-        _personaSavedBaseline = PersonaBaseline(saved);
-        _personaSavedAt = DateTimeOffset.UtcNow;
-        _personaBaseline = _personaSavedBaseline;
-        _personaNameDraft = saved.Name.Trim();
-        _personaDescriptionDraft = saved.Description.Trim();
-        _personaTagsDraft = AgentPersona.NormalizeTagLine(saved.TagLine);
-        Raise(nameof(PersonaNameDraft));
-        Raise(nameof(PersonaTagsDraft));
-        Raise(nameof(PersonaDescriptionDraft));
-        RaisePersonaEditState();
-    }
-    void ClearPersonaHint() => _personaHint = string.Empty;
-    void RaisePersonaEditState()
-    {
-        Raise(nameof(PersonaError));
-        Raise(nameof(ShowsPersonaError));
-        Raise(nameof(PersonaHint));
-        UpdateBlockingOverlay();
-        Raise(nameof(ShowsBlockingOverlay));
-        Raise(nameof(IsInteractive));
-        Raise(nameof(ShowsPersonaHint));
-        Raise(nameof(PersonaSaveLabel));
-        Raise(nameof(IsSavingPersona));
-        Raise(nameof(CanSavePersona));
-        SavePersonaCommand.Refresh();
-    }
-    void SettlePersonaSave(string? error, string? hint)
-    {
-        _personaSaveTimeout.Stop();
-        _personaSaving = false;
-        _personaSavingAgentId = null;
-        _personaSavingFromName = string.Empty;
-        _personaError = error ?? string.Empty;
-        _personaHint = hint ?? string.Empty;
-        RaisePersonaEditState();
-    }
-    async Task SavePersonaFromInspectorAsync()
-    {
-        var agent = SelectedAgent;
-        if (agent is null || _personaSaving) return;
-        var name = PersonaNameDraft.Trim();
-        if (name.Length == 0)
-        {
-            _personaError = "名称不能为空。它会显示在侧边栏、对话标题，以及别的 Agent 看到的协作目录里。";
-            RaisePersonaEditState();
-            return;
-        }
-        _personaSaving = true;
-        _personaSavingAgentId = agent.Id;
-        _personaSavingFromName = agent.Name.Trim();
-        _personaError = string.Empty;
-        _personaHint = string.Empty;
-        RaisePersonaEditState();
-        _personaSaveTimeout.Stop();
-        _personaSaveTimeout.Start();           // a dropped connection must not strand IsSavingPersona
-        if (!await SavePersonaAsync(agent.Id, name, agent.Title,
-                PersonaDescriptionDraft, PersonaTagsDraft))
-        {
-            SettlePersonaSave("没连上服务器，这次修改没发出去。", null);
-            return;
-        }
-        if (_profiles.Update(agent.Id, profile => profile with { Alias = string.Empty }))
-        {
-            RaiseProfileState();
-            RaiseVisibleTitle();
-            Raise(nameof(ShowsAgentId));
-            Raise(nameof(Placeholder));
-            SyncConversations();
-        }
-        RaisePersonaEditState();
-    }
-
-    // The exchange column: collaborations between agents, for the selected
-    // agent or for all of them.
-    public bool ExchangeShowsAll
-    {
-        get => _exchangeShowsAll;
-        set { if (Set(ref _exchangeShowsAll, value)) SyncExchange(); }
-    }
-    public bool HasExchange => ExchangeItems.Count > 0;
-    public string ExchangeEmptyHint => ExchangeShowsIncidents
-        ? "没有协作异常。"
-        : ExchangeShowsAll ? "还没有任何 Agent 之间的协作。"
-        : "这个 Agent 还没有跟别人协作过。切到「全部」看看其他 Agent。";
-
-    /// <summary>Persisted incident read set, when the host loaded prefs.</summary>
-    public UiPreferences? IncidentReads
-    {
-        get => _incidentReads;
-        set
-        {
-            if (_incidentReads is not null)
-                _incidentReads.IncidentsReadChanged -= OnIncidentsRead;
-            _incidentReads = value;
-            if (value is not null)
-            {
-                value.IncidentsReadChanged += OnIncidentsRead;
-                if (_startupBeforePrefs)
-                {
-                    _startupBeforePrefs = false;
-                    SelectStartupConversation();
-                }
-            }
-            OnIncidentsRead();
-        }
-    }
-
-    IReadOnlySet<string> ReadIncidentKeys
-        => _incidentReads?.ReadIncidents ?? _incidentsReadInMemory;
-
-    void OnIncidentsRead() =>
-        OnUi(() =>
-        {
-            SyncExchange();
-            Raise(nameof(UnreadIncidentCount));
-            Raise(nameof(HasUnreadIncidents));
-            Raise(nameof(UnreadIncidentBadge));
-            Raise(nameof(ShowsMarkAllIncidentsRead));
-        });
-
-    /// <summary>Incident shown in the detail overlay.</summary>
-    public ExchangeItem? IncidentDetail
-    {
-        get => _incidentDetail;
-        private set
-        {
-            if (!Set(ref _incidentDetail, value)) return;
-            Raise(nameof(ShowsIncidentDetail));
-            Raise(nameof(CanOpenIncidentPair));
-            Raise(nameof(IncidentPairTip));
-        }
-    }
-    public bool ShowsIncidentDetail => _incidentDetail is not null;
-
-    public void OpenIncidentDetail(ExchangeItem item)
-    {
-        if (!item.IsIncident) return;
-        MarkIncidentsRead([item.IncidentKey]);
-        IncidentDetail = item;
-    }
-
-    public void CloseIncidentDetail() => IncidentDetail = null;
-
-    public bool CanOpenIncidentPair
-    {
-        get
-        {
-            var detail = _incidentDetail;
-            return detail is not null
-                && Agents.Any(agent => string.Equals(agent.Id, detail.FromAgentId, StringComparison.Ordinal))
-                && Agents.Any(agent => string.Equals(agent.Id, detail.ToAgentId, StringComparison.Ordinal));
-        }
-    }
-
-    public string IncidentPairTip => CanOpenIncidentPair
-        ? "打开这两个 Agent 的往来"
-        : "这两个 Agent 里有一个已经不在名单上了";
-
-    /// <summary>打开来源 Agent，并切到它与对方的往来。</summary>
-    public bool OpenIncidentPair()
-    {
-        var detail = _incidentDetail;
-        if (detail is null || !CanOpenIncidentPair) return false;
-        OpenAgentById(detail.FromAgentId);
-        OpenExchange(detail.ToAgentId);
-        IncidentDetail = null;
-        return true;
-    }
-
-    public bool ShowsMarkAllIncidentsRead
-        => ExchangeShowsIncidents && UnreadIncidentCount > 0;
-
-    /// <summary>Mark the currently listed incidents read (all agents or the selected pair).</summary>
-    public void MarkAllListedIncidentsRead()
-        => MarkIncidentsRead(ExchangeItems.Where(item => item.IsIncident)
-            .Select(item => item.IncidentKey).ToList());
-
-    public void MarkIncidentsRead(IEnumerable<string> keys)
-    {
-        var wire = keys.Where(key => key.Length > 0).ToList();
-        if (_incidentReads is not null)
-        {
-            _incidentReads.MarkIncidentsRead(wire);
-            return;
-        }
-        var changed = wire.Aggregate(false, (changed, key) => _incidentsReadInMemory.Add(key) || changed);
-        if (changed) OnIncidentsRead();
-    }
-    public bool ExchangeShowsIncidents
-    {
-        get => _exchangeShowsIncidents;
-        set
-        {
-            if (!Set(ref _exchangeShowsIncidents, value)) return;
-            SyncExchange();
-            Raise(nameof(ShowsMarkAllIncidentsRead));
-        }
-    }
-    public string IncidentsTitle => "异常";
-    public int UnreadIncidentCount
-        => _previewUnreadIncidents
-            ?? CollabIncidents.Unread(_exchange.Entries, ReadIncidentKeys).Count;
-    public bool HasUnreadIncidents => UnreadIncidentCount > 0;
-    public string UnreadIncidentBadge => UnreadIncidentCount switch
-    {
-        0 => string.Empty,
-        > 99 => "99+",
-        _ => UnreadIncidentCount.ToString(System.Globalization.CultureInfo.InvariantCulture),
     };
 
-    public string ExchangeWaitingHint
-    {
-        get
-        {
-            var waiting = _exchange.WaitingCount(SelectedAgent?.Id);
-            return waiting == 0 ? string.Empty : $"{waiting} 条协作在等回复";
-        }
-    }
+    private readonly Dictionary<string, string> _lastSeen = new Dictionary<string, string>(StringComparer.Ordinal);
 
-    /// <summary>Rebuild the exchange list for the current scope and filter.</summary>
-    public void SyncExchange()
-    {
-        var viewpoint = ExchangeShowsAll ? null : SelectedAgent?.Id;
-        var entries = ExchangeShowsAll
-            ? _exchange.Entries
-            : _exchange.For(viewpoint);
-        var read = ReadIncidentKeys;
-        var projected = ExchangeShowsIncidents
-            ? CollabIncidents.List(entries)
-                .Select(entry => ExchangeItem.Incident(entry, viewpoint, read))
-                .ToList()
-            : entries.Select(entry => ExchangeItem.From(entry, viewpoint)).ToList();
-        if (!ExchangeItems.SequenceEqual(projected))
-        {
-            ExchangeItems.Clear();
-            foreach (var item in projected) ExchangeItems.Add(item);
-        }
-        Raise(nameof(HasExchange));
-        Raise(nameof(ExchangeEmptyHint));
-        Raise(nameof(ExchangeWaitingHint));
-        Raise(nameof(UnreadIncidentCount));
-        Raise(nameof(HasUnreadIncidents));
-        Raise(nameof(UnreadIncidentBadge));
-    }
+    public IReadOnlyList<AgentSummary> TestExtraAgents { get; set; } = Array.Empty<AgentSummary>();
 
-    public void ClearExchange() => _exchange.Clear();
+    private string _deviceShareError = string.Empty;
 
-    public string ProgressHeadline
+    public ObservableCollection<LibraryRow> LibrarySites { get; } = new ObservableCollection<LibraryRow>();
+    public ObservableCollection<LibraryRow> LibraryRepos { get; } = new ObservableCollection<LibraryRow>();
+    public ObservableCollection<LibraryRow> LibraryApps { get; } = new ObservableCollection<LibraryRow>();
+
+    private readonly HashSet<string> _downgradedNeeds = new HashSet<string>(StringComparer.Ordinal);
+    private string _mainBotSettingsError = string.Empty;
+
+    public ObservableCollection<HiddenBotRow> HiddenBots { get; } = new ObservableCollection<HiddenBotRow>();
+
+    private readonly ReadVisibility _readVisibility = new ReadVisibility();
+
+    public ObservableCollection<RoutineRow> Routines { get; } = new ObservableCollection<RoutineRow>();
+
+    private string _workspacePath = string.Empty;
+    private string _workspaceError = string.Empty;
+
+    public ObservableCollection<WorkspaceEntry> WorkspaceEntries { get; } = new ObservableCollection<WorkspaceEntry>();
+    public ObservableCollection<WorkspaceCrumb> WorkspaceCrumbs { get; } = new ObservableCollection<WorkspaceCrumb>();
+    public ObservableCollection<WorkspaceDevice> ScreenDevices { get; } = new ObservableCollection<WorkspaceDevice>();
+    public ObservableCollection<WorkspaceDevice> AccountDevices { get; } = new ObservableCollection<WorkspaceDevice>();
+    public ObservableCollection<AccountDeviceItem> AccountOnlineDevices { get; } = new ObservableCollection<AccountDeviceItem>();
+    public ObservableCollection<AccountDeviceItem> AccountOfflineDevices { get; } = new ObservableCollection<AccountDeviceItem>();
+
+    private string _previewPath = string.Empty;
+    private string _previewError = string.Empty;
+    private readonly WorkspaceNode _workspaceRoot = new WorkspaceNode(string.Empty);
+    private readonly List<string> _screenBack = new List<string>();
+    private readonly List<string> _screenForward = new List<string>();
+    private bool _screenGrid = true;
+    private string _transcriptSearchQuery = string.Empty;
+    private int _revealWatchToken = 1;
+
+    public ObservableCollection<SearchHitRow> MessageHits { get; } = new ObservableCollection<SearchHitRow>();
+    public ObservableCollection<SearchHitRow> TranscriptSearchHits { get; } = new ObservableCollection<SearchHitRow>();
+    public ObservableCollection<SharedSpace> OwnedSpaces { get; } = new ObservableCollection<SharedSpace>();
+    public ObservableCollection<SharedSpace> JoinedSpaces { get; } = new ObservableCollection<SharedSpace>();
+    public ObservableCollection<SharedSpaceInvite> SpaceInvites { get; } = new ObservableCollection<SharedSpaceInvite>();
+
+    private PendingUpdate _pendingUpdate = PendingUpdate.None;
+    private string _updatedNotice = string.Empty;
+    private readonly double[] _voiceBars = Enumerable.Repeat(3d, 5).ToArray();
+    private readonly float[] _voiceLevels = new float[5];
+    private VoicePreviewSnapshot _previewSnapshot = VoicePreviewSnapshot.Idle;
+
+    public ObservableCollection<VoicePickerRow> VoiceRows { get; } = new ObservableCollection<VoicePickerRow>();
+
+    public MainViewModel(ClientSession session, Dispatcher dispatcher, AgentProfileStore profiles, AvatarCache avatars, ArchiveStore? archive = null, AgentExchangeStore? exchange = null)
     {
-        get => _progressHeadline;
-        private set => Set(ref _progressHeadline, value);
-    }
-    public string ProgressDetail
-    {
-        get => _progressDetail;
-        private set
+        _session = session;
+        _dispatcher = dispatcher;
+        _profiles = profiles;
+        _avatars = avatars;
+        _archive = archive ?? session.Archive;
+        _exchange = exchange ?? new AgentExchangeStore();
+
+        var pinned = new ListCollectionView(Conversations) { Filter = o => ((ConversationRow)o).Pinned };
+        PinnedConversations = pinned;
+        var rest = new ListCollectionView(Conversations) { Filter = o => !((ConversationRow)o).Pinned };
+        UnpinnedConversations = rest;
+        OpenSharedSpacesCommand = new RelayCommand(OpenSharedSpaces);
+
+        SendCommand = new RelayCommand(SendFromComposer, CanSend);
+        AbortCommand = new AsyncCommand(
+            StopAsync,
+            () => IsWorking || (RequestTarget is { } target && _session.PendingCount(target) > 0));   // still armed while sending
+        LoadOlderCommand = new AsyncCommand(LoadOlderAsync, () => !IsLoadingOlder && _phase == ConnectionPhase.Ready && !IsLocalSession);
+        SettingsCommand = new RelayCommand<string?>(Open);
+        UsageCommand = new RelayCommand(() => OpenBrowser("https://portal.example/app/cost"));
+        AttachCommand = new RelayCommand(PickAttachments, () => CanAttach);
+        ScreenshotCommand = new RelayCommand(() => TakeScreenshot(false), CanAttachScreenshot);
+        ScreenshotHiddenCommand = new RelayCommand(() => TakeScreenshot(true), CanAttachScreenshot);
+        DismissWarningCommand = new RelayCommand(() => IsWarningDismissed = true);
+        ToggleProgressCommand = new RelayCommand(() => ProgressExpanded = !ProgressExpanded);
+        ScrollToBottomCommand = new RelayCommand(() => ScrollRequested?.Invoke(true));
+        DismissUnseenCommand = new RelayCommand(() => MarkUnseenDone(SelectedAgentId));
+        StarterCommand = new RelayCommand<string?>(UseStarter);
+        OnboardingCommand = new RelayCommand<string?>(UseOnboarding);
+        NewConversationCommand = new AsyncCommand(NewConversationAsync, () => SelectedRow is not null);
+        ToggleInspectorCommand = new RelayCommand(ToggleInspector, () => SelectedTab is MainTab.Conversation or MainTab.Bootstrap);
+        RetryCommand = new RelayCommand(() => _session.RetryNow(), () => _retryable);
+        UpdateNowCommand = new RelayCommand(() => InstallUpdateCommand.Execute(null));
+        DismissBannerCommand = new RelayCommand(() => { _pendingUpdate = PendingUpdate.None; _updatedNotice = string.Empty; Raise(nameof(UpdateBannerVisible)); });
+        CancelReplyCommand = new RelayCommand(() => ReplyTarget = null, () => ReplyTarget is not null);
+        CloseInspectorCommand = new RelayCommand(() => IsInspectorOpen = false);
+        PickAvatarCommand = new RelayCommand(PickAvatar, () => _hasServerProfile && !_avatarBusy);
+        ResetAvatarCommand = new RelayCommand(ResetAvatar, () => _hasServerProfile && !_avatarBusy);
+        TogglePinCommand = new RelayCommand<ConversationRow?>(TogglePin);
+        ToggleUnreadCommand = new RelayCommand<ConversationRow?>(ToggleUnread);
+        CopyAgentIdCommand = new RelayCommand<ConversationRow?>(CopyAgentId);
+        CopyBotIdCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null && IsBotRow(row)) Clipboard.SetText(row.Id); });
+        CopySelectedBotIdCommand = new RelayCommand(() => { if (IsMainBotMessage) Clipboard.SetText(ActiveId); });
+        CopySelectedGroupIdCommand = new RelayCommand(CopySelectedGroupId, () => IsGroupSettings);
+        HideRowCommand = new RelayCommand<ConversationRow?>(HideRow);
+        NewConversationForRowCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null) _ = NewConversationForRowAsync(row); });
+        RenameBotCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null) BeginRenameRow(row); });
+        DeleteBotCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null) ConfirmDeleteRow(row); });
+        MoveToNewGroupCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null) MoveToNewGroup(row); });
+        MoveToGroupCommand = new RelayCommand<SidebarGroupChoice?>(choice => { if (choice is not null && SelectedRow is { } row && IsBotRow(row)) MoveBotToGroup(row.Id, choice.Id); });
+        RemoveFromGroupCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null && IsBotRow(row)) RemoveBotFromGroup(row.Id); });
+        ToggleMainBotCommand = new RelayCommand<ConversationRow?>(ToggleMainBot);
+        RenameSidebarGroupCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null) BeginRenameGroup(row); });
+        DeleteSidebarGroupCommand = new RelayCommand<ConversationRow?>(row => { if (row is { IsSidebarGroupHeader: true, SidebarGroupId: { } groupId }) DeleteSidebarGroupRequested?.Invoke(groupId); else if (row is not null) DeleteGroup(row); });
+        UnhideOneCommand = new RelayCommand<HiddenBotRow?>(UnhideOne);
+        OpenHiddenCommand = new RelayCommand<HiddenBotRow?>(OpenHidden);
+        ToggleHiddenExpandedCommand = new RelayCommand(() => IsHiddenExpanded = !IsHiddenExpanded,
+            () => HiddenBotsVisible && HiddenBots.Count > HiddenBotRow.MaxVisibleRows);
+        ToggleGroupCollapseCommand = new RelayCommand<ConversationRow?>(ToggleGroupCollapse);
+        PickAvatarForCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null) _ = PickAvatarForAsync(row); });
+        ResetAvatarForCommand = new RelayCommand<ConversationRow?>(row => { if (row is not null) _ = ResetAvatarForAsync(row); });
+        UnhideAllCommand = new RelayCommand(UnhideAll, () => HiddenBots.Count > 0);
+        ReturnToLiveCommand = new RelayCommand(ReturnToLive, () => IsHistorical);
+        DeleteArchiveCommand = new RelayCommand<string?>(DeleteArchive);
+        ManageAgentsCommand = new RelayCommand(OpenAgentManager);
+        CreateGroupCommand = new RelayCommand(OpenCreateGroup, () => _groupBusy != GroupBusyAction.Create);
+        CapabilityMarketCommand = new RelayCommand(() => { OpenBrowser("https://portal.example/app/capabilities"); CapabilityCatalog.Reload(); });
+        ExchangeLogCommand = new RelayCommand(() => { ExchangeView.Refresh(); OpenTab(MainTab.Exchange); });
+        CloseExchangeCommand = new RelayCommand(CloseExchange, () => SelectedTab is MainTab.Exchange);
+        OpenExchangeCommand = new RelayCommand<string?>(OpenExchange,
+            target => target is not null && (target.Contains("/app/capabilities", StringComparison.OrdinalIgnoreCase) || target.Contains("/app/cost", StringComparison.OrdinalIgnoreCase)));
+        OpenGroupSettingsCommand = new RelayCommand(() => OpenTab(MainTab.Settings), () => IsGroupSettings);
+        _hooks = new MessageHooks(NameOf, AnswerQuestion, questionId => _ = _session.CancelQuestionAsync(questionId),
+            OpenGroupById, OpenAgentById,
+            MentionNames,
+            OpenConfirmLink, CanDeleteMessage, AskDeleteMessage, SentCapsuleNames);
+        EditPersonaCommand = new RelayCommand<AgentSummary?>(a => { if (a?.Id is { } id) BeginPersonaEdit(id); }, a => a?.Id is not null && !_personaSaving);
+        SavePersonaCommand = new RelayCommand(SavePersona, () => IsPersonaDirty && !_personaSaving);
+        DeleteGroupCommand = new RelayCommand<ConversationRow?>(DeleteGroup);
+        AddGroupMemberCommand = new RelayCommand<AgentSummary?>(AddGroupMember);
+        RemoveGroupMemberCommand = new RelayCommand<AgentSummary?>(RemoveGroupMember, a => a?.Id is not null && _groupMembers.Count > 1);
+        ToggleAddMembersCommand = new RelayCommand(() => IsAddingMembers = !IsAddingMembers, () => IsGroupSettings);
+        ToggleSidebarCommand = new RelayCommand(() => IsSidebarOpen = !IsSidebarOpen);
+
+        _avatars.Changed += OnAvatarChanged;
+        _coalesce = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromMilliseconds(60) };   // VM-10: bound wakeups/second
+        _coalesce.Tick += (_, _) => FlushMessages();
+        _waiting = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromSeconds(15) };          // ST-02
+        _waiting.Tick += (_, _) => { PruneExpired(true); FlushMessages(); };
+        _waiting.Start();
+        _collaborationRecheck = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromSeconds(1) };
+        _collaborationRecheck.Tick += (_, _) =>
         {
-            if (Set(ref _progressDetail, value))
-                Raise(nameof(HasProgressDetail));
-        }
+            if (!_collaborationAttributionPending)
+                StopCollaborationRecheck();
+            else
+                RebuildCallVideoFrames();
+        };
+        _collaborationRecheck.Start();
+        InitSearch();
+        _draftSave = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromMilliseconds(400) };
+        _draftSave.Tick += (_, _) =>
+        {
+            _draftSave.Stop();
+            DevicePrefsStore.Save(_prefs);   // prefs live in their own file now — never a whole-settings rewrite
+        };
+        // BM-34 (H2): never trust a fire-and-forget. Arm only in SendModelRequest after a successful
+        // dispatch; any terminal Models event ends it; no response within the window → retryable error.
+        _modelSwitchTimeout = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromSeconds(20) };
+        _modelSwitchTimeout.Tick += (_, _) => EndModelSwitch(null);
+        // AC-11 (H2): the same contract for agent add/remove — a request that vanishes must not leave
+        // the busy state on, and the stale connect timer is disarmed when the busy flag drops.
+        _agentOpTimeout = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = AgentOpCopy.CreateTimeout };
+        _agentOpTimeout.Tick += (_, _) =>
+        {
+            string message = AgentListBusy ? AgentOpCopy.TimedOut : AgentOpCopy.NoChange;
+            _groupBusy = GroupBusyAction.None;   // a stuck create must not leave Create disabled
+            AgentListBusy = false;   // the banner announces it; refresh so the list un-freezes either way
+            _ = _session.RefreshAgentsAsync(force: true);
+            _agentOpError = message;
+            Raise(nameof(AgentOpError));
+            Raise(nameof(GroupSettingsError));
+        };
+        _blockingReveal = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromMilliseconds(350) };
+        _blockingReveal.Tick += (_, _) => MaybeRevealBlocking();
+        _personaSaveTimeout = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromSeconds(20) };
+        _personaSaveTimeout.Tick += (_, _) => { _personaSaveTimeout.Stop(); _personaSaving = false; _personaSavingFromName = string.Empty; _personaError = "Timed out — try again"; _personaHint = string.Empty; _ = _session.RefreshAgentsAsync(force: true); Raise(nameof(IsPersonaSaving)); Raise(nameof(PersonaError)); Raise(nameof(PersonaHint)); CommandManager.InvalidateRequerySuggested(); };
+        _archive.Changed += () => _dispatcher.BeginInvoke(() => { if (IsLocalSession) LoadImages(); else RefreshHistoryForSelection(); });
+        _session.GroupRelayFinished += GroupRelayFinished;
+        _session.GroupsChanged += () => _ = RefreshGroupHumansAsync();
+        InitGroupHumans();
+        InitShares();
+        _session.SpacesChanged += () => _dispatcher.BeginInvoke(SpacesChangedHandler);
+        _session.SharedSpacesPushed += () => { _ = RefreshSharedSpacesAsync(); if (IsLocalSession) _ = ReloadLocalThreadAsync(); };
+        _session.SpaceInviteArrived += id => _dispatcher.BeginInvoke(() => SpaceInviteArrived(id));
+        _session.SpaceFailed += (id, error) => _dispatcher.BeginInvoke(() => SpaceFailed(id, error));
+        _session.GroupMessagesChanged += id => _ = LoadSelectedGroupHumansAsync(id);
+        _session.GroupMessageReceived += (groupId, message) => _dispatcher.BeginInvoke(() => GroupHumanReceived(groupId, message));
+        _session.GroupCreated += (operationId, group) => _dispatcher.BeginInvoke(() => GroupCreated(operationId, group));
+        _session.GroupError += (_, message, groupId, operationId) => _dispatcher.BeginInvoke(() => GroupFailed(operationId, groupId, message));   // 核心按 (code, text, groupId, requestId) 发
+        _session.ExchangeRecorded += OnSessionExchangeChanged;
+        // The authoritative "who is this turn addressed to" — applied BEFORE the timeline handlers below
+        // (RunsChanged, ActivityChanged, ...) so any footer those raise is already built against the real
+        // pair instead of the viewed pair the local agent stream first echoes back (BM-42).
+        _session.RelayRunObserved += OnSessionRunObserved;
+        // CM-1: the phase strip rides the live display always; Timeline stays the live-card's off-switch
+        // (which is what the .waiting stance is still migrating behind).
+        _session.ProgressChanged += _ => _dispatcher.BeginInvoke(RebuildForkChips);
+        _session.ProgressChanged += OnSessionProgressPatched;
+        _exchange.Changed += OnExchangeChanged;
+        _exchange.Expire(DateTimeOffset.Now);
+        Rows.CollectionChanged += (_, _) => { if (ReferenceEquals(Rows, _chatItems)) { Raise(nameof(HasMessages)); PruneHistoryImages(); UpForkCommand.Refresh(); SelectAllCommand.Refresh(); } };
+        Rows.CollectionChanged += OnMessagesChanged;
+        Conversations.CollectionChanged += (_, _) => RebuildForkChips();   // group task text resolves member ids
+        Conversations.CollectionChanged += OnRowsChanged;
+        // AG-23: the dropdown reflects the roster's order — refresh on either events.
+        Agents.CollectionChanged += (_, _) => { if (_historyFilter is null) ApplyConversationOrder(); Raise(nameof(AgentMenuItems)); Raise(nameof(CurrentAgentInitial)); Raise(nameof(HasAgentFilters)); };
+        Agents.CollectionChanged += OnAgentsChanging;
+        _session.AgentsChanged += () => _dispatcher.BeginInvoke(() =>
+        {
+            _exchange.RetainAgentIds(_session.Agents.Select(a => a.Id));
+            SyncAgents();
+            if (IsLocalSession) _ = ReloadLocalThreadAsync();
+            else if (_matchListOnAgents)
+            {
+                _matchListOnAgents = false;
+                if (_messageFilter is not null) ApplyMessageSearch();
+                else if (_agentFilter is not null) ApplyRowOrder();
+            }
+        });
+        _session.MessagesChanged += id => _dispatcher.BeginInvoke(() => { if (id == SelectedAgentId) { _messages = _session.MessagesOf(id); Rebuild(); } });
+        _session.MessagesChanged += OnUnread;   // 别的会话来了新回复：记未读、交给提醒
+        _session.SendRejected += OnDelivery;
+        _session.MessageDeleteFailed += id => _dispatcher.BeginInvoke(UpdateTimeline);   // DE-22: row stays; refusal surfaces in Activity
+        _session.AgentForbidden += id => _dispatcher.BeginInvoke(() => OnAgentForbidden(id));   // AP-13: revert Access speculation
+        _session.AgentForbidden += OnAssignmentRejected;
+        _session.PhaseChanged += OnConnection;
+        _session.ControlChanged += OnControl;
+        _session.CatalogChanged += () => _dispatcher.BeginInvoke(() => UpdateTimeline());
+        _session.CatalogChanged += OnCatalog;
+        _session.CapabilityFailed += OnCapabilityFailed;
+        _session.CredentialFailed += (operationId, message) => _dispatcher.BeginInvoke(() => CredentialFailed(operationId, message));
+        _session.PublicCatalogChanged += OnPublicEvent;
+        _session.PublicSearchResults += OnPublicSearchResult;
+        _session.BotTemplatesChanged += OnBotEvent;
+        _session.BotImported += OnBotImported;
+        _session.BotFailed += OnBotError;
+        _session.BotFailedWithCode += OnBotErrorCode;  // GG-05 coded refusal
+        _session.BotDraftReady += OnBotDraftReady;   // AL-10 Build-with-Assistant arrived
+        _session.BotPublished += OnBotPublishResult;   // AN-25 Publish succeeded
+        _session.BotTemplateDeleted += OnBotTemplateUnpublished;   // AN-30 Delete succeeded
+        _session.BotRoutinesToggled += OnBotRoutinesResult;   // YH-17 Run-now / Pause / Resume
+        WireRoutines();
+        _session.BotTemplateFetched += OnBotTemplateGet;   // AL-09/10 open a Library row / banner opens Bot Creation to Edit
+        _session.SessionStatusChanged += OnSessionPresenceChanged;   // BM-36a: the Working dot
+        _session.ActivityChanged += aid => _dispatcher.BeginInvoke(() =>
+        {
+            var activity = _session.ActivityOf(aid);
+            if (activity is not null) UpdateActivity(aid, activity);
+            if (aid == SelectedAgentId) { RefreshAgentAssetsIfActivity(aid, activity); Raise(nameof(WorkingLabel)); UpdateBusyText(); }   // AS-08
+            else MarkUnseenDone(aid);   // OH-25: a run finished off-screen → unseen Done
+        });
+        _session.ActivityChanged += OnSessionActivityChanged;   // Bloub 情绪跟着活动重算
+        _session.ConversationWorkChanged += aid => _dispatcher.BeginInvoke(() =>
+        {
+            // PM-19: hold the spinner down through an active relayed video too, which is how long the
+            // visible chat sits waiting on the far agent — the same arrangement the idle pause has.
+            if (aid == SelectedAgentId) { if (ShowsWaiting) _workingHeldUntil = DateTimeOffset.UtcNow.Add(PauseHold); Raise(nameof(WorkingLabel)); UpdateBusyText(); }
+        });
+        _session.ConversationWorkChanged += OnSessionNeedsChanged;
+        _session.ConversationPrefsChanged += OnSessionConversationPreferencesChanged;
+        _session.ConversationReadsChanged += () => _dispatcher.BeginInvoke(ApplyReadSummaries);
+        _session.ConversationReadsChanged += () => _ = _readVisibility.GateAsync(BlockingSummario, () => IsSummarioBlockedFocus);   // YH-07: same gate for the blocking alert's Read row
+        _session.LocalStepPerformed += (_, step) => _dispatcher.BeginInvoke(() => RecordRoutinePerformed(step));   // YH-16: the Routines list's Performed-by line; also gates a bot's "has sent" out of the footer
+        _session.LocalStepPerformed += OnLocalStep;
+        // AG-05/06: a queued create is shown until its conversation arrives or cancel+25s+bare proof
+        // clears it. The stuck timer is disarmed when the form drops. The search name ride-along learns
+        // its id from the ack. CM-17: a recovered create replaces its temporary row with the exact one.
+        _session.NewConversationPendingChanged += id => _dispatcher.BeginInvoke(() => { if (id is not null) { _pendingAgentId = id; ApplyConversationPrefs(id.ToLowerInvariant()); } });
+        _session.NewConversationPendingChanged += OnConversationOpenAcceptedReceived;
+        _session.NewConversationTimedOut += id => _dispatcher.BeginInvoke(() => { if (_pendingAgentId is not null && string.Equals(_pendingAgentId, id, StringComparison.OrdinalIgnoreCase) && ShowsNewConversationStuck) { Toast("New bot isn't ready yet — try again"); Raise(nameof(NewConversationStuck)); } });
+        _session.NewConversationTimedOut += OnConversationOpenFailureShown;
+        _session.NewConversationRecovered += id => _dispatcher.BeginInvoke(() => { ReplaceLocalRowWithAgent(id, _localNames.TryGetValue(id, out var name) ? name : string.Empty); SelectRow(id); });
+        _session.NewConversationRecovered += OnConversationOpenFailureDismissed;
+        _profiles.Changed += OnProfilesChanged;
+        _profiles.HiddenChanged += OnHiddenChanged;
+        SyncAgents();
+        InitVoice();
+        InitCall();
     }
 }

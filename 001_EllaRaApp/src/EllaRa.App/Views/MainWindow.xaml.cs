@@ -1,537 +1,812 @@
-using System;
-using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using System.Windows.Threading;
+using WpfDataObject = System.Windows.DataObject;
+using EllaRa.App.Services;
 using EllaRa.App.ViewModels;
-using EllaRa.Core.App;
+using EllaRa.Core.Capabilities;
+using EllaRa.Core.Chat;
 using EllaRa.Core.Protocol;
-using EllaRa.Core.Ui;
-using EllaRa.Platform.Windows;
-using Microsoft.Web.WebView2.Core;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfPoint = System.Windows.Point;
+using EllaRa.Core.Workspace;
+using CoreSidebarOrder = EllaRa.Core.App.SidebarOrder;
 
 namespace EllaRa.App.Views;
 
 public partial class MainWindow : Window
 {
-    private UIElement GroupInviteBody(GroupInvite invite, int more)
+    private readonly HashSet<string> _groupInviteDone = [];
+
+    /// ConvOrder index reserved for the dragged tile during a move (-1 = off).
+    private int _dropSlot = -1;
+    private int _shiftDest = -1;
+    private readonly HashSet<long> _invitesSnoozed = [];
+
+    public MainWindow(MainViewModel model, Appearance? appearance = null)
     {
-        var body = new StackPanel();
-        var row = new DockPanel();
-        var warning = new Border
-        {
-            Width = 30,
-            Height = 30,
-            CornerRadius = new CornerRadius(15),
-            Margin = new Thickness(0, 0, HeaderChevronOpenWidth, 0),
-            VerticalAlignment = VerticalAlignment.Top,
-            Background = Tinted("Warning", 0.16),
-            Child = new TextBlock
-            {
-                Text = "\uE716",
-                FontFamily = new FontFamily("Segoe MDL2 Assets"),
-                FontSize = 15,
-                HorizontalAlignment = HorizontalAlignment.Center,
-                VerticalAlignment = VerticalAlignment.Center,
-                Foreground = (Brush)FindResource("Warning"),
-            },
-        };
-        DockPanel.SetDock(warning, Dock.Left);
-        row.Children.Add(warning);
+        InitializeComponent();
+        // Persisted avatars arrive after the first paint; the sidebar and
+        // transcript logos are bound imperatively, so re-resolve them when
+        // the disk writes land (invalidates the glyph cache upstream).
+        LogoCache.Shared.Loaded += _ => LogoText.TableChanged();
+        _model = model;
+        _appearance = appearance;
+        DataContext = model;
+        StartReadViewportObservation();
 
-        var text = new StackPanel();
-        text.Children.Add(Words(invite.Sentence, 13, "PrimaryText", FontWeights.SemiBold));
-        var hint = Words("加入后可使用该助手的全部能力", HeaderChevronOpenWidth, "SecondaryText");
-        hint.Margin = new Thickness(0, 4, 0, 0);
-        text.Children.Add(hint);
-        if (more > 0)
+        model.ScrollRequested += ScrollToEnd;
+        model.ExchangeEntering += SaveExchangeViewport;
+        model.ExchangeReturning += () =>
         {
-            var remaining = Words($"还有 {more} 条等你确认", HeaderChevronOpenWidth, "Warning");
-            remaining.Margin = new Thickness(0, 4, 0, 0);
-            text.Children.Add(remaining);
-        }
-        if (!string.IsNullOrEmpty(_groupInviteError))
-        {
-            var failure = Words("没办成：" + _groupInviteError, HeaderChevronOpenWidth, "Danger");
-            failure.Margin = new Thickness(0, 6, 0, 0);
-            text.Children.Add(failure);
-        }
-        row.Children.Add(text);
-        body.Children.Add(row);
-
-        var actions = new StackPanel
-        {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
-            Margin = new Thickness(0, HeaderChevronOpenWidth, 0, 0),
+            _exchangeViewport = null; // pill return: land at the end
+            ScrollToEnd(true);
         };
-        var decline = new Button
-        {
-            Style = (Style)FindResource("OutlineButton"),
-            Content = "拒绝",
-            IsEnabled = !_groupInviteBusy,
-            MinWidth = 64,
-        };
-        var accept = new Button
-        {
-            Style = (Style)FindResource("PrimaryPillButton"),
-            Content = _groupInviteBusy ? "处理中…" : "同意",
-            IsEnabled = !_groupInviteBusy,
-            MinWidth = 72,
-            Margin = new Thickness(8, 0, 0, 0),
-        };
-        decline.Click += (_, _) => _ = DecideGroupInviteAsync(invite, false);
-        accept.Click += (_, _) => _ = DecideGroupInviteAsync(invite, true);
-        actions.Children.Add(decline);
-        actions.Children.Add(accept);
-        body.Children.Add(actions);
-        return body;
-    }
-
-    private async System.Threading.Tasks.Task DecideGroupInviteAsync(GroupInvite invite, bool accept)
-    {
-        if (_groupInviteBusy) return;
-        _groupInviteBusy = true;
-        _groupInviteError = null;
-        UpdateGroupInviteCard();
-        var done = await _model.RespondGroupInviteAsync(invite, accept);
-        _groupInviteBusy = false;
-        if (done) _groupInviteDone.Add(invite.GroupId); else _groupInviteError = "没连上，稍后再试";
-        UpdateGroupInviteCard();
-    }
-
-    private void HookPeerPickerDismiss()
-    {
+        model.ExchangeReturned += RestoreExchangeViewport;
+        model.ScrollToRowRequested += ScrollToRow;
+        model.CenterRowRequested += CenterRow;
+        model.OlderLoaded += KeepViewportAfterPrepend;
+        model.QuoteRequested += FocusComposerEnd;
+        Composer.PreviewKeyDown += OnComposerKeyDown;
+        SelectionToolbar.Host = model;
+        SelectionToolbar.Viewport = () => Transcript;
+        // Actions that move the selection dismiss the toolbar: focus changes
+        // (async mousedown teach, Esc, tray), scrolling, window geometry.
+        PreviewMouseDown += (_, _) => SelectionToolbar.Hide();
+        PreviewMouseWheel += (_, _) => SelectionToolbar.Hide();
+        // Paging and jumping through the transcript move the highlighted
+        // text's rect away from the toolbar.
         PreviewKeyDown += (_, e) =>
         {
-            if (e.Key == Key.Escape && _model.ClosePeerPickers()) e.Handled = true;
-        };
-        PreviewMouseDown += OnPeerPickerPreviewMouseDown;
-        PreviewMouseWheel += (_, e) =>
-        {
-            if (e.OriginalSource is not DependencyObject scroller || !IsInsideOtherSource(scroller)) _model.ClosePeerPickers();
-        };
-        Deactivated += (_, _) => _model.ClosePeerPickers();
-        LocationChanged += (_, _) => _model.ClosePeerPickers();
-        SizeChanged += (_, _) => _model.ClosePeerPickers();
-    }
-
-    private void OnPeerPickerPreviewMouseDown(object? sender, MouseButtonEventArgs e)
-    {
-        var open = _model.OpenPeerPickerRow;
-        if (open is null) return;
-        if (e.OriginalSource is DependencyObject hit && IsInsideOtherSource(hit)) return;
-        _model.ClosePeerPickers();
-        if (e.OriginalSource is DependencyObject opener && IsOnRelayCardOf(opener, open)) e.Handled = true;
-    }
-
-    private bool IsInsideOtherSource(DependencyObject hit)
-    {
-        var visual = NearestVisual(hit);
-        if (visual is null) return false;
-        var source = PresentationSource.FromDependencyObject(visual);
-        return source is not null && !ReferenceEquals(source, PresentationSource.FromVisual(this));
-    }
-
-    private static bool IsOnRelayCardOf(DependencyObject hit, MessageItem open)
-    {
-        for (var node = NearestVisual(hit); node is not null; node = VisualTreeHelper.GetParent(node))
-        {
-            if (node is FrameworkElement element && element.Name == "RelayCard") return ReferenceEquals(element.DataContext, open);
-        }
-        return false;
-    }
-
-    private static DependencyObject? NearestVisual(DependencyObject node)
-    {
-        // Text elements such as a Run are not visuals; walk the logical tree
-        // up to the nearest element that has a place in the visual tree.
-        while (node is not null && node is not Visual && node is not System.Windows.Media.Media3D.Visual3D)
-            node = LogicalTreeHelper.GetParent(node);
-        return node;
-    }
-
-    private void StartReadViewportObservation()
-    {
-        _readViewportTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher)
-        {
-            Interval = TimeSpan.FromMilliseconds(200),
-        };
-        _readViewportTimer.Tick += (_, _) => ObserveReadViewport();
-        IsVisibleChanged += (_, _) => ObserveReadViewport();
-        StateChanged += (_, _) => ObserveReadViewport();
-        Activated += (_, _) => ObserveReadViewport();
-        Deactivated += (_, _) => ObserveReadViewport();
-        Closed += (_, _) => _readViewportTimer.Stop();
-        // Switching to or from the archive or exchange view swaps the
-        // transcript without a geometry or scroll change; observe at once
-        // rather than waiting for the next tick.
-        _model.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName is nameof(MainViewModel.IsViewingArchive) or nameof(MainViewModel.IsViewingExchange))
+            switch (e.Key)
             {
-                ObserveReadViewport();
+                case Key.PageUp or Key.PageDown or Key.End or Key.Home
+                    or Key.Up or Key.Down:
+                    SelectionToolbar.Hide();
+                    break;
             }
         };
-        _readViewportTimer.Start();
+        LocationChanged += (_, _) => SelectionToolbar.Hide();
+        SizeChanged += (_, _) => SelectionToolbar.Hide();
+        // Losing activation dismisses unless the pointer is over the toolbar.
+        Deactivated += (_, _) =>
+        {
+            if (!SelectionToolbar.IsMouseOver)
+            {
+                SelectionToolbar.Hide();
+            }
+        };
+
+        model.AgentManagementRequested += OpenAgentManagement;
+        model.GroupCreationRequested += OpenGroupCreation;
+        model.SharedSpacesRequested += OpenSharedSpaces;
+        HookSpaceInviteCard();
+        HookGroupInvites();
+        model.CapabilityMarketRequested += OpenCapabilityMarket;
+        model.CapabilitySetupRequested += OpenCapabilityCredential;
+        model.BotTemplateLinkRequested += OpenBotTemplateFromLink;
+        model.BotDraftReady += OnAssistantDraftReady;
+        model.BotCardConfirmRequested += OpenTemplateConfirm;
+        model.BotCardDetailsRequested += OpenTemplatePreview;
+        model.CopyTemplateLink = text =>
+        {
+            try
+            {
+                System.Windows.Clipboard.SetText(text);
+                return true;
+            }
+            catch (System.Exception)
+            {
+                return false;
+            }
+        };
+        model.ExchangeLogRequested += OpenExchangeLog;
+        model.InviteColleagueRequested += OpenInviteColleague;
+        model.PersonaRequested += OpenPersona;
+        model.DeleteAgentRequested += DeleteAgentFromSidebar;
+        model.NewSidebarGroupRequested += CreateSidebarGroup;
+        model.RenameSidebarGroupRequested += RenameSidebarGroup;
+        model.DeleteSidebarGroupRequested += DeleteSidebarGroup;
+        WireGroupDrag();
+        model.MainBotIntroRequested += QueueMainBotIntro;
+        model.MainBotIntroSettled += EvaluateSidebarTeachTip;
+        MainBotIntro.Attach(model, CreateBotForIntroAsync);
+        // tooltips must wrap to the live window, not a freshly opened one
+        model.WindowWidth = () => ActualWidth;
+
+        // Clamp when the window snaps: restored sizes (multi-monitor) are not
+        // validated against the current screen.
+        Loaded += (_, _) =>
+        {
+            ClampToWorkingArea();
+            if (Preferences.Current.WindowMaximized)
+            {
+                WindowState = WindowState.Maximized;
+            }
+        };
+        IsVisibleChanged += OnSelfVisibleChanged;
+        StateChanged += OnSelfStateChanged;
+        Closed += (_, _) => RememberRestoredBounds();
+        Closed += (_, _) => MathPreview.Shutdown();
+        model.CallCaptions.CollectionChanged += OnCallCaptionsChanged;
+        StateChanged += OnCallWindowStateChanged;
+        Activated += OnCallWindowActivated;
+        Deactivated += OnCallWindowDeactivated;
+        model.InspectorClosing += FadeOutInspector;
+        SourceInitialized += OnSourceInitialized;
+        model.PropertyChanged += OnModelPropertyChanged;
+
+        _dropHide = new DispatcherTimer(DispatcherPriority.Normal, Dispatcher)
+        {
+            Interval = TimeSpan.FromMilliseconds(180),
+        };
+        _dropHide.Tick += (_, _) => { _dropHide.Stop(); ClearDropHighlight(); };
+
+        InputBindings.Add(new KeyBinding(new RelayCommand(OnEscape), Key.Escape, ModifierKeys.None));
+        Overlay.AllClosed += () => model.InspectorContext = null;
+        HookPeerPickerDismiss();
+        InputBindings.Add(new KeyBinding(
+            new RelayCommand(() => model.ToggleInspector()),
+            Key.F, ModifierKeys.Control));
+        model.TranscriptSearchFocusRequested += () =>
+        {
+            TranscriptSearchBox.Focus();
+            TranscriptSearchBox.SelectAll();
+        };
+        model.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.IsTranscriptSearchOpen)
+                && model.IsTranscriptSearchOpen)
+            {
+                TranscriptSearchBox.Focus();
+                TranscriptSearchBox.SelectAll();
+            }
+        };
+        model.PropertyChanged += (_, e) =>
+        {
+            // Workspace pane: keep both panels at a comfortable width the
+            // moment the pane grows — do not wait for the user to push a
+            // border when the window is short. Only when it actually opens
+            // (closed→open); reopening with a user-chosen width is respected.
+            if (e.PropertyName == nameof(MainViewModel.IsWorkspacePaneOpen)
+                && model.IsWorkspacePaneOpen)
+            {
+                EnsureWorkspaceRoom();
+                PersistSidePanelWidths();
+            }
+        };
+
+        InputBindings.Add(new KeyBinding(
+            new RelayCommand(FocusSidebarSearch),
+            Key.F, ModifierKeys.Control | ModifierKeys.Shift));
+
+        // Ctrl+1..9 (and the keypad digits) jump to the numbered sidebar rows.
+        for (var i = 1; i <= 9; i++)
+        {
+            var index = i - 1;
+            Bind(Key.D0 + i, () => JumpToConversation(index));
+            Bind(Key.NumPad0 + i, () => JumpToConversation(index));
+        }
+
+        InputBindings.Add(new KeyBinding(
+            model.NewConversationCommand, Key.N, ModifierKeys.Control));
+
+        // Follow CanExecute live, both the event AND a manual re-query.
+        model.AttachCommand.CanExecuteChanged += (_, _) => SyncComposerPlus();
+        model.NewConversationCommand.CanExecuteChanged += (_, _) => RefreshShortcutTips();
+        model.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is nameof(MainViewModel.HasAgent)
+                or nameof(MainViewModel.IsDevicesExpanded))
+            {
+                RefreshShortcutTips();
+            }
+        };
+        SyncComposerPlus();
+
+        // Window-level CommandBindings dead-end in a TextBox: the control's own
+        // preview handler marks Paste handled first, so a window-level fallback
+        // never sees the keystroke. The Composer's pipeline is this handler.
+        CommandManager.AddPreviewCanExecuteHandler(Composer, OnComposerPasteCanExecute);
+        CommandManager.AddPreviewExecutedHandler(Composer, OnComposerPasteExecuted);
+
+        InputBindings.Add(new KeyBinding(
+            new RelayCommand(model.ScreenshotFromShortcut),
+            Key.A, ModifierKeys.Control | ModifierKeys.Shift));
+
+        // Refocus lands on the composer — next gesture is typing.
+        Activated += (_, _) => Composer.Focus();
+
+        InputBindings.Add(new KeyBinding(
+            model.ToggleSidebarCommand, Key.OemPipe, ModifierKeys.Control));
+
+        TranscriptList.SizeChanged += (_, _) =>
+        {
+            SyncInputOverlap();
+            SyncUserBubbleWidth();
+        };
+        TranscriptList.SizeChanged += (_, _) => EnforceWorkspaceFlex();
+        ComposerArea.SizeChanged += (_, _) => { SyncInputOverlap(); EnforceWorkspaceFlex(); };
+        // ScrollChanged bubbles: the handler filters to the Transcript's own
+        // ScrollViewer so inner logviewers and collapsible boxes cannot pin or
+        // repin the main conversation.
+        TranscriptList.AddHandler(
+            ScrollViewer.ScrollChangedEvent,
+            new ScrollChangedEventHandler(OnTranscriptScrolled));
+
+        var prefs = appearance?.Preferences;
+        if (prefs is not null)
+        {
+            // Restore before the outbound sync reaches the shell, so startup
+            // never overwrites the saved preference with the default.
+            model.SidebarWidth = prefs.SidebarWidth;
+            model.IsSidebarRail = prefs.SidebarRail;
+            model.SidebarSettled += PersistSidebarWidth;
+            model.IsDevicesExpanded = prefs.DevicesExpanded;
+            model.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(MainViewModel.IsDevicesExpanded))
+                {
+                    PersistSidebarWidth();
+                }
+            };
+        }
+
+        Bind(Key.OemPlus, () => model.ToggleTestPanelCommand.Execute(null));
+        Bind(Key.Add, () => model.ToggleInspectorCommand.Execute(null));
+        Bind(Key.OemMinus, () => model.ToggleWorkspacePaneCommand.Execute(null));
+        Bind(Key.Subtract, () => model.RefreshCommand.Execute(null));
+        Bind(Key.D0, () => model.SelectTabCommand.Execute(MainTab.Group));
+        Bind(Key.NumPad0, () => model.SelectTabCommand.Execute(MainTab.Group));
     }
 
-    private void ObserveReadViewport()
+    private void Bind(Key key, System.Action action) =>
+        InputBindings.Add(new KeyBinding(new RelayCommand(action), key, ModifierKeys.Control));
+
+    /// Ctrl+1..9 addresses exactly the rows the sidebar numbers.
+    private void JumpToConversation(int index)
     {
-        var visible = IsVisible && IsActive && WindowState != WindowState.Minimized;
-        if (!visible)
+        var order = PinnedConversationRows()
+            .Concat(UnpinnedConversationRows())
+            .ToList();
+        var target = CoreSidebarOrder.ShortcutTarget(
+            order.Select(row => row.Id).ToList(), index);
+        if (target is null)
         {
-            _model.ObserveReadViewport(null, false, false);
             return;
         }
 
-        var target = _model.VisibleReadTarget();
-        var bottom = false;
-        if (target is not null && Transcript is { } scroller && scroller.ScrollableHeight - scroller.VerticalOffset <= 2)
+        if (order.FirstOrDefault(row => string.Equals(row.Id, target, StringComparison.Ordinal))
+            is { } conversation)
         {
-            var row = TranscriptRow.LastWithMessage(_model.Rows, target.Latest.Id);
-            if (row is not null
-                && TranscriptList.ItemContainerGenerator.ContainerFromItem(row) is FrameworkElement anchor
-                && anchor.IsVisible
-                && anchor.IsArrangeValid
-                && anchor.ActualHeight > 0
-                && FindDescendant<ScrollContentPresenter>(scroller) is { } presenter
-                && presenter.ActualHeight > 0)
-            {
-                var rect = anchor.TransformToAncestor(presenter)
-                    .TransformBounds(new Rect(0, 0, anchor.ActualWidth, anchor.ActualHeight));
-                bottom = rect.Bottom > 0
-                    && rect.Top < presenter.ActualHeight
-                    && rect.Bottom <= presenter.ActualHeight + 2;
-            }
+            _model.SelectedConversation = conversation;
         }
-        _model.ObserveReadViewport(target, visible, bottom);
     }
 
-    private void OnConversationMouseDown(object sender, MouseButtonEventArgs e)
+    /// Mic mirrors the keyboard shortcut: stop if live, else start.
+    private void OnMicClick(object sender, RoutedEventArgs e)
     {
-        _conversationDragCandidate = null;
-        if (sender is not ListBox list || _model.HasQuery) return;
-        // A button inside a row keeps its own press; a drag must not steal it.
-        for (DependencyObject? node = e.OriginalSource as DependencyObject; node is not null && node is not ListBoxItem;
-            node = node is Visual || node is System.Windows.Media.Media3D.Visual3D
-                ? VisualTreeHelper.GetParent(node)
-                : LogicalTreeHelper.GetParent(node))
+        var composer = Composer;
+        // Keep focus on the composer so speech lands in the box the
+        // user is typing in — not a detached control.
+        composer.Focus();
+        Keyboard.Focus(composer);
+        composer.CaretIndex = composer.Text.Length;
+        if (!_model.ToggleVoiceInput())
         {
-            if (node is ButtonBase) return;
+            // Let the focus claim fully dispatch before Start's virtual key
+            // presses.
+            Dispatcher.BeginInvoke(VoiceTyping.Start, DispatcherPriority.Input);
         }
-        _conversationMouseDown = e.GetPosition(list);
-        _conversationDragCandidate = (ItemsControl.ContainerFromElement(list, e.OriginalSource as DependencyObject)
-            as ListBoxItem)?.DataContext as ConversationRow;
-        e.Handled = _conversationDragCandidate is not null;
     }
 
-    private void OnConversationRightMouseDown(object sender, MouseButtonEventArgs e)
+    private void OnScreenshotClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not ListBox list
-            || ItemsControl.ContainerFromElement(list, e.OriginalSource as DependencyObject) is not ListBoxItem)
+        // Shift picks the capture that hides this window first.
+        var command = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift
+            ? _model.ScreenshotHiddenCommand
+            : _model.ScreenshotCommand;
+        if (command.CanExecute(null))
         {
+            command.Execute(null);
+        }
+    }
+
+    public bool ExitRequested { get; set; }
+
+    public event System.Action? HideToTrayRequested;
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        _model.CancelVoiceInput(restore: true);
+        if (!ExitRequested)
+        {
+            e.Cancel = true;
+            HideToTrayRequested?.Invoke();
             return;
         }
-        e.Handled = true;
+
+        base.OnClosing(e);
     }
 
-    private void OnConversationKeyDown(object sender, KeyEventArgs e)
+    private void ScrollToRow(string rowId)
     {
-        if (e.Key == Key.Escape && CancelConversationDrag())
+        _sticky.Unpin(); // user intent, not layout slack
+        Dispatcher.InvokeAsync(() =>
         {
-            e.Handled = true;
-            return;
-        }
-        if ((e.Key == Key.Up || e.Key == Key.Down)
-            && Keyboard.Modifiers == ModifierKeys.None
-            && sender is ListBox)
-        {
-            MoveConversationSelection(e.Key == Key.Down ? 1 : -1);
-            e.Handled = true;
-        }
-    }
-
-    private void MoveConversationSelection(int step)
-    {
-        var displayed = PinnedConversationRows().Concat(UnpinnedConversationRows()).ToList();
-        var key = SidebarOrder.Neighbor(_model.SelectedConversation?.Id, displayed.Select(row => row.Id).ToList(), step);
-        if (key is null || displayed.FirstOrDefault(row => string.Equals(row.Id, key, StringComparison.Ordinal)) is not { } target) return;
-
-        _model.SelectedConversation = target;
-        Dispatcher.BeginInvoke(DispatcherPriority.Input, () => FocusConversationRow(target));
-    }
-
-    private IEnumerable<ConversationRow> PinnedConversationRows()
-    {
-        return _model.PinnedConversations.OfType<ConversationRow>();
-    }
-
-    private IEnumerable<ConversationRow> UnpinnedConversationRows()
-    {
-        return _model.UnpinnedConversations.OfType<ConversationRow>();
-    }
-
-    private void FocusConversationRow(ConversationRow row)
-    {
-        foreach (var list in new[] { PinList, AgentList, RailPinList, RailList })
-        {
-            if (!list.IsVisible || !list.Items.Contains(row)) continue;
-            list.ScrollIntoView(row);
-            list.UpdateLayout();
-            if (list.ItemContainerGenerator.ContainerFromItem(row) is ListBoxItem container)
+            var index = -1;
+            for (var i = 0; i < _model.Rows.Count; i++)
             {
-                container.Focus();
+                if (_model.Rows[i].Id == rowId)
+                {
+                    index = i;
+                    break;
+                }
             }
-            else
-            {
-                list.Focus();
-            }
-            return;
-        }
-    }
 
-    private void OnConversationMouseUp(object sender, MouseButtonEventArgs e)
-    {
-        if (_draggingConversation is not null)
-        {
-            if (_dragList is not null) UpdateConversationDrag(_dragList, e);
-            EndConversationDrag(commit: true);
-            e.Handled = true;
-            return;
-        }
-        var row = _conversationDragCandidate;
-        _conversationDragCandidate = null;
-        if (sender is ListBox list
-            && row is not null
-            && ItemsControl.ContainerFromElement(list, e.OriginalSource as DependencyObject) is ListBoxItem container
-            && ReferenceEquals(container.DataContext, row))
-        {
-            _model.SelectedConversation = row;
-            container.Focus();
-            e.Handled = true;
-        }
-    }
-
-    private void OnConversationSelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        if (_draggingConversation is not null) return;
-        if (sender is ListBox list && list.SelectedItem is ConversationRow row)
-        {
-            _model.SelectedConversation = row;
-        }
-    }
-
-    private void SyncSidebarSelection()
-    {
-        var selected = _model.SelectedConversation;
-        foreach (var list in new[] { PinList, AgentList, RailPinList, RailList })
-        {
-            if (list.SelectedItem is not null
-                && (selected is null || !list.Items.Contains(selected)))
+            if (index < 0 || Transcript is not { } transcript)
             {
-                list.UnselectAll();
-            }
-            if (selected is not null && list.SelectedItem is null && list.Items.Contains(selected))
-            {
-                list.SetCurrentValue(Selector.SelectedItemProperty, selected);
-            }
-        }
-    }
-
-    private void OnConversationMouseMove(object sender, MouseEventArgs e)
-    {
-        if (sender is not ListBox list) return;
-        if (_draggingConversation is not null)
-        {
-            if (e.LeftButton != MouseButtonState.Pressed)
-            {
-                EndConversationDrag(commit: false);
                 return;
             }
-            UpdateConversationDrag(list, e);
-            e.Handled = true;
-            return;
-        }
-        if (e.LeftButton != MouseButtonState.Pressed)
-        {
-            _conversationDragCandidate = null;
-            return;
-        }
-        if (_conversationDragCandidate is not { } row || _model.HasQuery) return;
-        var delta = e.GetPosition(list) - _conversationMouseDown;
-        if (!SidebarSortable.Activated(delta.X, delta.Y)) return;
-        StartConversationDrag(list, row);
-        e.Handled = true;
-        if (_draggingConversation is not null) UpdateConversationDrag(list, e);
-    }
 
-    private void StartConversationDrag(ListBox list, ConversationRow row)
-    {
-        if (list.ItemContainerGenerator.ContainerFromItem(row) is not ListBoxItem container) return;
-        _conversationDragCandidate = null;
-        var ids = RowIds(list);
-        _sourceIndex = Array.IndexOf(ids, row.Id);
-        if (_sourceIndex < 0) return;
-        _draggingConversation = row.Id;
-        _dragList = list;
-        _dragItem = container;
-        _sourcePinned = IsPinList(list);
-        _destPinned = _sourcePinned;
-        _destIds = ids;
-        _dropSlot = _sourceIndex;
-        _shiftDest = _sourceIndex;
-        _shiftPinned = _sourcePinned;
-        _restClosed = _pinClosed = false;
-        // The grab point in the host frame.
-        var host = SidebarDragHost;
-        _grabOffsetX = list.TranslatePoint(_conversationMouseDown, host).X - SidebarSortableChrome.LayoutLeft(container, host);
-        _grabOffsetY = list.TranslatePoint(_conversationMouseDown, host).Y - SidebarSortableChrome.LayoutTop(container, host);
-        Mouse.OverrideCursor = Cursors.SizeAll;
-        list.LostMouseCapture += OnConversationLostCapture;
-        if (!list.CaptureMouse()) { EndConversationDrag(commit: false); return; }
-        OpenClip(list);
-        ShowPinHint(on: true);
-        SidebarSortableChrome.Pickup(host, container);
-        StartEdgeTimer(list);
-    }
-    private void UpdateConversationDrag(ListBox list, MouseEventArgs e)
-    {
-        if (_dragItem is null || _draggingConversation is null
-            || _model.Conversations.FirstOrDefault(row => row.Id == _draggingConversation) is null) return;
-        var pin = PinListOf(list);
-        var rest = RestListOf(list);
-        var hint = HintOf(list);
-        var overPin = StickOverPinZone(pin, hint, rest, e);
-        // Hit-testing and ordering stay in the list's own coordinates; the
-        // ghost is the only thing drawn in the host's frame.
-        var over = overPin ? pin : rest;
-        var pointer = e.GetPosition(over);
-        EdgeScroll(rest, e.GetPosition(rest).Y);
-        var host = SidebarDragHost;
-        var at = e.GetPosition(host);
-        SidebarSortableChrome.FollowGhost(at.X - _grabOffsetX, at.Y - _grabOffsetY);
-
-        _destPinned = overPin;
-        if (overPin)
-        {
-            var tiles = RowItems(pin);
-            _destIds = RowIds(pin);
-            if (_sourcePinned)
+            // A row already in view does not scroll, so BringIntoView's
+            // smallest-motion promise holds here too.
+            if (FindDescendant<VirtualizingStackPanel>(transcript) is { } panel)
             {
-                // Within the pin the slot is the tile under the pointer; the
-                // others make way for it.
-                var layout = TileLayout(tiles, pin);
-                _dropSlot = SidebarSortable.DestinationIndexTiles(layout.Select(r => (r.Left, r.Top, r.Width, r.Height)).ToList(), pointer.X, pointer.Y);
-                ShiftPinTiles(pin, tiles, layout, _dropSlot);
-                Relax(rest, null);
-                _pinClosed = false;
+                panel.BringIndexIntoViewPublic(index);
+            }
+        }, DispatcherPriority.Background);
+    }
+
+    /// Scrolls the row to the middle of the viewport, or near the top when it
+    /// is taller than the viewport.
+    private void CenterRow(string rowId)
+    {
+        ScrollToRow(rowId); // bring the row into the tree first
+        Dispatcher.InvokeAsync(() =>
+        {
+            var transcript = Transcript;
+            if (transcript is null)
+            {
+                return;
+            }
+
+            var row = _model.Rows.FirstOrDefault(row => row.Id == rowId);
+            if (row is null)
+            {
+                return;
+            }
+
+            if (TranscriptList.ItemContainerGenerator.ContainerFromItem(row)
+                is not FrameworkElement container || !container.IsVisible)
+            {
+                return;
+            }
+
+            var top = container.TransformToAncestor(transcript).Transform(new Point(0, 0)).Y;
+            var slack = transcript.ViewportHeight - container.ActualHeight;
+            var target = slack > 0 ? slack / 2.0 : 24.0;
+            var offset = Math.Max(0, Math.Min(transcript.VerticalOffset + top - target, transcript.ScrollableHeight));
+            transcript.ScrollToVerticalOffset(offset);
+        }, DispatcherPriority.ContextIdle);
+    }
+
+    /// First descendant of `root` (excluding itself) that is a `T`.
+    private static T? FindDescendant<T>(DependencyObject root) where T : DependencyObject
+    {
+        var count = VisualTreeHelper.GetChildrenCount(root);
+        for (var i = 0; i < count; i++)
+        {
+            var child = VisualTreeHelper.GetChild(root, i);
+            if (child is T found)
+            {
+                return found;
+            }
+
+            if (FindDescendant<T>(child) is { } deeper)
+            {
+                return deeper;
+            }
+        }
+
+        return default;
+    }
+
+    /// One conversation's reading position, restored for THAT conversation on
+    /// return: the first row meaningfully in view plus the
+    /// transcript offset inside it. Both matter — the virtualized extent
+    /// changes while away, so the offset alone can land on different content;
+    /// the row alone cannot say where inside an item the viewport actually read.
+    private sealed record ExchangeViewport(
+        string? AgentId, string? RowId, double RowTop, double Offset, bool Pinned);
+
+    private readonly StickyBottom _sticky = new();
+
+    private readonly HashSet<string> _templateDraftPending = new(System.StringComparer.OrdinalIgnoreCase);
+    private int _hoveredMentionStart = -1;
+    private int _selectedMentionStart = -1;
+    private double _headerTitleTarget = double.NaN;
+
+    private void SaveExchangeViewport()
+    {
+        var transcript = Transcript;
+        if (transcript is null)
+        {
+            return; 
+        }
+
+        string? rowId = null;
+        double top = 0;
+        foreach (var row in _model.Rows)
+        {
+            if (TranscriptList.ItemContainerGenerator.ContainerFromItem(row)
+                is not FrameworkElement container)
+            {
+                continue;
+            }
+
+            var y = container.TranslatePoint(new Point(0, 0), transcript).Y;
+            if (y + container.ActualHeight <= 0 || y >= transcript.ViewportHeight)
+            {
+                continue;
+            }
+
+            rowId = row.Id;
+            top = y;
+            break;
+        }
+
+        _exchangeViewport = new ExchangeViewport(
+            _model.SelectedAgent?.Id, rowId, top, transcript.VerticalOffset, _sticky.IsPinned);
+    }
+
+    /// Lands the saved reading position once the returned conversation has
+    /// laid out.
+    private void RestoreExchangeViewport()
+    {
+        var saved = _exchangeViewport;
+        _exchangeViewport = null;
+        if (saved is null)
+        {
+            return; 
+        }
+
+        Dispatcher.InvokeAsync(() =>
+        {
+            if (_model.IsViewingExchange || _model.SelectedAgent?.Id != saved.AgentId
+                || Transcript is not { } transcript)
+            {
+                return;
+            }
+
+            if (saved.Pinned)
+            {
+                _sticky.Pin();
+                StickToBottom(12);
+                return; // the user was following; "saved" would misstate that
+            }
+
+            _sticky.Unpin();
+            var row = _model.Rows.FirstOrDefault(row => row.Id == saved.RowId);
+            if (row is not null)
+            {
+                // Virtualization may have recycled the container while away
+                if (FindDescendant<VirtualizingStackPanel>(transcript) is { } panel)
+                {
+                    panel.BringIndexIntoViewPublic(_model.Rows.IndexOf(row));
+                }
+            }
+
+            transcript.UpdateLayout();
+
+            if (row is not null
+                && TranscriptList.ItemContainerGenerator.ContainerFromItem(row) is FrameworkElement container)
+            {
+                var now = container.TranslatePoint(new Point(0, 0), transcript).Y;
+                transcript.ScrollToVerticalOffset(transcript.VerticalOffset + now - saved.RowTop);
             }
             else
             {
-                // Entering the pin parks the slot at the front.
-                var rects = TileLayout(tiles, pin);
-                _dropSlot = 0;
-                ShiftPinTiles(pin, tiles, rects, 0);
-                _pinClosed = false;
-                CloseRestGap(rest);
+                transcript.ScrollToVerticalOffset(saved.Offset);
             }
+
+            SyncBottomPosition(transcript);
+        }, DispatcherPriority.Loaded);
+    }
+
+    private void ScrollToEnd(bool force)
+    {
+        if (!_sticky.IsPinned && !force)
+        {
             return;
         }
 
-        var sections = RowItems(rest);
-        _destIds = RowIds(rest);
-        _restClosed = false;
-        if (!_sourcePinned)
+        if (force)
         {
-            _dropSlot = _sourceIndex;
-            _shiftPinned = false;
-            _shiftDest = -1;
-            Relax(rest, _dragItem);
-            Relax(pin, _dragItem);
+            _sticky.Pin();
+        }
+
+        Dispatcher.InvokeAsync(() => StickToBottom(), DispatcherPriority.Background);
+    }
+
+    /// Scroll to the live end and keep scrolling while the extent keeps growing.
+    /// A single ScrollToEnd can read the extent before late content has been
+    /// measured, so the end moves AFTER the scroll and strands content below
+    /// the visible area. Chasing a bounded number of passes re-reads the real
+    /// bottom until the extent settles.
+    private void StickToBottom(int passes = 12)
+    {
+        if (Transcript is not { } transcript)
+        {
+            _chasing = false;
             return;
         }
-        // Leaving the pin closes it up; the boundary rule places the slot
-        // among the resting items.
-        var intervals = sections
-            .Select(item => (top: SidebarSortableChrome.LayoutTop(item, rest), height: SidebarSortableChrome.Stride(item)))
-            .ToArray();
-        _dropSlot = SidebarSortable.DestinationSlot(intervals, pointer.Y);
-        Relax(rest, null);
-        ClosePinGap(pin);
-    }
 
-    internal bool CancelConversationDrag()
-    {
-        if (_draggingConversation is null) return false;
-        EndConversationDrag(commit: false);
-        return true;
-    }
-
-    private void EndConversationDrag(bool commit)
-    {
-        if (_dragEnding || _dragList is null || _draggingConversation is null) return;
-        _dragEnding = true;
-        var list = _dragList;
-        var id = _draggingConversation;
-        var slot = _dropSlot;
-        var ids = _destIds;
-        var destPinned = _destPinned;
-        var source = _dragItem!;
-        var pin = PinListOf(list);
-        var rest = RestListOf(list);
-        var home = SourceHomeRect();
-        var hint = HintOf(list);
-
-        // Resolved while the drag state is still intact.
-        var drop = SidebarSortDrop.None;
-        if (commit && slot >= 0 && ids is not null)
+        _chasing = true;
+        transcript.ScrollToEnd();
+        if (passes <= 0)
         {
-            // Inside one list the slot is where the row lands; ResolveDrop's
-            // slot sits before a row, so a move down is one further.
-            drop = destPinned == _sourcePinned
-                ? SidebarSortable.ResolveDrop(ids, id, slot > _sourceIndex ? slot + 1 : slot, destPinned)
-                : SidebarSortable.ResolvePinDrop(ids, id, slot, destPinned, _sourcePinned);
-        }
-        var target = drop.Noop ? home : DestRect(destPinned, slot, pin, rest, hint);
-        StopEdgeTimer();
-        ShowPinHint(on: false);
-        CloseClip(list);
-        Mouse.OverrideCursor = null;
-        list.LostMouseCapture -= OnConversationLostCapture;
-        if (list.IsMouseCaptured) list.ReleaseMouseCapture();
-        _dragList = null;
-        _dragItem = null;
-        _draggingConversation = null;
-        _destIds = null;
-        _dropSlot = -1;
-        _shiftDest = -1;
-        _conversationDragCandidate = null;
-        if (SidebarSortableChrome.HasGhost && !target.IsEmpty)
-        {
-            SidebarSortableChrome.FlyGhost(target, () => SettleConversationDrag(list, id, source, drop));
+            _chasing = false;
+            // Leaving the chase with the pin set must not strand it stale.
+            SyncBottomPosition(transcript);
             return;
         }
-        SettleConversationDrag(list, id, source, drop);
+
+        Dispatcher.InvokeAsync(() =>
+        {
+            if (!_sticky.IsPinned || Transcript is not { } bottomTranscript)
+            {
+                _chasing = false;
+                return;
+            }
+
+            if (bottomTranscript.VerticalOffset < bottomTranscript.ScrollableHeight - 0.5)
+            {
+                StickToBottom(passes - 1);
+                return;
+            }
+
+            _chasing = false;
+            SyncBottomPosition(bottomTranscript);
+        }, DispatcherPriority.Background);
     }
 
-    private void SwallowBringIntoView(object? sender, System.Windows.RequestBringIntoViewEventArgs e)
+    private void SyncBottomPosition(ScrollViewer transcript)
     {
-        // Marks the request handled so no enclosing scroller scrolls to it.
+        _model.IsAtBottom = StickyBottom.IsAtBottom(
+            transcript.VerticalOffset, transcript.ScrollableHeight);
+        ObserveReadViewport();
+    }
+
+    private void KeepViewportAfterPrepend(int count)
+    {
+        if (Transcript is not { } transcript)
+        {
+            return;
+        }
+
+        var extentBefore = transcript.ExtentHeight;
+        var offsetBefore = transcript.VerticalOffset;
+
+        // Anchor: the first mounted survivor in view; after layout the offset
+        // is corrected so it stays where it was.
+        TranscriptRow? anchor = null;
+        var anchorTop = 0.0;
+        for (var i = count; i < _model.Rows.Count; i++)
+        {
+            if (TranscriptList.ItemContainerGenerator.ContainerFromItem(_model.Rows[i])
+                is not FrameworkElement container || !container.IsVisible)
+            {
+                continue;
+            }
+
+            var top = container.TranslatePoint(new Point(0, 0), transcript).Y;
+            if (top + container.ActualHeight <= 0)
+            {
+                continue;
+            }
+
+            if (top >= transcript.ViewportHeight)
+            {
+                break;
+            }
+
+            anchor = _model.Rows[i];
+            anchorTop = top;
+            break;
+        }
+
+        _sticky.Unpin(); // reader intent; corrections below are layout slack
+
+        // Corrects once the prepended items have been measured.
+        Dispatcher.InvokeAsync(() =>
+        {
+            if (anchor is not null
+                && TranscriptList.ItemContainerGenerator.ContainerFromItem(anchor)
+                    is FrameworkElement container)
+            {
+                var now = container.TranslatePoint(new Point(0, 0), transcript).Y;
+                transcript.ScrollToVerticalOffset(transcript.VerticalOffset + now - anchorTop);
+            }
+            else if (transcript.ExtentHeight > extentBefore)
+            {
+                transcript.ScrollToVerticalOffset(
+                    transcript.VerticalOffset + (transcript.ExtentHeight - extentBefore));
+            }
+            else
+            {
+                transcript.ScrollToVerticalOffset(offsetBefore); // slack pass, no seam
+            }
+
+            SyncBottomPosition(transcript);
+        }, DispatcherPriority.Loaded);
+    }
+
+    public void FocusChatAfterTeach()
+    {
+        if (WindowState == WindowState.Minimized)
+        {
+            WindowState = WindowState.Normal;
+        }
+
+        Activate();
+        FocusComposerEnd();
+    }
+
+    private void FocusComposerEnd()
+    {
+        Composer.Focus();
+        Composer.CaretIndex = Composer.Text.Length;
+        Composer.ScrollToEnd();
+    }
+
+    /// Bubbled ScrollViewer.ScrollChanged — only the Transcript's own viewer
+    /// drives the main conversation. A nested viewer must not clear the
+    /// sticky pin.
+    private void OnTranscriptScrolled(object sender, ScrollChangedEventArgs e)
+    {
+        if (e.OriginalSource is not ScrollViewer viewer || !ReferenceEquals(viewer, Transcript))
+        {
+            return;
+        }
+
+        // Any motion may move the selection's rect too.
+        if (e.VerticalChange != 0 || e.ExtentHeightChange != 0)
+        {
+            SelectionToolbar.Follow();
+        }
+
+        // Offset-only motion is layout slack on a pinned stream. Growth fires
+        // too: late content lands AFTER the pin's own measure pass and the end
+        // scrolls away. A bottom pass that moved the offset gave the seek its
+        // own chase, so this growth belongs to the seek already in flight.
+        var chased = _chasing && e.ExtentHeightChange == 0 && e.VerticalChange >= 0;
+        var growth = e.ExtentHeightChange != 0 ? e.ExtentHeightChange : e.ViewportHeightChange;
+        if (!chased && _sticky.Observe(viewer.VerticalOffset, viewer.ScrollableHeight, growth))
+        {
+            StickToBottom();
+        }
+
+        SyncBottomPosition(viewer);
+        // Change-guarded: an unconditional write would re-resolve styles on
+        // every scroll event.
+        var pinned = viewer.ScrollableHeight <= 1 ? "True" : "False";
+        if (!Equals(LoadOlderHost.Tag, pinned))
+        {
+            LoadOlderHost.Tag = pinned;
+        }
+
+        // Upward reveal into older history; ignore growth re-dispatches at top.
+        if (e.ExtentHeightChange == 0 && e.VerticalChange < 0 && viewer.VerticalOffset <= 4
+            && _model.LoadOlderCommand.CanExecute(null))
+        {
+            _model.LoadOlderCommand.Execute(null);
+        }
+    }
+
+    private void OnWorkspaceNodeExpanded(object sender, RoutedEventArgs e)
+    {
+        if (sender is not TreeViewItem item || !ReferenceEquals(item, e.OriginalSource))
+        {
+            return;
+        }
+
+        _model.ExpandWorkspaceNode(item.DataContext as WorkspaceNode);
         e.Handled = true;
     }
 
-    private void OnConversationLostCapture(object? sender, MouseEventArgs e)
+    private void OnWorkspaceNodeSelected(object sender, RoutedEventArgs e)
     {
-        if (!_dragEnding && _draggingConversation is not null) EndConversationDrag(commit: false);
+        // TreeViewItems nest: left-click selection bubbles its RoutedEvent up
+        // from every ancestor that subscribes, and each would execute the
+        // command with its own node. Only the node that was actually hit acts.
+        if (sender is not TreeViewItem item || !ReferenceEquals(item, e.OriginalSource))
+        {
+            return;
+        }
+
+        if (item.DataContext is WorkspaceNode node)
+        {
+            _model.OpenWorkspaceNodeCommand.Execute(node);
+        }
+
+        e.Handled = true;
+    }
+
+    private void OnCancelVoiceClick(object sender, RoutedEventArgs e)
+    {
+        _model.VoiceStatusAction();
+        Composer.Focus();
+        Composer.CaretIndex = Composer.Text.Length;
+    }
+
+    /// The dictation chip's send: stop listening and send once the text lands.
+    private void OnSendAfterVoiceClick(object sender, RoutedEventArgs e)
+    {
+        _model.SendAfterVoiceInput();
+        Composer.Focus();
+    }
+
+    /// Step outward: the innermost open thing closes. A dictation never
+    /// starts from here — starting is an explicit press.
+    private void OnEscape()
+    {
+        if (SelectionToolbar.IsOpen)
+        {
+            SelectionToolbar.Hide();
+            return;
+        }
+
+        if (Overlay.TryCloseTop())
+        {
+            return;
+        }
+
+        if (_model.TryMinimizeCallForEscape())
+        {
+            return;
+        }
+
+        if (_model.IsVoiceActive)
+        {
+            _model.CancelVoiceInput(restore: true);
+            return;
+        }
+
+        if (_model.DropVoicePolish())
+        {
+            return; // return to the raw transcript
+        }
+
+        if (CancelConversationDrag())
+        {
+            return; // teardown of an in-flight gesture is not a surface dismiss
+        }
+
+        if (_model.IsTranscriptSearchOpen)
+        {
+            _model.CloseTranscriptSearch();
+            return;
+        }
+
+        if (_model.IsScreenExpanded)
+        {
+            _model.CollapseScreenCommand.Execute(null);
+            return;
+        }
+
+        if (_model.ShowsStopButton && _model.AbortCommand.CanExecute(null))
+        {
+            _model.AbortCommand.Execute(null);
+            return; 
+        }
+
+        if (_model.HasReplyQuote)
+        {
+            _model.CancelReplyCommand.Execute(null);
+        }
     }
 }
