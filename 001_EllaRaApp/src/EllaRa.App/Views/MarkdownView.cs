@@ -342,10 +342,10 @@ public sealed class MarkdownView : System.Windows.Controls.RichTextBox
                 continue;
             }
             // 列表项把左缩进算进最长行（悬挂缩进 + 序号标记）。
-            var text2 = new System.Windows.Media.FormattedText(line, System.Globalization.CultureInfo.CurrentUICulture,
+            var measured = new System.Windows.Media.FormattedText(line, System.Globalization.CultureInfo.CurrentUICulture,
                 System.Windows.FlowDirection.LeftToRight, typeface, FontSize, Foreground ?? Brushes.Black, dpi);
             var indent = LooksLikeListItem(line) ? MarkdownView.ListContentIndent : 0;
-            widest = Math.Max(widest, text2.WidthIncludingTrailingWhitespace + indent);
+            widest = Math.Max(widest, measured.WidthIncludingTrailingWhitespace + indent);
         }
         if (widest <= 0)
         {
