@@ -87,7 +87,7 @@ public sealed class CapabilityRow : Observable
         Oauth = item.Oauth;
         AuthState = item.AuthState;
         Reason = item.Installable || Installed || item.Mine ? null : "暂未开放";
-        // Phase 1-d hotfix: MCP vs 个人技能 (yours) vs 公司技能 — see CapabilitySourceCopy.
+        // MCP vs 个人技能 (yours) vs 公司技能 — see CapabilitySourceCopy.
         SourceLabel = CapabilitySourceCopy.ForCurated(item.IsSkill, item.Mine);
         Byline = SourceLabel;
         DocUrl = item.DocUrl;
@@ -155,7 +155,7 @@ public sealed class CapabilityRow : Observable
         Oauth = item.Oauth;
         AuthState = item.AuthState;
         Reason = Installed ? null : item.Reason;
-        // Phase 1-d hotfix: unified rule (see CapabilitySourceCopy).
+        // Unified rule (see CapabilitySourceCopy).
         SourceLabel = CapabilitySourceCopy.ForPublic(item.IsCursorBundle);
         _publisher = item.Publisher;
         _aliases = item.Aliases;
@@ -219,7 +219,7 @@ public sealed class CapabilityRow : Observable
     public string Title { get; }
     public string Subtitle { get; }
     public string Byline { get; }
-    /// <summary>Where the capability comes from — always shown (hotfix 1-d #3), so a
+    /// <summary>Where the capability comes from — always shown, so a
     /// third-party "公开开放" entry can never read as a 公司精选 pick and vice versa.</summary>
     public string SourceLabel { get; }
     /// <summary>The card caption: the plane (bold, always visible) · what it is.</summary>
@@ -246,23 +246,23 @@ public sealed class CapabilityRow : Observable
     public bool IsMine { get; }
     public bool IsCurated { get; }
     public bool IsPublic { get; }
-    /// <summary>Phase 1-d #2 categorization key: <c>local</c> for local rows, a curated
+    /// <summary>Categorization key: <c>local</c> for local rows, a curated
     /// item's category (<c>featured</c>/<c>mine</c>), or a public row's category —
     /// always one of the known categories, falling back to <c>mcp</c> for anything
     /// unrecognized so every row lands in at least one chip and the panel.</summary>
     public string ChipKey { get; }
     /// <summary>Whether the entry carries an MCP unit — the basis for appearing in the
-    /// MCP 市场 panel (hotfix 1-d #1, the two-layer carrier dissolved).</summary>
+    /// MCP 市场 panel (the two-layer carrier dissolved).</summary>
     public bool HasMcp { get; }
     /// <summary>Whether the entry ships package skills (a composite shows in both
     /// panels once it has both units).</summary>
     public bool HasSkills { get; }
     public int SkillCount { get; }
     /// <summary>MCP 市场 panel membership: local / MCP-bearing entries only — a pure
-    /// skill package never shows here (hotfix 1-d #1).</summary>
+    /// skill package never shows here.</summary>
     public bool InMcpPanel => IsLocal || (IsCurated && !IsSkill ? true : IsPublic && HasMcp);
     /// <summary>技能市场 panel membership: package skills, both the shopper's own and
-    /// the company's published ones (by-name install model, phase 3.0-b).</summary>
+    /// the company's published ones (by-name install model).</summary>
     public bool InSkillPanel => (IsSkill && (IsMine || Installed)) || (IsPublic && HasSkills);
     /// <summary>The one-letter fallback badge — used when no logo, emoji or glyph
     /// resolved.</summary>
@@ -273,7 +273,7 @@ public sealed class CapabilityRow : Observable
     /// <summary>The local rows' line glyph.</summary>
     public System.Windows.Media.Geometry? Glyph { get; }
     public bool HasGlyph => Glyph is not null;
-    /// <summary>Row 2's leading mark (hotfix 1-d #10): a raster logo for entries
+    /// <summary>Row 2's leading mark: a raster logo for entries
     /// that have one (the org's studio icon, a proxied skills.sh/GitHub avatar),
     /// else the category glyph. Both panels draw the same glyph squircle.</summary>
     public string? LogoUrl { get; }
@@ -291,7 +291,7 @@ public sealed class CapabilityRow : Observable
     public string OwnerInitial => OwnerName.Length == 0 ? "?" : OwnerName[..1].ToUpperInvariant();
     public string OriginalRef => Hub?.Reference ?? string.Empty;
     /// <summary>The author's original skill name when it differs from the displayed
-    /// (safe) one — the explicit original-name row (doctrine E + item 10).</summary>
+    /// (safe) one — the explicit original-name row.</summary>
     public string OriginalName => Hub?.OriginalName ?? string.Empty;
     /// <summary>Whether to render the "原始名称" column — hidden when the name is the
     /// author's own so a clean package doesn't wear an empty strip.</summary>
@@ -333,7 +333,7 @@ public sealed class CapabilityRow : Observable
     public bool HasLogo => Logo is not null;
     public bool ShowsInitial => !HasLogo && !HasEmoji && Glyph is null;
     /// <summary>Rows without a logo ride the category-glyph squircle (local tools,
-    /// phase 1-d #5; 个人技能 / 公司技能 rows, #10) — so every card's leading
+    /// 个人技能 / 公司技能 rows) — so every card's leading
     /// element answers in that one language instead of a generated letter.</summary>
     public bool ShowsIcon => HasLogo || !InSkillPanel || InMcpPanel;
     public Brush Tint { get; }
@@ -344,7 +344,7 @@ public sealed class CapabilityRow : Observable
     public bool Requested { get; }
     public bool Installable { get; }
     public string? Reason { get; }
-    /// <summary>Phase 3.3 §3.4(e): true when the platform declared inputs to collect on add.</summary>
+    /// <summary>True when the platform declared inputs to collect on add.</summary>
     public bool NeedsInputs => Inputs.Count > 0;
     /// <summary>Which credentials are filled in (installed) or still needed (not yet added).</summary>
     public string InputsSummary
@@ -364,7 +364,7 @@ public sealed class CapabilityRow : Observable
     public bool ShowsReconfigure => Installed && NeedsInputs && !IsLocal;
     public AsyncCommand ReconfigureCommand { get; }
     public bool Oauth { get; }
-    /// <summary>Phase 4.29 §A: the platform-owned auth state of an installed OAuth row —
+    /// <summary>The platform-owned auth state of an installed OAuth row —
     /// pending (authorize page open) or expired (token dead); null everywhere else.</summary>
     public CapabilityAuthState? AuthState { get; }
     /// <summary>Installed but still completing the browser OAuth consent (hosted flow) —
@@ -421,11 +421,11 @@ public sealed class CapabilityRow : Observable
                         ? "申请"
             : "不可用";
     public bool ShowsInstalledMark => Installed && !IsLocal && !NeedsAuth;
-    /// <summary>Phase 1-d #0: a local 申请 sits in 我的请求, so the row shows the
+    /// <summary>A local 申请 sits in 我的请求, so the row shows the
     /// "已申请" chip (not 已添加 and not an Add pill) until the platform syncs it.</summary>
     public bool ShowsRequestedMark => Requested && !Installed;
     /// <summary>Installed rows show the green "✓ 已添加" mark; locally-requested rows
-    /// the "已申请" chip (phase 1-d #0); installable rows the blue add pill — and a row
+    /// the "已申请" chip; installable rows the blue add pill — and a row
     /// with nothing to do at all (no permission yet, not installed, nothing requestable)
     /// shows no pill, just the honest explanation line.</summary>
     public bool ShowsAddButton => IsLocalTools || (HasAction && (!Installed || NeedsAuth) && !Requested);
@@ -487,7 +487,7 @@ public sealed class CapabilityRow : Observable
         if (model.SupportsCapabilityCatalog)
         {
             var catalog = model.Catalog;
-            // 已添加 entries surface first, regardless of upstream ordering (hotfix item 5).
+            // 已添加 entries surface first, regardless of upstream ordering.
             rows.AddRange(catalog.Where(item => item.Installed && item.Enabled)
                 .Select(item => new CapabilityRow(item, market)));
             rows.AddRange(catalog.Where(item => !item.Installed || !item.Enabled)
@@ -513,7 +513,7 @@ public sealed class CapabilityRow : Observable
     }
 
     /// <summary>Test-only seam (test profile only, used just to QA the app-card three-line
-    /// hierarchy — hotfix 8): two fake entries with an EMPTY summary, one 公司 and one
+    /// hierarchy): two fake entries with an EMPTY summary, one 公司 and one
     /// 第三方 (unreviewed), so the app card's empty-summary line can be screenshotted
     /// in both source lanes without fabricating accounts on a live server.
     /// Not a production feature.</summary>
@@ -522,7 +522,7 @@ public sealed class CapabilityRow : Observable
 
     private static IEnumerable<CapabilityRow> EmptySummaryFakes(CapabilityMarketViewModel market)
     {
-        // Hotfix 10 contract: a living company row may have no admin summary yet,
+        // A living company row may have no admin summary yet,
         // and the layout must stay whole before the admin writes text.
         yield return new CapabilityRow(new CapabilityItem(
             "qa-empty:curated", "QA空简介-公司", "", "mcp", "shelf", "none",

@@ -17,10 +17,10 @@ public sealed partial class ClientSession : IAsyncDisposable,
     // ~1s 增量 + 3-5s 完结 sync——400ms 节拍近乎源源不断推整段 messages[]，
     // 每次替换在 ReplaceFromServer 里重锚 RevealCeiling，打字机每推进 42 次
     // 重启一回 ~45ms 动画（用户见文字闪烁）。contract v1.9: client_sync_hints
-    // 明确 desktop 500-1000ms。700ms = 交互内可见的活投影。(B7 日志复盘 P2-3)
+    // 明确 desktop 500-1000ms。700ms = 交互内可见的活投影。
     public static readonly TimeSpan HistoryThrottle = TimeSpan.FromMilliseconds(700);
     public static readonly TimeSpan HistoryTimeout = TimeSpan.FromSeconds(45);
-    // 分句 #1358 sync 硬上界：run.ended 是记录事实 (#646), sync 是重读记录
+    // sync 硬上界：run.ended 是记录事实，sync 是重读记录
     // 不是等跑完 — 控制台 > 其 run.ended → 不等, 8s 未提交记一次兜底 sync。
     public static readonly TimeSpan HistorySyncCap = TimeSpan.FromSeconds(8);
     public static readonly TimeSpan HousekeepingWindow = TimeSpan.FromSeconds(5);
@@ -30,19 +30,19 @@ public sealed partial class ClientSession : IAsyncDisposable,
     // Local sends still need a short clock grace before a deployment defines
     // the run owner; relay waits stop this timer as soon as dispatch exists.
     public static readonly TimeSpan LocalSendGrace = TimeSpan.FromSeconds(10);
-    // Desktop remediation Minor 3: the stop clock is grounded on the latest
+    // The stop clock is grounded on the latest
     // accepted DELTA, not the send. A long first-byte gap (slow TTFT, an
     // overdue approval, a queued run) that streams deltas must not idle out —
     // contract 1.14 names accepted deltas and history changes as settlement
     // evidence. A 120s gap since the last delta is both the desktop's own
     // quiet-stream threshold (liveSilenceMs, SERVER-AVAILABILITY-PROBE §5) and
-    // well past the shortest lifecycle event cadence [M1].
+    // well past the shortest lifecycle event cadence.
     public static readonly TimeSpan IdleAfterDeltaGrace = TimeSpan.FromMinutes(2);
     // Poll loop only sources items already inside this window: the commander
     // may own a three-minute-old target and start the next turn while history
     // still settles the old one, and only that A1 witness proves A0 done —
     // so the items feed the open-run repair observer for as long as such a
-    // turn can still be open. A0 never emitted run.ended (so #646 repair
+    // turn can still be open. A0 never emitted run.ended (so the run.ended repair
     // never fires) and its sync kept skipping the unannounced target: every
     // later exchange then found zero bodies at the cached 81-message cursor
     // → session_tail_mismatch → fake compaction banner. Raising 30s to 180s

@@ -4,7 +4,7 @@ using EllaRa.Core.Protocol;
 
 namespace EllaRa.Core.App;
 
-// 发件箱泵与附件上传：ClientSession 缺失的那一片。
+// 发件箱泵与附件上传。
 public sealed partial class ClientSession
 {
     /// <summary>

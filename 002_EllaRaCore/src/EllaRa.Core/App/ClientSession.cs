@@ -40,7 +40,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
     private string? _newAgentDefaultModel;
     private bool _awaitingAccountModels;
 
-    // Server-owned truth (Real IM gate rule 4). Ids are stable even if two bots
+    // Server-owned truth. Ids are stable even if two bots
     // share a display name; the list is replaced wholesale so a reachability
     // flip or recreation updates the UI.
     private readonly Dictionary<string, AgentState> _agents = new(StringComparer.Ordinal);

@@ -462,7 +462,7 @@ public static class AgentExchange
         entry.PastDeadline ? "超过时限，仍在处理" : "等待回复";
 
     // A reply that lands after the waiting window: this machine gave up
-    // locally while the peer kept working, and says so (#86).
+    // locally while the peer kept working, and says so.
     public static string LateNote(ExchangeEntry entry) =>
         "这条回复在等待时限之后才到，" + entry.DisplayFrom + " 那边没有收到";
 

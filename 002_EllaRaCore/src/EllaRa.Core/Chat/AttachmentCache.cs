@@ -180,7 +180,7 @@ public sealed class AttachmentCache
     }
 
     /// Promotes a streamed part into place. On Windows a plain move refuses to
-    /// replace an existing file (issue #60), which used to turn a landed
+    /// replace an existing file, which used to turn a landed
     /// download into a permanent failure for that attachment; a destination
     /// that was simplified out of the way can no longer make the bytes fail.
     public string? Adopt(string key, string name, string part)

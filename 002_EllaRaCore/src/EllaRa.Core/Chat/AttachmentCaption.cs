@@ -7,7 +7,7 @@ namespace EllaRa.Core.Chat;
 /// itself: a caption of exactly the attachment filenames exists for nothing
 /// but its own row, and the file path is the one place ``image.png`` could be
 /// forged from. These are the client's mirror images of those rules, preserved
-/// into the finalized message so a history reload changes nothing (issue #62):
+/// into the finalized message so a history reload changes nothing:
 /// Copy/Quote of such a message gives clients an embed they can upload and an
 /// answer can cite.
 /// </summary>

@@ -5,7 +5,7 @@ namespace EllaRa.Core.Protocol;
 /// <summary>
 /// One person the agent is shared with. Mirrors <c>Sharing.fromPeer</c> over
 /// the <c>agent_share</c> view (migration 014), carried in the
-/// <c>agent-share.list / agent-share.update</c> responses (Server/ellara#18).
+/// <c>agent-share.list / agent-share.update</c> responses.
 /// </summary>
 public sealed record AgentShare(
     [property: JsonPropertyName("userId")] string UserId,

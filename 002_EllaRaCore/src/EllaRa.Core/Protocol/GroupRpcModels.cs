@@ -27,7 +27,7 @@ public sealed record ServerGroup(
     /// side of a one-on-one conversation, decoupled from display name
     /// collisions. Sent explicitly by the server on both the <c>group.list</c>
     /// wire payload and the incremental <c>group.created</c> /
-    /// <c>group.updated</c> events (since Server/ellara#50); <c>null</c> when
+    /// <c>group.updated</c> events; <c>null</c> when
     /// the payload pre-dates the field or the group hasn't been claimed.
     /// <para>
     /// Deliberately NOT derived from the <see cref="Humans"/> roster here:
@@ -55,11 +55,11 @@ public sealed record ServerGroup(
     [JsonPropertyName("humanNames")]
     public IReadOnlyDictionary<string, string> HumanNames { get; init; } = new Dictionary<string, string>();
 
-    /// <summary>This user's role in the group: "owner" or "member" (Phase 1+ of shared groups). Null on older servers.</summary>
+    /// <summary>This user's role in the group: "owner" or "member". Null on older servers.</summary>
     [JsonPropertyName("myRole")]
     public string? MyRole { get; init; }
 
-    /// <summary>True when invitees joined via a member-invitable group's invite link (Phase 4+) — relationships are frozen but members can still chat.</summary>
+    /// <summary>True when invitees joined via a member-invitable group's invite link — relationships are frozen but members can still chat.</summary>
     [JsonPropertyName("readOnly")]
     public bool ReadOnly { get; init; }
 
@@ -83,7 +83,7 @@ public sealed record ServerGroup(
     [JsonPropertyName("memberInfo")]
     public IReadOnlyDictionary<string, GroupMemberInfo> MemberInfo { get; init; } = new Dictionary<string, GroupMemberInfo>();
 
-    /// <summary>True when this user may add humans to an EXISTING group (owner, or creator/joiner of a read-only group) — gates the client's "add people" affordance (#78).</summary>
+    /// <summary>True when this user may add humans to an EXISTING group (owner, or creator/joiner of a read-only group) — gates the client's "add people" affordance.</summary>
     public bool CanAddPeople { get; init; }
 }
 
@@ -94,8 +94,8 @@ public sealed record ServerGroup(
 /// an older relay (which never sends it) deserializes to all-null.
 ///
 /// Do not re-derive attribution from
-/// <c>Peer.OwnerUserId</c> or the end-user store at read time; Server/ellara#95
-/// already proved an end-user's person-id can change on re-pair.
+/// <c>Peer.OwnerUserId</c> or the end-user store at read time: an
+/// end-user's person-id can change on re-pair.
 /// </summary>
 public sealed record GroupMemberInfo(
     string? Name,
