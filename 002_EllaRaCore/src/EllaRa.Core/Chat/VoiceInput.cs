@@ -341,7 +341,7 @@ public static class VoiceLevelMeter
         int samples = pcm16le.Length / 2;
         if (samples == 0) return result;
         // 只取末尾最多 Window 个样本。
-        int count = Math.Min(samples, 1024);
+        int count = Math.Min(samples, Window);
         int first = (samples - count) * 2;
         Span<double> window = count <= 2048 ? stackalloc double[count] : new double[count];
         for (int i = 0; i < count; i++)

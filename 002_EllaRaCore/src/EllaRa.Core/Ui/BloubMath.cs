@@ -212,7 +212,7 @@ public static class BloubMath
     private static readonly Face[] Faces =
     [
         // Default rest face.
-        new Face(DefaultGaze, 15.46, new EyeShape(0.186, 0.412), new EyeShape(0.186, 0.412)),
+        new Face(DefaultGaze, DefaultSplit, new EyeShape(DefaultEyeW, DefaultEyeH), new EyeShape(DefaultEyeW, DefaultEyeH)),
         Mirrored(new Gaze(4, 5, -4), 16, 0.21, 0.44),
         Mirrored(new Gaze(3, -3, 0), 19, 0.45, 0.47),
         Mirrored(new Gaze(6, -14, 0), 19.5, 0.40, 0.56, -10),
