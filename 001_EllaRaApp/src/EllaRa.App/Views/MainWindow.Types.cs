@@ -95,8 +95,7 @@ public partial class MainWindow
 
         private void CopyFrom(CubicBezierEase source)
         {
-            double x1 = source._x1, y1 = source._y1, x2 = source._x2, y2 = source._y2;
-            _x1 = x1; _y1 = y1; _x2 = x2; _y2 = y2;
+            _x1 = source._x1; _y1 = source._y1; _x2 = source._x2; _y2 = source._y2;
         }
     }
 

@@ -343,8 +343,7 @@ public sealed partial class ClientSession : IAsyncDisposable, IVoiceInputTranspo
         {
             return false;
         }
-        var sent = await _socket.SendAsync(frame, cancellationToken) == SendOutcome.Sent;
-        return sent;
+        return await _socket.SendAsync(frame, cancellationToken) == SendOutcome.Sent;
     }
 
     /// <summary>预览时直接套用一份完整的空间快照。</summary>
