@@ -259,7 +259,7 @@ public sealed class DouEngine
     private static double Pulse(double t, int k)
     {
         var c = ((t - k * 0.5) / 1.5 % 1 + 1) % 1;
-        return DouAvatar.Clamp((c < 0.5 ? 0.5 - 0.5 * Math.Cos(c * Math.PI * 2) : 0) * 2);
+        return DouAvatar.Clamp((c < 0.5 ? 0.5 - 0.5 * Math.Cos(c * Math.PI * 4) : 0) * 2);
     }
 
     private static int Wrap(int value, int count) => (value % count + count) % count;
