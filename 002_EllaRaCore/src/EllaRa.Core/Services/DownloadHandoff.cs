@@ -12,7 +12,7 @@ public static class DownloadHandoff
     public static string FolderName => "DOU";
 
     /// Copies source into the downloads folder (optionally a subfolder) under a free numbered name, reusing an
-    /// existing copy that is unchanged or has the same content; on failure the source path is returned.
+    /// unchanged copy of the same source or an existing file with the same content; on failure the source path is returned.
     public static string Prepare(string source, string downloads, string displayName, bool useSubfolder = true)
     {
         if (string.IsNullOrWhiteSpace(downloads) || !File.Exists(source)) return source;
@@ -26,12 +26,12 @@ public static class DownloadHandoff
                 var candidate = Path.Combine(destinationFolder, Numbered(baseName, index));
                 if (File.Exists(candidate))
                 {
-                    if (Unchanged(candidate) || SameContent(candidate, source)) { Remember(candidate); return candidate; }
+                    if (Unchanged(candidate, source) || SameContent(candidate, source)) { Remember(candidate, source); return candidate; }
                     continue;
                 }
                 if (Directory.Exists(candidate)) continue;
                 File.Copy(source, candidate, overwrite: false);
-                Remember(candidate);
+                Remember(candidate, source);
                 return candidate;
             }
         }
@@ -75,18 +75,18 @@ public static class DownloadHandoff
         return (file.Length, file.LastWriteTimeUtc);
     }
 
-    /// Files handed out by this process, with the length and write time they had then; unchanged ones are reused.
-    private static readonly ConcurrentDictionary<string, (long Length, DateTime Stamp)> Handed = new(StringComparer.OrdinalIgnoreCase);
+    /// Files handed out by this process, with their source and the length and write time they had then; unchanged copies of the same source are reused.
+    private static readonly ConcurrentDictionary<string, (string Source, (long Length, DateTime Stamp) Stamp)> Handed = new(StringComparer.OrdinalIgnoreCase);
 
-    private static void Remember(string path)
+    private static void Remember(string path, string source)
     {
-        try { Handed[path] = Stamp(path); }
+        try { Handed[path] = (source, Stamp(path)); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
     }
 
-    private static bool Unchanged(string path)
+    private static bool Unchanged(string path, string source)
     {
-        try { return Handed.TryGetValue(path, out var recorded) && recorded == Stamp(path); }
+        try { return Handed.TryGetValue(path, out var recorded) && string.Equals(recorded.Source, source, StringComparison.OrdinalIgnoreCase) && recorded.Stamp == Stamp(path); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return false; }
     }
 
