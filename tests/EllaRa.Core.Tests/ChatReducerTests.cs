@@ -51,6 +51,13 @@ public class ChatReducerTests
     }
 
     [Fact]
+    public void HistoryTimeWithoutAZoneIsTheServersShanghaiTime()
+    {
+        var history = Event("""{"type":"history","agent_id":"a","messages":[{"id":"m1","role":"user","text":"早","created_at":"2026-01-01 08:00:00"}]}""");
+        Assert.Equal(DateTimeOffset.Parse("2026-01-01T00:00:00Z"), Assert.Single(history.Messages).Timestamp);
+    }
+
+    [Fact]
     public void UnauthorizedForcesSignOut()
     {
         Assert.Equal(SessionEffect.ForceSignOut, ChatReducer.Apply(Event("""{"type":"unauthorized"}"""), "a", []));

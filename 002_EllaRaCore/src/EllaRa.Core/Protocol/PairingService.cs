@@ -335,10 +335,6 @@ public static class Json
         if (double.TryParse(trimmed, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var numeric))
             return FromEpoch(numeric) ?? settled;
-        if (DateTimeOffset.TryParse(trimmed, System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal,
-                out var absolute))
-            return absolute;
         foreach (var pattern in new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd" })
         {
             if (DateTime.TryParseExact(trimmed, pattern,
@@ -346,6 +342,10 @@ public static class Json
                     System.Globalization.DateTimeStyles.None, out var naive))
                 return new DateTimeOffset(naive, ShanghaiOffset);
         }
+        if (DateTimeOffset.TryParse(trimmed, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal,
+                out var absolute))
+            return absolute;
         return settled;
     }
 
