@@ -43,6 +43,7 @@ public sealed class WriteGrants
     private readonly Func<DateTimeOffset> clock;
     private readonly object gate = new();
     private Task<bool>? promptInFlight;
+    private string? promptDirectory;
     private DateTimeOffset promptDeniedAt = DateTimeOffset.MinValue;
 
     /// <remarks>
@@ -485,6 +486,12 @@ public sealed class WriteGrants
         bool ownedPrompt = false;
         lock (gate)
         {
+            // A prompt open for another folder answers nothing here: wait for it to close, then ask for this one.
+            while (promptInFlight is not null && !string.Equals(promptDirectory, directory, canonicalizer.Comparison))
+            {
+                Monitor.Wait(gate);
+            }
+
             if (promptInFlight is null)
             {
                 var now = clock();
@@ -493,9 +500,10 @@ public sealed class WriteGrants
                     return false;
                 }
 
-                // Off the caller's thread; a second caller meanwhile waits on
-                // the same task instead of opening another prompt.
+                // Off the caller's thread; a second caller for the same folder
+                // meanwhile waits on the same task instead of opening another prompt.
                 promptInFlight = Task.Run(() => ask.AskWrite(directory, path));
+                promptDirectory = directory;
                 ownedPrompt = true;
             }
 
@@ -521,6 +529,8 @@ public sealed class WriteGrants
                 {
                     promptDeniedAt = clock();
                 }
+
+                Monitor.PulseAll(gate);
             }
         }
 
