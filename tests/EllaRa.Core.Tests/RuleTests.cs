@@ -3,12 +3,13 @@ using System.Text.Json.Nodes;
 using EllaRa.Core.Chat;
 using EllaRa.Core.LocalHost;
 using EllaRa.Core.Protocol;
+using EllaRa.Core.Services;
 using EllaRa.Core.Storage;
 using EllaRa.Core.Workspace;
 
 namespace EllaRa.Core.Tests;
 
-// 各项工作背后的规则：失败轮次、开新对话计时、glob、加密快照、工作区文件解析。
+// 各项工作背后的规则：失败轮次、开新对话计时、glob、加密快照、工作区文件解析、下载交付、写入授权询问。
 public class RuleTests
 {
     static ServerEvent Event(string json) => ServerEventParser.Parse(json)!;
@@ -91,5 +92,54 @@ public class RuleTests
         Assert.True(image.HasImage);
         Assert.Equal(8, image.Bytes!.Length);
         Assert.Null(WorkspaceFiles.Parse(JsonNode.Parse("""{"type":"workspace_file","path":"x"}""")!.AsObject()));
+    }
+
+    [Fact]
+    public void TwoDownloadsWithOneNameLandAsTwoFiles()
+    {
+        var root = Directory.CreateTempSubdirectory("ellara-dl-").FullName;
+        var first = Path.Combine(root, "a.bin"); File.WriteAllText(first, "第一份");
+        var second = Path.Combine(root, "b.bin"); File.WriteAllText(second, "第二份");
+        var downloads = Path.Combine(root, "downloads");
+        var placedFirst = DownloadHandoff.Prepare(first, downloads, "报表.txt");
+        var placedSecond = DownloadHandoff.Prepare(second, downloads, "报表.txt");
+        Assert.Equal("第一份", File.ReadAllText(placedFirst));
+        Assert.Equal("第二份", File.ReadAllText(placedSecond));
+        Assert.Equal(placedFirst, DownloadHandoff.Prepare(first, downloads, "报表.txt"));
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void WritePromptForAnotherFolderIsAskedOnItsOwn()
+    {
+        var home = Directory.CreateTempSubdirectory("ellara-grant-").FullName;
+        var first = Directory.CreateDirectory(Path.Combine(home, "a")).FullName;
+        var second = Directory.CreateDirectory(Path.Combine(home, "b")).FullName;
+        var prompt = new HeldPrompt();
+        var grants = new WriteGrants(prompt: prompt);
+        var resolver = new HomePathResolver(home, home);
+        var firstAnswer = Task.Run(() => grants.TryPrompt(Path.Combine(first, "x.txt"), resolver));
+        Assert.True(prompt.Opened.Wait(TimeSpan.FromSeconds(5)));
+        var secondAnswer = Task.Factory.StartNew(() => grants.TryPrompt(Path.Combine(second, "y.txt"), resolver), TaskCreationOptions.LongRunning);
+        Thread.Sleep(200);
+        prompt.Release.Set();
+        Assert.True(firstAnswer.Result);
+        Assert.False(secondAnswer.Result);
+        Assert.Equal([first, second], prompt.Asked);
+        Directory.Delete(home, true);
+    }
+
+    // 第一个文件夹的询问开着不答，直到测试放行；只批准第一个文件夹。
+    sealed class HeldPrompt : ILocalWriteGrantPrompt
+    {
+        public readonly ManualResetEventSlim Opened = new(), Release = new();
+        public readonly List<string> Asked = [];
+        public bool AskWrite(string directory, string target)
+        {
+            lock (Asked) Asked.Add(directory);
+            Opened.Set();
+            Release.Wait(TimeSpan.FromSeconds(5));
+            return Asked.Count == 1;
+        }
     }
 }
